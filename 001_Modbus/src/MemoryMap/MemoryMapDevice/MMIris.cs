@@ -2120,7 +2120,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                     };
                     // Port parameters are copied only for serial transports. For other transports
                     // they keep their defaults.
-                    if (transport.Type == TransportType.Serial)
+                    if (transport.Type == TransportType.SERIAL)
                     {
                         dev.PortName = (transport as SerialTransport).serialPort.PortName;
                         dev.Baudrate = (transport as SerialTransport).serialPort.BaudRate;

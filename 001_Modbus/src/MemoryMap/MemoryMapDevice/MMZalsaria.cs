@@ -3348,7 +3348,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
                 // Port parameters come from the serial port for COM. For BLE, fixed values are
                 // reported along with the MAC address.
-                if (transport.Type == TransportType.COM)
+                if (transport.Type == TransportType.SERIAL)
                 {
                     resp.PortName = (transport as SerialTransport).serialPort.PortName;
                     resp.Baudrate = (transport as SerialTransport).serialPort.BaudRate;
