@@ -9,6 +9,7 @@ namespace Modbus
         MB_READ_COILS = 0x01,            /// Чтение статуса выходов
         MB_READ_DISCRETE_INPUTS = 0x02,  /// Чтение состояния входа
         MB_READ_HOLDING_REGISTERS = 0x03,/// Чтение содержимого области хранения
+        MB_FUNC_READ_HOLDING = MB_READ_HOLDING_REGISTERS,
         MB_READ_INPUT_REGISTERS = 0x04,  /// Чтение содержимого входного регистра
         MB_WRITE_SINGLE_COIL = 0x05,     /// Запись одного выхода
         MB_WRITE_SINGLE_REGISTER = 0x06, /// Запись отдельного регистра

@@ -1,9 +1,12 @@
 namespace Modbus.MemoryMap
 {
     using System;
+    using System.Collections.Generic;
+    using System.Collections.ObjectModel;
+    using System.IO;
     using System.Threading;
-    using Modbus.Parser;
-    using Modbus.Utility;
+    using global::Modbus.MemoryMap.MemoryMapDevice;
+    using global::Modbus.Utility;
     using NLog;
     using Transport;
     /// <summary>
@@ -160,7 +163,7 @@ namespace Modbus.MemoryMap
         {
             return 0.0f;
         }
-        public virtual float[] GetAOSPremier()
+        public virtual float[] GetAOSPrimary()
         {
             float[] res = new float[1];
             return res;
@@ -299,6 +302,646 @@ namespace Modbus.MemoryMap
         public virtual bool SetNtcCalPoint(int index, UInt32 value)
         {
             return false;
+        }
+    
+        public virtual int GetSerialNum()
+        {
+            return 0;
+        }
+        public virtual int GetHoldingReg(ushort Addr)
+        {
+            return 0;
+        }
+        public virtual void SetSerialNum(uint SerialNum)
+        {
+        }
+        public virtual void SetSerialNum(string SerialNum)
+        {
+        }
+        public virtual DateTime GetDateTimeProductionDevice()
+        {
+            return DateTime.MinValue;
+        }
+        public virtual void SetDateTimeProductionDevice(DateTime dateTime)
+        {
+        }
+        public virtual DateTime GetDateTimeProductionPO()
+        {
+            return DateTime.MinValue;
+        }
+        public virtual DateTime GetDateTime(ref int TimeZoneOffset)
+        {
+            return DateTime.MinValue;
+        }
+        public virtual uint GetUst(IvaIdUst idUst)
+        {
+            return 0;
+        }
+        public virtual uint GetUst(KakIdUst idUst)
+        {
+            return 0;
+        }
+        public virtual uint GetPictureJournalCount()
+        {
+            return 0;
+        }
+        public virtual uint[] GetSettingsForService()
+        {
+            return new uint[1];
+        }
+        public virtual uint[] GetSettingsForService(bool force = false)
+        {
+            return new uint[1];
+        }
+        public virtual void ReadSettingsForServiceFromDevice()
+        {
+        }
+        public virtual uint[] GetSettings()
+        {
+            return new uint[1];
+        }
+        public virtual uint[] GetSettings(bool force = false)
+        {
+            return new uint[1];
+        }
+        public virtual void ReadSettingsFromDevice()
+        {
+        }
+        public virtual bool SetSettings(uint[] data, bool isAccessSettings = true)
+        {
+            return false;
+        }
+        public virtual uint[] GetFastSettings()
+        {
+            return new uint[1];
+        }
+        public virtual uint[] GetFastSettings(bool force = false)
+        {
+            return new uint[1];
+        }
+        public virtual void ReadFastSettingsFromDevice()
+        {
+        }
+        public virtual uint[] GetFastSettings(ref ITransport serialPort, uint addrMb)
+        {
+            return new uint[1];
+        }
+        public virtual uint[] GetFastSettings(ref ITransport serialPort, uint addrMb, bool force = false)
+        {
+            return new uint[1];
+        }
+        public virtual void ReadFastSettingsFromDevice(ref ITransport serialPort, uint addrMb)
+        {
+        }
+        public virtual bool SetUst(KakIdUst idUst, uint val)
+        {
+            return false;
+        }
+        public virtual bool SetBluetothName(string val)
+        {
+            return false;
+        }
+        public virtual bool SetOrganizationName(string val)
+        {
+            return false;
+        }
+        public virtual bool SetObjectName(string val)
+        {
+            return false;
+        }
+        public virtual bool SetCaseName(string val)
+        {
+            return false;
+        }
+        public virtual bool SetComment(string val)
+        {
+            return false;
+        }
+        public virtual bool SetAccess(ushort Pass)
+        {
+            return false;
+        }
+        public virtual bool SetActivation(ushort Pass)
+        {
+            return false;
+        }
+        public virtual bool RestartWithUpdate()
+        {
+            return false;
+        }
+        public virtual bool SetNewPassAccess(ushort Pass)
+        {
+            return false;
+        }
+        public virtual byte? GetAccess()
+        {
+            return null;
+        }
+        public virtual byte? GetActivationStatus()
+        {
+            return null;
+        }
+        public virtual bool SynchTime(DateTime dateTimelocal, TimeZoneInfo timeZone)
+        {
+            return false;
+        }
+        public virtual byte[] ReadTime()
+        {
+            return new byte[1];
+        }
+        public virtual bool[] GetSignalssSelfDiagnostic()
+        {
+            return new bool[1];
+        }
+        public virtual bool[] GetDI()
+        {
+            return new bool[1];
+        }
+        public virtual byte[] UpdatePixMatrix(short curr, short count)
+        {
+            return new byte[1];
+        }
+        public virtual float[] GetTminTa()
+        {
+            return new float[1];
+        }
+        public virtual bool[] GetDO()
+        {
+            return new bool[1];
+        }
+        public virtual int[] GetDiagnosticTimestamp()
+        {
+            return new int[1];
+        }
+        public virtual byte[] GetMaximetrTimestamp()
+        {
+            return new byte[1];
+        }
+        public virtual bool[] GetDiagnostic()
+        {
+            return new bool[1];
+        }
+        public virtual void SetDo(int numDo, bool val)
+        {
+        }
+        public virtual bool GetProcessPuskOscill()
+        {
+            return false;
+        }
+        public virtual bool[] GetPO()
+        {
+            return new bool[1];
+        }
+        public virtual bool[] GetPOOsc()
+        {
+            return new bool[1];
+        }
+        public virtual bool[] GetFlagOscPO()
+        {
+            return new bool[1];
+        }
+        public virtual byte[] GetMaskFlagOscPO()
+        {
+            return new byte[1];
+        }
+        public virtual bool[] GetFlagPO()
+        {
+            return new bool[1];
+        }
+        public virtual byte[] GetMaskFlagPO()
+        {
+            return new byte[1];
+        }
+        public virtual void SetPoFlag(int numDo, bool val)
+        {
+        }
+        public virtual void SetPoFlags(bool[] maskEdit, bool[] maskVal)
+        {
+        }
+        public virtual void SetOscPoFlag(int numDo, bool val)
+        {
+        }
+        public virtual void SetOscPoFlags(bool[] maskEdit, bool[] maskVal)
+        {
+        }
+        public virtual Maximetr GetMaximetr(int numMaxim)
+        {
+            return null;
+        }
+        public virtual List<Maximetr> GetMaximetrs()
+        {
+            return null;
+        }
+        public virtual float GetAOSSecondary(int numAos, int baseAddr)
+        {
+            return 0;
+        }
+        public virtual float[] GetAOSPowerSecondary()
+        {
+            return new float[1];
+        }
+        public virtual float GetAOSPrimary(int numAos, int baseAddr)
+        {
+            return 0;
+        }
+        public virtual float[] GetAOSPowerPrimary()
+        {
+            return new float[1];
+        }
+        public virtual float GetAOSFreqPrimary()
+        {
+            return 0;
+        }
+        public virtual float GetKoef(int numAos)
+        {
+            return 0;
+        }
+        public virtual bool SetKoef(int numAos, float val)
+        {
+            return false;
+        }
+        public virtual bool SetKoefT(int numAos, float val)
+        {
+            return false;
+        }
+        public virtual bool SetKoefTransformT(int numAos, float val)
+        {
+            return false;
+        }
+        public virtual float GetKoefGarmonic(int numAos)
+        {
+            return 0;
+        }
+        public virtual bool SetKoefGarmonic(int numAos, float val, int numGarmonic = 0)
+        {
+            return false;
+        }
+        public virtual bool SetLeftGranRange(int numAos, int numRange, float val)
+        {
+            return false;
+        }
+        public virtual bool SetKoefKRange(int numAos, int numRange, float val)
+        {
+            return false;
+        }
+        public virtual bool SetKoefBRange(int numAos, int numRange, float val)
+        {
+            return false;
+        }
+        public virtual float GetAdcChanelNumGarmonic(int numAos, int numGarmonic)
+        {
+            return 0;
+        }
+        public virtual byte[] GetSettingsUsb()
+        {
+            return new byte[1];
+        }
+        public virtual byte[] SetSettingsRs485Usb(byte[] settings)
+        {
+            return new byte[1];
+        }
+        public virtual bool checkIsFirmware()
+        {
+            return false;
+        }
+        public virtual bool checkIsFirmwareForTest(int timeWaitResponse_ms)
+        {
+            return false;
+        }
+        public virtual bool SetTestWd()
+        {
+            return false;
+        }
+        public virtual byte[] GetSostTestWd()
+        {
+            return new byte[1];
+        }
+        public virtual bool SetTestKeyboard(byte timeoutTest = 0)
+        {
+            return false;
+        }
+        public virtual byte[] GetSostTestKb()
+        {
+            return new byte[1];
+        }
+        public virtual byte[] get4toto()
+        {
+            return new byte[1];
+        }
+        public virtual byte[] GetDevInfo(byte[] listParam)
+        {
+            return new byte[1];
+        }
+        public virtual bool RebootToBootloader()
+        {
+            return false;
+        }
+        public virtual bool SetSostDiods(int Sost)
+        {
+            return false;
+        }
+        public virtual bool SetSostDiod(int Sost, int numSign)
+        {
+            return false;
+        }
+        public virtual bool SetSostBlinkers(int Sost)
+        {
+            return false;
+        }
+        public virtual bool SetSostBlinkers(int numBlinker, int Sost)
+        {
+            return false;
+        }
+        public virtual FileInfomations OpenFileInf(byte typeOpen, string pathFile)
+        {
+            return null;
+        }
+        public virtual bool PuskOscill()
+        {
+            return false;
+        }
+        public virtual bool ResetMaxim()
+        {
+            return false;
+        }
+        public virtual bool RestartDevice()
+        {
+            return false;
+        }
+        public virtual bool DeleteAllOscill()
+        {
+            return false;
+        }
+        public virtual bool SaveTableCalibr()
+        {
+            return false;
+        }
+        public virtual bool RecoveryFactoryTableCalibr()
+        {
+            return false;
+        }
+        public virtual bool RecoveryDefaultUst()
+        {
+            return false;
+        }
+        public virtual ushort? ReadCountTermoSnapShot()
+        {
+            return null;
+        }
+        public virtual System.Collections.Generic.List<TermoSnapShotInfomations> GetListTermoSnapShot(ushort count, ushort idxBaseOscil)
+        {
+            return null;
+        }
+        public virtual System.Collections.Generic.List<TermoSnapShotInfomations> GetListTermoSnapShotVer2(ushort count, ushort idxBaseOscil)
+        {
+            return null;
+        }
+        public virtual byte[] OpenFile(byte typeOpen, string pathFile)
+        {
+            return new byte[1];
+        }
+        public virtual byte[] CloseFile(byte id)
+        {
+            return new byte[1];
+        }
+        public virtual byte[] GetFirmWareSlot()
+        {
+            return new byte[1];
+        }
+        public virtual byte[] GetBlockFile(byte id, int offset, byte lenghtData)
+        {
+            return new byte[1];
+        }
+        public virtual byte[] GetFile(FileInfomations inf)
+        {
+            return new byte[1];
+        }
+        public virtual byte[] SetBlockFile(byte id, int offset, byte[] Data, int lenghtData)
+        {
+            return new byte[1];
+        }
+        public virtual bool SetFileConfiguration(System.IO.FileStream fileFk)
+        {
+            return false;
+        }
+        public virtual bool SetFileConfiguration(byte[] fileFk)
+        {
+            return false;
+        }
+        public virtual byte[] ApplyFileConfig(byte typeApply = 0)
+        {
+            return new byte[1];
+        }
+        public virtual bool SetModeTestCan()
+        {
+            return false;
+        }
+        public virtual bool SetSpeedTestCan(ushort numSpeed)
+        {
+            return false;
+        }
+        public virtual bool ResetModeTestCan()
+        {
+            return false;
+        }
+        public virtual ObservableCollection<uint> SettingsObservable { get; set; }
+        public virtual ObservableCollection<uint> FastSettingsObservable { get; set; }
+        public virtual string GetBluetothName()
+        {
+            return "";
+        }
+        public virtual string GetOrganizationName()
+        {
+            return "";
+        }
+        public virtual string GetObjectName()
+        {
+            return "";
+        }
+        public virtual string GetCaseName()
+        {
+            return "";
+        }
+        public virtual string GetComment()
+        {
+            return "";
+        }
+        public virtual DevData GetDeviceData()
+        {
+            return null;
+        }
+        public virtual DevData GetDeviceDataFromBuff(byte[] buff, byte[] buff1, byte[] buffSign, ITransport transport, uint addrMb)
+        {
+            return null;
+        }
+        public virtual bool SaveSettings(bool isAccessSettings = true)
+        {
+            return false;
+        }
+        public virtual bool ApplyUst()
+        {
+            return false;
+        }
+        public virtual bool RestoreUst()
+        {
+            return false;
+        }
+        public virtual bool[] GetPO_BT()
+        {
+            return new bool[1];
+        }
+        public virtual bool SaveCurrTermoSnapshot()
+        {
+            return false;
+        }
+        public virtual bool EraseAllTermoSnapshot()
+        {
+            return false;
+        }
+        public virtual DateTime GetDateTimeWarrningSet()
+        {
+            return DateTime.MinValue;
+        }
+        public virtual DateTime GetDateTimeWarrningReset()
+        {
+            return DateTime.MinValue;
+        }
+        public virtual DateTime GetDateTimeAlertSet()
+        {
+            return DateTime.MinValue;
+        }
+        public virtual DateTime GetDateTimeAlertReset()
+        {
+            return DateTime.MinValue;
+        }
+        public virtual uint? GetDeviceWorkHours()
+        {
+            return null;
+        }
+        public virtual uint GetDeviceWorkSeconds()
+        {
+            return 0;
+        }
+        public virtual JournalListInformation GetJournal(ushort typeJounal)
+        {
+            return null;
+        }
+        public virtual JournalListInformation GetJournalAppend(ref JournalListInformation journalList, int TimeZoneOffset, int ver)
+        {
+            return null;
+        }
+        public virtual ulong GetSnapInfo(ushort SnapId, int TimeZoneOffset, int ver)
+        {
+            return 0;
+        }
+        public virtual JournalListInformation GetPictureJournalAppend(ref bool[] GetNonResetPix, ref bool[] GetActivePix, ref JournalListInformation journalList, int TimeZoneOffset, int ver)
+        {
+            return null;
+        }
+        public virtual JournalListInformation GetPictureJournalAppendLite(ref bool[] GetNonResetPix, ref bool[] GetActivePix, ref JournalListInformation journalList, int TimeZoneOffset, int ver)
+        {
+            return null;
+        }
+        public virtual uint GetJournalMaxCount()
+        {
+            return 0;
+        }
+        public virtual bool[] UpdatePixMatrixInfo(ref bool[] GetNonResetPix, ref bool[] GetActivePix, short curBase, short curCount)
+        {
+            return new bool[1];
+        }
+        public virtual void GetJournalRecs(ref short? baseNom, short countReq, ref bool[] GetNonResetPix, ref bool[] GetActivePix, ref JournalListInformation resultList, int TimeZoneOffset, int ver)
+        {
+        }
+        public virtual byte[] GetSnapCount(ref ushort countCommon, ref ushort countNew)
+        {
+            return new byte[1];
+        }
+        public virtual uint GetPictureJournalMaxCountLite(ref bool[] GetNonResetPix, ref bool[] GetActivePix, ref JournalListInformation resultList, int TimeZoneOffset, int ver)
+        {
+            return 0;
+        }
+        public virtual uint GetPictureJournalMaxCount(ref bool[] GetNonResetPix, ref bool[] GetActivePix, ref JournalListInformation resultList, int TimeZoneOffset, int ver)
+        {
+            return 0;
+        }
+        public virtual bool RebootDevice()
+        {
+            return false;
+        }
+        public virtual bool SetFileCalib(FileStream fileFk)
+        {
+            return false;
+        }
+        public virtual bool GetFileCalib(ref FileStream fileFk)
+        {
+            return false;
+        }
+        public virtual byte[] GetFileSnap(string filename)
+        {
+            return new byte[1];
+        }
+        public virtual bool GetFileRecSound(ref FileStream fileFk)
+        {
+            return false;
+        }
+        public virtual bool StartRecord()
+        {
+            return false;
+        }
+        public virtual bool ResetMaximetr()
+        {
+            return false;
+        }
+        public virtual bool StopRecord()
+        {
+            return false;
+        }
+        public virtual bool? GetStatusRecSound()
+        {
+            return null;
+        }
+        public virtual bool FormatDevice()
+        {
+            return false;
+        }
+        public virtual bool GetFileJournalMessage(out byte[] bytes)
+        {
+            bytes = null;
+            return false;
+        }
+        public virtual uint GetLastTimeFileJournal()
+        {
+            return 0;
+        }
+        public virtual bool GetNewElRecords(out byte[] bytes, int num)
+        {
+            bytes = null;
+            return false;
+        }
+        public virtual byte[] GetFileWithOffset(FileInfomations inf, int offset)
+        {
+            return new byte[1];
+        }
+        public virtual byte[] GetHeaderFileSnap(string filename)
+        {
+            return new byte[1];
+        }
+        public virtual bool SetUst(IvaIdUst idUst, uint val)
+        {
+            return false;
+        }
+        public virtual ushort? ReadCountOscill()
+        {
+            return null;
+        }
+        public virtual List<OscillInfomations> GetOscillsList(ushort count, ushort idxBaseOscil)
+        {
+            return null;
+        }
+        public virtual byte[] GetSettingsRs485()
+        {
+            return new byte[1];
         }
     }
 }

@@ -13,7 +13,7 @@ namespace Modbus.Utility
         /// <summary>
         /// Code page 1251. Characters outside it are replaced by the encoder.
         /// </summary>
-        private static readonly Encoding Cp1251 = Encoding.GetEncoding(1251);
+        private static readonly Encoding Cp1251 = CodePagesEncodingProvider.Instance.GetEncoding(1251);
 
         /// <summary>
         /// Упаковать строку в буфер ровно maxBytes байт.

@@ -139,7 +139,7 @@ namespace Zalsaria.Controls
                         // Each reply begins with a 5-byte header: 1 byte methodId, then a 4-byte
                         // start address; file data follows from index 5.
                         byte methodId=buf[0];
-                        UInt32 startBlockAdrr = Modbus.Utility.Convert.GetDWord(buf, 1);
+                        UInt32 startBlockAdrr = (UInt32)Modbus.Utility.Convert.GetDWord(buf, 1);
                         worker?.ReportProgress((int)(((double)cur / (double)countBloks) * 100d), param);
                         Array.Copy(buf, 5, dataListBox, cur, blockSize);
                         cur += blockSize;

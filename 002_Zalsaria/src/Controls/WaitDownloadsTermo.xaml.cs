@@ -83,7 +83,7 @@ namespace Zalsaria.Controls
                             break;
                         }
                         byte methodId=buf[0];
-                        UInt32 startBlockAdrr = Modbus.Utility.Convert.GetDWord(buf, 1);
+                        UInt32 startBlockAdrr = (UInt32)Modbus.Utility.Convert.GetDWord(buf, 1);
                         worker?.ReportProgress((int)(((double)cur / (double)countBloks) * 100d), param);
                         Array.Copy(buf, 5, dataListBox, cur, blockSize);
                         cur += blockSize;

@@ -75,7 +75,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                 fileSize = (int)_fileSize;
                 snapshotNum = (short)_fileNom;
 
-                dateTimeEntry = Modbus.Utility.Convert.FromUnixTimeSec((long)timestampSec);
+                dateTimeEntry = global::Modbus.Utility.Convert.FromUnixTimeSec((long)timestampSec);
             }
 
 
@@ -150,7 +150,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                         offset += 1; // sizeof(uint8_t);
 
                         // TimeZoneOffset is accepted but never applied to the timestamp.
-                        dateTimeEntry = Modbus.Utility.Convert.FromUnixTime((long)timestampSec);
+                        dateTimeEntry = global::Modbus.Utility.Convert.FromUnixTime((long)timestampSec);
                     }
                 }
                 else if (ver == 0)
@@ -172,7 +172,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                         snapshotNum = Convert.getInt16(data, offset);
                         offset += 2; // sizeof(uint16_t);
 
-                        dateTimeEntry = Modbus.Utility.Convert.FromUnixTime((long)timestampSec);
+                        dateTimeEntry = global::Modbus.Utility.Convert.FromUnixTime((long)timestampSec);
                     }
                 }
                 else
@@ -201,7 +201,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                         maxOverheatT = (ushort)Convert.getInt16(data, offset);
                         offset += 2;
 
-                        dateTimeEntry = Modbus.Utility.Convert.FromUnixTime((long)timestampSec);
+                        dateTimeEntry = global::Modbus.Utility.Convert.FromUnixTime((long)timestampSec);
                     }
                 }
             }
@@ -361,7 +361,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             newRecondOffset = offset;
 
             // Reply header layout: request id, read id, entry count, 4 bytes each.
-            IdStackFromReq = (uint)Modbus.Utility.Convert.GetDWordInd(data, newRecondOffset);
+            IdStackFromReq = (uint)global::Modbus.Utility.Convert.GetDWordInd(data, newRecondOffset);
             newRecondOffset += 4; // sizeof(uint32_t);
 
             // Если номер запроса не равен ожидаемому, то запрос нужно повторить
@@ -372,10 +372,10 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             }
             isRetryError = false;
 
-            IdStackFromRead = (uint)Modbus.Utility.Convert.GetDWordInd(data, newRecondOffset);
+            IdStackFromRead = (uint)global::Modbus.Utility.Convert.GetDWordInd(data, newRecondOffset);
             newRecondOffset += 4; // sizeof(uint32_t);
 
-            newRecondCont = (uint)Modbus.Utility.Convert.GetDWordInd(data, newRecondOffset);
+            newRecondCont = (uint)global::Modbus.Utility.Convert.GetDWordInd(data, newRecondOffset);
             newRecondOffset += 4; // sizeof(uint32_t);
 
             // Проверяем количество считанных записей журнала и, если нужно, ниже надо сравнить
@@ -545,7 +545,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             // compared.
             newRecondOffset += 16;
 
-            IdStackFromReq = Modbus.Utility.Convert.getUint16(data, newRecondOffset);
+            IdStackFromReq = global::Modbus.Utility.Convert.getUint16(data, newRecondOffset);
             isRetryError = false;
 
             // считанное количество
@@ -645,7 +645,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                 newRecondOffset += 24;
 
 
-            IdStackFromReq = Modbus.Utility.Convert.getUint16(data, newRecondOffset);
+            IdStackFromReq = global::Modbus.Utility.Convert.getUint16(data, newRecondOffset);
             isRetryError = false;
 
             // считанное количество

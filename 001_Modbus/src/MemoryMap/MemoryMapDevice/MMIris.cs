@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Modbus.ModbusClient.MemoryMapDevice;
 using Transport;
 using Convert = Modbus.Utility.Convert;
+using IManMMDevices = Modbus.MemoryMap.MemoryMapDevice;
 
 // ReSharper disable InconsistentNaming
 namespace Modbus.MemoryMap.MemoryMapDevice

@@ -1968,7 +1968,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
         {
             // The string is packed into registers of at most maxBytes bytes by DeviceStringCodec
             // and written in one request from baseAddr.
-            ushort[] buffForSend = Modbus.Utility.DeviceStringCodec.PackToRegisters(val, maxBytes);
+            ushort[] buffForSend = global::Modbus.Utility.DeviceStringCodec.PackToRegisters(val, maxBytes);
             byte[] recBuff = modbusTransport.SendRequest(MB_Functions.MB_WRITE_MULTIPLE_REGISTERS, baseAddr, buffForSend.Length, buffForSend);
             if (recBuff != null && recBuff.Length >= 3 && recBuff[0] == 0xFF && recBuff[1] == 0xFF && recBuff[2] == 0x80)
                 return false;
@@ -1988,7 +1988,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             {
                 dwords[i] = allSettings[(int)ids[i]];
             }
-            return Modbus.Utility.DeviceStringCodec.UnpackFromDwords(dwords);
+            return global::Modbus.Utility.DeviceStringCodec.UnpackFromDwords(dwords);
         }
 
         public override bool SetBluetothName(string val)
@@ -3300,7 +3300,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                 uint val = Convert.GetWord32(buff, offset + i * 4);
                 dwords[i] = val;
             }
-            string val1 = Modbus.Utility.DeviceStringCodec.UnpackFromDwords(dwords);
+            string val1 = global::Modbus.Utility.DeviceStringCodec.UnpackFromDwords(dwords);
             Logger.Debug("Получено имя объекта:" + val1);
             return val1;
         }

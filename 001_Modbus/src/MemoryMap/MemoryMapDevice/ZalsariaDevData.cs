@@ -1,6 +1,6 @@
 namespace Modbus.MemoryMap.MemoryMapDevice
 {
-    using Modbus.Utility;
+    using global::Modbus.Utility;
 	/// <summary>
 	/// Класс для работы с универсальными данными диагностики Кактус.
 	/// </summary>
