@@ -2,6 +2,7 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Input;
 using Modbus;
+using ModbusClient = Modbus.ModbusClient;
 
 namespace Zalsaria.Controls
 {

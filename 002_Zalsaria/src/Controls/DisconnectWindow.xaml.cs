@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Input;
 using Modbus;
+using ModbusClient = Modbus.ModbusClient;
 
 namespace Zalsaria.Controls
 {

@@ -1,4 +1,5 @@
 using Modbus;
+using ModbusClient = Modbus.ModbusClient;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;

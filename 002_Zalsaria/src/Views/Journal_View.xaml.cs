@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Zalsaria.Utilites;
 using Modbus;
+using ModbusClient = Modbus.ModbusClient;
 using System.Threading.Tasks;
 using Zalsaria.ModelView;
 using NLog;

@@ -16,6 +16,7 @@ using Zalsaria.ModelView;
 using Zalsaria.Utilites;
 using Zalsaria.Controls;
 using Modbus;
+using ModbusClient = Modbus.ModbusClient;
 
 using NLog;
 
