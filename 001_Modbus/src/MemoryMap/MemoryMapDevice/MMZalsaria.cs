@@ -109,8 +109,8 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 			{
 			}
             /// <summary>
-            /// Entries are assigned in order. When an id is assigned twice (IVA_ID_SET_address,
-            /// IVA_ID_SET_speed, AVE_ID_SET_DO1), the later assignment wins.
+            /// Entries are assigned in order. When an id is assigned twice (the DO1 and DO2
+            /// result actions, IVA_ID_SET_speed), the later assignment wins.
             /// </summary>
             static Ust()
             {
@@ -474,7 +474,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                     groupID = 0u,
                     accessWriteLevel = 3u
                 };
-                AddrToUst[(int)KakIdUst.AVE_ID_SET_overHeatSet] = new Settings(817, 0u, 1u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_DOmode2] = new Settings(817, 0u, 1u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
@@ -485,7 +485,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                     groupID = 1u,
                     accessWriteLevel = 1u
                 };
-                AddrToUst[(int)KakIdUst.AVE_ID_SET_admissibleTemp] = new Settings(831, 120u, 200u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.AVE_ID_SET_overHeatSet] = new Settings(831, 120u, 200u, 1u, 1u)
                 {
                     groupID = 1u,
                     accessWriteLevel = 1u,
@@ -497,19 +497,19 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[(int)KakIdUst.KAK_ID_SET_DOmode1] = new Settings(823, 10u, 100u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.AVE_ID_SET_k_back] = new Settings(823, 10u, 100u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[(int)KakIdUst.IVA_ID_SET_address] = new Settings(833, 1u, 3u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_DO1_RESULT_ACTION_0341] = new Settings(833, 1u, 3u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[(int)KakIdUst.IVA_ID_SET_speed] = new Settings(834, 1u, 3u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_DO2_RESULT_ACTION_0342] = new Settings(834, 1u, 3u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
@@ -527,21 +527,21 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[(int)KakIdUst.KAK_ID_SET_DOmode2] = new Settings(824, 0u, 1u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_DOmode1] = new Settings(824, 0u, 1u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
                 // Overrides the 1..3 range set above with 0..7 for the same id.
-                AddrToUst[(int)KakIdUst.IVA_ID_SET_address] = new Settings(833, 0u, 7u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_DO1_RESULT_ACTION_0341] = new Settings(833, 0u, 7u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
                 // Overrides the 1..3 range set above with 0..7 for the same id.
-                AddrToUst[(int)KakIdUst.IVA_ID_SET_speed] = new Settings(834, 0u, 7u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_DO2_RESULT_ACTION_0342] = new Settings(834, 0u, 7u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
@@ -714,12 +714,12 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[(int)KakIdUst.AVE_ID_SET_k_back] = new Settings(819, 0u, 300u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.AVE_ID_SET_reserved02] = new Settings(819, 0u, 300u, 1u, 1u)
                 {
                     groupID = 1u,
                     accessWriteLevel = 1u
                 };
-                AddrToUst[(int)KakIdUst.AVE_ID_SET_DO1] = new Settings(820, 0u, 120u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.AVE_ID_SET_admissibleTemp] = new Settings(820, 0u, 120u, 1u, 1u)
                 {
                     groupID = 1u,
                     accessWriteLevel = 1u
@@ -744,7 +744,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                     groupID = 1u,
                     accessWriteLevel = 1u
                 };
-                AddrToUst[(int)KakIdUst.KAK_ID_SET_prot101] = new Settings(825, 1u, 247u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.IVA_ID_SET_address] = new Settings(825, 1u, 247u, 1u, 1u)
                 {
                     groupID = 1u,
                     accessWriteLevel = 1u
@@ -754,22 +754,22 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                     groupID = 1u,
                     accessWriteLevel = 1u
                 };
-                AddrToUst[(int)KakIdUst.KAK_ID_SET_asduAd101] = new Settings(827, 0u, 2u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.IVA_ID_SET_parity] = new Settings(827, 0u, 2u, 1u, 1u)
                 {
                     groupID = 1u,
                     accessWriteLevel = 1u
                 };
-                AddrToUst[(int)KakIdUst.KAK_ID_SET_chL101] = new Settings(828, 0u, 2u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.IVA_ID_SET_stopbits] = new Settings(828, 0u, 2u, 1u, 1u)
                 {
                     groupID = 1u,
                     accessWriteLevel = 1u
                 };
-                AddrToUst[(int)KakIdUst.KAK_ID_SET_asduL101] = new Settings(829, 0u, 65535u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.AVE_ID_SET_pwd1] = new Settings(829, 0u, 65535u, 1u, 1u)
                 {
                     groupID = 1u,
                     accessWriteLevel = 1u
                 };
-                AddrToUst[(int)KakIdUst.KAK_ID_SET_cotL101] = new Settings(830, 0u, 65535u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.AVE_ID_SET_measureUnit] = new Settings(830, 0u, 65535u, 1u, 1u)
                 {
                     groupID = 1u,
                     accessWriteLevel = 1u

@@ -1,0 +1,227 @@
+using System;
+using System.Linq;
+using Modbus;
+using Modbus.MemoryMap.MemoryMapDevice;
+using Modbus.ModbusClient;
+using Transport;
+using Xunit;
+using ZalsariaStandIn;
+
+namespace Zalsaria.Tests
+{
+    /// <summary>
+    /// The library's register-based device jobs, each through ModbusClient and MMZalsaria to the
+    /// stand-in.
+    /// </summary>
+    public class DeviceJobTests
+    {
+        [Fact]
+        public void FindDevice_ReturnsItsDataAtItsAddressOnly()
+        {
+            using (var link = new DeviceLink(connect: false))
+            {
+                // The port scan: the client opens the port itself and closes it again.
+                DevData dev = link.Client.CheckDeviceAndGetData(link.Pty.PortA, DeviceLink.Address, 115200, 1, 0);
+                Assert.NotNull(dev);
+                Assert.Equal(0x1Bu, dev.Id);
+                Assert.Equal(240123, dev.SerialNum);
+                Assert.Equal("ПС 110 кВ Северная", dev.ObjectName);
+                Assert.Equal((uint)DeviceLink.Address, dev.AddrMb);
+                Assert.Equal(link.Pty.PortA, dev.PortName);
+
+                // Nothing answers at another address.
+                ITransport t = ModbusClient.GetTrasport(link.Pty.PortA, 115200, 1, 0, 0);
+                Assert.False(link.Client.CheckDevice(2, ref t));
+                Assert.Null(link.Client.CheckDeviceAndGetData(t, 2));
+                t.Disconnect();
+                Assert.Equal("", link.Client.current_ConnectionString);
+            }
+        }
+
+        [Fact]
+        public void Identity_VersionDatesAndWorkHours()
+        {
+            using (var link = new DeviceLink())
+            {
+                var map = link.Map;
+                Assert.IsType<MMZalsaria>(map);
+                Assert.NotEqual("", link.Client.current_ConnectionString);
+                Assert.Equal("465", map.GetVersionPORev());
+                Assert.EndsWith(".465", map.GetVersionPO());
+                Assert.Equal(new DateTime(2024, 3, 15, 10, 30, 0), map.GetDateTimeProductionDevice());
+                Assert.Equal(new DateTime(2025, 2, 12), map.GetDateTimeProductionPO());
+                Assert.Equal(1234u, map.GetDeviceWorkHours());
+            }
+        }
+
+        [Fact]
+        public void Settings_WrittenByIdAndApplied_ReadBackUnderTheSameId()
+        {
+            using (var link = new DeviceLink())
+            {
+                var map = link.Map;
+                uint[] before = (uint[])map.GetSettings(true).Clone();
+                Assert.Equal((uint)DeviceLink.Address, before[(int)KakIdUst.IVA_ID_SET_address]);
+                Assert.Equal(6u, before[(int)KakIdUst.IVA_ID_SET_speed]);
+
+                // Every id the settings pages write (ZalsariaSettingsViewModel, ZalsariaMainModelView).
+                int[] ids = { 37, 38, 125, 126, 127, 128, 152, 154, 155, 156, 158, 162, 174, 175, 176, 177, 178, 179,
+                    180, 181, 182, 183, 184, 185, 186, 187, 188, 189, 190, 191, 192, 238, 239, 240, 241, 242 };
+                foreach (int id in ids)
+                {
+                    uint value = (uint)(before[id] == 2 ? 3 : 2);
+                    Assert.True(map.SetUst((KakIdUst)id, value), "SetUst " + id);
+                }
+                Assert.True(map.ApplyUst());
+                Assert.Equal(12, link.Device.LastCommand);
+
+                uint[] after = map.GetSettings(true);
+                foreach (int id in ids)
+                    Assert.True((before[id] == 2 ? 3u : 2u) == after[id], "id " + id + " read back " + after[id]);
+            }
+        }
+
+        [Fact]
+        public void Settings_WriteTheDeviceRefuses_IsAFailure()
+        {
+            using (var link = new DeviceLink())
+            {
+                link.Device.ReadOnlyRegisters.Add(0x0339);
+                Assert.False(link.Map.SetUst(KakIdUst.IVA_ID_SET_address, 5));
+                Assert.Equal((uint)DeviceLink.Address, link.Map.GetSettings(true)[(int)KakIdUst.IVA_ID_SET_address]);
+            }
+        }
+
+        [Fact]
+        public void Access_PasswordGrantsAndActivationStaysInForce()
+        {
+            using (var link = new DeviceLink())
+            {
+                var map = link.Map;
+                link.Device.Password = 4321;
+                Assert.Equal((byte)0, map.GetAccess());
+                Assert.True(map.SetAccess(1111));
+                Assert.Equal((byte)0, map.GetAccess());
+                Assert.True(map.SetAccess(4321));
+                Assert.True(map.GetAccess() > 0);
+
+                Assert.True(map.SetNewPassAccess(2468));
+                map.SetAccess(4321);
+                Assert.Equal((byte)0, map.GetAccess());
+                map.SetAccess(2468);
+                Assert.True(map.GetAccess() > 0);
+
+                // The device does not activate itself, whatever code is sent.
+                Assert.True(map.SetActivation(12345));
+                Assert.Equal((byte)0, map.GetActivationStatus());
+            }
+        }
+
+        [Fact]
+        public void Clock_SetAndReadBack()
+        {
+            using (var link = new DeviceLink())
+            {
+                var map = link.Map;
+                var zone = TimeZoneInfo.CreateCustomTimeZone("UTC+3", TimeSpan.FromHours(3), "UTC+3", "UTC+3");
+                var utc = new DateTime(2026, 5, 1, 12, 0, 0, DateTimeKind.Utc);
+                Assert.True(map.SynchTime(utc, zone));
+
+                int tz = 0;
+                DateTime local = map.GetDateTime(ref tz);
+                Assert.Equal(180, tz);
+                Assert.InRange((local - utc.AddHours(3)).TotalSeconds, 0, 5);
+            }
+        }
+
+        [Fact]
+        public void Commands_ReachTheCommandAndOutputRegisters()
+        {
+            using (var link = new DeviceLink())
+            {
+                var map = link.Map;
+                Assert.True(map.ResetMaximetr());
+                Assert.Equal(4, link.Device.LastCommand);
+                Assert.True(map.ResetSignalization());
+                Assert.Equal(13, link.Device.LastCommand);
+                Assert.True(map.SaveCurrTermoSnapshot());
+                Assert.Equal(1, link.Device.LastCommand);
+
+                map.SetDo(1, true);
+                Assert.Equal(0x0002, link.Device.Registers[ZalsariaDevice.RegDO]);
+                Assert.Equal(new[] { false, true }, map.GetDO());
+                map.SetDo(1, false);
+                Assert.Equal(0, link.Device.Registers[ZalsariaDevice.RegDO]);
+            }
+        }
+
+        [Fact]
+        public void RawExchange_ReadWriteSingleWriteMultiple()
+        {
+            using (var link = new DeviceLink())
+            {
+                ITransport t = link.Transport;
+                var modbus = new Modbus.Modbus(t, DeviceLink.Address);
+                Assert.Equal(new byte[] { 0x00, 0x1B },
+                    modbus.SendRequestToPort(ref t, DeviceLink.Address, MB_Functions.MB_READ_HOLDING_REGISTERS, 0x0100, 1));
+
+                Assert.NotNull(modbus.SendRequestToPort(ref t, DeviceLink.Address, MB_Functions.MB_WRITE_SINGLE_REGISTER, 0x0356, 1, new ushort[] { 33 }));
+                Assert.NotNull(modbus.SendRequestToPort(ref t, DeviceLink.Address, MB_Functions.MB_WRITE_MULTIPLE_REGISTERS, 0x0357, 2, new ushort[] { 0x1234, 0xABCD }));
+                Assert.Equal(new byte[] { 0x00, 33, 0x12, 0x34, 0xAB, 0xCD },
+                    modbus.SendRequestToPort(ref t, DeviceLink.Address, MB_Functions.MB_FUNC_READ_HOLDING, 0x0356, 3));
+
+                // A range the device does not hold gives the exception marker.
+                Assert.Equal(new byte[] { 0xFF, 0xFF, 0x80 },
+                    modbus.SendRequestToPort(ref t, DeviceLink.Address, MB_Functions.MB_READ_HOLDING_REGISTERS, 0x2000, 1));
+            }
+        }
+
+        [Fact]
+        public void RawExchange_ReplyWithBadCrc_GivesNull()
+        {
+            using (var pty = new PtyPair())
+            using (var fake = new System.IO.Ports.SerialPort(pty.PortB, 115200))
+            {
+                SerialTransport.SuppressWmiQueries = true;
+                fake.Open();
+                ITransport t = ModbusClient.GetTrasport(pty.PortA, 115200, 1, 0, 0);
+                Assert.True(t.Connect());
+                var answer = System.Threading.Tasks.Task.Run(() =>
+                {
+                    var request = new byte[8];
+                    for (int n = 0; n < 8;)
+                        n += fake.Read(request, n, 8 - n);
+                    byte[] reply = { 0x01, 0x03, 0x02, 0x00, 0x1B, 0, 0 };
+                    ushort crc = new Modbus.Utility.Crc().crc16(reply, 5);
+                    reply[5] = (byte)(crc ^ 0xFF);
+                    reply[6] = (byte)(crc >> 8);
+                    fake.Write(reply, 0, reply.Length);
+                });
+                var modbus = new Modbus.Modbus(t, 1);
+                Assert.Null(modbus.SendRequestToPort(ref t, 1, MB_Functions.MB_READ_HOLDING_REGISTERS, 0x0100, 1, null, 500));
+                answer.Wait();
+                t.Disconnect();
+            }
+        }
+
+        [Fact]
+        public void OtherMaps_IrisSettingsAndLutikClock()
+        {
+            using (var link = new DeviceLink())
+            {
+                var iris = new MMIris();
+                iris.modbusTransport = new Modbus.Modbus(link.Transport, DeviceLink.Address) { IsExchange = true };
+                uint[] ust = iris.GetSettings();
+                Assert.Equal(148, ust.Length);
+                // Iris reads the same 0x0300 block: its RS-485 setting is register 0x0300.
+                Assert.Equal(link.Device.Registers[0x0300], ust[(int)IvaIdUst.IVA_ID_SET_SYS_RS485]);
+                Assert.Equal(link.Device.Registers[0x0370], ust[(int)IvaIdUst.IVA_ID_SET_Imax]);
+
+                var lutik = new MMLutik();
+                lutik.modbusTransport = new Modbus.Modbus(link.Transport, DeviceLink.Address) { IsExchange = true };
+                int tz = 0;
+                Assert.Equal(DateTime.UtcNow.Year, lutik.GetDateTime(ref tz).Year);
+            }
+        }
+    }
+}
