@@ -1,8 +1,7 @@
-using Zalsaria.Controls.HeatMapControl;
+using static Zalsaria.Controls.HeatMapControl;
 using Zalsaria.Model;
 using Zalsaria.ModelView;
 using Zalsaria.Properties;
-using Zalsaria.UtilityClasses;
 using Zalsaria;
 using System;
 using System.Collections.Concurrent;
@@ -16,13 +15,12 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Threading;
-using Zalsaria.UtilityClasses.SnapshotMerge;
 using Transport;
 using Modbus.ModbusClient;
 using Modbus.MemoryMap;
+using MemoryMapDevice = Modbus.MemoryMap.MemoryMapDevice;
 using Modbus;
 using NLog;
-using System.Runtime.Remoting.Messaging;
 
 namespace Zalsaria
 {
@@ -168,6 +166,11 @@ namespace Zalsaria
         public static List<MatrixElement> _boardExt = null;
 
         public static object DebugMode;
+
+        /// <summary>
+        /// Устройство, с которым работает приложение (передается в GetMemMap)
+        /// </summary>
+        public static DeviceId DeviceNum = DeviceId.Current;
 
         public static MemoryMapDevice.JournalListInformation.JournalEntryInfomations[] jeis = null;
 
@@ -586,7 +589,7 @@ namespace Zalsaria
             set
             {
                 SetProperty(ref _activationStatus, value);
-                NotifyPropertyChanged(nameof(ActivationStatusVis));
+                NotifyPropertyChanged("ActivationStatusVis");
             }
         }
 

@@ -1,9 +1,9 @@
 using InteractiveDataDisplay.WPF;
 using Zalsaria.Controls;
 using Zalsaria.ModelView;
-using Zalsaria.States;
 using Modbus;
 using Modbus.MemoryMap;
+using Modbus.MemoryMap.MemoryMapDevice;
 using Modbus.ModbusClient;
 using Microsoft.Win32;
 using System;
@@ -20,9 +20,7 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media.Animation;
-using Zalsaria.ToolsForm;
 using Zalsaria.Dialogs;
-using Zalsaria.Controls.UCPanels;
 using System.Management;
 using System.Windows.Automation.Peers;
 using System.Windows.Automation;
@@ -30,6 +28,7 @@ using Zalsaria;
 using Transport;
 
 using Windows.Devices.Bluetooth;
+using Windows.Devices.Bluetooth.Advertisement;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using Windows.Devices.Enumeration;
 using NLog;
@@ -389,6 +388,58 @@ namespace Zalsaria
             }
         }
 
+        /// <summary>
+        /// Время прослушивания рекламы BLE за один поиск.
+        /// </summary>
+        private const int BleScanSeconds = 10;
+
+        /// <summary>
+        /// Поиск по Bluetooth LE: слушает рекламу и по очереди опрашивает каждый новый MAC,
+        /// похожий на Кактус, пока поиск не остановлен или не истекло время.
+        /// </summary>
+        private void FindBleDevices()
+        {
+            var candidates = new System.Collections.Concurrent.BlockingCollection<NativeBleFound>();
+            var seen = new HashSet<ulong>();
+            var watcher = new BluetoothLEAdvertisementWatcher { ScanningMode = BluetoothLEScanningMode.Active };
+            watcher.Received += (s, args) =>
+            {
+                if (!IsZalsariaBleCandidate(args.BluetoothAddress))
+                    return;
+                lock (seen)
+                {
+                    if (!seen.Add(args.BluetoothAddress))
+                        return;
+                }
+                candidates.Add(new NativeBleFound { Mac = args.BluetoothAddress, Name = args.Advertisement.LocalName });
+            };
+
+            try
+            {
+                watcher.Start();
+                DateTime end = DateTime.Now.AddSeconds(BleScanSeconds);
+                while (!IsBleSearchStopped() && DateTime.Now < end)
+                {
+                    if (candidates.TryTake(out NativeBleFound found, 200))
+                        TryConnectNativeBle(found);
+                }
+            }
+            catch (Exception exc)
+            {
+                Logger.Error("BLE: ошибка поиска: " + exc.Message);
+            }
+            finally
+            {
+                try
+                {
+                    watcher.Stop();
+                }
+                catch
+                {
+                }
+            }
+        }
+
         private void TabControl_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
         }
@@ -640,7 +691,7 @@ namespace Zalsaria
                 mainPageModelView.addDevicesData(
                     deviceType,
                     dev.ObjectName,
-                    dev.AddrMb,
+                    (int)dev.AddrMb,
                     dev.PortName,
                     dev.Baudrate,
                     dev.SerialNum,

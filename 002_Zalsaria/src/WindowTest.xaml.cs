@@ -1,4 +1,3 @@
-using Hardcodet.Wpf.TaskbarNotification;
 using Modbus.ModbusClient;
 using System;
 using System.Windows;

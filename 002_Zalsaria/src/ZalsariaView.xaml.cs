@@ -19,6 +19,7 @@ using Zalsaria.Views;
 using Microsoft.Win32;
 using Modbus;
 using Modbus.MemoryMap;
+using MemoryMapDevice = Modbus.MemoryMap.MemoryMapDevice;
 
 namespace Zalsaria
 {
@@ -88,7 +89,7 @@ namespace Zalsaria
 
             //если не в режиме отладки, прячем вкладку "отладка"
 
-            if (Global.DebugMode > 0)
+            if ((Global.DebugMode as int? ?? 0) > 0)
             {
                 PanelExpanderDebug.Visibility = Visibility.Visible;
                 JournalMessage.Visibility = Visibility.Visible;
@@ -385,7 +386,7 @@ namespace Zalsaria
 
             //если не в режиме отладки, прячем вкладку "отладка"
 
-            if (Global.DebugMode > 0)
+            if ((Global.DebugMode as int? ?? 0) > 0)
             {
                 PanelExpanderDebug.Visibility = Visibility.Visible;
             }

@@ -1,6 +1,5 @@
 using Zalsaria.Model;
 using Zalsaria.Utilites;
-using Zalsaria.Windows;
 using Modbus;
 using Modbus.Utility;
 using NLog;

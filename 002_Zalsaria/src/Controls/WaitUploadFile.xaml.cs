@@ -5,6 +5,7 @@ using System.Windows;
 using System.ComponentModel;
 using Modbus.Utility;
 using Modbus.MemoryMap;
+using MemoryMapDevice = Modbus.MemoryMap.MemoryMapDevice;
 
 namespace Zalsaria.Controls
 {

@@ -3,7 +3,6 @@ using Zalsaria.Controls;
 using Zalsaria.Dialogs;
 using Zalsaria.Model;
 using Zalsaria.Utilites;
-using Zalsaria.VirtualKeyboard;
 using Modbus.MemoryMap;
 using Modbus.MemoryMap.MemoryMapDevice;
 using Modbus.ModbusClient;
@@ -34,8 +33,6 @@ using System.Windows.Media.Effects;
 using System.Windows.Media.Media3D;
 using System.Windows.Threading;
 using System.Windows;
-using static Enums.Enums;
-using static Zalsaria.ModelView.InitViewModel;
 namespace Zalsaria.ModelView
 {
     /// <summary>
@@ -281,7 +278,7 @@ namespace Zalsaria.ModelView
 
                                 // EntryList gets the number inside the dispatched call; Invoke
                                 // keeps this in step with the check above.
-                                Global.snapshotNum = (int)newVal.snapshotNum;
+                                Global.snapshotNum = (short)newVal.snapshotNum;
 
                                 EntryList.Add((uint)newVal.snapshotNum);
                                 foreach (JournalModel s1 in new ObservableCollection<JournalModel>(PictureJournals.OrderBy(p => p.Id)))
@@ -383,7 +380,7 @@ namespace Zalsaria.ModelView
                                             lengthOverheat = newVal.overheatDurationMs
                                         });
 
-                                        Global.snapshotNum = (int)newVal.snapshotNum;
+                                        Global.snapshotNum = (short)newVal.snapshotNum;
 
                                         EntryList.Add((uint)newVal.snapshotNum);
 

@@ -20,7 +20,6 @@ using System.Xml.Serialization;
 using Microsoft.Win32;
 using ICommand = System.Windows.Input.ICommand;
 using Application = System.Windows.Application;
-using User = Zalsaria.Model.User;
 using Binding = System.Windows.Data.Binding;
 using System.Security.Cryptography;
 using System.Timers;
@@ -408,7 +407,7 @@ namespace Zalsaria.ModelView
                             // failed read or a reply that is not 32 bytes long.
                             do
                             {
-                                if (Global.modbusClient.GetMemMap(DeviceId.BROADCAST).GetNewElRecords(ref dataByte, i))
+                                if (Global.modbusClient.GetMemMap(DeviceId.BROADCAST).GetNewElRecords(out dataByte, i))
                                 {
                                     if (dataByte.Length == 32)
                                     {

@@ -2,7 +2,7 @@ namespace Zalsaria.ModelView
 {
     using global::Modbus.ModbusClient;
     using global::Modbus.Utility;
-    using Zalsaria.ModelView.BaseClass;
+    using Convert = System.Convert;
     using Zalsaria.Views;
     using System;
     using System.ComponentModel;

@@ -3,6 +3,7 @@ using Zalsaria.Utilites;
 using Microsoft.Win32;
 using Modbus;
 using Modbus.MemoryMap;
+using MemoryMapDevice = Modbus.MemoryMap.MemoryMapDevice;
 using NLog;
 using System;
 using System.Collections.Generic;

@@ -3,6 +3,7 @@ using Zalsaria.Dialogs;
 using Zalsaria.ModelView;
 using Zalsaria.Utilites;
 using Modbus.MemoryMap;
+using MemoryMapDevice = Modbus.MemoryMap.MemoryMapDevice;
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -394,7 +395,7 @@ namespace Zalsaria.Views
 
             Global.IsPauseDeviceThreadUpdate = false;
 
-            if (b.Error == ProgressWindowErrorCode.SuccessErrorStr)
+            if (b.Error == ProgressWindowErrorCode.Success)
             {
                 //  Если нужно переключить на блютуз через прошивку
                 short maxVersionFileShort;

@@ -118,7 +118,7 @@ namespace Zalsaria.Views
             // the selected item.
             JournalModel.LoadSnapHeader(selectedItem);
             parent.mainView.Heatmap.CurrSnap = selectedItem.nom;
-            parent.mainView.Heatmap.HeatMapMode = The_Heatmap.HeatMapMode.Journal;
+            parent.mainView.Heatmap.HeatMapMode = 3; // журнал
             parent.mainView.TBSnapTimestamp.Text = selectedItem.DateTime.ToString();
             parent.mainView.zalsariaMainModelView.MaxTempOverheat = selectedItem.maxTempOverheat;
             parent.mainView.zalsariaMainModelView.LengthOverheat = selectedItem.lengthOverheat;

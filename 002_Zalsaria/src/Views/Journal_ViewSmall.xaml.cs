@@ -72,7 +72,7 @@ namespace Zalsaria.Views
             if (parent != null)
             {
                 parent.mainView.Heatmap.CurrSnap = selectedItem.nom;
-                parent.mainView.Heatmap.HeatMapMode = The_Heatmap.HeatMapMode.Journal;
+                parent.mainView.Heatmap.HeatMapMode = 3; // журнал
                 parent.mainView.TBSnapTimestamp.Text = selectedItem.DateTime.ToString();
 
                 if (Global.FlagFWUpper450)
