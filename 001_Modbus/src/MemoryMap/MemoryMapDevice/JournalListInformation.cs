@@ -30,8 +30,8 @@ namespace Modbus.MemoryMap.MemoryMapDevice
              /*общие, кроме последних двух полей*/
             public ulong overheatDurationMs;    //uint64_t  uOverheatDurationMs;        длительность перегрева
             /// <summary>
-            /// Converted to dateTimeEntry as Unix time; the index key of the journal is idEntry or
-            /// snapshotNum, not this value.
+            /// Converted to dateTimeEntry as Unix time; the byte parser also gives it to idEntry,
+            /// the index key of AddData (the picture methods key on snapshotNum).
             /// </summary>
             public ulong timestampSec;          //uint64_t  uTimestampSec;              момент времени (фактически индекс)
             public System.DateTime dateTimeEntry;
@@ -46,8 +46,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             public bool stageIsMask;            //0x80non x                             //множество стадий, если =0, то структура содержит единственное значение stage
 
             /// <summary>
-            /// The byte parser never assigns this, so it is always 0 for parsed entries; AddData
-            /// keys on it.
+            /// The byte parser takes it from timestampSec, the record's index; AddData keys on it.
             /// </summary>
             public int idEntry;
 
@@ -204,6 +203,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                         dateTimeEntry = global::Modbus.Utility.Convert.FromUnixTime((long)timestampSec);
                     }
                 }
+                idEntry = (int)timestampSec;
             }
 
             /// <summary>
