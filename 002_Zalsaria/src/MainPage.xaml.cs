@@ -493,7 +493,7 @@ namespace Zalsaria
 
             // FindDevices runs on a thread-pool thread through the delegate, so the UI thread is
             // not blocked by the scan.
-            delegateFindDev.BeginInvoke(null, null);//+++++1.0.1
+            Task.Run(() => delegateFindDev());//+++++1.0.1
         }
 
         public void ClearListDevices()//===1.1.0.35==

@@ -69,6 +69,8 @@ namespace Zalsaria
         {
             InitializeComponent();
             ModelView = (ZalsariaModelView)DataContext;
+            ModelView.EventAuthorization = MainPage.Instance.NewEvetsAuthorization;
+            ((ZalsariaSettingsViewModel)settingView.DataContext).SetMvCommon(ModelView);
             // The update worker runs only while the page is visible; hiding the page cancels its
             // token and showing it starts a new worker with a fresh token.
             IsVisibleChanged += (s, e) =>
@@ -153,7 +155,7 @@ namespace Zalsaria
             {
                 // Online, settings are loaded on a pool thread so the UI is not blocked by Modbus
                 // reads.
-                new ZalsariaModelView.dEvent(ModelView.InitValueUst).BeginInvoke(null, null);
+                Task.Run(() => ModelView.InitValueUst());
             }
 
             // A device that reports no access level is treated as level 0, read only.
@@ -229,15 +231,18 @@ namespace Zalsaria
 
         public void GotoInfo()
         {
+            BtnInfoShow_Click(this, null);
         }
 
 
         public void GotoJournal()
         {
+            BtnJournalShow_Click(this, null);
         }
 
         private void InfoTabButton_click(object sender, RoutedEventArgs e)
         {
+            GotoInfo();
         }
 
 
@@ -332,14 +337,17 @@ namespace Zalsaria
             }
 
             saveFileDialog.FileName = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"/ZALSARIA/Logs/Sys.txt";
+            Directory.CreateDirectory(Path.GetDirectoryName(saveFileDialog.FileName));
 
             Global.IsPauseDeviceThreadUpdate = true;
             WaitDownloadFile waitJournalsDownload = new WaitDownloadFile(0, 1, Path.GetDirectoryName(saveFileDialog.FileName),
                         Path.GetFileName(saveFileDialog.FileName), PathLoadM0, true);
+            waitJournalsDownload.ShowDialog();
             if (PathLoadM1 != "")
             {
                 waitJournalsDownload = new WaitDownloadFile(0, 1, Path.GetDirectoryName(saveFileDialog.FileName),
                     Path.GetFileName(saveFileDialog.FileName), PathLoadM1, false);
+                waitJournalsDownload.ShowDialog();
             }
 
             string path = saveFileDialog.FileName;
@@ -628,7 +636,7 @@ namespace Zalsaria
             // A missing file after the download is reported as no connection to the server.
             if (System.IO.File.Exists(lp))
             {
-                try { Process.Start(lp); }
+                try { Process.Start(new ProcessStartInfo(lp) { UseShellExecute = true }); }
                 catch { }
             }
             else System.Windows.MessageBox.Show("Отсутствует связь с сервером");
@@ -737,6 +745,7 @@ namespace Zalsaria
             }
 
             string tempPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"\ZALSARIA\Logs\";
+            Directory.CreateDirectory(tempPath);
 
             // Загрузка бинарного файла settings.txt
             Global.IsPauseDeviceThreadUpdate = true;
@@ -952,11 +961,17 @@ namespace Zalsaria
         }
         private void BtnAppliDate_Click(object sender, RoutedEventArgs e)
         {
+            BtnApplyDate_Click(sender, e);
         }
 
         private void BtnApplyDate_Click(object sender, RoutedEventArgs e)
         {
+            Global.LevelsPeopleView.Refresh();
+        }
 
+        private void BtnWindowTest_Click(object sender, RoutedEventArgs e)
+        {
+            new WindowTest().Show();
         }
 
         private void ComboBox_PreviewMouseDown(object sender, MouseButtonEventArgs e)

@@ -1,4 +1,6 @@
 // Stand-in for InteractiveDataDisplay.WPF (not served here): only the members the app uses.
+using System;
+using System.Windows;
 using System.Windows.Controls;
 
 namespace InteractiveDataDisplay.WPF
@@ -18,5 +20,17 @@ namespace InteractiveDataDisplay.WPF
     public class Chart : ContentControl
     {
         public ILabelProvider XLabelProvider { get; set; }
+
+        /// <summary>
+        /// Raised when the mapping from data to screen changes, which here is when the plot area
+        /// changes size.
+        /// </summary>
+        public event EventHandler PlotTransformChanged;
+
+        protected override void OnRenderSizeChanged(SizeChangedInfo sizeInfo)
+        {
+            base.OnRenderSizeChanged(sizeInfo);
+            PlotTransformChanged?.Invoke(this, EventArgs.Empty);
+        }
     }
 }

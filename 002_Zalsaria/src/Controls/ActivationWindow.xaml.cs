@@ -128,6 +128,7 @@ namespace Zalsaria.Controls
 
         private void CloseButtonClick(object sender, RoutedEventArgs e)
         {
+            Close_Click();
         }
     }
 }

@@ -2298,7 +2298,6 @@ namespace Zalsaria.Controls
                 set
                 {
                     stageHash = value;
-                    NotifyPropertyChanged("StageHash");
                     NotifyPropertyChanged("StageMapHash");
                 }
             }

@@ -84,7 +84,7 @@ namespace Zalsaria.Controls
             xWorkParam.offset = offset;
             xWorkParam.count = count;
             xWorkParam.pathFolder = pathFolder;
-            xWorkParam.nameFile[0] = nameFile;
+            xWorkParam.nameFile[0] = System.IO.Path.Combine(pathFolder, nameFile);
             xWorkParam.deviceFile[0] = deviceFile;
             xWorkParam.rewriteFile[0] = rewriteFile;
             worker = new BackgroundWorker();
@@ -147,9 +147,8 @@ namespace Zalsaria.Controls
                     }
                     worker?.ReportProgress(100, param);
                     string nameFile =param.nameFile[xOsc];
-                    // Creates the parent of pathFolder, not the folder of nameFile; the save
-                    // target itself comes from nameFile.
-                    System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(param.pathFolder));
+                    // Creates the folder of the save target, which comes from nameFile.
+                    System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(nameFile));
                     try
                     {
                         // rewriteFile chooses between replacing the local file and appending this

@@ -91,6 +91,7 @@ namespace Zalsaria.Dialogs
 
         private void CloseButtonClick(object sender, RoutedEventArgs e)
         {
+            Close_Click(sender, e);
         }
     }
 }

@@ -130,7 +130,7 @@ namespace Zalsaria.Model
                 NotifyPropertyChanged("BoolActualValue");
                 NotifyPropertyChanged("DoubleActualValue");
                 NotifyPropertyChanged("MaskValue");
-                NotifyPropertyChanged("IntActualValue");
+                NotifyPropertyChanged("Int16ActualValue");
                 NotifyPropertyChanged("UIntActualValue");
                 NotifyPropertyChanged("UIntActualValueTSrab");
                 NotifyPropertyChanged("UIntActualValueTempF");
@@ -239,10 +239,10 @@ namespace Zalsaria.Model
 
                     Value = newVal;
                     NotifyPropertyChanged("ActualValue");
-                    // After the update, both view models and the InRes binding are notified so the
+                    // After the update, both view models and the StringModeDO binding are notified so the
                     // dependent displays refresh.
                     settingsModelView?.NotifierRes();
-                    NotifyPropertyChanged("InRes");
+                    NotifyPropertyChanged("StringModeDO");
                     autorizationModelView?.NotifierRes();
                 }
             }
@@ -378,7 +378,7 @@ namespace Zalsaria.Model
                     Value = newVal;
                     NotifyPropertyChanged("DoubleActualValue");
                     settingsModelView?.NotifierRes();
-                    NotifyPropertyChanged("InRes");
+                    NotifyPropertyChanged("StringModeDO");
                     autorizationModelView?.NotifierRes();
                 }
             }
@@ -554,7 +554,7 @@ namespace Zalsaria.Model
                     NotifyPropertyChanged("UIntActualValue");
                     NotifyPropertyChanged("UIntActualValueTSrab");
                     settingsModelView?.NotifierRes();
-                    NotifyPropertyChanged("InRes");
+                    NotifyPropertyChanged("StringModeDO");
                     autorizationModelView?.NotifierRes();
                 }
             }
@@ -689,7 +689,7 @@ namespace Zalsaria.Model
 
                 NotifyPropertyChanged("UIntActualValue");
                 settingsModelView?.NotifierRes();
-                NotifyPropertyChanged("InRes");
+                NotifyPropertyChanged("StringModeDO");
                 autorizationModelView?.NotifierRes();
             }
             }
@@ -773,7 +773,7 @@ namespace Zalsaria.Model
                     Value = (uint)newVal;
                     NotifyPropertyChanged("UIntActualValue");
                     settingsModelView?.NotifierRes();
-                    NotifyPropertyChanged("InRes");
+                    NotifyPropertyChanged("StringModeDO");
                     autorizationModelView?.NotifierRes();
                 }
         }

@@ -84,7 +84,7 @@ namespace Zalsaria.Model
                 bool res = DateTime.TryParseExact(value, "yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture, DateTimeStyles.None, out dTProductionDevice_);
                 if (res)
                 {
-                    NotifyPropertyChanged("ProductionDateTime");
+                    NotifyPropertyChanged("DTProductionDevice");
                 }
             }
         }
@@ -110,7 +110,7 @@ namespace Zalsaria.Model
                 bool res = DateTime.TryParseExact(value, "yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture, DateTimeStyles.None, out dTProductionPO_);
                 if (res)
                 {
-                    NotifyPropertyChanged("ProductionDateTime");
+                    NotifyPropertyChanged("DTProductionPO");
                 }
             }
         }

@@ -139,7 +139,7 @@ namespace Zalsaria.ModelView
                                 // true means the user chose to return to the main page: exchange
                                 // stops and the device window is marked closed, so other loops
                                 // exit on their next check.
-                                if (Controls.MessageWindow.ShowDialogMessageDisconnect("Потеря связи с устройством", "Предупреждение") == true)
+                                if (Controls.DisconnectWindow.ShowDialogDisconnect() == true)
                                 {
                                     ((MainWindow)Application.Current.MainWindow).GoToMainPage(true);
                                     isExit = true;

@@ -177,7 +177,7 @@ namespace Zalsaria.ModelView
         /// <summary>
         /// Код даты производства ПО.
         /// </summary>
-        public string DTProductionPo
+        public string DTProductionPO
         {
             get
             {

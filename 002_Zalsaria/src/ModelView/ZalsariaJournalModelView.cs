@@ -867,7 +867,7 @@ namespace Zalsaria.ModelView
                             }
                         }
 
-                        Process.Start(path);
+                        Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
                         return 0;
                         #endregion
                     }

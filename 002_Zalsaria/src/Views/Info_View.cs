@@ -144,7 +144,7 @@ namespace Zalsaria.Views
             if (File.Exists(lp))
                 try
                 {
-                    Process.Start(lp);
+                    Process.Start(new ProcessStartInfo(lp) { UseShellExecute = true });
                 }
                 catch { }
             else

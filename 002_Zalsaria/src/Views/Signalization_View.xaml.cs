@@ -84,5 +84,10 @@ namespace Zalsaria.Views
         {
             this.showJournal();
         }
+
+        private void Reset1_Click(object sender, RoutedEventArgs e)
+        {
+            Task.Run(() => Global.modbusClient.GetMemMap(Modbus.ModbusClient.DeviceId.BROADCAST).ResetSignalization());
+        }
     }
 }

@@ -170,7 +170,7 @@ namespace Zalsaria.Views
         {
             ZalsariaView zalsariaView = ExVisualTreeHelper.FindVisualParent<ZalsariaView>(this);
             if (zalsariaView != null)
-                zalsariaView.GotoInfo();
+                zalsariaView.GotoJournal();
         }
 
         private void FullScr_Click(object sender, RoutedEventArgs e)

@@ -273,7 +273,7 @@ namespace Zalsaria.Views
                 Global.IsPauseDeviceThreadUpdate = true;
                 Zalsaria.Controls.WaitDownloadFile w = new Controls.WaitDownloadFile((uint)0,
                     1, Path.GetDirectoryName(openFile.FileName),
-                    Path.GetFileName(openFile.FileName), "/s/slog0", true);
+                    Path.GetFileName(openFile.FileName), "/r/sound.wav", true);
 
                 if (w.ShowDialog() == true)
                 {
