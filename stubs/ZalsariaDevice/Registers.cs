@@ -23,9 +23,7 @@ namespace ZalsariaStandIn
         public const ushort RegDI = 0x0130;
         public const ushort RegDO = 0x0131;
         public const ushort RegWarning = 0x0140;
-        public const ushort RegFailure = 0x0141;
         public const ushort RegOverheat = 0x0143;
-        public const ushort RegBluetooth = 0x0150;
         public const ushort RegWarningSetTime = 0x0160;
         public const ushort RegWarningResetTime = 0x0164;
         public const ushort RegAlertSetTime = 0x0168;
@@ -33,14 +31,11 @@ namespace ZalsariaStandIn
         public const ushort RegSoundRecord = 0x0180;
         public const ushort RegWorkHours = 0x0200;
         public const ushort RegWorkSeconds = 0x0202;
-        public const ushort RegFaultCode = 0x0220;
         public const ushort RegFirmwareSlot = 0x0222;
         public const ushort RegLastJournalTime = 0x0224;
         public const ushort RegActivationStatus = 0x0240;
-        public const ushort RegActivationCode = 0x0241;
         public const ushort RegSettingsFirst = 0x0300;
         public const ushort RegSettingsLast = 0x03FF;
-        public const ushort RegJournalMaxCount = 0x030C;
         public const ushort RegNewPassword = 0x0329;
         public const ushort RegModbusAddress = 0x0339;
         public const ushort RegModbusSpeed = 0x033A;
@@ -65,18 +60,12 @@ namespace ZalsariaStandIn
         /// <summary>
         /// Command codes written to 0x0001 (MMZalsaria.CommandExec and its callers).
         /// </summary>
-        public const ushort CmdSaveSnapshot = 1;
         public const ushort CmdResetMaximetr = 4;
-        public const ushort CmdRestart = 5;
         public const ushort CmdStartRecord = 6;
         public const ushort CmdStopRecord = 7;
-        public const ushort CmdDefaultSettings = 9;
-        public const ushort CmdFormat = 10;
         public const ushort CmdRestoreSettings = 11;
         public const ushort CmdApplySettings = 12;
         public const ushort CmdResetAlarm = 13;
-        public const ushort CmdFreezeMatrix = 14;
-        public const ushort CmdUnfreezeMatrix = 15;
 
         /// <summary>
         /// The speed setting is an index into this table (Global.ModbusBaudRatesBySpeedIndex).
@@ -85,7 +74,6 @@ namespace ZalsariaStandIn
 
         private static readonly Encoding Cp1251;
 
-        private readonly ushort[] defaultSettings = new ushort[RegSettingsLast - RegSettingsFirst + 1];
         private readonly ushort[] appliedSettings = new ushort[RegSettingsLast - RegSettingsFirst + 1];
         private TimeSpan clockOffset;
         private bool clockRunning;
@@ -94,34 +82,6 @@ namespace ZalsariaStandIn
         {
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             Cp1251 = Encoding.GetEncoding(1251);
-        }
-
-        /// <summary>
-        /// The device clock (UTC, as SynchTime writes it). While it runs, 0x0108-0x010F follow it;
-        /// setting it, or writing a valid date to those registers, sets it.
-        /// </summary>
-        public DateTime Clock
-        {
-            get
-            {
-                lock (sync)
-                {
-                    if (clockRunning)
-                    {
-                        return DateTime.UtcNow + clockOffset;
-                    }
-                    return ClockFromRegisters() ?? DateTime.MinValue;
-                }
-            }
-            set
-            {
-                lock (sync)
-                {
-                    clockOffset = value.ToUniversalTime() - DateTime.UtcNow;
-                    clockRunning = true;
-                    RefreshClock();
-                }
-            }
         }
 
         /// <summary>
@@ -166,11 +126,6 @@ namespace ZalsariaStandIn
         {
             Registers[first] = (ushort)(value & 0xFFFF);
             Registers[first + 1] = (ushort)(value >> 16);
-        }
-
-        public uint GetU32(ushort first)
-        {
-            return (uint)(Registers[first] | (Registers[first + 1] << 16));
         }
 
         public void SetFloat(ushort first, float value)
@@ -237,7 +192,6 @@ namespace ZalsariaStandIn
             Registers[RegFirmwareSlot] = 0;
 
             SeedSettings();
-            Array.Copy(Registers, RegSettingsFirst, defaultSettings, 0, defaultSettings.Length);
             Array.Copy(Registers, RegSettingsFirst, appliedSettings, 0, appliedSettings.Length);
 
             SeedMatrix(now);
@@ -406,10 +360,6 @@ namespace ZalsariaStandIn
                     break;
                 case CmdStopRecord:
                     Registers[RegSoundRecord] &= 0xFFFE;
-                    break;
-                case CmdDefaultSettings:
-                    Array.Copy(defaultSettings, 0, Registers, RegSettingsFirst, defaultSettings.Length);
-                    Registers[RegModbusAddress] = Address;
                     break;
                 case CmdRestoreSettings:
                     Array.Copy(appliedSettings, 0, Registers, RegSettingsFirst, appliedSettings.Length);

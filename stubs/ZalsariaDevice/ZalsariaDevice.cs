@@ -24,11 +24,6 @@ namespace ZalsariaStandIn
         {
             return register >= First && register <= Last;
         }
-
-        public override string ToString()
-        {
-            return "0x" + First.ToString("X4") + "-0x" + Last.ToString("X4");
-        }
     }
 
     /// <summary>
@@ -121,11 +116,6 @@ namespace ZalsariaStandIn
         /// as granted; 1 lets it write settings).
         /// </summary>
         public byte GrantedAccessLevel { get; set; } = 1;
-
-        public bool IsRunning
-        {
-            get { return running; }
-        }
 
         public bool IsHeld(int first, int count)
         {
