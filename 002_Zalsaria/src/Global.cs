@@ -308,13 +308,13 @@ namespace Zalsaria
                 if (DateTime.TryParseExact(value, "yyyy-MM-dd HH:mm",
                 System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out dTProductionDevice_))
                 {
-                    NotifyPropertyChanged("TProductionDevice_");
+                    NotifyPropertyChanged("ProductionDateTime");
                 }
 
                 NotifyPropertyChanged("DTProductionDevice");
             }
         }
-        public static DateTime TProductionDevice_ { get => dTProductionDevice_; set { dTProductionDevice_ = value; NotifyPropertyChanged("TProductionDevice_"); NotifyPropertyChanged("DTProductionDevice"); } }
+        public static DateTime TProductionDevice_ { get => dTProductionDevice_; set { dTProductionDevice_ = value; NotifyPropertyChanged("ProductionDateTime"); NotifyPropertyChanged("DTProductionDevice"); } }
         private static DateTime dTProductionDevice_ = new DateTime();
 
         public static int UD
@@ -360,7 +360,7 @@ namespace Zalsaria
             NotifyPropertyChanged("TimeDevice");
             // Each derived display property must be raised here, because SetTimeDevice bypasses
             // SetProperty.
-            NotifyPropertyChanged("TimeDeviceDT");
+            NotifyPropertyChanged("TimeDeviceSet");
             NotifyPropertyChanged("TimeDeviceMain");
             NotifyPropertyChanged("DateDeviceMain");
         }

@@ -337,7 +337,6 @@ namespace Zalsaria
             }
 
             saveFileDialog.FileName = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"/ZALSARIA/Logs/Sys.txt";
-            Directory.CreateDirectory(Path.GetDirectoryName(saveFileDialog.FileName));
 
             Global.IsPauseDeviceThreadUpdate = true;
             WaitDownloadFile waitJournalsDownload = new WaitDownloadFile(0, 1, Path.GetDirectoryName(saveFileDialog.FileName),
@@ -745,7 +744,6 @@ namespace Zalsaria
             }
 
             string tempPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"\ZALSARIA\Logs\";
-            Directory.CreateDirectory(tempPath);
 
             // Загрузка бинарного файла settings.txt
             Global.IsPauseDeviceThreadUpdate = true;

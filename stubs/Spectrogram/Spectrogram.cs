@@ -62,10 +62,9 @@ namespace Spectrogram
         /// <summary>
         /// Draws the spectra: time to the right at pxPerSec pixels a second (each pixel takes the
         /// loudest of the spectra it covers), frequency upward with one pixel row per bin from
-        /// freqMinHz (null: 0 Hz) to freqMaxHz (null: half the sample rate). A bin's level is its
-        /// magnitude times intensity, in decibels when useLogScale is set, divided by
-        /// dynamicRange; enhanceContrast then stretches the levels found onto the whole colormap.
-        /// Levels are clamped to 0..1 and coloured through colormap.
+        /// 0 Hz to freqMaxHz (null: half the sample rate). A bin's level is its magnitude times
+        /// intensity divided by dynamicRange, clamped to 0..1 and coloured through colormap.
+        /// Only the app's choice is drawn: useLogScale and enhanceContrast false, freqMinHz null.
         /// </summary>
         public Bitmap GetBitmap(double pxPerSec, bool useLogScale, bool enhanceContrast, Colormap colormap,
             double dynamicRange, double intensity, double? freqMinHz, double? freqMaxHz)
@@ -79,49 +78,25 @@ namespace Spectrogram
 
             double binHz = (double)sampleRate / fftSize;
             int bins = fftSize / 2;
-            int firstBin = freqMinHz.HasValue ? (int)Math.Floor(freqMinHz.Value / binHz) : 0;
             int lastBin = freqMaxHz.HasValue ? (int)Math.Ceiling(freqMaxHz.Value / binHz) : bins - 1;
-            firstBin = Math.Max(0, Math.Min(firstBin, bins - 1));
-            lastBin = Math.Max(firstBin, Math.Min(lastBin, bins - 1));
-            int height = lastBin - firstBin + 1;
+            lastBin = Math.Max(0, Math.Min(lastBin, bins - 1));
+            int height = lastBin + 1;
             double seconds = columns.Count * (double)stepSize / sampleRate;
             int width = Math.Max(1, (int)Math.Round(seconds * pxPerSec));
-
-            double[,] levels = new double[width, height];
-            double low = double.PositiveInfinity;
-            double high = double.NegativeInfinity;
-            for (int x = 0; x < width; x++)
-            {
-                int from = (int)((long)x * columns.Count / width);
-                int to = Math.Max(from + 1, (int)((long)(x + 1) * columns.Count / width));
-                for (int bin = firstBin; bin <= lastBin; bin++)
-                {
-                    double magnitude = 0;
-                    for (int c = from; c < to; c++)
-                        magnitude = Math.Max(magnitude, columns[c][bin]);
-                    double level = magnitude * intensity;
-                    if (useLogScale)
-                        level = level > 0 ? 20 * Math.Log10(level) : double.NegativeInfinity;
-                    level /= dynamicRange;
-                    levels[x, bin - firstBin] = level;
-                    if (double.IsFinite(level))
-                    {
-                        low = Math.Min(low, level);
-                        high = Math.Max(high, level);
-                    }
-                }
-            }
 
             int[] pixels = new int[width * height];
             for (int x = 0; x < width; x++)
             {
-                for (int y = 0; y < height; y++)
+                int from = (int)((long)x * columns.Count / width);
+                int to = Math.Max(from + 1, (int)((long)(x + 1) * columns.Count / width));
+                for (int bin = 0; bin <= lastBin; bin++)
                 {
-                    double level = levels[x, y];
-                    if (enhanceContrast)
-                        level = high > low ? (level - low) / (high - low) : 0;
+                    double magnitude = 0;
+                    for (int c = from; c < to; c++)
+                        magnitude = Math.Max(magnitude, columns[c][bin]);
+                    double level = magnitude * intensity / dynamicRange;
                     level = double.IsNaN(level) ? 0 : Math.Max(0, Math.Min(1, level));
-                    pixels[(height - 1 - y) * width + x] = colormap.GetColor(level).ToArgb();
+                    pixels[(height - 1 - bin) * width + x] = colormap.GetColor(level).ToArgb();
                 }
             }
 

@@ -6,12 +6,12 @@ namespace ZalsariaStandIn
     /// <summary>
     /// One entry of a device journal (function 65, sub-function 25). On the wire it is the 28-byte
     /// little-endian record JournalEntryInfomations reads: overheat duration u64, timestamp u64
-    /// (Unix seconds), x u16, y u16, file size u32, snapshot number u16, max overheat u16.
+    /// (Unix milliseconds), x u16, y u16, file size u32, snapshot number u16, max overheat u16.
     /// </summary>
     public class JournalRecord
     {
         public ulong OverheatDurationMs;
-        public ulong TimestampSec;
+        public ulong TimestampMs;
         public ushort X;
         public ushort Y;
         public uint FileSize;
@@ -33,7 +33,7 @@ namespace ZalsariaStandIn
         /// </summary>
         public void WriteShortTo(List<byte> buf)
         {
-            Bytes.PutU64(buf, TimestampSec);
+            Bytes.PutU64(buf, TimestampMs);
             Bytes.PutU16(buf, X);
             Bytes.PutU16(buf, Y);
             Bytes.PutU32(buf, FileSize);

@@ -161,7 +161,7 @@ namespace ZalsariaStandIn
             ReadOnlyRegisters.Add(RegActivationStatus);
 
             DateTime now = DateTime.UtcNow;
-            ulong nowSec = (ulong)new DateTimeOffset(now).ToUnixTimeSeconds();
+            ulong nowMs = (ulong)new DateTimeOffset(now).ToUnixTimeMilliseconds();
 
             // Identity: device id, serial number, production date and time, firmware version (a
             // packed date GetVersionPO shows as day.month.year: day 5 bits, month 4, year 6),
@@ -181,11 +181,11 @@ namespace ZalsariaStandIn
             clockRunning = true;
             RefreshClock();
 
-            // Alarm history: warning and alarm set and reset three days ago.
-            SetU64HighFirst(RegWarningSetTime, nowSec - 3 * 86400);
-            SetU64HighFirst(RegAlertSetTime, nowSec - 3 * 86400 + 60);
-            SetU64HighFirst(RegAlertResetTime, nowSec - 3 * 86400 + 240);
-            SetU64HighFirst(RegWarningResetTime, nowSec - 3 * 86400 + 300);
+            // Alarm history, Unix milliseconds: warning and alarm set and reset three days ago.
+            SetU64HighFirst(RegWarningSetTime, nowMs - 3 * 86400000);
+            SetU64HighFirst(RegAlertSetTime, nowMs - 3 * 86400000 + 60000);
+            SetU64HighFirst(RegAlertResetTime, nowMs - 3 * 86400000 + 240000);
+            SetU64HighFirst(RegWarningResetTime, nowMs - 3 * 86400000 + 300000);
 
             SetU32(RegWorkHours, 1234);
             SetU32(RegWorkSeconds, 1234u * 3600u);
@@ -211,30 +211,30 @@ namespace ZalsariaStandIn
 
         private void SeedSettings()
         {
-            // 0x0300 x13: RS485, matrix frequency and type, three counts, two times, DGs,
-            // microphones, warning and alarm return percent, journal size (GetJournalMaxCount).
-            ushort[] block0300 = { 1, 1, 0, 60, 60, 24, 0, 0, 0, 1, 90, 90, 1000 };
+            // 0x0300 x13 as the table has it: matrix frequency, RS485, CAN, id 140, matrix frequency
+            // and type, din 60..200, dout 60..1200, analog 24..220, DGs, warning and alarm return
+            // percent, journal size (GetJournalMaxCount reads it as the journal's length).
+            ushort[] block0300 = { 1, 1, 0, 0, 1, 0, 60, 60, 24, 0, 90, 90, 1000 };
             Array.Copy(block0300, 0, Registers, 0x0300, block0300.Length);
 
-            // 0x0311 x24: tMax 45..75, k_rs, k_med and k_k1..k_k10 1..50, b1..b9, b10 1..10, objN.
+            // 0x0311 x23: tMax 45..75, k_rs, k_prec, k_med and k_k1..k_k9 1..50, k_k10, b1..b9.
             Registers[0x0311] = 60;
-            for (int i = 0x0313; i <= 0x031D; i++)
+            for (int i = 0x0314; i <= 0x031D; i++)
             {
                 Registers[i] = 10;
             }
             Registers[0x0327] = 1;
-            Registers[0x0328] = 1;
 
             // 0x0330 x38 by position (s_pSETTINGS_0x0330_0x0355).
-            Registers[0x0332] = 1;      // overHeatSet 0..1
-            Registers[0x0334] = 120;    // admissibleTemp 120..200
-            Registers[0x0337] = 95;     // k_back (the app's default 95)
-            Registers[0x0338] = 10;     // DOmode1 10..100
+            Registers[0x0331] = 1;      // b10 1..10, DOmode2 0..1
+            Registers[0x0334] = 90;     // admissibleTemp 0..120
+            Registers[0x0337] = 95;     // k_back 10..100 (the app's default 95)
+            Registers[0x0338] = 0;      // DO and DOmode1 0..1
             Registers[RegModbusAddress] = 1;
             Registers[RegModbusSpeed] = 6;  // 115200
             Registers[0x033B] = 0;      // parity none
             Registers[0x033C] = 1;      // one stop bit
-            Registers[0x033F] = 1;      // overHeatSet
+            Registers[0x033F] = 120;    // overHeatSet 120..200
             Registers[0x0340] = 60;     // warrningDelay 5..1800 s
             Registers[0x0341] = 1;      // DO1 action: warning
             Registers[0x0342] = 2;      // DO2 action: alarm
@@ -253,8 +253,8 @@ namespace ZalsariaStandIn
 
             // 0x0368 x90 (45 dwords): names as cp1251, warning and alarm levels.
             SetText(RegBluetoothName, 12, "ZLS 240123");
-            SetU32(0x036E, 70);
-            SetU32(0x0370, 90);
+            SetU32(0x036E, 70000);      // warning level 0..300000, 1000 = 1 degree
+            SetU32(0x0370, 90000);      // alarm level
             SetText(RegOrganizationName, 32, "ООО Энергосеть");
             SetText(RegObjectName, 32, "ПС 110 кВ Северная");
             SetText(RegCaseName, 32, "Шкаф КРУ-1");
@@ -379,16 +379,16 @@ namespace ZalsariaStandIn
         /// </summary>
         private void ResetAlarm()
         {
-            ulong nowSec = (ulong)new DateTimeOffset(DateTime.UtcNow + clockOffset).ToUnixTimeSeconds();
+            ulong nowMs = (ulong)new DateTimeOffset(DateTime.UtcNow + clockOffset).ToUnixTimeMilliseconds();
             bool warning = (Registers[RegDO] & 1) != 0 || (Registers[RegWarning] & 0xFF) == 1;
             bool alert = (Registers[RegDO] & 2) != 0 || (Registers[RegOverheat] & 0xFF) == 1;
             if (warning)
             {
-                SetU64HighFirst(RegWarningResetTime, nowSec);
+                SetU64HighFirst(RegWarningResetTime, nowMs);
             }
             if (alert)
             {
-                SetU64HighFirst(RegAlertResetTime, nowSec);
+                SetU64HighFirst(RegAlertResetTime, nowMs);
             }
             Registers[RegDO] = 0;
             Registers[RegWarning] = 0;

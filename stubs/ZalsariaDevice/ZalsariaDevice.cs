@@ -271,6 +271,11 @@ namespace ZalsariaStandIn
             {
                 return false;
             }
+            // A new password is taken only while access is granted.
+            if (Registers[RegAccessLevel] == 0 && Overlaps(first, count, RegNewPassword, 1))
+            {
+                return false;
+            }
             for (int reg = first; reg < first + count; reg++)
             {
                 if (ReadOnlyRegisters.Contains((ushort)reg))

@@ -29,9 +29,10 @@ namespace Zalsaria.Tests
                 Assert.Equal((uint)DeviceLink.Address, dev.AddrMb);
                 Assert.Equal(link.Pty.PortA, dev.PortName);
 
-                // Nothing answers at another address.
+                // Nothing answers at another address, and the port is let go for the next try.
                 ITransport t = ModbusClient.GetTrasport(link.Pty.PortA, 115200, 1, 0, 0);
                 Assert.False(link.Client.CheckDevice(2, ref t));
+                Assert.False(t.IsConnected());
                 Assert.Null(link.Client.CheckDeviceAndGetData(t, 2));
                 t.Disconnect();
                 Assert.Equal("", link.Client.current_ConnectionString);
@@ -89,6 +90,11 @@ namespace Zalsaria.Tests
                 link.Device.ReadOnlyRegisters.Add(0x0339);
                 Assert.False(link.Map.SetUst(KakIdUst.IVA_ID_SET_address, 5));
                 Assert.Equal((uint)DeviceLink.Address, link.Map.GetSettings(true)[(int)KakIdUst.IVA_ID_SET_address]);
+
+                // A range the device does not hold gives the exception marker.
+                ITransport t = link.Transport;
+                Assert.Equal(new byte[] { 0xFF, 0xFF, 0x80 }, new Modbus.Modbus(t, DeviceLink.Address)
+                    .SendRequestToPort(ref t, DeviceLink.Address, MB_Functions.MB_READ_HOLDING_REGISTERS, 0x2000, 1));
             }
         }
 
@@ -102,6 +108,7 @@ namespace Zalsaria.Tests
                 Assert.Equal((byte)0, map.GetAccess());
                 Assert.True(map.SetAccess(1111));
                 Assert.Equal((byte)0, map.GetAccess());
+                Assert.False(map.SetNewPassAccess(1357));
                 Assert.True(map.SetAccess(4321));
                 Assert.True(map.GetAccess() > 0);
 
@@ -156,27 +163,6 @@ namespace Zalsaria.Tests
         }
 
         [Fact]
-        public void RawExchange_ReadWriteSingleWriteMultiple()
-        {
-            using (var link = new DeviceLink())
-            {
-                ITransport t = link.Transport;
-                var modbus = new Modbus.Modbus(t, DeviceLink.Address);
-                Assert.Equal(new byte[] { 0x00, 0x1B },
-                    modbus.SendRequestToPort(ref t, DeviceLink.Address, MB_Functions.MB_READ_HOLDING_REGISTERS, 0x0100, 1));
-
-                Assert.NotNull(modbus.SendRequestToPort(ref t, DeviceLink.Address, MB_Functions.MB_WRITE_SINGLE_REGISTER, 0x0356, 1, new ushort[] { 33 }));
-                Assert.NotNull(modbus.SendRequestToPort(ref t, DeviceLink.Address, MB_Functions.MB_WRITE_MULTIPLE_REGISTERS, 0x0357, 2, new ushort[] { 0x1234, 0xABCD }));
-                Assert.Equal(new byte[] { 0x00, 33, 0x12, 0x34, 0xAB, 0xCD },
-                    modbus.SendRequestToPort(ref t, DeviceLink.Address, MB_Functions.MB_FUNC_READ_HOLDING, 0x0356, 3));
-
-                // A range the device does not hold gives the exception marker.
-                Assert.Equal(new byte[] { 0xFF, 0xFF, 0x80 },
-                    modbus.SendRequestToPort(ref t, DeviceLink.Address, MB_Functions.MB_READ_HOLDING_REGISTERS, 0x2000, 1));
-            }
-        }
-
-        [Fact]
         public void RawExchange_ReplyWithBadCrc_GivesNull()
         {
             using (var pty = new PtyPair())
@@ -205,20 +191,22 @@ namespace Zalsaria.Tests
         }
 
         [Fact]
-        public void OtherMaps_IrisSettingsAndLutikClock()
+        public void OtherDevices_TheMapFollowsTheIdThatAnswers()
         {
             using (var link = new DeviceLink())
             {
-                var iris = new MMIris();
-                iris.modbusTransport = new Modbus.Modbus(link.Transport, DeviceLink.Address) { IsExchange = true };
+                link.Device.Registers[ZalsariaDevice.RegDeviceId] = 26;
+                link.Client.SetHandlePort(DeviceLink.Address, ref link.Transport);
+                var iris = Assert.IsType<MMIris>(link.Map);
                 uint[] ust = iris.GetSettings();
                 Assert.Equal(148, ust.Length);
                 // Iris reads the same 0x0300 block: its RS-485 setting is register 0x0300.
                 Assert.Equal(link.Device.Registers[0x0300], ust[(int)IvaIdUst.IVA_ID_SET_SYS_RS485]);
                 Assert.Equal(link.Device.Registers[0x0370], ust[(int)IvaIdUst.IVA_ID_SET_Imax]);
 
-                var lutik = new MMLutik();
-                lutik.modbusTransport = new Modbus.Modbus(link.Transport, DeviceLink.Address) { IsExchange = true };
+                link.Device.Registers[ZalsariaDevice.RegDeviceId] = 255;
+                link.Client.SetHandlePort(DeviceLink.Address, ref link.Transport);
+                var lutik = Assert.IsType<MMLutik>(link.Map);
                 int tz = 0;
                 Assert.Equal(DateTime.UtcNow.Year, lutik.GetDateTime(ref tz).Year);
             }

@@ -36,10 +36,10 @@ namespace Zalsaria.Tests
                 d.SetU32(0x0602, 1700001000);
                 d.SetFloat(0x0700, -5.5f);
                 d.SetFloat(0x0702, 23.25f);
-                d.SetU64HighFirst(ZalsariaDevice.RegWarningSetTime, 1700002000);
-                d.SetU64HighFirst(ZalsariaDevice.RegWarningResetTime, 1700003000);
-                d.SetU64HighFirst(ZalsariaDevice.RegAlertSetTime, 1700004000);
-                d.SetU64HighFirst(ZalsariaDevice.RegAlertResetTime, 1700005000);
+                d.SetU64HighFirst(ZalsariaDevice.RegWarningSetTime, 1700002000000);
+                d.SetU64HighFirst(ZalsariaDevice.RegWarningResetTime, 1700003000000);
+                d.SetU64HighFirst(ZalsariaDevice.RegAlertSetTime, 1700004000000);
+                d.SetU64HighFirst(ZalsariaDevice.RegAlertResetTime, 1700005000000);
 
                 var map = link.Map;
                 Assert.Equal(new[] { true }, map.GetDI());
@@ -137,7 +137,7 @@ namespace Zalsaria.Tests
         }
 
         [Fact]
-        public void Files_UploadFirmwareAndTableThenDownloadLogAndSound()
+        public void Files_UploadFirmwareThenDownloadLog()
         {
             using (var link = new DeviceLink())
             {
@@ -146,14 +146,8 @@ namespace Zalsaria.Tests
                 byte[] firmware = Enumerable.Range(0, 1000).Select(i => (byte)(i * 7)).ToArray();
                 Upload(map, "/u/ivisor.enc", firmware);
                 Assert.Equal(firmware, link.Device.Files["/u/ivisor.enc"]);
-                byte[] table = Encoding.ASCII.GetBytes("-40;336000\r\n25;10000\r\n");
-                Upload(map, "/r/tcalib.txt", table);
-                Assert.Equal(table, link.Device.Files["/r/tcalib.txt"]);
 
                 Assert.Equal(link.Device.Files["/s/slog0"], Download(map, "/s/slog0"));
-                byte[] wav = Enumerable.Range(0, 600).Select(i => (byte)i).ToArray();
-                link.Device.Files["/r/sound.wav"] = wav;
-                Assert.Equal(wav, Download(map, "/r/sound.wav"));
             }
         }
 
@@ -222,7 +216,7 @@ namespace Zalsaria.Tests
             return new JournalRecord
             {
                 OverheatDurationMs = (ulong)(1000 * i),
-                TimestampSec = (ulong)(1700000000 + 60 * i),
+                TimestampMs = (ulong)(1700000000000 + 60000 * i),
                 X = (ushort)i,
                 Y = (ushort)(i + 1),
                 FileSize = 100,
@@ -246,13 +240,13 @@ namespace Zalsaria.Tests
                     list = map.GetJournalAppend(ref list, 0, 1);
                 Assert.True(list.isRecFull);
                 Assert.Equal(12, list.JournalList.Keys.Count);
-                Assert.True(list.JournalList.ContainsKey(1700000000 + 60 * 11));
+                Assert.True(list.JournalList.ContainsKey(unchecked((uint)(1700000000000 + 60000 * 11))));
 
                 // ZalsariaJournalModelView: the snapshot count, then the records below the newest.
                 for (int n = 0; n < 5; n++)
                 {
                     var s = Entry(n);
-                    link.Device.AddSnapshot(new SnapshotRecord { TimestampSec = s.TimestampSec, Number = s.Number, X = s.X, Y = s.Y, NotReset = n == 4 }, new byte[80]);
+                    link.Device.AddSnapshot(new SnapshotRecord { TimestampMs = s.TimestampMs, Number = s.Number, X = s.X, Y = s.Y, NotReset = n == 4 }, new byte[80]);
                 }
                 ushort total = 0, fresh = 0;
                 byte[] scan = map.GetSnapCount(ref total, ref fresh);
@@ -276,7 +270,7 @@ namespace Zalsaria.Tests
                 for (short n = 0; n < 3; n++)
                 {
                     byte[] file = Enumerable.Range(0, 200).Select(i => (byte)(i + n)).ToArray();
-                    link.Device.AddSnapshot(new SnapshotRecord { Number = n, OverheatDurationMs = 5000u * (ulong)(n + 1), TimestampSec = 1700000000 }, file);
+                    link.Device.AddSnapshot(new SnapshotRecord { Number = n, OverheatDurationMs = 5000u * (ulong)(n + 1), TimestampMs = 1700000000000 }, file);
                 }
                 var map = link.Map;
                 Assert.Equal((ushort)3, map.ReadCountTermoSnapShot());

@@ -85,10 +85,16 @@ namespace Modbus.ModbusClient
 
         /// <summary>
         /// Opens the link if needed and reads the device id at addr; true when a device answers.
+        /// The link is closed again when nothing answers.
         /// </summary>
         public bool CheckDevice(int addr, ref ITransport transport)
         {
-            return ReadId(addr, transport) != null;
+            bool found = ReadId(addr, transport) != null;
+            if (!found)
+            {
+                transport?.Disconnect();
+            }
+            return found;
         }
 
         public bool CheckDevice(string portName, int addr, int baudrate, int stopBits, int parity)

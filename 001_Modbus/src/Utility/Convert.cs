@@ -152,9 +152,9 @@ namespace Modbus.Utility
             return BitConverter.ToInt32(buf, offset);
         }
 
-        public static DateTime FromUnixTime(long seconds)
+        public static DateTime FromUnixTime(long milliseconds)
         {
-            return FromUnixTimeSec(seconds);
+            return UnixEpoch.AddMilliseconds(milliseconds);
         }
 
         public static DateTime FromUnixTimeSec(long seconds)

@@ -128,7 +128,6 @@ namespace Zalsaria.Controls
 
         private void CloseButtonClick(object sender, RoutedEventArgs e)
         {
-            Close_Click();
         }
     }
 }

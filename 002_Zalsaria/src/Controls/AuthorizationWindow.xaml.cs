@@ -108,7 +108,7 @@ namespace Zalsaria.Controls
 
         private void CloseButtonClick(object sender, RoutedEventArgs e)
         {
-            Close_Click();
+
         }
     }
 }

@@ -107,7 +107,6 @@ namespace Zalsaria.Controls
 
         private void CloseButtonClick(object sender, RoutedEventArgs e)
         {
-            Close_Click();
         }
     }
 }

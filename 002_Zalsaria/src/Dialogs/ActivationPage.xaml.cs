@@ -91,7 +91,6 @@ namespace Zalsaria.Dialogs
 
         private void CloseButtonClick(object sender, RoutedEventArgs e)
         {
-            Close_Click(sender, e);
         }
     }
 }

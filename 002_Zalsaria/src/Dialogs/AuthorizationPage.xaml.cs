@@ -90,6 +90,6 @@ namespace Zalsaria.Dialogs
             return "Cancel";
         }
 
-        private void CloseButtonClick(object sender, RoutedEventArgs e) { Close_Click(sender, e); }
+        private void CloseButtonClick(object sender, RoutedEventArgs e) { }
     }
 }

@@ -130,7 +130,7 @@ namespace Zalsaria.Model
                 NotifyPropertyChanged("BoolActualValue");
                 NotifyPropertyChanged("DoubleActualValue");
                 NotifyPropertyChanged("MaskValue");
-                NotifyPropertyChanged("Int16ActualValue");
+                NotifyPropertyChanged("IntActualValue");
                 NotifyPropertyChanged("UIntActualValue");
                 NotifyPropertyChanged("UIntActualValueTSrab");
                 NotifyPropertyChanged("UIntActualValueTempF");
@@ -239,10 +239,10 @@ namespace Zalsaria.Model
 
                     Value = newVal;
                     NotifyPropertyChanged("ActualValue");
-                    // After the update, both view models and the StringModeDO binding are notified so the
+                    // After the update, both view models and the InRes binding are notified so the
                     // dependent displays refresh.
                     settingsModelView?.NotifierRes();
-                    NotifyPropertyChanged("StringModeDO");
+                    NotifyPropertyChanged("InRes");
                     autorizationModelView?.NotifierRes();
                 }
             }
@@ -378,7 +378,7 @@ namespace Zalsaria.Model
                     Value = newVal;
                     NotifyPropertyChanged("DoubleActualValue");
                     settingsModelView?.NotifierRes();
-                    NotifyPropertyChanged("StringModeDO");
+                    NotifyPropertyChanged("InRes");
                     autorizationModelView?.NotifierRes();
                 }
             }
@@ -554,7 +554,7 @@ namespace Zalsaria.Model
                     NotifyPropertyChanged("UIntActualValue");
                     NotifyPropertyChanged("UIntActualValueTSrab");
                     settingsModelView?.NotifierRes();
-                    NotifyPropertyChanged("StringModeDO");
+                    NotifyPropertyChanged("InRes");
                     autorizationModelView?.NotifierRes();
                 }
             }
@@ -689,7 +689,7 @@ namespace Zalsaria.Model
 
                 NotifyPropertyChanged("UIntActualValue");
                 settingsModelView?.NotifierRes();
-                NotifyPropertyChanged("StringModeDO");
+                NotifyPropertyChanged("InRes");
                 autorizationModelView?.NotifierRes();
             }
             }
@@ -773,7 +773,7 @@ namespace Zalsaria.Model
                     Value = (uint)newVal;
                     NotifyPropertyChanged("UIntActualValue");
                     settingsModelView?.NotifierRes();
-                    NotifyPropertyChanged("StringModeDO");
+                    NotifyPropertyChanged("InRes");
                     autorizationModelView?.NotifierRes();
                 }
         }
@@ -949,16 +949,16 @@ namespace Zalsaria.Model
             Id = id;
 
             // Divider, limits and step are read from the device setting table for this id, so the
-            // memory map must already be available.
+            // memory map must already be available. An id with no table entry keeps the defaults.
             Modbus.MemoryMap.MemoryMapDevice.Settings setting = Global.modbusClient.GetMemMap(Modbus.ModbusClient.DeviceId.v9).IvaUst.GetSetting(id);
 
             Name = name;
             value_ = value;
             IsSelect = true;
-            Divider = setting.Divider;
-            min_ = setting.Min;
-            max_ = setting.Max;
-            step_ = setting.Step;
+            Divider = setting?.Divider ?? Divider;
+            min_ = setting?.Min ?? min_;
+            max_ = setting?.Max ?? max_;
+            step_ = setting?.Step ?? step_;
             Unit = 0;
         }
 
@@ -972,12 +972,12 @@ namespace Zalsaria.Model
             Name = name;
             value_ = value;
             IsSelect = true;
-            Divider = setting.Divider;
+            Divider = setting?.Divider ?? Divider;
             // The limits given here replace the ones in the table, while Divider and step still
             // come from the table.
             min_ = min;
             max_ = max;
-            step_ = setting.Step;
+            step_ = setting?.Step ?? step_;
             Unit = 0;
         }
 

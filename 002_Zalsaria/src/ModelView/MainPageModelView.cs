@@ -209,7 +209,7 @@ namespace Zalsaria.ModelView
             get { if (Global.TProductionDevice_.Ticks == 0) return "" ; else return Global.TProductionDevice_.ToString("dd.MM.yyyy"); }
             // The value is ignored; assigning anything only raises change notifications so the
             // bound text rereads the date.
-            set { NotifyPropertyChanged("DTProductionDevice");  }
+            set { NotifyPropertyChanged("ProductionDateTime"); NotifyPropertyChanged("DTProductionDevice");  }
         }
 
         private bool _isAutoFindMode;

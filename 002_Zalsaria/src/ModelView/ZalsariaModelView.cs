@@ -49,7 +49,7 @@ namespace Zalsaria.ModelView
             }
             set
             {
-                Global.SetTimeDevice(DateTime.ParseExact(value, "HH:mm:ss  |  dd.MM.yyyy", System.Globalization.CultureInfo.InvariantCulture));
+                Global.TimeDevice = value;
             }
         }
         public string TimeDeviceClock
@@ -526,7 +526,7 @@ namespace Zalsaria.ModelView
         #region ПРОВЕРКА ЗАКРЫВАЕТСЯ ЛИ ТАСК ИЛИ НЕТ
         public void NotifierRes()
         {
-            NotifyPropertyChangedNew(nameof(IsViewOscill));
+            NotifyPropertyChangedNew("DurationOscill");
         }
 
 
@@ -897,7 +897,7 @@ namespace Zalsaria.ModelView
 
                 //создаем документ
                 System.Windows.Documents.FlowDocument document = new System.Windows.Documents.FlowDocument();
-                document.FontFamily = new System.Windows.Media.FontFamily("Arial");
+                document.FontFamily = new System.Windows.Media.FontFamily("pack://application:,,,/Resources/Fonts/OpenSans-Regular.ttf#Open Sans");
                 document.PagePadding = new Thickness(50);
                 document.ColumnGap = 0;
                 document.ColumnWidth = 956;

@@ -35,7 +35,7 @@ namespace Modbus.ModbusClient.MemoryMapDevice
             public float KoefB;
         }
 
-        public const int CountRanges = 10;
+        private const int CountRanges = 10;
 
         public float OffsetAdc;
         public float Ku1;
