@@ -744,6 +744,7 @@ namespace Zalsaria
             }
 
             string tempPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"\ZALSARIA\Logs\";
+            Directory.CreateDirectory(tempPath);
 
             // Загрузка бинарного файла settings.txt
             Global.IsPauseDeviceThreadUpdate = true;
