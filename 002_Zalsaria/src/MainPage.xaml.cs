@@ -738,9 +738,7 @@ namespace Zalsaria
             try
             {
                 RegistryKey registryKey = Registry.CurrentUser;
-                // On a first run the "MT" key is missing, OpenSubKey returns null and the chained
-                // call throws; the catch below then leaves the XAML defaults in place.
-                RegistryKey Zalsaria = (RegistryKey)registryKey.OpenSubKey("MT").OpenSubKey("ZALSARIA", true);
+                RegistryKey Zalsaria = (RegistryKey)registryKey.OpenSubKey("MT")?.OpenSubKey("ZALSARIA", true);
 
                 // IdxSpeed - по умолчанию шел КЕ и в нем была своя разрядность скоростей. В КС все начинается с 115200 и указатели выбранного элемента сдвигается на 3 а то и на 4. имеет смысл сначала найти за текущий период, если нету
                 object resIndex = Zalsaria?.GetValue("IdxSpeed");

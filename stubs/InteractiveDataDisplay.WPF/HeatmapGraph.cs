@@ -14,7 +14,7 @@ namespace InteractiveDataDisplay.WPF
     /// </summary>
     public sealed class RenderTaskCompletion
     {
-        public RenderTaskCompletion(long taskId)
+        internal RenderTaskCompletion(long taskId)
         {
             TaskId = taskId;
         }

@@ -1,6 +1,4 @@
 // Stand-in for InteractiveDataDisplay.WPF (not served here): only the members the app uses.
-using System.Globalization;
-
 namespace InteractiveDataDisplay.WPF
 {
     /// <summary>
@@ -9,7 +7,7 @@ namespace InteractiveDataDisplay.WPF
     /// </summary>
     public readonly struct Range
     {
-        public Range(double min, double max)
+        internal Range(double min, double max)
         {
             Min = min;
             Max = max;
@@ -19,7 +17,7 @@ namespace InteractiveDataDisplay.WPF
 
         public double Max { get; }
 
-        public bool IsEmpty
+        internal bool IsEmpty
         {
             get { return !(Min <= Max); }
         }
@@ -27,13 +25,6 @@ namespace InteractiveDataDisplay.WPF
         public static Range Empty
         {
             get { return new Range(double.PositiveInfinity, double.NegativeInfinity); }
-        }
-
-        public override string ToString()
-        {
-            if (IsEmpty)
-                return "Empty";
-            return string.Format(CultureInfo.InvariantCulture, "[{0}, {1}]", Min, Max);
         }
     }
 }
