@@ -1,79 +1,59 @@
 // Stand-in for OpenCvSharp (not served here): only the members the app uses.
-using System;
-using System.Drawing;
 
 namespace OpenCvSharp
 {
     /// <summary>
-    /// An image held as a System.Drawing.Bitmap; a new Mat is empty until an operation fills it.
+    /// An image of 4-byte pixels in B, G, R, A order, rows top to bottom with no padding (as
+    /// OpenCvSharp's CV_8UC4 from a 32-bit bitmap); a new Mat is empty until an operation fills it.
     /// </summary>
-    public class Mat : IDisposable
+    public class Mat
     {
         public Mat()
         {
         }
 
-        internal Mat(Bitmap bitmap)
+        internal Mat(int width, int height, byte[] data)
         {
-            Bitmap = bitmap;
+            Assign(width, height, data);
         }
 
-        internal Bitmap Bitmap { get; private set; }
+        internal int Width { get; private set; }
 
-        internal int Width
-        {
-            get { return Bitmap == null ? 0 : Bitmap.Width; }
-        }
+        internal int Height { get; private set; }
 
-        internal int Height
-        {
-            get { return Bitmap == null ? 0 : Bitmap.Height; }
-        }
+        internal byte[] Data { get; private set; }
 
         internal bool Empty()
         {
-            return Bitmap == null;
+            return Data == null;
         }
 
-        internal void Assign(Bitmap bitmap)
+        internal void Assign(int width, int height, byte[] data)
         {
-            Bitmap?.Dispose();
-            Bitmap = bitmap;
-        }
-
-        public void Dispose()
-        {
-            Assign(null);
+            Width = width;
+            Height = height;
+            Data = data;
         }
     }
 
     public struct Size
     {
-        public Size(int width, int height)
-        {
-            Width = width;
-            Height = height;
-        }
-
         /// <summary>
         /// Fractions are dropped, as a conversion to int does.
         /// </summary>
         public Size(double width, double height)
-            : this((int)width, (int)height)
         {
+            Width = (int)width;
+            Height = (int)height;
         }
 
-        public int Width { get; }
+        internal int Width { get; }
 
-        public int Height { get; }
+        internal int Height { get; }
     }
 
     public enum InterpolationFlags
     {
-        Nearest = 0,
-        Linear = 1,
-        Cubic = 2,
-        Area = 3,
         Lanczos4 = 4
     }
 }

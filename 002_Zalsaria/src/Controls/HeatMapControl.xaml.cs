@@ -908,8 +908,7 @@ namespace Zalsaria.Controls
                             renderComplete.Reset();
                             Dispatcher.BeginInvoke(new Action(() => { PlotData(f_data, x_data, y_data); }));
                             // Blocks this worker until PlotData reports the render done. If
-                            // PlotData returns early or throws, the event is only set when the
-                            // control is hidden.
+                            // PlotData throws, the event is only set when the control is hidden.
                             renderComplete.WaitOne();
                             x_data_save3 = x_data;
                             y_data_save3 = y_data;
@@ -933,14 +932,15 @@ namespace Zalsaria.Controls
                     try
                     {
                         IsLoading = true;
-                        // Files are named by four-digit snapshot number: 7 gives 0007.i, in
-                        // Documents\ZALSARIA\Logs offline or under /s/f/ on the device.
+                        // Files are named by four-digit snapshot number: 7 gives 0007.i, in the
+                        // opened archive's folder (offlinePath) offline or under /s/f/ on the
+                        // device.
                         string filename = CurrSnap.ToString("0000");
                         byte[] snap_buf = null;
                         string nameFile = "";
                         if (Global.isOfflineMode)
                         {
-                            nameFile = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\ZALSARIA\\Logs\\" + filename + ".i";
+                            nameFile = Path.Combine(Global.offlinePath, filename + ".i");
 
                             // A missing file ends snapshot mode and returns true, so the caller
                             // does not treat it as a lost link.
@@ -1788,13 +1788,13 @@ namespace Zalsaria.Controls
         /// The same chunked read, for 1536 registers decoded as 768 four-byte floats. With 123
         /// registers per chunk that is twelve chunks of 246 bytes, then 120. Unlike the integer
         /// read, it waits in 100 ms steps while the port is closed. Returns null offline and while
-        /// IsDeviceWindow is set.
+        /// IsDeviceWindow is not set.
         /// </summary>
         public float[] GetResultFloat0xX000(int packetmax_register_count, bool saveToFile, int baseAddr )
         {
 
             if (Global.isOfflineMode) return null;
-            if (Global.IsDeviceWindow) return null;
+            if (!Global.IsDeviceWindow) return null;
             float[] result = null;
             byte[] req_buffer = null;
             int packetmax_byteCount = 32*24*2;
@@ -1910,12 +1910,15 @@ namespace Zalsaria.Controls
 
         /// <summary>
         /// Must run on the dispatcher thread. It is skipped entirely while the Ntc overlay is open,
-        /// and renderComplete is then not set.
+        /// and renderComplete is then set at once, so the worker goes on to its next frame.
         /// </summary>
         public void PlotData( double[,] _f_data, double[] _x_data, double[] _y_data)
         {
             if (Global.Ntc != null && Global.Ntc.IsOverlayOpen)
+            {
+                renderComplete.Set();
                 return;
+            }
             try
             {
                 long id = heatmap.Plot(_f_data, _x_data, _y_data);
@@ -2298,6 +2301,7 @@ namespace Zalsaria.Controls
                 set
                 {
                     stageHash = value;
+                    NotifyPropertyChanged("StageHash");
                     NotifyPropertyChanged("StageMapHash");
                 }
             }
