@@ -229,7 +229,6 @@ namespace ZalsariaStandIn
             Registers[0x0331] = 1;      // b10 1..10, DOmode2 0..1
             Registers[0x0334] = 90;     // admissibleTemp 0..120
             Registers[0x0337] = 95;     // k_back 10..100 (the app's default 95)
-            Registers[0x0338] = 0;      // DO and DOmode1 0..1
             Registers[RegModbusAddress] = 1;
             Registers[RegModbusSpeed] = 6;  // 115200
             Registers[0x033B] = 0;      // parity none

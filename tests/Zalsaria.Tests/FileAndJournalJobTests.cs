@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Text;
 using Modbus;
 using Modbus.MemoryMap;
 using Modbus.MemoryMap.MemoryMapDevice;

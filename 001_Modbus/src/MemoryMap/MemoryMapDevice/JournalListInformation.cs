@@ -30,8 +30,9 @@ namespace Modbus.MemoryMap.MemoryMapDevice
              /*общие, кроме последних двух полей*/
             public ulong overheatDurationMs;    //uint64_t  uOverheatDurationMs;        длительность перегрева
             /// <summary>
-            /// Converted to dateTimeEntry as Unix time (milliseconds from the device); the byte parser also gives it to idEntry,
-            /// the index key of AddData (the picture methods key on snapshotNum).
+            /// Converted to dateTimeEntry as Unix time (milliseconds from the device); the byte
+            /// parser also gives it to idEntry, the index key of AddData (the picture methods key on
+            /// snapshotNum).
             /// </summary>
             public ulong timestampSec;          //uint64_t  uTimestampSec;              момент времени (фактически индекс)
             public System.DateTime dateTimeEntry;
