@@ -36,6 +36,16 @@ namespace ZalsariaStandIn
         public const int MaxData65 = 254;
 
         /// <summary>
+        /// The snapshot list the system archive downloads: a u32 version (below 5, so the stage is
+        /// a plain value), then SnapshotListCount records of 20 bytes LE: time u32 (Unix seconds),
+        /// x u16, y u16, file size u32, number u16, 0 u16, stage u16, 0 u16. A snapshot's record
+        /// is at its number modulo the count; the others are zero.
+        /// </summary>
+        public const string SnapshotListPath = "/s/sni";
+        public const uint SnapshotListVersion = 1;
+        public const int SnapshotListCount = 400;
+
+        /// <summary>
         /// Journal entries per reply: 235 bytes of entries at most (MaxRecIn235 in the client).
         /// </summary>
         public const int MaxJournalEntries = 235 / JournalRecord.Size;
@@ -296,6 +306,10 @@ namespace ZalsariaStandIn
                 return null;
             }
             byte mode = payload[0];
+            if (path == SnapshotListPath)
+            {
+                Files[path] = SnapshotList();
+            }
             if (mode == OpenModeRead)
             {
                 if (!Files.ContainsKey(path))
@@ -329,6 +343,28 @@ namespace ZalsariaStandIn
             Bytes.PutU32(data, (uint)Files[path].Length);
             Bytes.PutU64(data, time);
             return data;
+        }
+
+        private byte[] SnapshotList()
+        {
+            byte[] list = new byte[4 + 20 * SnapshotListCount];
+            List<byte> head = new List<byte>();
+            Bytes.PutU32(head, SnapshotListVersion);
+            head.CopyTo(list, 0);
+            foreach (SnapshotRecord s in Snapshots)
+            {
+                List<byte> rec = new List<byte>();
+                Bytes.PutU32(rec, (uint)(s.TimestampMs / 1000));
+                Bytes.PutU16(rec, s.X);
+                Bytes.PutU16(rec, s.Y);
+                Bytes.PutU32(rec, s.FileSize);
+                Bytes.PutU16(rec, (ushort)s.Number);
+                Bytes.PutU16(rec, 0);
+                Bytes.PutU16(rec, s.Stage);
+                Bytes.PutU16(rec, 0);
+                rec.CopyTo(list, 4 + 20 * (s.Number % SnapshotListCount));
+            }
+            return list;
         }
 
         /// <summary>

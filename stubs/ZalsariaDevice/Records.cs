@@ -43,12 +43,14 @@ namespace ZalsariaStandIn
 
     /// <summary>
     /// One thermal snapshot (picture record). Number is the snapshot number, which also names its
-    /// file /s/f/NNNN.i. Active and NotReset are the two pixel-matrix bits of sub-function 23.
+    /// file /s/f/NNNN.i. Active and NotReset are the two pixel-matrix bits of sub-function 23;
+    /// Stage (0 or 1) is kept in the snapshot list /s/sni.
     /// </summary>
     public class SnapshotRecord : JournalRecord
     {
         public bool Active;
         public bool NotReset;
+        public byte Stage;
 
         public const int SizeVer1 = 18;
         public const int SizeVer2 = 28;

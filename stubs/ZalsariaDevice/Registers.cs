@@ -1,5 +1,6 @@
 // Stand-in for the Zalsaria field device (hardware, not rebuilt): the register map MMZalsaria reads and writes.
 using System;
+using System.Collections.Generic;
 using System.Text;
 
 namespace ZalsariaStandIn
@@ -68,6 +69,15 @@ namespace ZalsariaStandIn
         public const ushort CmdResetAlarm = 13;
 
         /// <summary>
+        /// A recording ends by itself after RecordSeconds (or at once on StopRecord) and leaves
+        /// SoundFile: PCM WAV, 16-bit mono at SoundSampleRate, of the time recorded. There is no
+        /// microphone, so the samples are silence.
+        /// </summary>
+        public const int RecordSeconds = 5;
+        public const int SoundSampleRate = 8000;
+        public const string SoundFile = "/r/sound.wav";
+
+        /// <summary>
         /// The speed setting is an index into this table (Global.ModbusBaudRatesBySpeedIndex).
         /// </summary>
         public static readonly int[] BaudRatesBySpeedIndex = { 9600, 14400, 19200, 28800, 38400, 57600, 115200 };
@@ -77,6 +87,7 @@ namespace ZalsariaStandIn
         private readonly ushort[] appliedSettings = new ushort[RegSettingsLast - RegSettingsFirst + 1];
         private TimeSpan clockOffset;
         private bool clockRunning;
+        private DateTime recordStart;
 
         static ZalsariaDevice()
         {
@@ -303,6 +314,10 @@ namespace ZalsariaStandIn
 
         private void BeforeRead(int first, int count)
         {
+            if (Overlaps(first, count, RegSoundRecord, 1) && DateTime.UtcNow - recordStart >= TimeSpan.FromSeconds(RecordSeconds))
+            {
+                EndRecording();
+            }
             if (Overlaps(first, count, RegClock, 8) && clockRunning)
             {
                 RefreshClock();
@@ -356,9 +371,10 @@ namespace ZalsariaStandIn
                     break;
                 case CmdStartRecord:
                     Registers[RegSoundRecord] |= 1;
+                    recordStart = DateTime.UtcNow;
                     break;
                 case CmdStopRecord:
-                    Registers[RegSoundRecord] &= 0xFFFE;
+                    EndRecording();
                     break;
                 case CmdRestoreSettings:
                     Array.Copy(appliedSettings, 0, Registers, RegSettingsFirst, appliedSettings.Length);
@@ -396,6 +412,32 @@ namespace ZalsariaStandIn
             {
                 snapshot.NotReset = false;
             }
+        }
+
+        private void EndRecording()
+        {
+            if ((Registers[RegSoundRecord] & 1) == 0)
+            {
+                return;
+            }
+            Registers[RegSoundRecord] &= 0xFFFE;
+            double seconds = Math.Min((DateTime.UtcNow - recordStart).TotalSeconds, RecordSeconds);
+            int dataBytes = 2 * (int)(seconds * SoundSampleRate);
+            List<byte> wav = new List<byte>();
+            wav.AddRange(Encoding.ASCII.GetBytes("RIFF"));
+            Bytes.PutU32(wav, (uint)(36 + dataBytes));
+            wav.AddRange(Encoding.ASCII.GetBytes("WAVEfmt "));
+            Bytes.PutU32(wav, 16);
+            Bytes.PutU16(wav, 1);   // PCM
+            Bytes.PutU16(wav, 1);   // mono
+            Bytes.PutU32(wav, SoundSampleRate);
+            Bytes.PutU32(wav, 2 * SoundSampleRate);
+            Bytes.PutU16(wav, 2);
+            Bytes.PutU16(wav, 16);
+            wav.AddRange(Encoding.ASCII.GetBytes("data"));
+            Bytes.PutU32(wav, (uint)dataBytes);
+            wav.AddRange(new byte[dataBytes]);
+            Files[SoundFile] = wav.ToArray();
         }
 
         private void RefreshClock()

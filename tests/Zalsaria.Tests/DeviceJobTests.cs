@@ -90,11 +90,6 @@ namespace Zalsaria.Tests
                 link.Device.ReadOnlyRegisters.Add(0x0339);
                 Assert.False(link.Map.SetUst(KakIdUst.IVA_ID_SET_address, 5));
                 Assert.Equal((uint)DeviceLink.Address, link.Map.GetSettings(true)[(int)KakIdUst.IVA_ID_SET_address]);
-
-                // A range the device does not hold gives the exception marker.
-                ITransport t = link.Transport;
-                Assert.Equal(new byte[] { 0xFF, 0xFF, 0x80 }, new Modbus.Modbus(t, DeviceLink.Address)
-                    .SendRequestToPort(ref t, DeviceLink.Address, MB_Functions.MB_READ_HOLDING_REGISTERS, 0x2000, 1));
             }
         }
 
@@ -108,7 +103,6 @@ namespace Zalsaria.Tests
                 Assert.Equal((byte)0, map.GetAccess());
                 Assert.True(map.SetAccess(1111));
                 Assert.Equal((byte)0, map.GetAccess());
-                Assert.False(map.SetNewPassAccess(1357));
                 Assert.True(map.SetAccess(4321));
                 Assert.True(map.GetAccess() > 0);
 

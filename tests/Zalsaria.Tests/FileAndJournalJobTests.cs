@@ -239,7 +239,7 @@ namespace Zalsaria.Tests
                     list = map.GetJournalAppend(ref list, 0, 1);
                 Assert.True(list.isRecFull);
                 Assert.Equal(12, list.JournalList.Keys.Count);
-                Assert.True(list.JournalList.ContainsKey(unchecked((uint)(1700000000000 + 60000 * 11))));
+                Assert.True(list.JournalList.ContainsKey(1700000000u + 60u * 11));
 
                 // ZalsariaJournalModelView: the snapshot count, then the records below the newest.
                 for (int n = 0; n < 5; n++)

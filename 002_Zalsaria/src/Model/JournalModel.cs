@@ -153,7 +153,7 @@ namespace Zalsaria.Model
             {
                 if (Global.isOfflineMode)
                 {
-                    string path = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\ZALSARIA\\Logs\\" + nameHeader + ".i";
+                    string path = Path.Combine(Global.offlinePath, nameHeader + ".i");
                     if (!File.Exists(path))
                         return;
                     res = File.ReadAllBytes(path);

@@ -31,8 +31,8 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             public ulong overheatDurationMs;    //uint64_t  uOverheatDurationMs;        длительность перегрева
             /// <summary>
             /// Converted to dateTimeEntry as Unix time (milliseconds from the device); the byte
-            /// parser also gives it to idEntry, the index key of AddData (the picture methods key on
-            /// snapshotNum).
+            /// parser also gives it in seconds to idEntry, the index key of AddData (the picture
+            /// methods key on snapshotNum).
             /// </summary>
             public ulong timestampSec;          //uint64_t  uTimestampSec;              момент времени (фактически индекс)
             public System.DateTime dateTimeEntry;
@@ -47,7 +47,8 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             public bool stageIsMask;            //0x80non x                             //множество стадий, если =0, то структура содержит единственное значение stage
 
             /// <summary>
-            /// The byte parser takes it from timestampSec, the record's index; AddData keys on it.
+            /// The byte parser takes it from timestampSec in seconds, the record's index; AddData
+            /// keys on it.
             /// </summary>
             public int idEntry;
 
@@ -204,7 +205,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                         dateTimeEntry = global::Modbus.Utility.Convert.FromUnixTime((long)timestampSec);
                     }
                 }
-                idEntry = (int)timestampSec;
+                idEntry = (int)(timestampSec / 1000);
             }
 
             /// <summary>

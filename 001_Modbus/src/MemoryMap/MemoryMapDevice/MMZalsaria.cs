@@ -110,7 +110,8 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 			}
             /// <summary>
             /// Entries are assigned in order. When an id is assigned twice (the DO1 and DO2
-            /// result actions, IVA_ID_SET_speed), the later assignment wins.
+            /// result actions, and AVE_ID_SET_SYS_alertReturnProcent, 159, again as AddrToUst[159]),
+            /// the later assignment wins.
             /// </summary>
             static Ust()
             {
