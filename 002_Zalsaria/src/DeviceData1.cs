@@ -13,6 +13,7 @@ namespace Zalsaria
 
             PortName = portName;
             Baudrate = baudrate;
+            ImageName = imagename;
             SerialNum = serialNum;
             Parity = parity;
             StopBit = stopBit;

@@ -526,8 +526,8 @@ namespace Zalsaria
             short CountAddrMBFor = 0;
             this.Dispatcher.Invoke(() =>
             {
-                // Throws on an empty or non-numeric field; the stored default is "1".
-                CountAddrMBFor = Convert.ToInt16(TB_AddrModbus.Text);
+                // An empty or non-numeric field counts as the stored default, 1.
+                CountAddrMBFor = short.TryParse(TB_AddrModbus.Text, out short countMb) ? countMb : (short)1;
                 mainPageModelView.Clear();//+++++4.0.0.14
                 // скорость используемая для поиска на портах
                 ComboBoxItem item = (ComboBoxItem)CB_BaudrateMB.SelectedValue;
@@ -1110,8 +1110,8 @@ namespace Zalsaria
 
 
             // Here TB_AddrModbus holds a single Modbus address, not a count of addresses as in the
-            // automatic search.
-            short addrMBFor = Convert.ToInt16(TB_AddrModbus.Text);
+            // automatic search. An empty or non-numeric field counts as the stored default, 1.
+            short addrMBFor = short.TryParse(TB_AddrModbus.Text, out short addrMb) ? addrMb : (short)1;
 
             int baudrate = 0, stopbit = 0;
             string port = string.Empty;
@@ -1166,28 +1166,35 @@ namespace Zalsaria
                     }
                 });
 
-                if (Global.modbusClient.GetMemMap(ModbusClient.DeviceId).modbusTransport != null)
+                // The cleanup runs even when the device check throws, so the flag and the spinner
+                // are reset and later searches and connects do not wait on them.
+                try
                 {
-                    Global.modbusClient.GetMemMap(ModbusClient.DeviceId).modbusTransport.ResetSerial();
-                }
-
-                DevData dev = Global.modbusClient.CheckDeviceAndGetData(port, addrMBFor, baudrate, stopbit, parity);
-
-                addDeviceToList(dev);
-
-                this.Dispatcher.Invoke(() =>
-                {
-                    MainWindow current = Application.Current.MainWindow as MainWindow;
-                    if (current != null)
+                    if (Global.modbusClient.GetMemMap(ModbusClient.DeviceId).modbusTransport != null)
                     {
-                        current.waitPoisk.Visibility = Visibility.Hidden;
+                        Global.modbusClient.GetMemMap(ModbusClient.DeviceId).modbusTransport.ResetSerial();
                     }
-                    ManualFindButton.IsChecked = false;
-                    // This is set to false, not true, at the end of a manual search, unlike the
-                    // automatic search, which resets its own flag to true.
-                    IsStopManualFindDevice = false;
-                    IsStartFindDevice = false;
-                });
+
+                    DevData dev = Global.modbusClient.CheckDeviceAndGetData(port, addrMBFor, baudrate, stopbit, parity);
+
+                    addDeviceToList(dev);
+                }
+                finally
+                {
+                    this.Dispatcher.Invoke(() =>
+                    {
+                        MainWindow current = Application.Current.MainWindow as MainWindow;
+                        if (current != null)
+                        {
+                            current.waitPoisk.Visibility = Visibility.Hidden;
+                        }
+                        ManualFindButton.IsChecked = false;
+                        // This is set to false, not true, at the end of a manual search, unlike the
+                        // automatic search, which resets its own flag to true.
+                        IsStopManualFindDevice = false;
+                        IsStartFindDevice = false;
+                    });
+                }
             });
         }
 

@@ -23,8 +23,8 @@ namespace Zalsaria
 	{
         public AdBanner adBanner;
         private string dir;
-        private const string URI_VERSION = "http://updates.example/resourses/soft/zalsaria/ZALSARIAVerSetup.txt";
-        private const string URI_FILE = "http://updates.example/resourses/soft/zalsaria/ZALSARIASetup.exe";
+        private const string URI_VERSION = "https://updates.example/resourses/soft/zalsaria/ZALSARIAVerSetup.txt";
+        private const string URI_FILE = "https://updates.example/resourses/soft/zalsaria/ZALSARIASetup.exe";
 
         private MainPage mainPage;
         private ZalsariaView zalsariaPage;
@@ -192,6 +192,12 @@ namespace Zalsaria
             modelView.IsStartDownUpdate = false;
             modelView.ProgressUpdate = 0;
             var file = dir + "ZALSARIASetup.exe";
+            // A failed download may leave a partial or older file at this path; it is not run.
+            if (e.Error != null)
+            {
+                MessageWindow.ShowDialogMessage((string)Application.Current.TryFindResource("mStrFailDownloadUpdateFile"), "Предупреждение");
+                return;
+            }
             var info = (string)Application.Current.TryFindResource("mStrDownloadingOver");
             var caption = (string)Application.Current.TryFindResource("mStrInfo");
             MessageWindow.ShowDialogMessage(info, caption);

@@ -29,6 +29,9 @@ namespace Zalsaria
                 doc.Close();
                 package.Close();
 
+                // Rewind the stream
+                stream.Position = 0;
+
                 PdfSharp.Xps.XpsModel.XpsDocument xpsDocument = PdfSharp.Xps.XpsModel.XpsDocument.Open(stream);
                 PdfSharp.Xps.XpsConverter.Convert(xpsDocument, filePath, 0);
             }

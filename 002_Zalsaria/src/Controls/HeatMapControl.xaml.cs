@@ -50,6 +50,9 @@ namespace Zalsaria.Controls
         public event PropertyChangedEventHandler PropertyChanged = (a, b) => { };
         Thread thread;
 
+        [DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr hObject);
+
         public HeatMapControl()
         {
             this.InitializeComponent();
@@ -103,11 +106,13 @@ namespace Zalsaria.Controls
                         // the constructor.
                         PaleteRangeString = "Black,Blue,Yellow,Red,White";
                         thread = new Thread(ModelRunADC);
+                        thread.Start();
                         name="ADC";
                     }
                     else if (HeatMapMode == 1)
                     {
                         thread = new Thread(this.ModelRun);
+                        thread.Start();
                         name = "C";
                         // TermoRange follows the current palette range, so PlotData can restore
                         // it.
@@ -116,6 +121,7 @@ namespace Zalsaria.Controls
                     else if (HeatMapMode == 2)
                     {
                         thread = new Thread(this.ModelRunInterpolation);
+                        thread.Start();
                         name = "DrawInterPolation";
                         TermoRange = heatmap.PaletteRange;
                     }
@@ -607,7 +613,9 @@ namespace Zalsaria.Controls
                         }
 
                         // Resize
-                        bmp = new Bitmap(EnlargeImage(global::System.Drawing.Image.FromHbitmap(bmp.GetHbitmap()), 1));
+                        IntPtr hBitmap = bmp.GetHbitmap();
+                        bmp = new Bitmap(EnlargeImage(global::System.Drawing.Image.FromHbitmap(hBitmap), 1));
+                        DeleteObject(hBitmap);
 
                         // Распаковка битмап в массив
                         if (!Global.IsUnloaded)
@@ -1464,7 +1472,7 @@ namespace Zalsaria.Controls
                 for (int i_1 = 0; i_1 < f_data.GetUpperBound(0); i_1++)
                     for (int j_1 = 0; j_1 < f_data.GetUpperBound(1); j_1++)
                         f_data[i_1, j_1] = Double.NaN;
-                ushort[] result = null;
+                short[] result = null;
 
                 float[] result_1 = null;
                 if (isLocked == false)
@@ -1497,7 +1505,7 @@ namespace Zalsaria.Controls
                         // The matrix is taken 1536 bytes past the offset SnapMatrixOffset gives,
                         // which is the block after the first 768 values.
                         resultInt = GetResultInt0xX000FromData(ref snap_buf, SnapMatrixOffset(snap_buf, (int)loghat) + 1536, false, CurrSnap);
-                        result = new ushort[resultInt.Length];
+                        result = new short[resultInt.Length];
                         System.Array.Copy(resultInt, result, resultInt.Length);
                     }
                     isLocked = false;

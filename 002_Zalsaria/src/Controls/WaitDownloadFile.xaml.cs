@@ -127,14 +127,25 @@ namespace Zalsaria.Controls
                     int cur = 0;
                     while (cur < countBloks)
                     {
+                        // Closing the window stops the reads; the device file is closed and the
+                        // part already read is not saved.
+                        if (worker.CancellationPending)
+                        {
+                            Global.modbusClient.GetMemMap().CloseFile(fileInfomations.id);
+                            arg.Cancel = true;
+                            return;
+                        }
                         // Reads take up to 241 bytes per request; 600 bytes arrive as 241, 241,
                         // then 118.
                         byte blockSize = (byte)(((countBloks - cur) / 241)>0?241: (byte)((countBloks - cur) % 241));
                         byte[] buf = Global.modbusClient.GetMemMap().GetBlockFile(fileInfomations.id, cur, blockSize);
-                        // An empty or null reply stops this file; the bytes not yet read stay zero
-                        // in the buffer, which is still saved.
+                        // An empty or null reply stops this file, which is then not saved.
                         if(buf==null || buf.Length==0)
                         {
+                            this.Dispatcher.BeginInvoke(new ThreadStart(() =>
+                            {
+                                MessageWindow.ShowDialogMessage("Не удалось получить  файл:" + file, "Предупреждение");
+                            }));
                             break;
                         }
                         // Each reply begins with a 5-byte header: 1 byte methodId, then a 4-byte
@@ -144,6 +155,11 @@ namespace Zalsaria.Controls
                         worker?.ReportProgress((int)(((double)cur / (double)countBloks) * 100d), param);
                         Array.Copy(buf, 5, dataListBox, cur, blockSize);
                         cur += blockSize;
+                    }
+                    if (cur < countBloks)
+                    {
+                        Global.modbusClient.GetMemMap().CloseFile(fileInfomations.id);
+                        continue;
                     }
                     worker?.ReportProgress(100, param);
                     string nameFile =param.nameFile[xOsc];
@@ -164,7 +180,8 @@ namespace Zalsaria.Controls
                     }
                     catch (System.IO.IOException e)
                     {
-
+                        // Kept as the result, so completeWork reports the failure.
+                        arg.Result = e;
                     }
                     // The device file is closed only after the local save, whether or not the
                     // write threw.
@@ -196,16 +213,25 @@ namespace Zalsaria.Controls
         {
             try
             {
-                if (PB_All.Value == 100)
+                // A worker exception, a cancel or a failed save is not reported as success.
+                bool failed = e.Error != null || e.Cancelled || e.Result != null;
+                if (PB_All.Value == 100 && !failed)
                 {
                     DialogResult = true;
                 }
                 Global.IsPauseDeviceThreadUpdate = false;
                 // Count.Text holds the requested count, not the number of files actually saved.
-                MessageWindow.ShowDialogMessage("Запись файлов завершена. \n Количество записанных файлов :" + Count.Text, "Информация");
+                if (failed)
+                    MessageWindow.ShowDialogMessage("Запись файлов прервана", "Предупреждение");
+                else
+                    MessageWindow.ShowDialogMessage("Запись файлов завершена. \n Количество записанных файлов :" + Count.Text, "Информация");
                 Close();
             }
             catch { }
+            finally
+            {
+                Global.IsPauseDeviceThreadUpdate = false;
+            }
         }
         private void Window_Closed(object sender, EventArgs e)
         {

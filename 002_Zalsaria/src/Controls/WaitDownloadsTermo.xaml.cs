@@ -77,10 +77,20 @@ namespace Zalsaria.Controls
                     int cur = 0;
                     while (cur < countBloks)
                     {
+                        if (worker.CancellationPending)
+                        {
+                            Global.modbusClient.GetMemMap().CloseFile(fileInfomations.id);
+                            arg.Cancel = true;
+                            return;
+                        }
                         byte blockSize = (byte)(((countBloks - cur) / 241) > 0 ? 241 : (byte)((countBloks - cur) % 241));
                         byte[] buf = Global.modbusClient.GetMemMap().GetBlockFile(fileInfomations.id, cur, blockSize);
                         if(buf==null || buf.Length==0)
                         {
+                            this.Dispatcher.BeginInvoke(new ThreadStart(() =>
+                            {
+                                MessageWindow.ShowDialogMessage("Не удалось получить  термоснимок:" + file, "Предупреждение");
+                            }));
                             break;
                         }
                         byte methodId=buf[0];
@@ -90,10 +100,12 @@ namespace Zalsaria.Controls
                         cur += blockSize;
                     }
                     // pathFolder is joined with no separator, so it must end in a backslash; index
-                    // 7 saves as "termoSnapShot.7" with no zero padding.
+                    // 7 saves as "termoSnapShot.7" with no zero padding. A snapshot whose read
+                    // stopped midway is not saved.
                     string nameFile = param.pathFolder + @"Termo\termoSnapShot." + param.offset.ToString();
                     System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(nameFile));
-                    System.IO.File.WriteAllBytes(nameFile, dataListBox);
+                    if (cur >= countBloks)
+                        System.IO.File.WriteAllBytes(nameFile, dataListBox);
                     Global.modbusClient.GetMemMap().CloseFile(fileInfomations.id);
                     // A short pause after closing each snapshot before the next is opened on the
                     // device.
@@ -118,7 +130,11 @@ namespace Zalsaria.Controls
         {
             try
             {
-                MessageWindow.ShowDialogMessage("Запись термоснимков завершена. \n Количество записанных термоснимков :" + Count.Text, "Предупреждение");
+                // A worker exception or a cancel is not reported as success.
+                if (e.Error != null || e.Cancelled)
+                    MessageWindow.ShowDialogMessage("Запись файлов прервана", "Предупреждение");
+                else
+                    MessageWindow.ShowDialogMessage("Запись термоснимков завершена. \n Количество записанных термоснимков :" + Count.Text, "Предупреждение");
                 Close();
             }
             catch { }

@@ -88,9 +88,9 @@ namespace Zalsaria.Controls
                 FileStream fs = new FileStream(param.nameFile, FileMode.Open, FileAccess.Read);
                 if (fs == null) return;
                 curOsc = xOsc;
-                // offset is reset to 0 here, so with count above 1 every copy gets the suffix
-                // "0000" and the progress counter shows 1.
-                param.offset = 0;
+                // offset tracks the loop index, so with count above 1 each copy gets its own
+                // suffix ("0000", "0001", ...) and the progress counter shows which copy is sent.
+                param.offset = xOsc;
                 // Backslashes let Path split the device path; they are turned back into slashes
                 // before it goes to the device.
                 string pathFile = param.deviceFile.Replace('/', '\\');
@@ -126,6 +126,7 @@ namespace Zalsaria.Controls
                         // Each block gets up to three attempts; a non-null reply from SetBlockFile
                         // counts as success.
                         int tryCounter = 3;
+                        if (worker.CancellationPending) return;
                         fs.Read(buf, 0, blockSize);
                         for (int i = 1; i <= tryCounter; i++)
                         {
@@ -195,10 +196,13 @@ namespace Zalsaria.Controls
                 Close();
             }
             catch { }
+            finally
+            {
+                Global.IsPauseDeviceThreadUpdate = false;
+            }
         }
         /// <summary>
-        /// Asks the worker to stop, but DoWork never checks CancellationPending, so the transfer
-        /// runs until it ends.
+        /// Asks the worker to stop; DoWork checks CancellationPending before each block.
         /// </summary>
         private void Window_Closed(object sender, EventArgs e)
         {

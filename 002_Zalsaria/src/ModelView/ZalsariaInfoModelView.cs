@@ -217,8 +217,8 @@ namespace Zalsaria.ModelView
             set
             {
                 model.mUpdateVersionPO = value;
-                NotifyPropertyChanged("UpdateVersionPO");
-                NotifyPropertyChangedNew("UpdateVersionPO");
+                NotifyPropertyChanged("UpdateVersionPo");
+                NotifyPropertyChangedNew("UpdateVersionPo");
             }
         }
 

@@ -482,8 +482,8 @@ namespace Zalsaria.ModelView
 
         /// <summary>
         /// Formats the stage-1 threshold with SignPosTemp decimals. Example: 71 becomes "159.8" in
-        /// °F with one decimal place. The setter writes to the ambient temperature field and not to
-        /// the threshold, and it throws on any text that is not a number other than "-" or "--".
+        /// °F with one decimal place. The setter takes text in the same unit and writes the
+        /// threshold; text that is not a number, such as "-" or "--", sets it to 0.
         /// </summary>
         public string AdmissibleTempStr
         {
@@ -502,13 +502,14 @@ namespace Zalsaria.ModelView
             }
             set
             {
-                if (value != "-" && value != "--")
+                float f;
+                if (TryParseTempString(value, out f))
                 {
-                    SetProperty(ref _tempEnvariment, System.Convert.ToSingle(value));
+                    _AdmissibleTemp.Value = (uint)(Global.TempF ? (f - 32.0) / 1.8 : f);
                 }
                 else
                 {
-                    SetProperty(ref _tempEnvariment, 0f);
+                    _AdmissibleTemp.Value = 0;
                 }
             }
 
