@@ -166,8 +166,8 @@ namespace Zalsaria.Model
                 if (double.TryParse(value.Replace('.', ','), out double value_double))
                 {
                     // Text is scaled back to raw units, so "12.5" with Divider 10 gives 125. The
-                    // fraction left over is cut off, not rounded.
-                    newVal = (uint)(value_double * Divider);
+                    // product is rounded to the nearest raw unit.
+                    newVal = (uint)Math.Round(value_double * Divider);
                 }
                 else
                     return;
@@ -198,7 +198,7 @@ namespace Zalsaria.Model
                 {
                     if (step_ != 1)
                     {
-                        double d = newVal / step_;
+                        double d = (double)newVal / step_;
                         newVal = (uint)(Math.Round(d) * step_);
                     }
 
@@ -317,8 +317,8 @@ namespace Zalsaria.Model
 
                 uint newVal = 0;
 
-                // The fraction is cut off; 1.25 with Divider 100 gives raw 125.
-                newVal = (uint)(value * Divider);
+                // Rounded to the nearest raw unit; 1.25 with Divider 100 gives raw 125.
+                newVal = (uint)Math.Round(value * Divider);
 
                 if (newVal == oldValue_)
                 {
@@ -341,7 +341,7 @@ namespace Zalsaria.Model
                 {
                     if (step_ != 1)
                     {
-                        newVal = (uint)((Math.Round((double)(newVal / step_))) * (step_));
+                        newVal = (uint)((Math.Round((double)newVal / step_)) * (step_));
                     }
 
                     if (Value == newVal)
@@ -420,15 +420,15 @@ namespace Zalsaria.Model
                 {
                     if (step_ != 1)
                     {
-                        newVal = (uint)((Math.Round((double)(newVal / step_))) * (step_));
+                        newVal = (uint)((Math.Round((double)newVal / step_)) * (step_));
                     }
 
                     if (Value == newVal)
                         return;
 
-                    // Converts the entered value with (v − 32) / 1.8 before writing; 212 gives
-                    // 100.
-                    newVal = (uint)((value - 32)/1.8);
+                    // Converts the value after the step adjustment with (v − 32) / 1.8 before
+                    // writing; 212 gives 100.
+                    newVal = (uint)((newVal - 32.0)/1.8);
 
                     if (!Global.modbusClient.GetMemMap(Modbus.ModbusClient.DeviceId.v9).SetUst((Modbus.MemoryMap.MemoryMapDevice.KakIdUst)Id, newVal))
                     {
@@ -511,7 +511,7 @@ namespace Zalsaria.Model
             {
                     if (step_ != 1)
                     {
-                        newVal = (uint)(Math.Round((double)(newVal / step_)) * step_);
+                        newVal = (uint)(Math.Round((double)newVal / step_) * step_);
                     }
 
                     if (Value == newVal)
@@ -640,7 +640,7 @@ namespace Zalsaria.Model
             {
                 if (step_ != 1)
                 {
-                    double d = newValue / step_;
+                    double d = (double)newValue / step_;
                     newValue = (uint)(Math.Round(d) * step_);
                 }
 
@@ -736,7 +736,7 @@ namespace Zalsaria.Model
                 {
                     if (step_ != 1)
                     {
-                    newVal = (short)Math.Round((double)((short)(newVal / step_)) * (step_));
+                    newVal = (short)(Math.Round((double)newVal / step_) * (step_));
                     }
 
                     if (Value == newVal)
@@ -802,9 +802,8 @@ namespace Zalsaria.Model
 
                 // Toggles the given bits. If any of them is already set in Value, they are all
                 // cleared; otherwise they are set. For example, Value 0b0101 with bits 0b0100
-                // becomes 0b0001. Value is assigned inside the argument before the write takes
-                // place.
-                if (!Global.modbusClient.GetMemMap(Modbus.ModbusClient.DeviceId.v9).SetUst((Modbus.MemoryMap.MemoryMapDevice.KakIdUst)Id, (value & Value) != 0 ? Value = Value & ~value : Value = Value | value))
+                // becomes 0b0001. Value itself changes only after a successful write.
+                if (!Global.modbusClient.GetMemMap(Modbus.ModbusClient.DeviceId.v9).SetUst((Modbus.MemoryMap.MemoryMapDevice.KakIdUst)Id, (value & Value) != 0 ? Value & ~value : Value | value))
                 {
                     Value = oldValue_;
                     NotifyPropertyChanged("DoubleActualValue");
