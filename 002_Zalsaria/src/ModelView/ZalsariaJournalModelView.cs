@@ -155,6 +155,7 @@ namespace Zalsaria.ModelView
         private uint[] allUstValue;
         private JournalListInformation Journal;
         private JournalListInformation PictureJournal;
+        private NotifyCollectionChangedEventHandler journalListChanged;
 
         /// <summary>
         /// Reads the active and not-reset flags per snapshot. Reply layout: bytes 0-1 hold the
@@ -347,8 +348,9 @@ namespace Zalsaria.ModelView
             {
 
                 // Device entries added to JournalList reach the UI through this handler; the work
-                // is posted to the dispatcher because the list changes on the polling thread.
-                Journal.JournalList.CollectionChanged += (s, e) =>
+                // is posted to the dispatcher because the list changes on the polling thread. The
+                // handler is made once and detached before it is attached, so passes add no copies.
+                journalListChanged ??= (s, e) =>
                 {
                     if (e.Action == NotifyCollectionChangedAction.Add)
                         if (userControl != null)
@@ -415,6 +417,8 @@ namespace Zalsaria.ModelView
 
                             }));
                 };
+                Journal.JournalList.CollectionChanged -= journalListChanged;
+                Journal.JournalList.CollectionChanged += journalListChanged;
 
                 // Firmware level passed to the record reader: 4 when the 470 flag is set, 1 when
                 // only the 450 flag is set, else 0. The 470 flag is tested first because both may
@@ -524,8 +528,8 @@ namespace Zalsaria.ModelView
             short count = (short)Math.Min(newcount, (ushort)8);
             var curBaseEntry = newcountResult.Value;
 
-            // GetJournalRecs moves newcountResult down by ref; the loop ends only once it drops
-            // below zero.
+            // GetJournalRecs moves newcountResult down by ref; the loop ends once it drops below
+            // zero or the journal window is closed.
             while (newcountResult >= 0)
             {
                 // While polling is paused the loop waits in 100 ms steps instead of reading.
@@ -543,6 +547,8 @@ namespace Zalsaria.ModelView
                 {
                     Global.modbusClient.GetMemMap(DeviceId.MasterDevice).GetJournalRecs(ref newcountResult, count, ref GetNonResetPix, ref GetActivePix, ref resultList, TimeZoneOffset, ver);
                 }
+                else
+                    break;
             }
 
             // Uses the last batch size as the count, starting from the highest entry seen before
@@ -906,17 +912,17 @@ namespace Zalsaria.ModelView
                 openFileDialog.InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\ZALSARIA\\JournalSign\\";
                 if (openFileDialog.ShowDialog() == true)
                 {
-                    // Cleared before reading, so a file that fails leaves the journal empty or
-                    // partly loaded.
-                    PictureJournals2.Clear();
+                    // Cleared after the file is read, so an unreadable file leaves the journal as
+                    // it was; a malformed row leaves it partly loaded and the error is shown.
                     string[] lines = System.IO.File.ReadAllLines(openFileDialog.FileName);
+                    PictureJournals2.Clear();
                     for (int i = 2; i < lines.Length; i++)
                     {
                         string[] parts = lines[i].Split(';');
                         if (parts.Length >= 11)
                         {
                             // Base fields use Parse: one malformed value ends the whole import in
-                            // the empty catch, and the rows already added stay.
+                            // the catch below, and the rows already added stay.
                             JournalModel model = new JournalModel
                             {
                                 nom = int.Parse(parts[0]),
@@ -968,6 +974,7 @@ namespace Zalsaria.ModelView
             }
             catch (Exception)
             {
+                MessageWindow.ShowDialogMessage("Не удалось загрузить журнал из файла", "Ошибка");
             }
         }
 

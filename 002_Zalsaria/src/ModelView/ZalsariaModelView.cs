@@ -223,10 +223,10 @@ namespace Zalsaria.ModelView
         }
 
         /// <summary>
-        /// The journal-message view is enabled only for firmware revisions below 488; revision 0
-        /// from a failed parse also counts as below.
+        /// The journal-message view is enabled only for firmware revisions of 488 and above, the
+        /// only ones whose journal is loaded; revision 0 from a failed parse counts as below.
         /// </summary>
-        public bool IsJournalMessageEnabled => versionPORev < 488;
+        public bool IsJournalMessageEnabled => versionPORev >= 488;
 
         //не трожь, все работает
         protected override bool UpdateSettings(CancellationToken cancellationToken)
@@ -404,21 +404,25 @@ namespace Zalsaria.ModelView
                             int i = 1;
                             // Records are read from index 1 upward until the one right after the
                             // newest known record number is reached. The loop also stops on a
-                            // failed read or a reply that is not 32 bytes long.
+                            // failed read, a reply that is not 32 bytes long or the newest known
+                            // record itself.
                             do
                             {
                                 if (Global.modbusClient.GetMemMap(DeviceId.BROADCAST).GetNewElRecords(out dataByte, i))
                                 {
                                     if (dataByte.Length == 32)
                                     {
-                                        // The same el1 instance is refilled on every pass, so
-                                        // every entry added to records refers to one object.
+                                        // Each pass fills a new el1; records keeps them oldest
+                                        // first, so the inserts below leave the newest on top.
+                                        el1 = new ElRecord();
                                         el1.FromByteArray(dataByte, 0);
                                         if (el0.RecordNum != el1.RecordNum)
                                         {
-                                            records.Add(el1);
+                                            records.Insert(0, el1);
                                             i++;
                                         }
+                                        else
+                                            break;
                                     }
                                     else
                                         break;

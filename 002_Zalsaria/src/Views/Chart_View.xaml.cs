@@ -95,6 +95,8 @@ namespace Zalsaria.Views
 
         //Отслеживание id записей в графике
         private HashSet<uint> EntryList = new HashSet<uint>();
+        // Список журнала, на который уже подписан обработчик
+        private object listenedJournalList;
         // Обновление данных графика
         public void UpdateCurrentModelZalsaria(CancellationToken cancellationToken)
         {
@@ -133,10 +135,7 @@ namespace Zalsaria.Views
         {
             if (!Global.modbusClient.GetMemMap(MemoryMapNetwork.broadcastID).modbusTransport.SerialIsOpen()) return;
             MemoryMapDevice.Settings settingW = Global.modbusClient.GetMemMap(MemoryMapNetwork.broadcastID).IvaUst.GetSetting(MemoryMapDevice.KakIdUst.WarningThreshold);
-            // Both settings are looked up with WarningThreshold, so the alarm line on new points
-            // is scaled by the warning divider, while the redraw further down uses the
-            // AlarmThreshold setting.
-            MemoryMapDevice.Settings settingA = Global.modbusClient.GetMemMap(MemoryMapNetwork.broadcastID).IvaUst.GetSetting(MemoryMapDevice.KakIdUst.WarningThreshold);
+            MemoryMapDevice.Settings settingA = Global.modbusClient.GetMemMap(MemoryMapNetwork.broadcastID).IvaUst.GetSetting(MemoryMapDevice.KakIdUst.AlarmThreshold);
             if (!Global.isOfflineMode)
             {
                 allUstValue = Global.modbusClient.GetMemMap(MemoryMapNetwork.broadcastID).GetSettings(false);
@@ -163,11 +162,10 @@ namespace Zalsaria.Views
                 alertLevelLast = allUstValue[(int)MemoryMapDevice.KakIdUst.AlarmThreshold];               
             }
 
-            // This runs on every poll, so each second adds another handler to the same collection;
-            // the EntryList check below is what keeps repeated handlers from plotting a point
-            // twice.
-            if (Journal != null)
+            // The handler is added once per journal list, not on every poll.
+            if (Journal != null && listenedJournalList != Journal.JournalList)
             {
+                listenedJournalList = Journal.JournalList;
                 //Слушатем записи журнала
                 Journal.JournalList.CollectionChanged += (s, e) =>
                 {
@@ -180,8 +178,8 @@ namespace Zalsaria.Views
                         {                        
                             foreach (MemoryMapDevice.JournalListInformation.JournalEntryInfomations n in e.NewItems)
                             {
-                                // Identifiers are tracked in a set so an entry delivered again, or
-                                // seen by more than one handler, appears once on every series.
+                                // Identifiers are tracked in a set so an entry delivered again
+                                // appears once on every series.
                                 if (!EntryList.Contains((uint)n.idEntry))
                                 {  
                                     //Добавление записей на график
