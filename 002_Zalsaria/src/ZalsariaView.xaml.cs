@@ -277,10 +277,10 @@ namespace Zalsaria
                     sw.Close();
                 }
             }
-            catch (IOException ex)
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
             {
-                // Only IOException is caught; the matrix read below runs whether or not the file
-                // was written.
+                // A locked, read-only or denied file is reported; the matrix read below runs
+                // whether or not the file was written.
                 System.Windows.MessageBox.Show("Файл защищен от записи");
             }
             heatMapControl.GetResultFloat0xX000(120, true, 0x5000);
@@ -660,6 +660,8 @@ namespace Zalsaria
         {
             // The date converted by ConvertDateTimeTo is the lower bound of the journal period
             // filter.
+            // A cleared picker leaves the bound as it was.
+            if (((DatePicker)sender).SelectedDate == null) return;
             Global.DPmin = (UInt64)(((DatePicker)sender).SelectedDate.Value).ConvertDateTimeTo();
             Global.LevelsPeopleView.Refresh();
         }
@@ -668,6 +670,7 @@ namespace Zalsaria
         {
             // 86400 seconds are added so the whole selected day is included, up to the start of
             // the next day.
+            if (((DatePicker)sender).SelectedDate == null) return;
             Global.DPmax = (UInt64)((((DatePicker)sender).SelectedDate.Value).ConvertDateTimeTo() + 60 * 60 * 24);
             Global.LevelsPeopleView.Refresh();
         }
@@ -867,12 +870,19 @@ namespace Zalsaria
                 // path.
                 bool stageIsMask = fileVersion >= 5 && fileVersion < 32;
 
+                // 400 records of 20 bytes follow the header; a shorter file is refused.
+                if (size < 400 * 20 + 4)
+                {
+                    System.Windows.MessageBox.Show("Неверный формат файла журнала");
+                    return;
+                }
+
                 Global.jeis = new MemoryMapDevice.JournalListInformation.JournalEntryInfomations[400];
                 for (Int32 index = 0; index < 400; index++)
                 {
                     // Each journal record is 20 bytes after a 4-byte version header: entry 0
                     // starts at byte 4, entry 399 at byte 7984, so the file must hold at least
-                    // 8004 bytes or Array.Copy throws.
+                    // 8004 bytes, as checked above.
                     Int32 startMassive = index * 20 + 4;
 
                     Byte[] buff32 = new Byte[4];

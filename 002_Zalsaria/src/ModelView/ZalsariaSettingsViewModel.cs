@@ -684,10 +684,12 @@ namespace Zalsaria.ModelView
             // its result, so the device values are what stay shown.
             this.MeasureUnit.Value = allUstValue[this.MeasureUnit.Id]; 
             this.AdmissibleTemp.Value = allUstValue[this.AdmissibleTemp.Id];
+            this.AdmissibleTempStage2.Value = allUstValue[this.AdmissibleTempStage2.Id];
             this.AlertDelay.Value = allUstValue[this.AlertDelay.Id];
             this.AlertLevel.Value = allUstValue[this.AlertLevel.Id];
             this.AlertReturn.Value = allUstValue[this.AlertReturn.Id];
             this.WarrningDelay.Value = allUstValue[this.WarrningDelay.Id];
+            this.WarrningDelayStage2.Value = allUstValue[this.WarrningDelayStage2.Id];
             this.WarrningLevel.Value = allUstValue[this.WarrningLevel.Id];
             this.WarrningReturn.Value = allUstValue[this.WarrningReturn.Id];
 

@@ -59,9 +59,10 @@ namespace Zalsaria.Views
             if (Global.FlagFWUpper450)
                 flagFW450 = 1;
 
-            // This is a synchronous device read on the UI thread, keyed by the item's Id rather
-            // than nom. Its result replaces lengthOverheat before that value is shown.
-            var maxTemp = Global.modbusClient.GetMemMap(ModbusClient.DeviceId.BROADCAST).GetSnapInfo((ushort)selectedItem.Id, 0, flagFW450);
+            // This is a synchronous device read on the UI thread, keyed by the snapshot number
+            // nom, like the file name below. Its result replaces lengthOverheat before that value
+            // is shown.
+            var maxTemp = Global.modbusClient.GetMemMap(ModbusClient.DeviceId.BROADCAST).GetSnapInfo((ushort)selectedItem.nom, 0, flagFW450);
 
             selectedItem.lengthOverheat = maxTemp;
             var filename = $"/s/f/{name}.i";

@@ -93,6 +93,9 @@ namespace Zalsaria.Views
 
         private void InitAudio(string file = "")
         {
+            // The previous output device and file are released before a new track is opened.
+            outputDevice?.Dispose();
+            ws?.Close();
             outputDevice = new WaveOutEvent();
 
             if (file == "")
@@ -153,12 +156,16 @@ namespace Zalsaria.Views
         {
             if ((sender as ToggleButton).IsChecked == true)
             {
-                // A downloaded recording wins and is reopened on every press. The bundled file is
-                // opened only while no stream or spectrogram exists yet.
+                // A downloaded recording wins and is opened unless it is the open track, which
+                // resumes where it paused. The bundled file is opened only while no stream or
+                // spectrogram exists yet.
                 if (File.Exists(fileNameDownloaded))
                 {
-                    InitAudio(fileNameDownloaded);
-                    InitSpectr(fileNameDownloaded);
+                    if ((ws as AudioFileReader)?.FileName != fileNameDownloaded)
+                    {
+                        InitAudio(fileNameDownloaded);
+                        InitSpectr(fileNameDownloaded);
+                    }
                 }
                 else
                 {
@@ -247,9 +254,9 @@ namespace Zalsaria.Views
         {
             if (ws != null)
             {
-                // Jumps 5 s back from the current stream time and pushes the new value to the
-                // slider.
-                SetPosition((ws.CurrentTime - new TimeSpan(0, 0, 5)).TotalSeconds);
+                // Jumps 5 s back from the current stream time, but not before the start, and
+                // pushes the new value to the slider.
+                SetPosition(Math.Max(0, (ws.CurrentTime - new TimeSpan(0, 0, 5)).TotalSeconds));
                 OnPropertyChanged("CurrentTrackPosition");
             }
         }
@@ -297,6 +304,9 @@ namespace Zalsaria.Views
             {
                 if (tb.IsChecked == true)
                 {
+                    // Pressed back by the branch below while the worker still polls: the
+                    // recording is already running, so nothing is started again.
+                    if (tt_start) return;
                     // Cleared before starting so that a stop request from an earlier recording
                     // does not end this one.
                     tt_stop = false;
