@@ -563,11 +563,11 @@ namespace Transport
         {
             if (!disposedValue)
             {
-                if(serialPort.IsOpen)
+                if(serialPort != null && serialPort.IsOpen)
                 {
                     serialPort.Close();
                 }
-                if (disposing)
+                if (disposing && serialPort != null)
                 {
                      serialPort.Dispose();
                 }

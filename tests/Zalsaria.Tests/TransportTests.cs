@@ -19,6 +19,10 @@ namespace Zalsaria.Tests
                 Assert.False(t.Connect());
                 Assert.False(t.IsConnected());
             }
+            using (var none = new SerialTransport(null))
+            {
+                Assert.False(none.Connect());
+            }
         }
     }
 }
