@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using Modbus;
 using Modbus.MemoryMap.MemoryMapDevice;
@@ -203,6 +204,55 @@ namespace Zalsaria.Tests
                 var lutik = Assert.IsType<MMLutik>(link.Map);
                 int tz = 0;
                 Assert.Equal(DateTime.UtcNow.Year, lutik.GetDateTime(ref tz).Year);
+
+                // Lutik: output n is bit n of 0x0134 both ways; 4 turns the seven blinkers on.
+                lutik.SetDo(1, true);
+                Assert.Equal(new[] { false, true, false, false }, lutik.GetDO());
+                Assert.True(lutik.GetBOS()[1]);
+                Assert.True(lutik.SetSostBlinkers(4));
+                Assert.Equal(0x7F, link.Device.Registers[0x0120]);
+                // Channel 1's settings block, 128 registers from 0x1560: offset and gain floats.
+                link.Device.HeldRanges.Add(new RegisterRange(0x1560, 0x15DF));
+                link.Device.SetFloat(0x1560, 1.5f);
+                link.Device.SetFloat(0x1562, 0.25f);
+                var setting = lutik.GetAdcChanelSetting(1);
+                Assert.Equal(1.5f, setting.OffsetAdc);
+                Assert.Equal(0.25f, setting.Ku1);
+            }
+        }
+
+        [Fact]
+        public void OtherDevices_NoReply_IsAFailure()
+        {
+            using (var link = new DeviceLink())
+            {
+                link.Device.Registers[ZalsariaDevice.RegDeviceId] = 26;
+                link.Client.SetHandlePort(DeviceLink.Address, ref link.Transport);
+                var iris = Assert.IsType<MMIris>(link.Map);
+                link.Device.Registers[ZalsariaDevice.RegDeviceId] = 255;
+                link.Client.SetHandlePort(DeviceLink.Address, ref link.Transport);
+                var lutik = Assert.IsType<MMLutik>(link.Map);
+
+                // The link is lost: every request gets no reply.
+                link.Transport.Disconnect();
+                Assert.Null(lutik.GetDO());
+                Assert.Null(lutik.GetBOS());
+                Assert.Null(lutik.GetDiods());
+                Assert.Null(lutik.GetBIS());
+                Assert.Null(lutik.GetAdcChanelSetting(1));
+                Assert.Null(iris.GetBOS());
+                Assert.Null(iris.GetDiods());
+                Assert.Null(iris.GetBIS());
+                Assert.Null(iris.GetFlagPO());
+                Assert.Null(iris.GetFlagOscPO());
+                Assert.False(lutik.SetFileConfiguration(new byte[] { 1, 2, 3 }));
+                Assert.False(iris.SetFileConfiguration(new byte[] { 1, 2, 3 }));
+                using (var fs = new FileStream(Path.GetTempFileName(), FileMode.Open, FileAccess.Read,
+                    FileShare.None, 4096, FileOptions.DeleteOnClose))
+                {
+                    Assert.False(lutik.SetFileConfiguration(fs));
+                    Assert.False(iris.SetFileConfiguration(fs));
+                }
             }
         }
     }

@@ -981,11 +981,11 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             int startAddr = 0x380;
             var buff = this.modbusTransport.SendRequest(
                 MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)startAddr, (int)Math.Ceiling((double)0.375));
-            buff = Convert.GetByteModbus(buff);
             if ((buff == null))
             {
                 return null;
             }
+            buff = Convert.GetByteModbus(buff);
 
             for (int i = 0; i < 6; i++)
             {
@@ -1015,11 +1015,11 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             int startAddr = 0x384;
             var buff = this.modbusTransport.SendRequest(
                 MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)startAddr, (int)Math.Ceiling((double)0.375));
-            buff = Convert.GetByteModbus(buff);
             if ((buff == null))
             {
                 return null;
             }
+            buff = Convert.GetByteModbus(buff);
 
             for (int i = 0; i < 6; i++)
             {
@@ -1303,6 +1303,10 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             int startAddr = 308;
             var buff = this.modbusTransport.SendRequest(
                 MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)startAddr, (int)Math.Ceiling((double)this.COUNT_BOS / 16));
+            if (buff == null)
+            {
+                return null;
+            }
             for (int i = 0; i < this.COUNT_BOS; i++)
             {
                 var offset = i / 8;
@@ -1318,6 +1322,10 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             int startAddr = 309;
             var buff = this.modbusTransport.SendRequest(
                 MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)startAddr, (int)Math.Ceiling((double)this.COUNT_DIODS / 16));
+            if (buff == null)
+            {
+                return null;
+            }
             for (int i = 0; i < this.COUNT_DIODS; i++)
             {
                 var offset = i / 8;
@@ -1332,6 +1340,10 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             int startAddr = 311;
             var buff = this.modbusTransport.SendRequest(
                 MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)startAddr, (int)Math.Ceiling((double)this.COUNT_BIS / 16));
+            if (buff == null)
+            {
+                return null;
+            }
             for (int i = 0; i < this.COUNT_BIS; i++)
             {
                 var offset = i / 8;
@@ -1918,8 +1930,10 @@ namespace Modbus.MemoryMap.MemoryMapDevice
         public override bool SetFileConfiguration(System.IO.FileStream fileFk)
         {
             // The configuration is always written to this fixed path. The returned byte 0 is used
-            // as the file id for every block and for the close.
+            // as the file id for every block and for the close; no reply fails the upload.
             byte[] fileInfBytes = this.OpenFile(0, "/PRJ/project.bin");
+            if (fileInfBytes == null)
+                return false;
 
             var sizeBloc = new byte[235];
             int curAddr = 0;
@@ -1954,6 +1968,8 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             var stream = new System.IO.MemoryStream(fileFk);
 
             byte[] fileInfBytes = this.OpenFile(0, "/PRJ/project.bin");
+            if (fileInfBytes == null)
+                return false;
 
             var sizeBloc = new byte[235];
             int curAddr = 0;

@@ -178,15 +178,18 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
             int startAddr = 0x0134;
 
-            // Unlike GetDI, this method has no check for a null reply, so a failed read throws
-            // NullReferenceException when d is indexed. It reads the same register, 0x0134, that
-            // GetBOS reads and that SetDo writes.
+            // It reads the same register, 0x0134, that GetBOS reads and that SetDo writes.
             byte[] d = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort) startAddr,
                 (int) Math.Ceiling(COUNT_DO/16.0));
+            if (d == null)
+            {
+                return null;
+            }
+            d = Convert.GetByteModbus(d);
             for (int i = 0; i < COUNT_DO; i++)
             {
-                // Outputs 0..3 are taken from byte 0, which is the high byte of the register.
-                // GetDI, by contrast, takes its inputs from the low byte.
+                // Output n is bit n of the register, the bit SetDo writes; GetByteModbus puts the
+                // low byte first.
                 int numberByte = (int) (i/8);
                 data[i] = (d[numberByte] & (1 << (i%8))) > 0;
             }
@@ -290,10 +293,15 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
             int startAddr = 0x0134;
 
-            // 11 bits need Math.Ceiling(11/16.0) = 1 register. Bits 0..7 come from byte 0 and bits
-            // 8..10 from byte 1. There is no null check, so a failed read throws.
+            // 11 bits need Math.Ceiling(11/16.0) = 1 register. Bits 0..7 come from the low byte and
+            // bits 8..10 from the high byte, as GetDO reads the same register.
             byte[] d = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort) startAddr,
                 (int) Math.Ceiling(COUNT_BOS/16.0));
+            if (d == null)
+            {
+                return null;
+            }
+            d = Convert.GetByteModbus(d);
             for (int i = 0; i < COUNT_BOS; i++)
             {
                 int numberByte = (int) (i/8);
@@ -312,6 +320,10 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             // 0.
             byte[] d = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort) startAddr,
                 (int) Math.Ceiling(COUNT_DIODS/16.0));
+            if (d == null)
+            {
+                return null;
+            }
             for (int i = 0; i < COUNT_DIODS; i++)
             {
                 int numberByte = (int) (i/8);
@@ -330,6 +342,10 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             // bytes 0..2 in wire order.
             byte[] d = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort) startAddr,
                 (int) Math.Ceiling(COUNT_BIS/16.0));
+            if (d == null)
+            {
+                return null;
+            }
             for (int i = 0; i < COUNT_BIS; i++)
             {
                 int numberByte = (int) (i/8);
@@ -425,13 +441,14 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             var adc = new AdcChanelsSettings();
             int startAddr = StartAddrAosSettings + numAos*LengthOneSetting;
 
-            // There is no null check. The floats are decoded straight with BitConverter and
-            // without the register byte swap that GetAOSAdc performs, so they come out in a
-            // different byte order from the Convert.GetFloat reads.
-            byte[] data = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort) startAddr, LengthOneSetting);
+            // Only the two floats decoded here are read: 4 registers from the start of the
+            // 128-register block, which is more than one request may ask for.
+            byte[] data = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort) startAddr, 4);
+            if (data == null)
+                return null;
 
-            adc.OffsetAdc = BitConverter.ToSingle(data, 0);
-            adc.Ku1 = BitConverter.ToSingle(data, 4);
+            adc.OffsetAdc = Convert.GetFloat(data, 0);
+            adc.Ku1 = Convert.GetFloat(data, 4);
             
             return adc;
             
@@ -627,10 +644,9 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
             for (int i = 0; i < COUNT_BLINKERS; i++)
             {
-                // Sost is shifted by one bit for each blinker, not masked to a single bit. With
-                // Sost = 1 the seven blinkers give 0x7F. A larger value spills into the
-                // neighbouring bits.
-                mass[0] |= (ushort) (Sost << i);
+                // Each blinker has one bit, set for any Sost other than 0. With Sost = 4 the seven
+                // blinkers give 0x7F.
+                mass[0] |= (ushort) ((Sost != 0 ? 1 : 0) << i);
             }
 
             return modbusTransport.SendRequest(MB_Functions.MB_WRITE_SINGLE_REGISTER, startAddr, 1, mass) != null;
@@ -701,9 +717,10 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
         public override bool SetFileConfiguration(FileStream fileFk)
         {
-            // OpenFile's reply is not checked. A null reply throws when openFile[0] is used, and
-            // byte 0 of the reply is taken as the file id.
+            // Byte 0 of OpenFile's reply is taken as the file id; no reply fails the upload.
             byte[] openFile = OpenFile(0,"/PRJ/project.bin");
+            if (openFile == null)
+                return false;
 
             // The data is sent in blocks of 235 bytes, each retried up to 3 times. The offset is
             // advanced only after a block is accepted, so the unit receives contiguous offsets.
@@ -751,6 +768,8 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             Stream inputFile = new MemoryStream(fileFk);
 
             byte[] openFile = OpenFile(0, "/PRJ/project.bin");
+            if (openFile == null)
+                return false;
 
             const int lenghtBlock = 235;
             var block = new byte[lenghtBlock];

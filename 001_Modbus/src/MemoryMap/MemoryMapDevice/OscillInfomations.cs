@@ -85,10 +85,9 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                 sizeFile = (uint)Convert.GetDWordInd(data, offset);
                 offset += 4; //  sizeof(uint32_t);
 
-                // The reason byte must match a key in ReasonList; any other value makes the
-                // dictionary lookup throw KeyNotFoundException.
+                // A reason byte that is not a key in ReasonList leaves reasonStr null.
                 reason = (ReasonPuskOsc)(uint)data[offset];
-                reasonStr = ReasonList[reason];
+                ReasonList.TryGetValue(reason, out reasonStr);
                 offset += 1; // sizeof(uint8_t);
 
                 // Number is read at offset 17, so the record uses 19 of the 21 bytes counted by

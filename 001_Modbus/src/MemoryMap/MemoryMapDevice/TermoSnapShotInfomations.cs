@@ -62,9 +62,9 @@ namespace Modbus.MemoryMap.MemoryMapDevice
         public TermoSnapShotInfomations(byte[] data, int offset, int ver)
         {
             // Version 1 reads 18 bytes (8 date, 2, 2, 4 size, 2 number); any other version reads
-            // 28 bytes (8 overheat, 8 date, 2, 2, 4, 2, 2). The check uses 18 for both and ignores
-            // offset.
-            if (data.Length >= CountByteTermoSnapShot)
+            // 28 bytes (8 overheat, 8 date, 2, 2, 4, 2, 2). A header that does not fit after offset
+            // is not parsed.
+            if (data.Length >= offset + (ver == 1 ? CountByteTermoSnapShot : 28))
             {
                 if (ver == 1)
                 {
