@@ -1623,7 +1623,7 @@ namespace Zalsaria.Controls
                         sw.Close();
                     }
                 }
-                catch (IOException)
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
                 {
                     MessageBox.Show("Файл защищен от записи");
                 }
@@ -1895,7 +1895,7 @@ namespace Zalsaria.Controls
                         sw.Close();
                     }
                 }
-                catch (IOException)
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
                 {
                     MessageBox.Show("Файл защищен от записи");
                 }
