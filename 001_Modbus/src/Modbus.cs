@@ -20,8 +20,8 @@ namespace Modbus
 
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
         /// <summary>
-        /// Starts signalled so the first WaitOne passes. It is shared by all instances, so
-        /// disposing one instance disposes the lock for all of them.
+        /// Starts signalled so the first WaitOne passes. It is shared by all instances and lives
+        /// as long as the process; no instance disposes it.
         /// </summary>
         private static AutoResetEvent MutexIOMb_ = new AutoResetEvent(true);
         private ITransport SerialPortActive_;
@@ -90,19 +90,12 @@ namespace Modbus
         }
 
         /// <summary>
-        /// Releases the lock first so that a sender blocked in WaitOne can proceed, then drops the
-        /// link. IsExchange is cleared only when the link was open.
+        /// Drops the link. The lock stays with the exchange that holds it, which ends once the
+        /// link is gone and then lets a sender blocked in WaitOne proceed. IsExchange is cleared
+        /// only when the link was open.
         /// </summary>
         public void ResetSerial()
         {
-            if (MutexIOMb_ != null)
-            {
-                try
-                {
-                    MutexIOMb_.Set();
-                }
-                catch { }
-            }
             if (SerialIsOpen())
             {
                 IsExchange = false;
@@ -198,7 +191,7 @@ namespace Modbus
                     MbCount = 8;
 
                 if (mB_Functions == MB_Functions.MB_WRITE_SINGLE_REGISTER)
-                    MbCount = 7;
+                    MbCount = 8;
 
                 // Saved so the send methods can pass them to ReadResponse after the frame is sent.
                 MbFuncReq = mB_Functions;
@@ -1074,8 +1067,8 @@ namespace Modbus
         }
 
         /// <summary>
-        /// Clearing the stop flag runs even when disposing is false. The shared lock is disposed
-        /// only on an explicit Dispose.
+        /// Clearing the stop flag runs even when disposing is false. The shared lock is left to
+        /// the other instances.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
@@ -1083,7 +1076,7 @@ namespace Modbus
             {
                 if (disposing)
                 {
-                    MutexIOMb_.Dispose();
+                    // MutexIOMb_ is static: every other instance still takes it.
                 }
 
                 ResetStopFlag();

@@ -46,7 +46,8 @@ namespace ZalsariaStandIn
         public const int SnapshotListCount = 400;
 
         /// <summary>
-        /// Journal entries per reply: 235 bytes of entries at most (MaxRecIn235 in the client).
+        /// Journal entries per reply: as many 28-byte entries as 235 bytes hold, whatever the
+        /// layout (MaxRecIn235 in the client).
         /// </summary>
         public const int MaxJournalEntries = 235 / JournalRecord.Size;
 
@@ -258,9 +259,11 @@ namespace ZalsariaStandIn
 
         /// <summary>
         /// 25: payload [type u8][offset u32 LE][count u32 LE]. Offset counts back from the newest
-        /// entry (0 = newest). Reply [offset u32][read u32][n u32] LE and n 28-byte entries from
-        /// index read towards the newest, oldest first; read is offset, or the oldest index held
-        /// when offset is past it (the client then knows it has read everything).
+        /// entry (0 = newest). Reply [offset u32][read u32][n u32] LE and n entries from index
+        /// read towards the newest, oldest first; read is offset, or the oldest index held when
+        /// offset is past it (the client then knows it has read everything). The entry layout
+        /// follows the firmware revision as the app reads it: 18 bytes up to 450, 28 up to 470,
+        /// then 30 (reserved and stage bytes added).
         /// </summary>
         private List<byte> JournalRecords(byte[] payload)
         {
@@ -281,10 +284,21 @@ namespace ZalsariaStandIn
             Bytes.PutU32(data, offset);
             Bytes.PutU32(data, read);
             Bytes.PutU32(data, n);
+            int revision = Registers[RegFirmwareRevision];
             for (uint i = 0; i < n; i++)
             {
                 uint index = read - i;
-                journal[journal.Count - 1 - (int)index].WriteTo(data);
+                JournalRecord entry = journal[journal.Count - 1 - (int)index];
+                if (revision <= 450)
+                {
+                    entry.WriteShortTo(data);
+                    continue;
+                }
+                entry.WriteTo(data);
+                if (revision > 470)
+                {
+                    data.AddRange(new byte[2]);
+                }
             }
             return data;
         }

@@ -6,7 +6,8 @@ namespace ZalsariaStandIn
     /// <summary>
     /// One entry of a device journal (function 65, sub-function 25). On the wire it is the 28-byte
     /// little-endian record JournalEntryInfomations reads: overheat duration u64, timestamp u64
-    /// (Unix milliseconds), x u16, y u16, file size u32, snapshot number u16, max overheat u16.
+    /// (Unix milliseconds), x u16, y u16, file size u32, snapshot number u16, max overheat u16
+    /// (JournalRecords sends the 18-byte short form, or two more bytes, by firmware revision).
     /// </summary>
     public class JournalRecord
     {

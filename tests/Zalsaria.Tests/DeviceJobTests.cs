@@ -52,6 +52,10 @@ namespace Zalsaria.Tests
                 Assert.Equal(new DateTime(2024, 3, 15, 10, 30, 0), map.GetDateTimeProductionDevice());
                 Assert.Equal(new DateTime(2025, 2, 12), map.GetDateTimeProductionPO());
                 Assert.Equal(1234u, map.GetDeviceWorkHours());
+
+                // The month goes over the line zero-based, as it is read back.
+                map.SetDateTimeProductionDevice(new DateTime(2023, 12, 5, 8, 45, 0));
+                Assert.Equal(new DateTime(2023, 12, 5, 8, 45, 0), map.GetDateTimeProductionDevice());
             }
         }
 
@@ -79,6 +83,18 @@ namespace Zalsaria.Tests
                 uint[] after = map.GetSettings(true);
                 foreach (int id in ids)
                     Assert.True((before[id] == 2 ? 3u : 2u) == after[id], "id " + id + " read back " + after[id]);
+
+                // The service settings fill their own cache by id and leave the main one as it is.
+                uint[] service = map.GetSettingsForService();
+                foreach (KakIdUst id in MMZalsaria.Ust.s_pSETTINGS_0x0311_0x0331.Concat(MMZalsaria.Ust.s_pSETTINGS_0x033F_0x0342))
+                    Assert.Equal(after[(int)id], service[(int)id]);
+                Assert.Equal(after, map.GetSettings());
+
+                // Fast settings: the 0x0300 block's ids from 0x0358 on, also through a transport.
+                link.Device.Registers[0x0358] = 77;
+                KakIdUst first = MMZalsaria.Ust.s_pSETTINGS_0x0300_0x030C[0];
+                Assert.Equal(77u, map.GetFastSettings(ref link.Transport, DeviceLink.Address)[(int)first]);
+                Assert.Equal(77u, map.GetFastSettings(true)[(int)first]);
             }
         }
 
@@ -132,6 +148,12 @@ namespace Zalsaria.Tests
                 DateTime local = map.GetDateTime(ref tz);
                 Assert.Equal(180, tz);
                 Assert.InRange((local - utc.AddHours(3)).TotalSeconds, 0, 5);
+
+                var west = TimeZoneInfo.CreateCustomTimeZone("UTC-5", TimeSpan.FromHours(-5), "UTC-5", "UTC-5");
+                Assert.True(map.SynchTime(utc, west));
+                local = map.GetDateTime(ref tz);
+                Assert.Equal(-300, tz);
+                Assert.InRange((local - utc.AddHours(-5)).TotalSeconds, 0, 5);
             }
         }
 
@@ -153,11 +175,17 @@ namespace Zalsaria.Tests
                 Assert.Equal(new[] { false, true }, map.GetDO());
                 map.SetDo(1, false);
                 Assert.Equal(0, link.Device.Registers[ZalsariaDevice.RegDO]);
+
+                // Editing an oscillography flag keeps the others of 0x0380, not those of 0x0384.
+                link.Device.Registers[0x0380] = 0x0004;
+                link.Device.Registers[0x0384] = 0x0002;
+                map.SetOscPoFlags(new[] { true }, new[] { true });
+                Assert.Equal(0x0005, link.Device.Registers[0x0380]);
             }
         }
 
         [Fact]
-        public void RawExchange_ReplyWithBadCrc_GivesNull()
+        public void RawExchange_BadCrcGivesNull_SlowEchoIsAWrite()
         {
             using (var pty = new PtyPair())
             using (var fake = new System.IO.Ports.SerialPort(pty.PortB, 115200))
@@ -176,9 +204,24 @@ namespace Zalsaria.Tests
                     reply[5] = (byte)(crc ^ 0xFF);
                     reply[6] = (byte)(crc >> 8);
                     fake.Write(reply, 0, reply.Length);
+
+                    // Two write-single requests, each echoed whole, its last byte 300 ms late.
+                    for (int k = 0; k < 2; k++)
+                    {
+                        for (int n = 0; n < 8;)
+                            n += fake.Read(request, n, 8 - n);
+                        fake.Write(request, 0, 7);
+                        System.Threading.Thread.Sleep(300);
+                        fake.Write(request, 7, 1);
+                    }
                 });
                 var modbus = new Modbus.Modbus(t, 1);
                 Assert.Null(modbus.SendRequestToPort(ref t, 1, MB_Functions.MB_READ_HOLDING_REGISTERS, 0x0100, 1, null, 500));
+                Assert.NotNull(modbus.SendRequestToPort(ref t, 1, MB_Functions.MB_WRITE_SINGLE_REGISTER, 0x0001, 1, new ushort[] { 13 }));
+
+                // Another instance let go does not take the shared lock with it.
+                ((IDisposable)new Modbus.Modbus(t, 1)).Dispose();
+                Assert.NotNull(modbus.SendRequestToPort(ref t, 1, MB_Functions.MB_WRITE_SINGLE_REGISTER, 0x0001, 1, new ushort[] { 13 }));
                 answer.Wait();
                 t.Disconnect();
             }

@@ -258,6 +258,20 @@ namespace Zalsaria.Tests
                 map.GetJournalRecs(ref baseNom, 4, ref notReset, ref active, ref snaps, 0, 1);
                 Assert.Equal(new uint[] { 1, 2, 3, 4 }, snaps.JournalList.Keys.OrderBy(k => k).ToArray());
                 Assert.Equal((short)1, baseNom);
+
+                // Above revision 470 the entries take 30 bytes, and Chart_View reads version 4.
+                link.Device.Registers[ZalsariaDevice.RegFirmwareRevision] = 471;
+                list = map.GetJournal(1);
+                for (int i = 0; i < 3 && !list.isRecFull; i++)
+                    list = map.GetJournalAppend(ref list, 0, 4);
+                Assert.Equal(Enumerable.Range(0, 12).Select(i => 1700000000u + 60u * (uint)i), list.JournalList.Keys.OrderBy(k => k));
+
+                // Up to revision 450 they take 18 bytes (version 0): one entry alone still reads.
+                link.Device.Registers[ZalsariaDevice.RegFirmwareRevision] = 450;
+                link.Device.Journals[1] = journal.Take(1).ToList();
+                list = map.GetJournal(1);
+                list = map.GetJournalAppend(ref list, 0, 0);
+                Assert.Equal(new[] { 1700000000u }, list.JournalList.Keys.ToArray());
             }
         }
 
@@ -302,7 +316,7 @@ namespace Zalsaria.Tests
         }
 
         [Fact]
-        public void Function65_ErrorPaths()
+        public void ErrorPaths_RefusalBadCrcAndNoReply()
         {
             using (var link = new DeviceLink())
             {
@@ -312,6 +326,21 @@ namespace Zalsaria.Tests
                 Assert.Null(map.GetHeaderFileSnap("/s/f/9999.i"));
                 // A reply with no data (len 1) is a failed write.
                 Assert.Null(map.SetBlockFile(200, 0, new byte[] { 1 }, 1));
+
+                // The device stops answering: reads give nothing and the snapshot walk ends.
+                link.Device.Stop();
+                Assert.Null(map.GetBOS());
+                Assert.Null(map.GetDiods());
+                Assert.Null(map.GetBIS());
+                Assert.Null(map.GetFlagPO());
+                Assert.Null(map.GetFlagOscPO());
+                ushort total = 0, fresh = 0;
+                Assert.Null(map.GetSnapCount(ref total, ref fresh));
+                short? baseNom = 4;
+                bool[] notReset = null, active = null;
+                var snaps = new JournalListInformation();
+                map.GetJournalRecs(ref baseNom, 4, ref notReset, ref active, ref snaps, 0, 1);
+                Assert.Null(baseNom);
             }
 
             // A reply with a bad CRC is asked for again, then given up.

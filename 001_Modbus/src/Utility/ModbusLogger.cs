@@ -20,8 +20,8 @@ namespace Utility
 
                 var GetPath = System.Environment.GetFolderPath(Environment.SpecialFolder.Personal);
                 // The date comes from ToShortDateString, so the folder name follows the current
-                // culture's short date format, and any separators it contains add nested folders.
-                var LogDirectory = GetPath + "\\ZALSARIA\\Logs\\" + DateTime.Now.ToShortDateString() + "\\";
+                // culture's short date format; slashes become dots so that it stays one folder.
+                var LogDirectory = GetPath + "\\ZALSARIA\\Logs\\" + DateTime.Now.ToShortDateString().Replace('/', '.') + "\\";
 
                 // Cleanup runs only when today's folder is missing, so it happens once per day, on
                 // the first write after midnight.
@@ -41,7 +41,7 @@ namespace Utility
                         // Compares full paths, so a folder survives only if its name matches
                         // today's or yesterday's ToShortDateString under the current culture; any
                         // other name under Logs is deleted with its contents.
-                        if (directory != GetPath + "\\ZALSARIA\\Logs\\" + DateTime.Now.ToShortDateString() && directory != GetPath + "\\ZALSARIA\\Logs\\" + DateTime.Now.AddDays(-1).ToShortDateString())
+                        if (directory != GetPath + "\\ZALSARIA\\Logs\\" + DateTime.Now.ToShortDateString().Replace('/', '.') && directory != GetPath + "\\ZALSARIA\\Logs\\" + DateTime.Now.AddDays(-1).ToShortDateString().Replace('/', '.'))
                         {
                             Directory.Delete(directory, true);
                         }
@@ -76,7 +76,7 @@ namespace Utility
         public static void Write(SerialPort port, string message)
         {
             var GetPath = System.Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-            var LogDirectory = GetPath + "\\ZALSARIA\\Logs\\" + DateTime.Now.ToShortDateString() + "\\";
+            var LogDirectory = GetPath + "\\ZALSARIA\\Logs\\" + DateTime.Now.ToShortDateString().Replace('/', '.') + "\\";
 
             if (!Directory.Exists(LogDirectory))
             {
@@ -91,7 +91,7 @@ namespace Utility
                 var directories = Directory.GetDirectories(GetPath + "\\ZALSARIA\\Logs\\");
                 foreach (var directory in directories)
                 {
-                    if (directory != GetPath + "\\ZALSARIA\\Logs\\" + DateTime.Now.ToShortDateString() && directory != GetPath + "\\ZALSARIA\\Logs\\" + DateTime.Now.AddDays(-1).ToShortDateString())
+                    if (directory != GetPath + "\\ZALSARIA\\Logs\\" + DateTime.Now.ToShortDateString().Replace('/', '.') && directory != GetPath + "\\ZALSARIA\\Logs\\" + DateTime.Now.AddDays(-1).ToShortDateString().Replace('/', '.'))
                     {
                         Directory.Delete(directory, true);
                     }
@@ -116,7 +116,7 @@ namespace Utility
             {
 
                 var GetPath = System.Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-                var LogDirectory = GetPath + "\\ZALSARIA\\Logs\\" + DateTime.Now.ToShortDateString() + "\\";
+                var LogDirectory = GetPath + "\\ZALSARIA\\Logs\\" + DateTime.Now.ToShortDateString().Replace('/', '.') + "\\";
 
                 if (!Directory.Exists(LogDirectory))
                 {
@@ -131,7 +131,7 @@ namespace Utility
                     var directories = Directory.GetDirectories(GetPath + "\\ZALSARIA\\Logs\\");
                     foreach (var directory in directories)
                     {
-                        if (directory != GetPath + "\\ZALSARIA\\Logs\\" + DateTime.Now.ToShortDateString() && directory != GetPath + "\\ZALSARIA\\Logs\\" + DateTime.Now.AddDays(-1).ToShortDateString())
+                        if (directory != GetPath + "\\ZALSARIA\\Logs\\" + DateTime.Now.ToShortDateString().Replace('/', '.') && directory != GetPath + "\\ZALSARIA\\Logs\\" + DateTime.Now.AddDays(-1).ToShortDateString().Replace('/', '.'))
                         {
                             Directory.Delete(directory, true);
                         }

@@ -350,11 +350,14 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                 return 0;
             }
 
-            // Minimum reply is a 12-byte header plus one 28-byte entry, so 40 bytes, regardless of
-            // offset.
-            if (data.Length < CountByteJournalHead + JournalEntryInfomations.CountByteJournalEntry)
+            // Entry size by version: 18, 28 for versions 1 to 3, 30 for 4 and above.
+            int size = ver == 0 ? PictureCountByteJournalEntryVer0
+                : ver >= 4 ? PictureCountByteJournalEntryVer4 : PictureCountByteJournalEntryVer1;
+
+            // Minimum reply is a 12-byte header plus one entry, regardless of offset.
+            if (data.Length < CountByteJournalHead + size)
             {
-                Logger.Error("Данные для добавления {0} меньше длины {1}", data.Length, CountByteJournalHead + JournalEntryInfomations.CountByteJournalEntry);
+                Logger.Error("Данные для добавления {0} меньше длины {1}", data.Length, CountByteJournalHead + size);
                 isNewRecondError = true;
                 return 0;
             }
@@ -387,8 +390,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             // чтения инкрементного
             newRecondContAdd = 0;
 
-            // Entries are stepped by the fixed 28 bytes whatever ver says, so version 0 (18 bytes)
-            // and version 4 (30 bytes) replies are misaligned after the first entry.
+            // Entries are stepped by the size of their version's layout.
             uint idData = newRecondCont;
             List<JournalEntryInfomations> addList = new List<JournalEntryInfomations>();
             while (idData > 0)
@@ -408,7 +410,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                         addList.Add(entry);
                         newRecondContAdd++;
                     }
-                    newRecondOffset += JournalEntryInfomations.CountByteJournalEntry;
+                    newRecondOffset += size;
 
                 }
                 catch (Exception e)

@@ -1299,15 +1299,15 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
         public override void SetDateTimeProductionDevice(DateTime dateTime)
         {
-            // Packs the day into the top five bits of byte 0 and the month across byte 0's low
-            // bits and byte 1's top bit, then the year offset from 2000, the minute and the hour,
-            // one byte each.
+            // Packs the day into the top five bits of byte 0 and the zero-based month across byte
+            // 0's low bits and byte 1's top bit, then the year offset from 2000, the minute and the
+            // hour, one byte each.
             byte[] buff = new byte[] { 0, 0, 0, 0 };
             int numByte = 0;
             buff[numByte] = (byte)(dateTime.Day << 3);
-            buff[numByte] = (byte)((buff[numByte] & 0xF8) | dateTime.Month >> 1);
+            buff[numByte] = (byte)((buff[numByte] & 0xF8) | (dateTime.Month - 1) >> 1);
             numByte += 1;
-            buff[numByte] = (byte)((dateTime.Month & 0x01) << 7);
+            buff[numByte] = (byte)(((dateTime.Month - 1) & 0x01) << 7);
             buff[numByte] = (byte)((buff[numByte] & 0x80) | (dateTime.Year-2000));
             numByte += 1;
             buff[numByte] = (byte)dateTime.Minute;
@@ -1345,7 +1345,8 @@ namespace Modbus.MemoryMap.MemoryMapDevice
         public override DateTime GetDateTime(ref int TimeZoneOffset)
         {
             // Nine registers in the order SynchTime writes them: ms/0, second, minute, hour,
-            // weekday, day, month, year and the offset in minutes. Each register is big-endian.
+            // weekday, day, month, year and the signed offset in minutes. Each register is
+            // big-endian.
             byte[] buff = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, 0x0108, 9,null, 1000);
             if (buff == null || buff.Length < 9 * 2)
                 return new DateTime ();
@@ -1355,7 +1356,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             int bytenum = 8 * 2 + 1;
             
 
-            int timeZoneOffset = (buff[bytenum - 1] << 8 | buff[bytenum]);
+            int timeZoneOffset = (short)(buff[bytenum - 1] << 8 | buff[bytenum]);
             bytenum -= 2;
             int year = (buff[bytenum - 1] << 8 | buff[bytenum]);
             bytenum -= 2;
@@ -1520,14 +1521,14 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             return GetSettingsForService(false);
         }
         /// <summary>
-        /// The first call allocates the settings array before reading. After that, a read only
-        /// happens when force is set.
+        /// The first call allocates the service settings array before reading. After that, a read
+        /// only happens when force is set.
         /// </summary>
         public override uint[] GetSettingsForService(bool force = false)
         {
             if (settingsForSevice == null)
             {
-                settings = new uint[252];
+                settingsForSevice = new uint[252];
                 ReadSettingsForServiceFromDevice();
             }
             else
@@ -1540,7 +1541,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
         }
         public override void ReadSettingsForServiceFromDevice()
         {
-            uint[] stgs = null;
+            uint[] stgs = settingsForSevice;
             int startAdrInBuff = 0;
             int count = 0;
             byte[] recBuff = null;
@@ -1560,7 +1561,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             }
             for (int i = 0; i < recBuff.Length / 2; i++)
             {
-                stgs[i] = Convert.GetWord(recBuff, i * 2);
+                stgs[(int)tmp[i]] = Convert.GetWord(recBuff, i * 2);
             }
             startAdrInBuff += count;
 
@@ -1576,7 +1577,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             }
             for (int i = 0; i < recBuff.Length / 2; i++)
             {
-                stgs[i] = Convert.GetWord(recBuff, i * 2);
+                stgs[(int)tmp[i]] = Convert.GetWord(recBuff, i * 2);
             }
             startAdrInBuff += count;
         }
@@ -1810,7 +1811,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                 throw new Exception("recive group 0x030F error");
             }
             // The fast cache is indexed like the main settings cache, using the 0x0300 block's ids
-            // by position.
+            // by position; registers past that table have no id and are not kept.
             fastsettings[45] = (uint)Convert.GetDWord(recBuff, 0);
 
             int count = Ust.s_pSETTINGS_0x0368_0x03C0.Length;
@@ -1820,7 +1821,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                 throw new Exception("recive group s_pSETTINGS_0x0368_0x03C0 error");
             }
 
-            for (int i = 0; i < recBuff.Length / 2; i++)
+            for (int i = 0; i < recBuff.Length / 2 && i < Ust.s_pSETTINGS_0x0300_0x030C.Length; i++)
             {
                 fastsettings[(int)Ust.s_pSETTINGS_0x0300_0x030C[i]] = Convert.GetWord(recBuff, i * 2);
             }
@@ -1854,7 +1855,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                 throw new Exception("recive group s_pSETTINGS_0x0368_0x03C0 error");
             }
 
-            for (int i = 0; i < recBuff.Length / 2; i++)
+            for (int i = 0; i < recBuff.Length / 2 && i < Ust.s_pSETTINGS_0x0300_0x030C.Length; i++)
             {
                 tmpfastsettings[(int)Ust.s_pSETTINGS_0x0300_0x030C[i]] = Convert.GetWord(recBuff, i * 2);
             }
@@ -1866,10 +1867,11 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                 throw new Exception("recive group s_pSETTINGS_0x0368_0x03C0 error");
             }
 
-            for (int i = 0; i < recBuff.Length / 2; i++)
+            for (int i = 0; i < recBuff.Length / 2 && i < Ust.s_pSETTINGS_0x0300_0x030C.Length; i++)
             {
                 tmpfastsettings[(int)Ust.s_pSETTINGS_0x0300_0x030C[i]] = Convert.GetWord(recBuff, i * 2);
             }
+            fastsettings = tmpfastsettings;
         }
 
     /// <summary>
@@ -2138,7 +2140,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                 (ushort)dateTime.Day, //день
                 (ushort)dateTime.Month, //месяц
                 (ushort)dateTime.Year, // год
-                (ushort)timeZone.BaseUtcOffset.TotalMinutes //часовой пояс 
+                (ushort)(short)timeZone.BaseUtcOffset.TotalMinutes //часовой пояс 
         };
                 byte[] recBuff = modbusTransport.SendRequest(MB_Functions.MB_WRITE_MULTIPLE_REGISTERS, addr, buffForSend.Length, buffForSend);
                 if (recBuff != null && recBuff.Length >= 3 && recBuff[0] == 0xFF && recBuff[1] == 0xFF && recBuff[2] == 0x80)
@@ -2411,11 +2413,9 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             bool[] resp = new bool[(int)IdPo.PO_COUNT];
             int addr = 0x0380;
             byte[] recBuff = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)addr, (int)Math.Ceiling((double)(int)IdPo.PO_COUNT / 16), null, 1000);
-            // GetByteModbus runs before the null check, so its behaviour on null decides what a
-            // failed read does here.
-            recBuff = Convert.GetByteModbus(recBuff);
             if (recBuff == null)
                 return null;
+            recBuff = Convert.GetByteModbus(recBuff);
             for (int j = 0; j < (int)IdPo.PO_COUNT; j++)
             {
                 int numByte = j / 8;
@@ -2443,9 +2443,9 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             bool[] resp = new bool[(int)IdPo.PO_COUNT];
             int addr = 0x0384;
             byte[] recBuff = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)addr, (int)Math.Ceiling((double)(int)IdPo.PO_COUNT / 16), null, 1000);
-            recBuff = Convert.GetByteModbus(recBuff);
             if (recBuff == null)
                 return null;
+            recBuff = Convert.GetByteModbus(recBuff);
             for (int j = 0; j < (int)IdPo.PO_COUNT; j++)
             {
                 int numByte = j / 8;
@@ -2515,8 +2515,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
         public override void SetOscPoFlags(bool[] maskEdit, bool[] maskVal)
         {
             int addr = 0x0380;
-            // The current mask is read from the 0x0384 flags even though the write goes to 0x0380.
-            byte[] recBuff = GetMaskFlagPO();
+            byte[] recBuff = GetMaskFlagOscPO();
             if (recBuff == null)
                 return;
             int val = Convert.GetDWord(recBuff, 0);
@@ -2693,6 +2692,8 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             bool[] resp = new bool[COUNT_BOS];
             int addr = 0x0134;
             byte[] recBuff = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)addr, (int)Math.Ceiling((double)COUNT_BOS/16), null, 1000);
+            if (recBuff == null)
+                return null;
             for (int j = 0; j < COUNT_BOS; j++)
             {
                 int numByte = j / 8;
@@ -2710,6 +2711,8 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             bool[] resp = new bool[COUNT_DIODS];
             int addr = 0x0135;
             byte[] recBuff = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)addr, (int)Math.Ceiling((double)COUNT_DIODS / 16), null, 1000);
+            if (recBuff == null)
+                return null;
             for (int j = 0; j < COUNT_DIODS; j++)
             {
                 int numByte = j / 8;
@@ -2727,6 +2730,8 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             bool[] resp = new bool[COUNT_BIS];
             int addr = 0x0137;
             byte[] recBuff = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)addr, (int)Math.Ceiling((double)COUNT_BIS / 16), null, 1000);
+            if (recBuff == null)
+                return null;
             for (int j = 0; j < COUNT_BIS; j++)
             {
                 int numByte = j / 8;
@@ -4074,8 +4079,10 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
             // Формируем запрос
             byte[] resp = modbusTransport.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65, subID, viewRequestBinary.Length, viewRequestBinary, 1000);
+            // No reply ends the walk, as a null from AddPictureData does.
             if (resp == null)
             {
+                baseNom = null;
                 return;
             }
             
@@ -4096,6 +4103,8 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
             // Формируем запрос
             byte[] resp = this.modbusTransport.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65, subID, 0x0000, null, 1000);
+            if (resp == null)
+                return null;
             // Reply words: the total snapshot count, then the count of new ones.
             countCommon = (ushort)Convert.GetWord(resp, 0);
             countNew = (ushort)Convert.GetWord(resp, 2);
@@ -4140,6 +4149,8 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
             // Формируем запрос
             byte[] resp = this.modbusTransport.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65, subID, 0x0000, null, 1000);
+            if (resp == null)
+                return 0;
             ushort typeOpt = (ushort)Convert.GetWord(resp, 0);
             Convert.GetWord(resp, 2);
             resultList.newRecondCont = typeOpt;
