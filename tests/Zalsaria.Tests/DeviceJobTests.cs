@@ -261,20 +261,6 @@ namespace Zalsaria.Tests
                 var setting = lutik.GetAdcChanelSetting(1);
                 Assert.Equal(1.5f, setting.OffsetAdc);
                 Assert.Equal(0.25f, setting.Ku1);
-            }
-        }
-
-        [Fact]
-        public void OtherDevices_NoReply_IsAFailure()
-        {
-            using (var link = new DeviceLink())
-            {
-                link.Device.Registers[ZalsariaDevice.RegDeviceId] = 26;
-                link.Client.SetHandlePort(DeviceLink.Address, ref link.Transport);
-                var iris = Assert.IsType<MMIris>(link.Map);
-                link.Device.Registers[ZalsariaDevice.RegDeviceId] = 255;
-                link.Client.SetHandlePort(DeviceLink.Address, ref link.Transport);
-                var lutik = Assert.IsType<MMLutik>(link.Map);
 
                 // The link is lost: every request gets no reply.
                 link.Transport.Disconnect();
