@@ -344,7 +344,7 @@ namespace Transport
                    BluetoothConnectionStatus.Connected;
         }
 
-        // Общий контракт с остальным кодом: один кадр MDT = одна пачка transport.Write().
+        // Общий контракт с остальным кодом: один кадр Modbus = одна пачка transport.Write().
         // v3 (proprietary): блоки по 19 байт с байтом заголовка (CTL_BYTE_START/CTL_BYTE_END + номер блока в младших битах)
         // v4 (NUS): без обёртки, куски по 20 байт; ответ собирается из notify-фрагментов
         //   по длине кадра.
@@ -526,7 +526,7 @@ namespace Transport
         }
 
         // v4 (NUS): сырой поток — склеиваем notify-фрагменты, пока не наберётся
-        // кадр MDT по длине из его заголовка; ответ принтера это тоже пакет MDT.
+        // кадр Modbus по длине из его заголовка.
         private void AppendRaw(byte[] data, int len)
         {
             // If the fragment would overflow the 256-byte buffer, it is dropped and the frame

@@ -290,8 +290,7 @@ namespace Transport
 
         public override string ToString()
         {
-            string s = String.Empty;
-            s = string.Format("Порт:{0}, Скорость:{1}, Четность:{2}, Стопбит:{3}",
+            string s = string.Format("Порт:{0}, Скорость:{1}, Четность:{2}, Стопбит:{3}",
                                serialPort.PortName, serialPort.BaudRate, serialPort.Parity, serialPort.StopBits);
             if (!serialPort.IsOpen)
                 s = "-" + s;
