@@ -548,168 +548,168 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[174] = new Settings(835, 0u, 1u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_prot101] = new Settings(835, 0u, 1u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[175] = new Settings(836, 1u, 65534u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_chAd101] = new Settings(836, 1u, 65534u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[176] = new Settings(837, 1u, 65534u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_asduAd101] = new Settings(837, 1u, 65534u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[177] = new Settings(838, 1u, 2u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_chL101] = new Settings(838, 1u, 2u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[178] = new Settings(839, 1u, 2u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_asduL101] = new Settings(839, 1u, 2u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[179] = new Settings(840, 1u, 2u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_cotL101] = new Settings(840, 1u, 2u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[180] = new Settings(841, 2u, 3u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_ioaL101] = new Settings(841, 2u, 3u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[181] = new Settings(842, 50u, 2000u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_acceptTimeout101] = new Settings(842, 50u, 2000u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[182] = new Settings(843, 50u, 2000u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_repeatTimeout101] = new Settings(843, 50u, 2000u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[183] = new Settings(844, 0u, 1u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_ACK101] = new Settings(844, 0u, 1u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[184] = new Settings(845, 1u, 65535u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_linkTimeout101] = new Settings(845, 1u, 65535u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[185] = new Settings(846, 0u, 1u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_spontaneous101] = new Settings(846, 0u, 1u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[186] = new Settings(847, 0u, 360u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_backgroungPeriodSec101] = new Settings(847, 0u, 360u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[187] = new Settings(848, 0u, 6000u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_timeSyncPeriodSec101] = new Settings(848, 0u, 6000u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[188] = new Settings(849, 0u, 1u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_clearbuff101] = new Settings(849, 0u, 1u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[189] = new Settings(850, 0u, 1u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_timezone101] = new Settings(850, 0u, 1u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[190] = new Settings(851, 5u, 1800u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.AVE_ID_SET_warrningDelayStage2] = new Settings(851, 5u, 1800u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[191] = new Settings(852, 0u, 120u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.AVE_ID_SET_admissibleTempStage2] = new Settings(852, 0u, 120u, 1u, 1u)
                 {
                     groupID = 1u,
                     accessWriteLevel = 1u
                 };
-                AddrToUst[192] = new Settings(853, 10u, 100u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.AVE_ID_SET_k_backStage2] = new Settings(853, 10u, 100u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[243] = new Settings(854, 5u, 80u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_dTust_1] = new Settings(854, 5u, 80u, 1u, 1u)
                 {
                     groupID = 1u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[244] = new Settings(855, 5u, 80u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_dTust_2] = new Settings(855, 5u, 80u, 1u, 1u)
                 {
                     groupID = 1u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[245] = new Settings(856, 10u, 100u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_dT_RET_COEFF_1] = new Settings(856, 10u, 100u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[246] = new Settings(857, 10u, 100u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_dT_RET_COEFF_2] = new Settings(857, 10u, 100u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[247] = new Settings(858, 5u, 1800u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_dT_SRAB_1] = new Settings(858, 5u, 1800u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[248] = new Settings(859, 5u, 1800u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_dT_SRAB_2] = new Settings(859, 5u, 1800u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[249] = new Settings(860, 0u, 1u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_dT_ENABLED_1] = new Settings(860, 0u, 1u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[250] = new Settings(861, 0u, 1u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_dT_ENABLED_2] = new Settings(861, 0u, 1u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[251] = new Settings(862, 0u, 1u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_NTC_TYPE] = new Settings(862, 0u, 1u, 1u, 1u)
                 {
                     groupID = 1u,
                     accessWriteLevel = 1u,
@@ -750,7 +750,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                     groupID = 1u,
                     accessWriteLevel = 1u
                 };
-                AddrToUst[126] = new Settings(826, 0u, 6u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.IVA_ID_SET_speed] = new Settings(826, 0u, 6u, 1u, 1u)
                 {
                     groupID = 1u,
                     accessWriteLevel = 1u
@@ -1066,7 +1066,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                 };
                 // Slot 45 is set last and so replaces anything assigned to that index earlier.
                 // ReadFastSettingsFromDevice stores its single value at index 45 as well.
-                AddrToUst[45] = new Settings(768, 0u, 1u, 1u, 1u);
+                AddrToUst[(int)KakIdUst.KAK_ID_MTD_MATRIX_FREQ] = new Settings(768, 0u, 1u, 1u, 1u);
             }
         }
         /// <summary>
@@ -3969,7 +3969,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             {
                 // Cached index 0xAB (171) is read instead of a device read once settings are
                 // cached.
-                resp = settings[0xAB];
+                resp = settings[(int)KakIdUst.AVE_ID_SET_SYS_jounalMaxCount];
             }
             return resp;
         }
