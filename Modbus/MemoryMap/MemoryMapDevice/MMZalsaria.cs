@@ -1314,8 +1314,8 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             numByte += 1;
             buff[numByte] = (byte)dateTime.Hour;
             ushort[] buffForSend = new ushort[2];
-            buffForSend[0] = (ushort)Convert.GetWord(buff, 0);
-            buffForSend[1] = (ushort)Convert.GetWord(buff, 2);
+            buffForSend[0] = Convert.GetWord(buff, 0);
+            buffForSend[1] = Convert.GetWord(buff, 2);
             modbusTransport.SendRequest(MB_Functions.MB_WRITE_MULTIPLE_REGISTERS, 0x0103, 2, buffForSend);
         }
 
@@ -2212,7 +2212,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             for (int j = 0; j < COUNT_DI; j++)
             {
                 int numByte = j / 8;
-                resp[j] = ((byte)recBuff[numByte] & (byte)(1 << j)) > 0;
+                resp[j] = (recBuff[numByte] & (byte)(1 << j)) > 0;
             }
             return resp;
         }
@@ -2238,7 +2238,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             bufForSend_full[3] = bufForSend_count[1];
 
             // Формируем запрос
-            byte[] recBuff = modbusTransport.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65, subID, (int)bufForSend_full.Length, bufForSend_full, 1000);
+            byte[] recBuff = modbusTransport.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65, subID, bufForSend_full.Length, bufForSend_full, 1000);
             
             return recBuff;
         }
@@ -2278,7 +2278,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             for (int j = 0; j < COUNT_DO; j++)
             {
                 int numByte = j / 8;
-                resp[j] = ((byte)recBuff[numByte] & (byte)(1 << (j % 8))) > 0;
+                resp[j] = (recBuff[numByte] & (byte)(1 << (j % 8))) > 0;
             }
             return resp;
         }
@@ -2327,7 +2327,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             for (int j = 0; j < COUNT_DIAGNOSTIC; j++)
             {
                 int numByte = j / 8;
-                resp[j] = ((byte)recBuff[numByte] & (byte)(1 << (j % 8))) > 0;
+                resp[j] = (recBuff[numByte] & (byte)(1 << (j % 8))) > 0;
             }
             return resp;
         }
@@ -2379,7 +2379,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             for (int j = 0; j < (int)IdPo.PO_COUNT; j++)
             {
                 int numByte = j / 8;
-                resp[j] = ((byte)recBuff[numByte] & (byte)(1 << j)) > 0;
+                resp[j] = (recBuff[numByte] & (byte)(1 << j)) > 0;
             }
             return resp;
         }
@@ -2399,7 +2399,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             for (int j = 0; j < (int)IdPo.PO_COUNT; j++)
             {
                 int numByte = j / 8;
-                resp[j] = ((byte)recBuff[numByte] & (byte)(1 << j)) > 0;
+                resp[j] = (recBuff[numByte] & (byte)(1 << j)) > 0;
             }
             return resp;
         }
@@ -2419,7 +2419,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             for (int j = 0; j < (int)IdPo.PO_COUNT; j++)
             {
                 int numByte = j / 8;
-                resp[j] = ((byte)recBuff[numByte] & (byte)(1 << j)) > 0;
+                resp[j] = (recBuff[numByte] & (byte)(1 << j)) > 0;
             }
             return resp;
         }
@@ -2449,7 +2449,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             for (int j = 0; j < (int)IdPo.PO_COUNT; j++)
             {
                 int numByte = j / 8;
-                resp[j] = ((byte)recBuff[numByte] & (byte)(1 << j)) > 0;
+                resp[j] = (recBuff[numByte] & (byte)(1 << j)) > 0;
             }
             return resp;
         }
@@ -2543,7 +2543,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
         {
             // Each channel record is 8 registers (16 bytes) from 0x0168. For example, channel 3
             // starts at 0x0168 + 24 = 0x0180.
-            int addr = (int)(0x0168 + (((numMaxim * 16) / 2)));
+            int addr = 0x0168 + (((numMaxim * 16) / 2));
             byte[] recBuff = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)addr, 0x08);
             if (recBuff == null)
                 return null;
@@ -2562,7 +2562,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                 return null;
             for (int i = 0; i < 12; i++)
             {
-                Maximetr maxTmp = new Maximetr(recBuff, (int)(i * 16));
+                Maximetr maxTmp = new Maximetr(recBuff, i * 16);
                 maxlist.Add(maxTmp);
             }
 
@@ -2577,7 +2577,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
         public override float GetAOSAdc(int numAos)
         {
             // Two registers per channel from 512. For example, channel 2 starts at 516.
-            int addr = (int)(512 + (((numAos * 4) / 2)));
+            int addr = 512 + (((numAos * 4) / 2));
             byte[] recBuff = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)addr, 0x02);
             if (recBuff == null)
                 return 0f;
@@ -2607,7 +2607,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
         public override float GetAOSSecondary(int numAos, int baseAddr)
         {
-            int addr = (int)(baseAddr + (((numAos * 4) / 2)));
+            int addr = baseAddr + (((numAos * 4) / 2));
             byte[] recBuff = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)addr, 0x02);
             if (recBuff == null)
                 return 0f;
@@ -2644,7 +2644,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
         public override float GetAOSPrimary(int numAos, int baseAddr)
         {
-            int addr = (int)(baseAddr + (((numAos * 4) / 2)));
+            int addr = baseAddr + (((numAos * 4) / 2));
             byte[] recBuff = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)addr, 0x02);
             if (recBuff == null)
                 return 0f;
@@ -2756,7 +2756,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             AdcChanelsData resp = new AdcChanelsData();
             // Only the first 20 bytes of the 96-register block are decoded: the constant part, one
             // harmonic (value and angle), then the minimum and maximum.
-            int addr = (int)(StartAddrAosData + (numAos * LengthOneData));
+            int addr = StartAddrAosData + (numAos * LengthOneData);
             byte[] recBuff = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)addr, LengthOneData, null, 1000);
             resp.constVal = Convert.GetFloat(recBuff, 0);
             Garmonica ugnn = new Garmonica();
@@ -2954,13 +2954,13 @@ namespace Modbus.MemoryMap.MemoryMapDevice
         {
             ushort[] buffForSend = new ushort[] {0x8000};
             ushort addr = 0x0127;
-            byte[] recBuff = modbusTransport.SendRequest(MB_Functions.MB_WRITE_SINGLE_REGISTER, (ushort)addr, 1, buffForSend);
+            byte[] recBuff = modbusTransport.SendRequest(MB_Functions.MB_WRITE_SINGLE_REGISTER, addr, 1, buffForSend);
             return recBuff != null;
         }
         public override byte[] GetSostTestWd()
         {
             ushort addr = 0x0127;
-            byte[] recBuff = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)addr, 1, null);
+            byte[] recBuff = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, addr, 1, null);
             return recBuff;
         }
         public override bool SetTestKeyboard(byte timeoutTest = 0)
@@ -2969,18 +2969,18 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             // The low byte is the start flag 1 and the high byte is the test timeout.
             buffForSend[0] = (ushort)(buffForSend[0] | (ushort)(timeoutTest << 8));
             ushort addr = 0x0125;
-            byte[] recBuff = modbusTransport.SendRequest(MB_Functions.MB_WRITE_SINGLE_REGISTER, (ushort)addr, 1, buffForSend);
+            byte[] recBuff = modbusTransport.SendRequest(MB_Functions.MB_WRITE_SINGLE_REGISTER, addr, 1, buffForSend);
             return recBuff != null;
         }
         public override byte[] GetSostTestKb()
         {
             ushort addr = 0x0124;
-            byte[] recBuff = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)addr, 1, null);
+            byte[] recBuff = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, addr, 1, null);
             return recBuff;
         }
         public override byte[] get4toto() {
             ushort addr = 0x1000;
-            byte[] recBuff = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)addr, 1, null);
+            byte[] recBuff = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, addr, 1, null);
             return recBuff;
         }
         public override byte[] GetDevInfo(byte[] listParam)
@@ -3037,7 +3037,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
         {
             ushort[] buffForSend = new ushort[] { 5 };
             ushort addr = 1;
-            return modbusTransport.SendRequest(MB_Functions.MB_WRITE_SINGLE_REGISTER, (ushort)addr, buffForSend.Length, buffForSend) != null;
+            return modbusTransport.SendRequest(MB_Functions.MB_WRITE_SINGLE_REGISTER, addr, buffForSend.Length, buffForSend) != null;
         }
 
         public override bool DeleteAllOscill()
@@ -3067,7 +3067,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             byte[] recBuff = modbusTransport.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65, subID, 0, null, 1000);
             if (recBuff == null)
                 return null;
-            return (ushort)Convert.GetWord(recBuff, 0);
+            return Convert.GetWord(recBuff, 0);
         }
 
         public override System.Collections.Generic.List<TermoSnapShotInfomations> GetListTermoSnapShot(ushort count, ushort idxBaseOscil)
@@ -3161,7 +3161,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
         public override byte[] GetFirmWareSlot()
         {
             ushort addr = 0x0222;
-            return modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)addr, 1);
+            return modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, addr, 1);
         }
         public override byte[] GetBlockFile(byte id, int offset, byte lenghtData)
         {
@@ -3186,10 +3186,10 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                 // Chunks of 241 (0xF1) bytes. For example, a 500-byte file is read as 241 + 241 +
                 // 18.
                 byte currTrans = ((size-cntTotal) / 241) > 0 ? (byte)0xF1 : (byte)((size-cntTotal) % 241);
-                byte[] resp = GetBlockFile(inf.id, cntTotal, (byte)(currTrans));
+                byte[] resp = GetBlockFile(inf.id, cntTotal, currTrans);
                 // Each reply starts with a 5-byte header (type and offset) before the data; a
                 // short reply aborts the whole transfer.
-                if (resp == null || resp.Length < (5 + (byte)(currTrans)))
+                if (resp == null || resp.Length < (5 + currTrans))
                 {
                     return null;
                 }
@@ -3241,13 +3241,13 @@ namespace Modbus.MemoryMap.MemoryMapDevice
         {
             ushort addr = 0x2014;
             ushort[] buffForSend = new ushort[] { 0x0001 };
-            return modbusTransport.SendRequest(MB_Functions.MB_WRITE_SINGLE_REGISTER, (ushort)addr, 1, buffForSend) != null;
+            return modbusTransport.SendRequest(MB_Functions.MB_WRITE_SINGLE_REGISTER, addr, 1, buffForSend) != null;
         }
         public override bool SetSpeedTestCan(ushort numSpeed)
         {
             ushort addr = 0x2020;
-            ushort[] buffForSend = new ushort[] { (ushort)numSpeed };
-            return modbusTransport.SendRequest(MB_Functions.MB_WRITE_SINGLE_REGISTER, (ushort)addr, 1, buffForSend) != null;
+            ushort[] buffForSend = new ushort[] { numSpeed };
+            return modbusTransport.SendRequest(MB_Functions.MB_WRITE_SINGLE_REGISTER, addr, 1, buffForSend) != null;
         }
         public override bool ResetModeTestCan()
         {
@@ -3420,7 +3420,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             Logger.Debug($"Отправка комманды {command}");
             ushort[] buffForSend = Convert.GetDWord(command);
             ushort addr = 1;
-            byte[] recBuff = modbusTransport.SendRequest(MB_Functions.MB_WRITE_SINGLE_REGISTER, (ushort)addr, 1, buffForSend);
+            byte[] recBuff = modbusTransport.SendRequest(MB_Functions.MB_WRITE_SINGLE_REGISTER, addr, 1, buffForSend);
             if (recBuff == null || (recBuff.Length >= 3 && recBuff[0] == 0xFF && recBuff[1] == 0xFF && recBuff[2] == 0x80))
                 return false;
             return true;
@@ -3443,7 +3443,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             for (int j = 0; j < (int)IdBt.PO_COUNT; j++)
             {
                 int numByte = j / 8;
-                resp[j] = ((byte)recBuff[numByte] & (byte)(1 << (j % 8))) > 0;
+                resp[j] = (recBuff[numByte] & (byte)(1 << (j % 8))) > 0;
             }
             return resp;
         }
@@ -4106,8 +4106,8 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             if (resp == null)
                 return null;
             // Reply words: the total snapshot count, then the count of new ones.
-            countCommon = (ushort)Convert.GetWord(resp, 0);
-            countNew = (ushort)Convert.GetWord(resp, 2);
+            countCommon = Convert.GetWord(resp, 0);
+            countNew = Convert.GetWord(resp, 2);
 
             return resp;
         }
@@ -4151,7 +4151,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             byte[] resp = this.modbusTransport.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65, subID, 0x0000, null, 1000);
             if (resp == null)
                 return 0;
-            ushort typeOpt = (ushort)Convert.GetWord(resp, 0);
+            ushort typeOpt = Convert.GetWord(resp, 0);
             Convert.GetWord(resp, 2);
             resultList.newRecondCont = typeOpt;
 
@@ -4230,7 +4230,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             int count1 = 0;
             while (count1 < fileFk.Length)
             {
-                int l = (int)fileFk.Read(dataSend, 0, 235);
+                int l = fileFk.Read(dataSend, 0, 235);
                 int repeat = 3;
                 for (int i = 1; i <= repeat; i++)
                 {
@@ -4460,8 +4460,8 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             byte[] respFile = new byte[32];
             byte currTrans = 32;
 
-            byte[] resp = GetBlockFile(inf.id, offset, (byte)(currTrans));
-            if (resp == null || resp.Length < (5 + (byte)(currTrans)))
+            byte[] resp = GetBlockFile(inf.id, offset, currTrans);
+            if (resp == null || resp.Length < (5 + currTrans))
             {
                 return null;
             }
