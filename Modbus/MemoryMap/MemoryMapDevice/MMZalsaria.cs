@@ -1387,8 +1387,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             }
             catch
             {
-                DateTime dateTimeErr = new DateTime();
-                return dateTimeErr;
+                return new DateTime();
             }
         }
 
@@ -2306,9 +2305,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             byte[] recBuff = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)addr, 0x04);
             if (recBuff == null)
                 return null;
-            byte[] resp = recBuff;
-            
-            return resp;
+            return recBuff;
         }
 
         /// <summary>
@@ -3303,12 +3300,11 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             int offset = 52;
             for (int i = 0; i < dwords.Length; i++)
             {
-                uint val = Convert.GetWord32(buff, offset + i * 4);
-                dwords[i] = val;
+                dwords[i] = Convert.GetWord32(buff, offset + i * 4);
             }
-            string val1 = global::Modbus.Utility.DeviceStringCodec.UnpackFromDwords(dwords);
-            Logger.Debug("Получено имя объекта:" + val1);
-            return val1;
+            string val = global::Modbus.Utility.DeviceStringCodec.UnpackFromDwords(dwords);
+            Logger.Debug("Получено имя объекта:" + val);
+            return val;
         }
 
         public override string GetObjectName()
