@@ -1550,9 +1550,9 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
             // The first service group is 24 registers from 0x0311, the second is 4 registers from
             // 0x033F.
-            KakIdUst[] tmp = Ust.s_pSETTINGS_0x0311_0x0331;
+            KakIdUst[] sections = Ust.s_pSETTINGS_0x0311_0x0331;
             addr = 0x0311;
-            count = tmp.Length;
+            count = sections.Length;
             recBuff = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, addr, count, null, 1000);
             if (recBuff == null)
             {
@@ -1560,15 +1560,15 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             }
             for (int i = 0; i < recBuff.Length / 2; i++)
             {
-                stgs[(int)tmp[i]] = Convert.GetWord(recBuff, i * 2);
+                stgs[(int)sections[i]] = Convert.GetWord(recBuff, i * 2);
             }
             startAdrInBuff += count;
 
 
 
-            tmp = Ust.s_pSETTINGS_0x033F_0x0342;
+            sections = Ust.s_pSETTINGS_0x033F_0x0342;
             addr = 0x033F;
-            count = tmp.Length;
+            count = sections.Length;
             recBuff = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, addr, count, null, 1000);
             if (recBuff == null)
             {
@@ -1576,7 +1576,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             }
             for (int i = 0; i < recBuff.Length / 2; i++)
             {
-                stgs[(int)tmp[i]] = Convert.GetWord(recBuff, i * 2);
+                stgs[(int)sections[i]] = Convert.GetWord(recBuff, i * 2);
             }
             startAdrInBuff += count;
         }
@@ -1894,12 +1894,12 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                 Logger.Warn("Не удалось прочитать таблицу NTC 0x03C2-0x03FB");
                 return;
             }
-            uint[] tmp = new uint[MMZalsaria.NTC_CAL_POINTS];
+            uint[] table = new uint[MMZalsaria.NTC_CAL_POINTS];
             for (int i = 0; i < MMZalsaria.NTC_CAL_POINTS; i++)
             {
-                tmp[i] = Convert.GetWord32(recBuff, i * 4);
+                table[i] = Convert.GetWord32(recBuff, i * 4);
             }
-            ntcCalTable = tmp;
+            ntcCalTable = table;
         }
 
         public override bool SetNtcCalTable(uint[] values)
@@ -2175,21 +2175,21 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
             bool[] signalsAll = new bool[COUNT_SIGN_DIAG];
             int k = 0;
-            int numByte = 0;
+            int numBit = 0;
             while (k < COUNT_SIGN_DIAG)
             {
-                int numCort = numByte / 8;
+                int numByte = numBit / 8;
                 // Swaps byte 0 with 1 and byte 2 with 3, because each register arrives high byte
                 // first while bits are numbered from the low byte.
-                numCort = (numCort % 2 == 1 ? (numCort - 1) : (numCort + 1));
+                numByte = (numByte % 2 == 1 ? (numByte - 1) : (numByte + 1));
                 // Bit positions 3, 4, 9, 10 and 11 carry no signal. 17 signals therefore use bit
                 // positions 0..21, within the first three bytes of the 4-byte reply.
-                if (numByte!=3 && numByte!=4 && numByte!=9 && numByte!=10 && numByte!=11)
+                if (numBit!=3 && numBit!=4 && numBit!=9 && numBit!=10 && numBit!=11)
                 {
-                    signalsAll[k] = (recBuff[numCort] & ((byte)(1 << (numByte % 8)))) > 0;
+                    signalsAll[k] = (recBuff[numByte] & ((byte)(1 << (numBit % 8)))) > 0;
                     k++;
                 }
-                numByte++;
+                numBit++;
             }
             return signalsAll;
         }
@@ -2756,10 +2756,10 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             int addr = StartAddrAosData + (numAos * LengthOneData);
             byte[] recBuff = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)addr, LengthOneData, null, 1000);
             resp.constVal = Convert.GetFloat(recBuff, 0);
-            Garmonica ugnn = new Garmonica();
-            ugnn.curVal = Convert.GetFloat(recBuff, 4);
-            ugnn.ugol = Convert.GetFloat(recBuff, 8);
-            resp.garmonicas[0] = ugnn;
+            Garmonica garmonica = new Garmonica();
+            garmonica.curVal = Convert.GetFloat(recBuff, 4);
+            garmonica.ugol = Convert.GetFloat(recBuff, 8);
+            resp.garmonicas[0] = garmonica;
             resp.AdcMinVal = Convert.GetFloat(recBuff, 12);
             resp.AdcMaxVal = Convert.GetFloat(recBuff, 16);
 
@@ -3085,17 +3085,17 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                 bufSend[1] = baseIdx[1];
                 bufSend[2] = cnt[0];
                 bufSend[3] = cnt[1];
-                byte[] tmp = modbusTransport.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65, subID, bufSend.Length, bufSend, 1000);
+                byte[] recBuff = modbusTransport.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65, subID, bufSend.Length, bufSend, 1000);
 
                 // Any failed batch discards everything read so far and returns null.
-                if (tmp == null || tmp.Length == 0)
+                if (recBuff == null || recBuff.Length == 0)
                 {
                     return null;
                 }
-                for (int i = 0; i < (tmp.Length / 18); i++)
+                for (int i = 0; i < (recBuff.Length / 18); i++)
                 {
                     cntr++;
-                    resp.Add(new TermoSnapShotInfomations(tmp, i * 18, 1));
+                    resp.Add(new TermoSnapShotInfomations(recBuff, i * 18, 1));
                 }
             }
             return resp;
@@ -3117,16 +3117,16 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                 bufSend[1] = baseIdx[1];
                 bufSend[2] = cnt[0];
                 bufSend[3] = cnt[1];
-                byte[] tmp = modbusTransport.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65, subID, bufSend.Length, bufSend, 1000);
+                byte[] recBuff = modbusTransport.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65, subID, bufSend.Length, bufSend, 1000);
 
-                if (tmp == null || tmp.Length == 0)
+                if (recBuff == null || recBuff.Length == 0)
                 {
                     return null;
                 }
-                for (int i = 0; i < (tmp.Length / 18); i++)
+                for (int i = 0; i < (recBuff.Length / 18); i++)
                 {
                     cntr++;
-                    resp.Add(new TermoSnapShotInfomations(tmp, i * 18, 2));
+                    resp.Add(new TermoSnapShotInfomations(recBuff, i * 18, 2));
                 }
             }
             return resp;
@@ -3638,22 +3638,22 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                 ushort subID = 25;
                 // The 9-byte request is the journal type byte, the 4-byte offset, then the 4-byte
                 // count.
-                byte[] firstNumRecond = Convert.GetByte(typeJournal);
+                byte[] typeJournalBytes = Convert.GetByte(typeJournal);
                 byte[] lenghtOffsetTotal = Convert.GetByte(offsetLenghtTotal); // через это число получается журнал
-                byte[] cntWrong = Convert.GetByte(currCountLocal);
+                byte[] cntReq = Convert.GetByte(currCountLocal);
 
 
 
                 byte[] bufSend = new byte[9];
-                bufSend[0] = firstNumRecond[0];
+                bufSend[0] = typeJournalBytes[0];
                 bufSend[1] = lenghtOffsetTotal[0];
                 bufSend[2] = lenghtOffsetTotal[1];
                 bufSend[3] = lenghtOffsetTotal[2];
                 bufSend[4] = lenghtOffsetTotal[3];
-                bufSend[5] = cntWrong[0];
-                bufSend[6] = cntWrong[1];
-                bufSend[7] = cntWrong[2];
-                bufSend[8] = cntWrong[3];
+                bufSend[5] = cntReq[0];
+                bufSend[6] = cntReq[1];
+                bufSend[7] = cntReq[2];
+                bufSend[8] = cntReq[3];
 
                 Logger.Debug($"запрошен журнал:{typeJournal} смещение:{offsetLenghtTotal} колл-во:{currCountLocal}");
 
@@ -3758,15 +3758,15 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             // SnapId is sent as the start index, with a count of 1.
             ushort offsetLenghtTotal = SnapId; //Значение параметра, определяющего смещение начала переписи относительно начала журнала событий. Если в предыдущую команду был записан параметр T_FIRST, то это значение равно T_FIRST. В противном случае – это должно быть значение, равное 0.
             byte[] firstNumRecond = Convert.GetInt16((short)offsetLenghtTotal); // через это число получается журнал
-            byte[] cntWrong = Convert.GetInt16((short)1);
+            byte[] cntReq = Convert.GetInt16((short)1);
 
 
 
             byte[] bufSend = new byte[4];
             bufSend[0] = firstNumRecond[0];
             bufSend[1] = firstNumRecond[1];
-            bufSend[2] = cntWrong[0];
-            bufSend[3] = cntWrong[1];
+            bufSend[2] = cntReq[0];
+            bufSend[3] = cntReq[1];
 
             ushort subID = 22;
             if (ver == 0)
@@ -3840,22 +3840,22 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                 currCountLocal = currCountLocal >= MaxRecIn235 ? MaxRecIn235 : currAllNeedReadCountRecond; // смотрим сколько нужно вычитать либо максимальное, либо меньшее
 
                 ushort subID = 25;
-                byte[] firstNumRecond = Convert.GetByte(typeJournal);
+                byte[] typeJournalBytes = Convert.GetByte(typeJournal);
                 byte[] lenghtOffsetTotal = Convert.GetByte(offsetLenghtTotal); // через это число получается журнал
-                byte[] cntWrong = Convert.GetByte(currCountLocal);
+                byte[] cntReq = Convert.GetByte(currCountLocal);
 
 
 
                 byte[] bufSend = new byte[9];
-                bufSend[0] = firstNumRecond[0];
+                bufSend[0] = typeJournalBytes[0];
                 bufSend[1] = lenghtOffsetTotal[0];
                 bufSend[2] = lenghtOffsetTotal[1];
                 bufSend[3] = lenghtOffsetTotal[2];
                 bufSend[4] = lenghtOffsetTotal[3];
-                bufSend[5] = cntWrong[0];
-                bufSend[6] = cntWrong[1];
-                bufSend[7] = cntWrong[2];
-                bufSend[8] = cntWrong[3];
+                bufSend[5] = cntReq[0];
+                bufSend[6] = cntReq[1];
+                bufSend[7] = cntReq[2];
+                bufSend[8] = cntReq[3];
 
                 Logger.Debug($"запрошен журнал:{typeJournal} смещение:{offsetLenghtTotal} колл-во:{currCountLocal}");
 
@@ -4023,24 +4023,24 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                     GetActivePix = new bool[snapStart + 1];
                 }
 
-                int i2 = snapStart;
+                int numPix = snapStart;
                 int subStart = 0;
                 for (int i = 0; i < countGetMatrixPixels; i++)
                 {
                     int matrixByteNum = (i / 4) + 4;
 
-                    if ((i2 < 0) || (i2 >= GetActivePix.Length) || (i2 >= GetNonResetPix.Length) || (matrixByteNum >= snapBinMatrix.Length))
+                    if ((numPix < 0) || (numPix >= GetActivePix.Length) || (numPix >= GetNonResetPix.Length) || (matrixByteNum >= snapBinMatrix.Length))
                     {
                         break;
                     }
 
-                    byte bTmp = snapBinMatrix[matrixByteNum];
-                    GetActivePix[i2] = (((bTmp >> subStart) & 0x01) == 0x01);
+                    byte matrixByte = snapBinMatrix[matrixByteNum];
+                    GetActivePix[numPix] = (((matrixByte >> subStart) & 0x01) == 0x01);
                     subStart++;
-                    GetNonResetPix[i2] = (((bTmp >> subStart) & 0x01) == 0x01);
+                    GetNonResetPix[numPix] = (((matrixByte >> subStart) & 0x01) == 0x01);
                     subStart++;
                     subStart %= 8;
-                    i2--;
+                    numPix--;
                 }
 
                 // Returns only an array sized to the pixel count. The decoded bits are delivered
@@ -4112,8 +4112,8 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             ushort countAllOvehTermo = 0;
             ushort deltaTotalCnt = 0;
             byte[] sourceData = GetSnapCount(ref countAllOvehTermo, ref deltaTotalCnt);
-            ushort typeOpt = countAllOvehTermo;
-            resultList.newRecondCont = typeOpt;
+            ushort snapCount = countAllOvehTermo;
+            resultList.newRecondCont = snapCount;
 
             if (resultList.newRecondCont == 0)
             {
@@ -4122,7 +4122,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
             short? numNewTermoSnp = resultList.AddPictureData(sourceData, 4, 0, 1, 0, TimeZoneOffset, ver);
             // At most 13 snapshots per request.
-            short countReqForSend = (short)Math.Min((int)typeOpt, 13);
+            short countReqForSend = (short)Math.Min((int)snapCount, 13);
             short tryForGetSavedSnapNumber = numNewTermoSnp.Value;
             // Keeps requesting until the returned base index goes negative.
             while (numNewTermoSnp >= 0)
@@ -4137,7 +4137,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             }
 
 
-            return typeOpt;
+            return snapCount;
         }
         public override uint GetPictureJournalMaxCount(ref bool[] GetNonResetPix, ref bool[] GetActivePix, ref JournalListInformation resultList, int TimeZoneOffset, int ver)
         {
@@ -4147,9 +4147,9 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             byte[] resp = this.modbusTransport.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65, subID, 0x0000, null, 1000);
             if (resp == null)
                 return 0;
-            ushort typeOpt = Convert.GetWord(resp, 0);
+            ushort snapCount = Convert.GetWord(resp, 0);
             Convert.GetWord(resp, 2);
-            resultList.newRecondCont = typeOpt;
+            resultList.newRecondCont = snapCount;
 
             if (resultList.newRecondCont == 0)
             {
@@ -4158,7 +4158,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
 
             short? numNewTermoSnp = resultList.AddPictureData(resp, 4, 0, 1, 0, TimeZoneOffset, ver);
-            short countReqForSend = (short)Math.Min((int)typeOpt, 13);
+            short countReqForSend = (short)Math.Min((int)snapCount, 13);
             byte[] baseCountReqForSend = new byte[4];
             short tryForGetSavedSnapNumber = numNewTermoSnp.Value;
             while (numNewTermoSnp >= 0)
@@ -4168,8 +4168,8 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
                 {
                     byte[] curBase = Convert.GetInt16(numNewTermoSnp.Value);
-                    byte[] counti = Convert.GetInt16(countReqForSend);
-                    baseCountReqForSend = new byte[] { curBase[0], curBase[1], counti[0], counti[1] };
+                    byte[] curCount = Convert.GetInt16(countReqForSend);
+                    baseCountReqForSend = new byte[] { curBase[0], curBase[1], curCount[0], curCount[1] };
                 }
 
                 subID = 22;
@@ -4197,7 +4197,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             }
 
 
-            return typeOpt;
+            return snapCount;
         }
         
         public override bool RebootDevice()
@@ -4215,22 +4215,22 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
         public override bool SetFileCalib(FileStream fileFk)
         {
-            byte[] file1 = this.OpenFile(1, "/s/calib");
-            if (file1 == null)
+            byte[] fileOpen = this.OpenFile(1, "/s/calib");
+            if (fileOpen == null)
             {
                 return false;
             }
             // Writes in 235-byte blocks. Each block is tried up to 3 times before the upload
             // fails.
             byte[] dataSend = new byte[235];
-            int count1 = 0;
-            while (count1 < fileFk.Length)
+            int offset = 0;
+            while (offset < fileFk.Length)
             {
-                int l = fileFk.Read(dataSend, 0, 235);
+                int readLen = fileFk.Read(dataSend, 0, 235);
                 int repeat = 3;
                 for (int i = 1; i <= repeat; i++)
                 {
-                    if (this.SetBlockFile(file1[0], count1, dataSend, l) != null)
+                    if (this.SetBlockFile(fileOpen[0], offset, dataSend, readLen) != null)
                     {
                         break;
                     }
@@ -4239,10 +4239,10 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                         return false;
                     }
                 }
-                count1 += l;
+                offset += readLen;
             }
             // The handle is closed only after a complete upload.
-            this.CloseFile(file1[0]);
+            this.CloseFile(fileOpen[0]);
             return true;
         }
 
