@@ -548,168 +548,168 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[174] = new Settings(835, 0u, 1u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_prot101] = new Settings(835, 0u, 1u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[175] = new Settings(836, 1u, 65534u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_chAd101] = new Settings(836, 1u, 65534u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[176] = new Settings(837, 1u, 65534u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_asduAd101] = new Settings(837, 1u, 65534u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[177] = new Settings(838, 1u, 2u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_chL101] = new Settings(838, 1u, 2u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[178] = new Settings(839, 1u, 2u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_asduL101] = new Settings(839, 1u, 2u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[179] = new Settings(840, 1u, 2u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_cotL101] = new Settings(840, 1u, 2u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[180] = new Settings(841, 2u, 3u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_ioaL101] = new Settings(841, 2u, 3u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[181] = new Settings(842, 50u, 2000u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_acceptTimeout101] = new Settings(842, 50u, 2000u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[182] = new Settings(843, 50u, 2000u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_repeatTimeout101] = new Settings(843, 50u, 2000u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[183] = new Settings(844, 0u, 1u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_ACK101] = new Settings(844, 0u, 1u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[184] = new Settings(845, 1u, 65535u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_linkTimeout101] = new Settings(845, 1u, 65535u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[185] = new Settings(846, 0u, 1u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_spontaneous101] = new Settings(846, 0u, 1u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[186] = new Settings(847, 0u, 360u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_backgroungPeriodSec101] = new Settings(847, 0u, 360u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[187] = new Settings(848, 0u, 6000u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_timeSyncPeriodSec101] = new Settings(848, 0u, 6000u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[188] = new Settings(849, 0u, 1u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_clearbuff101] = new Settings(849, 0u, 1u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[189] = new Settings(850, 0u, 1u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_timezone101] = new Settings(850, 0u, 1u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[190] = new Settings(851, 5u, 1800u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.AVE_ID_SET_warrningDelayStage2] = new Settings(851, 5u, 1800u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[191] = new Settings(852, 0u, 120u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.AVE_ID_SET_admissibleTempStage2] = new Settings(852, 0u, 120u, 1u, 1u)
                 {
                     groupID = 1u,
                     accessWriteLevel = 1u
                 };
-                AddrToUst[192] = new Settings(853, 10u, 100u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.AVE_ID_SET_k_backStage2] = new Settings(853, 10u, 100u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[243] = new Settings(854, 5u, 80u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_dTust_1] = new Settings(854, 5u, 80u, 1u, 1u)
                 {
                     groupID = 1u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[244] = new Settings(855, 5u, 80u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_dTust_2] = new Settings(855, 5u, 80u, 1u, 1u)
                 {
                     groupID = 1u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[245] = new Settings(856, 10u, 100u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_dT_RET_COEFF_1] = new Settings(856, 10u, 100u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[246] = new Settings(857, 10u, 100u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_dT_RET_COEFF_2] = new Settings(857, 10u, 100u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[247] = new Settings(858, 5u, 1800u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_dT_SRAB_1] = new Settings(858, 5u, 1800u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[248] = new Settings(859, 5u, 1800u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_dT_SRAB_2] = new Settings(859, 5u, 1800u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[249] = new Settings(860, 0u, 1u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_dT_ENABLED_1] = new Settings(860, 0u, 1u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[250] = new Settings(861, 0u, 1u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_dT_ENABLED_2] = new Settings(861, 0u, 1u, 1u, 1u)
                 {
                     groupID = 2u,
                     accessWriteLevel = 1u,
                     byteSize = 2u
                 };
-                AddrToUst[251] = new Settings(862, 0u, 1u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.KAK_ID_SET_NTC_TYPE] = new Settings(862, 0u, 1u, 1u, 1u)
                 {
                     groupID = 1u,
                     accessWriteLevel = 1u,
@@ -750,7 +750,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                     groupID = 1u,
                     accessWriteLevel = 1u
                 };
-                AddrToUst[126] = new Settings(826, 0u, 6u, 1u, 1u)
+                AddrToUst[(int)KakIdUst.IVA_ID_SET_speed] = new Settings(826, 0u, 6u, 1u, 1u)
                 {
                     groupID = 1u,
                     accessWriteLevel = 1u
@@ -1066,7 +1066,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                 };
                 // Slot 45 is set last and so replaces anything assigned to that index earlier.
                 // ReadFastSettingsFromDevice stores its single value at index 45 as well.
-                AddrToUst[45] = new Settings(768, 0u, 1u, 1u, 1u);
+                AddrToUst[(int)KakIdUst.KAK_ID_MTD_MATRIX_FREQ] = new Settings(768, 0u, 1u, 1u, 1u);
             }
         }
         /// <summary>
@@ -1314,8 +1314,8 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             numByte += 1;
             buff[numByte] = (byte)dateTime.Hour;
             ushort[] buffForSend = new ushort[2];
-            buffForSend[0] = (ushort)Convert.GetWord(buff, 0);
-            buffForSend[1] = (ushort)Convert.GetWord(buff, 2);
+            buffForSend[0] = Convert.GetWord(buff, 0);
+            buffForSend[1] = Convert.GetWord(buff, 2);
             modbusTransport.SendRequest(MB_Functions.MB_WRITE_MULTIPLE_REGISTERS, 0x0103, 2, buffForSend);
         }
 
@@ -1387,8 +1387,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             }
             catch
             {
-                DateTime dateTimeErr = new DateTime();
-                return dateTimeErr;
+                return new DateTime();
             }
         }
 
@@ -1551,9 +1550,9 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
             // The first service group is 24 registers from 0x0311, the second is 4 registers from
             // 0x033F.
-            KakIdUst[] tmp = Ust.s_pSETTINGS_0x0311_0x0331;
+            KakIdUst[] sections = Ust.s_pSETTINGS_0x0311_0x0331;
             addr = 0x0311;
-            count = tmp.Length;
+            count = sections.Length;
             recBuff = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, addr, count, null, 1000);
             if (recBuff == null)
             {
@@ -1561,15 +1560,15 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             }
             for (int i = 0; i < recBuff.Length / 2; i++)
             {
-                stgs[(int)tmp[i]] = Convert.GetWord(recBuff, i * 2);
+                stgs[(int)sections[i]] = Convert.GetWord(recBuff, i * 2);
             }
             startAdrInBuff += count;
 
 
 
-            tmp = Ust.s_pSETTINGS_0x033F_0x0342;
+            sections = Ust.s_pSETTINGS_0x033F_0x0342;
             addr = 0x033F;
-            count = tmp.Length;
+            count = sections.Length;
             recBuff = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, addr, count, null, 1000);
             if (recBuff == null)
             {
@@ -1577,7 +1576,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             }
             for (int i = 0; i < recBuff.Length / 2; i++)
             {
-                stgs[(int)tmp[i]] = Convert.GetWord(recBuff, i * 2);
+                stgs[(int)sections[i]] = Convert.GetWord(recBuff, i * 2);
             }
             startAdrInBuff += count;
         }
@@ -1895,12 +1894,12 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                 Logger.Warn("Не удалось прочитать таблицу NTC 0x03C2-0x03FB");
                 return;
             }
-            uint[] tmp = new uint[MMZalsaria.NTC_CAL_POINTS];
+            uint[] table = new uint[MMZalsaria.NTC_CAL_POINTS];
             for (int i = 0; i < MMZalsaria.NTC_CAL_POINTS; i++)
             {
-                tmp[i] = Convert.GetWord32(recBuff, i * 4);
+                table[i] = Convert.GetWord32(recBuff, i * 4);
             }
-            ntcCalTable = tmp;
+            ntcCalTable = table;
         }
 
         public override bool SetNtcCalTable(uint[] values)
@@ -2176,21 +2175,21 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
             bool[] signalsAll = new bool[COUNT_SIGN_DIAG];
             int k = 0;
-            int numByte = 0;
+            int numBit = 0;
             while (k < COUNT_SIGN_DIAG)
             {
-                int numCort = numByte / 8;
+                int numByte = numBit / 8;
                 // Swaps byte 0 with 1 and byte 2 with 3, because each register arrives high byte
                 // first while bits are numbered from the low byte.
-                numCort = (numCort % 2 == 1 ? (numCort - 1) : (numCort + 1));
+                numByte = (numByte % 2 == 1 ? (numByte - 1) : (numByte + 1));
                 // Bit positions 3, 4, 9, 10 and 11 carry no signal. 17 signals therefore use bit
                 // positions 0..21, within the first three bytes of the 4-byte reply.
-                if (numByte!=3 && numByte!=4 && numByte!=9 && numByte!=10 && numByte!=11)
+                if (numBit!=3 && numBit!=4 && numBit!=9 && numBit!=10 && numBit!=11)
                 {
-                    signalsAll[k] = (recBuff[numCort] & ((byte)(1 << (numByte % 8)))) > 0;
+                    signalsAll[k] = (recBuff[numByte] & ((byte)(1 << (numBit % 8)))) > 0;
                     k++;
                 }
-                numByte++;
+                numBit++;
             }
             return signalsAll;
         }
@@ -2212,7 +2211,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             for (int j = 0; j < COUNT_DI; j++)
             {
                 int numByte = j / 8;
-                resp[j] = ((byte)recBuff[numByte] & (byte)(1 << j)) > 0;
+                resp[j] = (recBuff[numByte] & (byte)(1 << j)) > 0;
             }
             return resp;
         }
@@ -2238,7 +2237,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             bufForSend_full[3] = bufForSend_count[1];
 
             // Формируем запрос
-            byte[] recBuff = modbusTransport.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65, subID, (int)bufForSend_full.Length, bufForSend_full, 1000);
+            byte[] recBuff = modbusTransport.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65, subID, bufForSend_full.Length, bufForSend_full, 1000);
             
             return recBuff;
         }
@@ -2278,7 +2277,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             for (int j = 0; j < COUNT_DO; j++)
             {
                 int numByte = j / 8;
-                resp[j] = ((byte)recBuff[numByte] & (byte)(1 << (j % 8))) > 0;
+                resp[j] = (recBuff[numByte] & (byte)(1 << (j % 8))) > 0;
             }
             return resp;
         }
@@ -2306,9 +2305,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             byte[] recBuff = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)addr, 0x04);
             if (recBuff == null)
                 return null;
-            byte[] resp = recBuff;
-            
-            return resp;
+            return recBuff;
         }
 
         /// <summary>
@@ -2327,7 +2324,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             for (int j = 0; j < COUNT_DIAGNOSTIC; j++)
             {
                 int numByte = j / 8;
-                resp[j] = ((byte)recBuff[numByte] & (byte)(1 << (j % 8))) > 0;
+                resp[j] = (recBuff[numByte] & (byte)(1 << (j % 8))) > 0;
             }
             return resp;
         }
@@ -2379,7 +2376,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             for (int j = 0; j < (int)IdPo.PO_COUNT; j++)
             {
                 int numByte = j / 8;
-                resp[j] = ((byte)recBuff[numByte] & (byte)(1 << j)) > 0;
+                resp[j] = (recBuff[numByte] & (byte)(1 << j)) > 0;
             }
             return resp;
         }
@@ -2399,7 +2396,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             for (int j = 0; j < (int)IdPo.PO_COUNT; j++)
             {
                 int numByte = j / 8;
-                resp[j] = ((byte)recBuff[numByte] & (byte)(1 << j)) > 0;
+                resp[j] = (recBuff[numByte] & (byte)(1 << j)) > 0;
             }
             return resp;
         }
@@ -2419,7 +2416,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             for (int j = 0; j < (int)IdPo.PO_COUNT; j++)
             {
                 int numByte = j / 8;
-                resp[j] = ((byte)recBuff[numByte] & (byte)(1 << j)) > 0;
+                resp[j] = (recBuff[numByte] & (byte)(1 << j)) > 0;
             }
             return resp;
         }
@@ -2449,7 +2446,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             for (int j = 0; j < (int)IdPo.PO_COUNT; j++)
             {
                 int numByte = j / 8;
-                resp[j] = ((byte)recBuff[numByte] & (byte)(1 << j)) > 0;
+                resp[j] = (recBuff[numByte] & (byte)(1 << j)) > 0;
             }
             return resp;
         }
@@ -2543,7 +2540,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
         {
             // Each channel record is 8 registers (16 bytes) from 0x0168. For example, channel 3
             // starts at 0x0168 + 24 = 0x0180.
-            int addr = (int)(0x0168 + (((numMaxim * 16) / 2)));
+            int addr = 0x0168 + (((numMaxim * 16) / 2));
             byte[] recBuff = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)addr, 0x08);
             if (recBuff == null)
                 return null;
@@ -2562,7 +2559,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                 return null;
             for (int i = 0; i < 12; i++)
             {
-                Maximetr maxTmp = new Maximetr(recBuff, (int)(i * 16));
+                Maximetr maxTmp = new Maximetr(recBuff, i * 16);
                 maxlist.Add(maxTmp);
             }
 
@@ -2577,7 +2574,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
         public override float GetAOSAdc(int numAos)
         {
             // Two registers per channel from 512. For example, channel 2 starts at 516.
-            int addr = (int)(512 + (((numAos * 4) / 2)));
+            int addr = 512 + (((numAos * 4) / 2));
             byte[] recBuff = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)addr, 0x02);
             if (recBuff == null)
                 return 0f;
@@ -2607,7 +2604,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
         public override float GetAOSSecondary(int numAos, int baseAddr)
         {
-            int addr = (int)(baseAddr + (((numAos * 4) / 2)));
+            int addr = baseAddr + (((numAos * 4) / 2));
             byte[] recBuff = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)addr, 0x02);
             if (recBuff == null)
                 return 0f;
@@ -2644,7 +2641,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
         public override float GetAOSPrimary(int numAos, int baseAddr)
         {
-            int addr = (int)(baseAddr + (((numAos * 4) / 2)));
+            int addr = baseAddr + (((numAos * 4) / 2));
             byte[] recBuff = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)addr, 0x02);
             if (recBuff == null)
                 return 0f;
@@ -2756,13 +2753,13 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             AdcChanelsData resp = new AdcChanelsData();
             // Only the first 20 bytes of the 96-register block are decoded: the constant part, one
             // harmonic (value and angle), then the minimum and maximum.
-            int addr = (int)(StartAddrAosData + (numAos * LengthOneData));
+            int addr = StartAddrAosData + (numAos * LengthOneData);
             byte[] recBuff = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)addr, LengthOneData, null, 1000);
             resp.constVal = Convert.GetFloat(recBuff, 0);
-            Garmonica ugnn = new Garmonica();
-            ugnn.curVal = Convert.GetFloat(recBuff, 4);
-            ugnn.ugol = Convert.GetFloat(recBuff, 8);
-            resp.garmonicas[0] = ugnn;
+            Garmonica garmonica = new Garmonica();
+            garmonica.curVal = Convert.GetFloat(recBuff, 4);
+            garmonica.ugol = Convert.GetFloat(recBuff, 8);
+            resp.garmonicas[0] = garmonica;
             resp.AdcMinVal = Convert.GetFloat(recBuff, 12);
             resp.AdcMaxVal = Convert.GetFloat(recBuff, 16);
 
@@ -2954,13 +2951,13 @@ namespace Modbus.MemoryMap.MemoryMapDevice
         {
             ushort[] buffForSend = new ushort[] {0x8000};
             ushort addr = 0x0127;
-            byte[] recBuff = modbusTransport.SendRequest(MB_Functions.MB_WRITE_SINGLE_REGISTER, (ushort)addr, 1, buffForSend);
+            byte[] recBuff = modbusTransport.SendRequest(MB_Functions.MB_WRITE_SINGLE_REGISTER, addr, 1, buffForSend);
             return recBuff != null;
         }
         public override byte[] GetSostTestWd()
         {
             ushort addr = 0x0127;
-            byte[] recBuff = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)addr, 1, null);
+            byte[] recBuff = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, addr, 1, null);
             return recBuff;
         }
         public override bool SetTestKeyboard(byte timeoutTest = 0)
@@ -2969,18 +2966,18 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             // The low byte is the start flag 1 and the high byte is the test timeout.
             buffForSend[0] = (ushort)(buffForSend[0] | (ushort)(timeoutTest << 8));
             ushort addr = 0x0125;
-            byte[] recBuff = modbusTransport.SendRequest(MB_Functions.MB_WRITE_SINGLE_REGISTER, (ushort)addr, 1, buffForSend);
+            byte[] recBuff = modbusTransport.SendRequest(MB_Functions.MB_WRITE_SINGLE_REGISTER, addr, 1, buffForSend);
             return recBuff != null;
         }
         public override byte[] GetSostTestKb()
         {
             ushort addr = 0x0124;
-            byte[] recBuff = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)addr, 1, null);
+            byte[] recBuff = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, addr, 1, null);
             return recBuff;
         }
         public override byte[] get4toto() {
             ushort addr = 0x1000;
-            byte[] recBuff = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)addr, 1, null);
+            byte[] recBuff = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, addr, 1, null);
             return recBuff;
         }
         public override byte[] GetDevInfo(byte[] listParam)
@@ -3037,7 +3034,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
         {
             ushort[] buffForSend = new ushort[] { 5 };
             ushort addr = 1;
-            return modbusTransport.SendRequest(MB_Functions.MB_WRITE_SINGLE_REGISTER, (ushort)addr, buffForSend.Length, buffForSend) != null;
+            return modbusTransport.SendRequest(MB_Functions.MB_WRITE_SINGLE_REGISTER, addr, buffForSend.Length, buffForSend) != null;
         }
 
         public override bool DeleteAllOscill()
@@ -3067,7 +3064,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             byte[] recBuff = modbusTransport.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65, subID, 0, null, 1000);
             if (recBuff == null)
                 return null;
-            return (ushort)Convert.GetWord(recBuff, 0);
+            return Convert.GetWord(recBuff, 0);
         }
 
         public override System.Collections.Generic.List<TermoSnapShotInfomations> GetListTermoSnapShot(ushort count, ushort idxBaseOscil)
@@ -3088,17 +3085,17 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                 bufSend[1] = baseIdx[1];
                 bufSend[2] = cnt[0];
                 bufSend[3] = cnt[1];
-                byte[] tmp = modbusTransport.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65, subID, bufSend.Length, bufSend, 1000);
+                byte[] recBuff = modbusTransport.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65, subID, bufSend.Length, bufSend, 1000);
 
                 // Any failed batch discards everything read so far and returns null.
-                if (tmp == null || tmp.Length == 0)
+                if (recBuff == null || recBuff.Length == 0)
                 {
                     return null;
                 }
-                for (int i = 0; i < (tmp.Length / 18); i++)
+                for (int i = 0; i < (recBuff.Length / 18); i++)
                 {
                     cntr++;
-                    resp.Add(new TermoSnapShotInfomations(tmp, i * 18, 1));
+                    resp.Add(new TermoSnapShotInfomations(recBuff, i * 18, 1));
                 }
             }
             return resp;
@@ -3120,16 +3117,16 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                 bufSend[1] = baseIdx[1];
                 bufSend[2] = cnt[0];
                 bufSend[3] = cnt[1];
-                byte[] tmp = modbusTransport.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65, subID, bufSend.Length, bufSend, 1000);
+                byte[] recBuff = modbusTransport.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65, subID, bufSend.Length, bufSend, 1000);
 
-                if (tmp == null || tmp.Length == 0)
+                if (recBuff == null || recBuff.Length == 0)
                 {
                     return null;
                 }
-                for (int i = 0; i < (tmp.Length / 18); i++)
+                for (int i = 0; i < (recBuff.Length / 18); i++)
                 {
                     cntr++;
-                    resp.Add(new TermoSnapShotInfomations(tmp, i * 18, 2));
+                    resp.Add(new TermoSnapShotInfomations(recBuff, i * 18, 2));
                 }
             }
             return resp;
@@ -3161,7 +3158,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
         public override byte[] GetFirmWareSlot()
         {
             ushort addr = 0x0222;
-            return modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)addr, 1);
+            return modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, addr, 1);
         }
         public override byte[] GetBlockFile(byte id, int offset, byte lenghtData)
         {
@@ -3186,10 +3183,10 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                 // Chunks of 241 (0xF1) bytes. For example, a 500-byte file is read as 241 + 241 +
                 // 18.
                 byte currTrans = ((size-cntTotal) / 241) > 0 ? (byte)0xF1 : (byte)((size-cntTotal) % 241);
-                byte[] resp = GetBlockFile(inf.id, cntTotal, (byte)(currTrans));
+                byte[] resp = GetBlockFile(inf.id, cntTotal, currTrans);
                 // Each reply starts with a 5-byte header (type and offset) before the data; a
                 // short reply aborts the whole transfer.
-                if (resp == null || resp.Length < (5 + (byte)(currTrans)))
+                if (resp == null || resp.Length < (5 + currTrans))
                 {
                     return null;
                 }
@@ -3241,13 +3238,13 @@ namespace Modbus.MemoryMap.MemoryMapDevice
         {
             ushort addr = 0x2014;
             ushort[] buffForSend = new ushort[] { 0x0001 };
-            return modbusTransport.SendRequest(MB_Functions.MB_WRITE_SINGLE_REGISTER, (ushort)addr, 1, buffForSend) != null;
+            return modbusTransport.SendRequest(MB_Functions.MB_WRITE_SINGLE_REGISTER, addr, 1, buffForSend) != null;
         }
         public override bool SetSpeedTestCan(ushort numSpeed)
         {
             ushort addr = 0x2020;
-            ushort[] buffForSend = new ushort[] { (ushort)numSpeed };
-            return modbusTransport.SendRequest(MB_Functions.MB_WRITE_SINGLE_REGISTER, (ushort)addr, 1, buffForSend) != null;
+            ushort[] buffForSend = new ushort[] { numSpeed };
+            return modbusTransport.SendRequest(MB_Functions.MB_WRITE_SINGLE_REGISTER, addr, 1, buffForSend) != null;
         }
         public override bool ResetModeTestCan()
         {
@@ -3303,12 +3300,11 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             int offset = 52;
             for (int i = 0; i < dwords.Length; i++)
             {
-                uint val = Convert.GetWord32(buff, offset + i * 4);
-                dwords[i] = val;
+                dwords[i] = Convert.GetWord32(buff, offset + i * 4);
             }
-            string val1 = global::Modbus.Utility.DeviceStringCodec.UnpackFromDwords(dwords);
-            Logger.Debug("Получено имя объекта:" + val1);
-            return val1;
+            string val = global::Modbus.Utility.DeviceStringCodec.UnpackFromDwords(dwords);
+            Logger.Debug("Получено имя объекта:" + val);
+            return val;
         }
 
         public override string GetObjectName()
@@ -3420,7 +3416,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             Logger.Debug($"Отправка комманды {command}");
             ushort[] buffForSend = Convert.GetDWord(command);
             ushort addr = 1;
-            byte[] recBuff = modbusTransport.SendRequest(MB_Functions.MB_WRITE_SINGLE_REGISTER, (ushort)addr, 1, buffForSend);
+            byte[] recBuff = modbusTransport.SendRequest(MB_Functions.MB_WRITE_SINGLE_REGISTER, addr, 1, buffForSend);
             if (recBuff == null || (recBuff.Length >= 3 && recBuff[0] == 0xFF && recBuff[1] == 0xFF && recBuff[2] == 0x80))
                 return false;
             return true;
@@ -3443,7 +3439,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             for (int j = 0; j < (int)IdBt.PO_COUNT; j++)
             {
                 int numByte = j / 8;
-                resp[j] = ((byte)recBuff[numByte] & (byte)(1 << (j % 8))) > 0;
+                resp[j] = (recBuff[numByte] & (byte)(1 << (j % 8))) > 0;
             }
             return resp;
         }
@@ -3642,22 +3638,22 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                 ushort subID = 25;
                 // The 9-byte request is the journal type byte, the 4-byte offset, then the 4-byte
                 // count.
-                byte[] firstNumRecond = Convert.GetByte(typeJournal);
+                byte[] typeJournalBytes = Convert.GetByte(typeJournal);
                 byte[] lenghtOffsetTotal = Convert.GetByte(offsetLenghtTotal); // через это число получается журнал
-                byte[] cntWrong = Convert.GetByte(currCountLocal);
+                byte[] cntReq = Convert.GetByte(currCountLocal);
 
 
 
                 byte[] bufSend = new byte[9];
-                bufSend[0] = firstNumRecond[0];
+                bufSend[0] = typeJournalBytes[0];
                 bufSend[1] = lenghtOffsetTotal[0];
                 bufSend[2] = lenghtOffsetTotal[1];
                 bufSend[3] = lenghtOffsetTotal[2];
                 bufSend[4] = lenghtOffsetTotal[3];
-                bufSend[5] = cntWrong[0];
-                bufSend[6] = cntWrong[1];
-                bufSend[7] = cntWrong[2];
-                bufSend[8] = cntWrong[3];
+                bufSend[5] = cntReq[0];
+                bufSend[6] = cntReq[1];
+                bufSend[7] = cntReq[2];
+                bufSend[8] = cntReq[3];
 
                 Logger.Debug($"запрошен журнал:{typeJournal} смещение:{offsetLenghtTotal} колл-во:{currCountLocal}");
 
@@ -3762,15 +3758,15 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             // SnapId is sent as the start index, with a count of 1.
             ushort offsetLenghtTotal = SnapId; //Значение параметра, определяющего смещение начала переписи относительно начала журнала событий. Если в предыдущую команду был записан параметр T_FIRST, то это значение равно T_FIRST. В противном случае – это должно быть значение, равное 0.
             byte[] firstNumRecond = Convert.GetInt16((short)offsetLenghtTotal); // через это число получается журнал
-            byte[] cntWrong = Convert.GetInt16((short)1);
+            byte[] cntReq = Convert.GetInt16((short)1);
 
 
 
             byte[] bufSend = new byte[4];
             bufSend[0] = firstNumRecond[0];
             bufSend[1] = firstNumRecond[1];
-            bufSend[2] = cntWrong[0];
-            bufSend[3] = cntWrong[1];
+            bufSend[2] = cntReq[0];
+            bufSend[3] = cntReq[1];
 
             ushort subID = 22;
             if (ver == 0)
@@ -3844,22 +3840,22 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                 currCountLocal = currCountLocal >= MaxRecIn235 ? MaxRecIn235 : currAllNeedReadCountRecond; // смотрим сколько нужно вычитать либо максимальное, либо меньшее
 
                 ushort subID = 25;
-                byte[] firstNumRecond = Convert.GetByte(typeJournal);
+                byte[] typeJournalBytes = Convert.GetByte(typeJournal);
                 byte[] lenghtOffsetTotal = Convert.GetByte(offsetLenghtTotal); // через это число получается журнал
-                byte[] cntWrong = Convert.GetByte(currCountLocal);
+                byte[] cntReq = Convert.GetByte(currCountLocal);
 
 
 
                 byte[] bufSend = new byte[9];
-                bufSend[0] = firstNumRecond[0];
+                bufSend[0] = typeJournalBytes[0];
                 bufSend[1] = lenghtOffsetTotal[0];
                 bufSend[2] = lenghtOffsetTotal[1];
                 bufSend[3] = lenghtOffsetTotal[2];
                 bufSend[4] = lenghtOffsetTotal[3];
-                bufSend[5] = cntWrong[0];
-                bufSend[6] = cntWrong[1];
-                bufSend[7] = cntWrong[2];
-                bufSend[8] = cntWrong[3];
+                bufSend[5] = cntReq[0];
+                bufSend[6] = cntReq[1];
+                bufSend[7] = cntReq[2];
+                bufSend[8] = cntReq[3];
 
                 Logger.Debug($"запрошен журнал:{typeJournal} смещение:{offsetLenghtTotal} колл-во:{currCountLocal}");
 
@@ -3969,7 +3965,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             {
                 // Cached index 0xAB (171) is read instead of a device read once settings are
                 // cached.
-                resp = settings[0xAB];
+                resp = settings[(int)KakIdUst.AVE_ID_SET_SYS_jounalMaxCount];
             }
             return resp;
         }
@@ -4027,24 +4023,24 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                     GetActivePix = new bool[snapStart + 1];
                 }
 
-                int i2 = snapStart;
+                int numPix = snapStart;
                 int subStart = 0;
                 for (int i = 0; i < countGetMatrixPixels; i++)
                 {
                     int matrixByteNum = (i / 4) + 4;
 
-                    if ((i2 < 0) || (i2 >= GetActivePix.Length) || (i2 >= GetNonResetPix.Length) || (matrixByteNum >= snapBinMatrix.Length))
+                    if ((numPix < 0) || (numPix >= GetActivePix.Length) || (numPix >= GetNonResetPix.Length) || (matrixByteNum >= snapBinMatrix.Length))
                     {
                         break;
                     }
 
-                    byte bTmp = snapBinMatrix[matrixByteNum];
-                    GetActivePix[i2] = (((bTmp >> subStart) & 0x01) == 0x01);
+                    byte matrixByte = snapBinMatrix[matrixByteNum];
+                    GetActivePix[numPix] = (((matrixByte >> subStart) & 0x01) == 0x01);
                     subStart++;
-                    GetNonResetPix[i2] = (((bTmp >> subStart) & 0x01) == 0x01);
+                    GetNonResetPix[numPix] = (((matrixByte >> subStart) & 0x01) == 0x01);
                     subStart++;
                     subStart %= 8;
-                    i2--;
+                    numPix--;
                 }
 
                 // Returns only an array sized to the pixel count. The decoded bits are delivered
@@ -4106,8 +4102,8 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             if (resp == null)
                 return null;
             // Reply words: the total snapshot count, then the count of new ones.
-            countCommon = (ushort)Convert.GetWord(resp, 0);
-            countNew = (ushort)Convert.GetWord(resp, 2);
+            countCommon = Convert.GetWord(resp, 0);
+            countNew = Convert.GetWord(resp, 2);
 
             return resp;
         }
@@ -4116,8 +4112,8 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             ushort countAllOvehTermo = 0;
             ushort deltaTotalCnt = 0;
             byte[] sourceData = GetSnapCount(ref countAllOvehTermo, ref deltaTotalCnt);
-            ushort typeOpt = countAllOvehTermo;
-            resultList.newRecondCont = typeOpt;
+            ushort snapCount = countAllOvehTermo;
+            resultList.newRecondCont = snapCount;
 
             if (resultList.newRecondCont == 0)
             {
@@ -4126,7 +4122,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
             short? numNewTermoSnp = resultList.AddPictureData(sourceData, 4, 0, 1, 0, TimeZoneOffset, ver);
             // At most 13 snapshots per request.
-            short countReqForSend = (short)Math.Min((int)typeOpt, 13);
+            short countReqForSend = (short)Math.Min((int)snapCount, 13);
             short tryForGetSavedSnapNumber = numNewTermoSnp.Value;
             // Keeps requesting until the returned base index goes negative.
             while (numNewTermoSnp >= 0)
@@ -4141,7 +4137,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             }
 
 
-            return typeOpt;
+            return snapCount;
         }
         public override uint GetPictureJournalMaxCount(ref bool[] GetNonResetPix, ref bool[] GetActivePix, ref JournalListInformation resultList, int TimeZoneOffset, int ver)
         {
@@ -4151,9 +4147,9 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             byte[] resp = this.modbusTransport.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65, subID, 0x0000, null, 1000);
             if (resp == null)
                 return 0;
-            ushort typeOpt = (ushort)Convert.GetWord(resp, 0);
+            ushort snapCount = Convert.GetWord(resp, 0);
             Convert.GetWord(resp, 2);
-            resultList.newRecondCont = typeOpt;
+            resultList.newRecondCont = snapCount;
 
             if (resultList.newRecondCont == 0)
             {
@@ -4162,7 +4158,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
 
             short? numNewTermoSnp = resultList.AddPictureData(resp, 4, 0, 1, 0, TimeZoneOffset, ver);
-            short countReqForSend = (short)Math.Min((int)typeOpt, 13);
+            short countReqForSend = (short)Math.Min((int)snapCount, 13);
             byte[] baseCountReqForSend = new byte[4];
             short tryForGetSavedSnapNumber = numNewTermoSnp.Value;
             while (numNewTermoSnp >= 0)
@@ -4172,8 +4168,8 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
                 {
                     byte[] curBase = Convert.GetInt16(numNewTermoSnp.Value);
-                    byte[] counti = Convert.GetInt16(countReqForSend);
-                    baseCountReqForSend = new byte[] { curBase[0], curBase[1], counti[0], counti[1] };
+                    byte[] curCount = Convert.GetInt16(countReqForSend);
+                    baseCountReqForSend = new byte[] { curBase[0], curBase[1], curCount[0], curCount[1] };
                 }
 
                 subID = 22;
@@ -4201,7 +4197,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             }
 
 
-            return typeOpt;
+            return snapCount;
         }
         
         public override bool RebootDevice()
@@ -4219,22 +4215,22 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
         public override bool SetFileCalib(FileStream fileFk)
         {
-            byte[] file1 = this.OpenFile(1, "/s/calib");
-            if (file1 == null)
+            byte[] fileOpen = this.OpenFile(1, "/s/calib");
+            if (fileOpen == null)
             {
                 return false;
             }
             // Writes in 235-byte blocks. Each block is tried up to 3 times before the upload
             // fails.
             byte[] dataSend = new byte[235];
-            int count1 = 0;
-            while (count1 < fileFk.Length)
+            int offset = 0;
+            while (offset < fileFk.Length)
             {
-                int l = (int)fileFk.Read(dataSend, 0, 235);
+                int readLen = fileFk.Read(dataSend, 0, 235);
                 int repeat = 3;
                 for (int i = 1; i <= repeat; i++)
                 {
-                    if (this.SetBlockFile(file1[0], count1, dataSend, l) != null)
+                    if (this.SetBlockFile(fileOpen[0], offset, dataSend, readLen) != null)
                     {
                         break;
                     }
@@ -4243,10 +4239,10 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                         return false;
                     }
                 }
-                count1 += l;
+                offset += readLen;
             }
             // The handle is closed only after a complete upload.
-            this.CloseFile(file1[0]);
+            this.CloseFile(fileOpen[0]);
             return true;
         }
 
@@ -4460,8 +4456,8 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             byte[] respFile = new byte[32];
             byte currTrans = 32;
 
-            byte[] resp = GetBlockFile(inf.id, offset, (byte)(currTrans));
-            if (resp == null || resp.Length < (5 + (byte)(currTrans)))
+            byte[] resp = GetBlockFile(inf.id, offset, currTrans);
+            if (resp == null || resp.Length < (5 + currTrans))
             {
                 return null;
             }
