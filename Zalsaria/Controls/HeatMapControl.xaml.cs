@@ -545,9 +545,6 @@ namespace Zalsaria.Controls
                 double[] y_data = new double[25];
                 double[,] f_data = new double[N, M];
 
-                x_data = new double[33];
-                y_data = new double[25];
-                f_data = new double[N, M];
                 for (int tl = 0; tl <= (x_data.Length - 1); tl++)
                 {
                     x_data[tl] = tl;
@@ -709,15 +706,11 @@ namespace Zalsaria.Controls
             {
                 
 
-                double[] x_data = new double[33];
-                double[] y_data = new double[25];
-                double[,] f_data = new double[N, M];
-
                 // 321 and 241 coordinates bound 320 × 240 cells, so each value fills the cell
                 // between two neighbouring coordinates.
-                x_data = new double[(32 * 10) + 1];
-                y_data = new double[(24 * 10) + 1];
-                f_data = new double[32 * 10, 24 * 10];
+                double[] x_data = new double[(32 * 10) + 1];
+                double[] y_data = new double[(24 * 10) + 1];
+                double[,] f_data = new double[32 * 10, 24 * 10];
                 for (int tl = 0; tl <= (x_data.Length - 1); tl++)
                 {
                     x_data[tl] = tl;
@@ -1382,13 +1375,9 @@ namespace Zalsaria.Controls
             if (result == null) return null;
 
 
-            double[] x_data = new double[33];
-            double[] y_data = new double[25];
-            double[,] f_data = new double[N, M];
-
-            x_data = new double[(N * 10) + 1];
-            y_data = new double[(M * 10) + 1];
-            f_data = new double[N * 10, M * 10];
+            double[] x_data = new double[(N * 10) + 1];
+            double[] y_data = new double[(M * 10) + 1];
+            double[,] f_data = new double[N * 10, M * 10];
 
             var j_1 = 0;
             var i_1 = 0;
@@ -1443,13 +1432,9 @@ namespace Zalsaria.Controls
             Logger.Debug($"Поток {this}:{Thread.CurrentThread.ManagedThreadId} запусщен");
             try
             {
-                double[] x_data = new double[33];
-            double[] y_data = new double[25];
-            double[,] f_data = new double[N, M];
-
-            x_data = new double[(32 * 10) + 1];
-            y_data = new double[(24 * 10) + 1];
-            f_data = new double[32 * 10, 24 * 10];
+            double[] x_data = new double[(32 * 10) + 1];
+            double[] y_data = new double[(24 * 10) + 1];
+            double[,] f_data = new double[32 * 10, 24 * 10];
             for (int tl = 0; tl <= (x_data.Length - 1); tl++)
             {
                 x_data[tl] = tl;
@@ -1479,7 +1464,7 @@ namespace Zalsaria.Controls
                 {
                     lock (Locker)
                     {
-                        byte[] bytesBuf = new byte[4];
+                        byte[] bytesBuf;
                         int offset = 0;
                         bytesBuf = new byte[4];
                         Array.Copy(snap_buf, offset, bytesBuf, 0, 4);
