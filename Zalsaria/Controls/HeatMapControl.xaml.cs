@@ -708,9 +708,9 @@ namespace Zalsaria.Controls
 
                 // 321 and 241 coordinates bound 320 × 240 cells, so each value fills the cell
                 // between two neighbouring coordinates.
-                double[] x_data = new double[(32 * 10) + 1];
-                double[] y_data = new double[(24 * 10) + 1];
-                double[,] f_data = new double[32 * 10, 24 * 10];
+                double[] x_data = new double[(N * 10) + 1];
+                double[] y_data = new double[(M * 10) + 1];
+                double[,] f_data = new double[N * 10, M * 10];
                 for (int tl = 0; tl <= (x_data.Length - 1); tl++)
                 {
                     x_data[tl] = tl;
@@ -1398,9 +1398,9 @@ namespace Zalsaria.Controls
             bitmap = ResizeWithOpenCV(bitmap, 10);
 
 
-            for (i_1 = 0; i_1 < 24 * 10; i_1++)
+            for (i_1 = 0; i_1 < M * 10; i_1++)
             {
-                for (j_1 = 0; j_1 < 32 * 10; j_1++)
+                for (j_1 = 0; j_1 < N * 10; j_1++)
                 {
                     if (i_1 >= 235) Console.WriteLine();
                     f_data[j_1, i_1] = ConvertColorToFloat(bitmap.GetPixel(j_1, i_1));
@@ -1432,9 +1432,9 @@ namespace Zalsaria.Controls
             Logger.Debug($"Поток {this}:{Thread.CurrentThread.ManagedThreadId} запусщен");
             try
             {
-            double[] x_data = new double[(32 * 10) + 1];
-            double[] y_data = new double[(24 * 10) + 1];
-            double[,] f_data = new double[32 * 10, 24 * 10];
+            double[] x_data = new double[(N * 10) + 1];
+            double[] y_data = new double[(M * 10) + 1];
+            double[,] f_data = new double[N * 10, M * 10];
             for (int tl = 0; tl <= (x_data.Length - 1); tl++)
             {
                 x_data[tl] = tl;
@@ -1522,9 +1522,9 @@ namespace Zalsaria.Controls
                 bmp = ResizeWithOpenCV(bmp, 10);
 
 
-                for (i = 0; i < 24*10; i++)
+                for (i = 0; i < M*10; i++)
                 {
-                    for (j = 0; j < 32 * 10; j++)
+                    for (j = 0; j < N * 10; j++)
                     {
                         if (i >= 235) Console.WriteLine();
                         f_data[j, i] = ConvertColorToFloat(bmp.GetPixel(j, i));
@@ -1563,7 +1563,7 @@ namespace Zalsaria.Controls
             if (data == null) return null;
             short[] result = null;
             byte[] req_buffer = null;
-            int packetmax_byteCount = 32 * 24;
+            int packetmax_byteCount = N * M;
             int bytes_buffer = packetmax_byteCount * 2;
             if (offset < 0 || data.Length < offset + bytes_buffer) return null;
             req_buffer = new byte[bytes_buffer];
@@ -1639,7 +1639,7 @@ namespace Zalsaria.Controls
 
             short[] result = null;
             byte[] req_buffer = null;
-            int packetmax_byteCount = 24 * 32;
+            int packetmax_byteCount = M * N;
             req_buffer = new byte[packetmax_byteCount * 2];
             int bytes_buffer = packetmax_byteCount * 2;
             int stepCounter = 0;
@@ -1790,7 +1790,7 @@ namespace Zalsaria.Controls
             if (!Global.IsDeviceWindow) return null;
             float[] result = null;
             byte[] req_buffer = null;
-            int packetmax_byteCount = 32*24*2;
+            int packetmax_byteCount = N*M*2;
             req_buffer = new byte[packetmax_byteCount * 2];
             int bytes_buffer = packetmax_byteCount * 2;
             int stepCounter = 0;
