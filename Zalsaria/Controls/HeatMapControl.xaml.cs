@@ -986,8 +986,7 @@ namespace Zalsaria.Controls
                         offset = 4;
                         byte[] bytesBuf = new byte[4];
                         Array.Copy(snap_buf, offset, bytesBuf, 0, 4);
-                        uint ver_1 = BitConverter.ToUInt32(bytesBuf, 0); offset += 4;
-                        ver = (int)ver_1;
+                        ver = (int)BitConverter.ToUInt32(bytesBuf, 0); offset += 4;
                         // Layout from offset 22 for version 4 and later: Ta (signed), two
                         // thresholds, and for version 5 and later two dT values. Then t_max, a
                         // 32-bit time, a 32-bit value, stage and two delays. Version 5 and later
@@ -1574,8 +1573,7 @@ namespace Zalsaria.Controls
             {
                 byte[] bytesBuf = new byte[2];
                 Array.Copy(req_buffer, i, bytesBuf, 0, 2);
-                short val = BitConverter.ToInt16(bytesBuf, 0);
-                result[i / 2] = val;
+                result[i / 2] = BitConverter.ToInt16(bytesBuf, 0);
             }
 
 
@@ -1612,10 +1610,9 @@ namespace Zalsaria.Controls
                 {
                     MessageBox.Show("Файл защищен от записи");
                 }
-                string param = newLine;
 
                 Process process = new Process();
-                process.StartInfo.FileName = param;
+                process.StartInfo.FileName = newLine;
                 process.StartInfo.UseShellExecute = true;
                 try
                 {
@@ -1644,7 +1641,6 @@ namespace Zalsaria.Controls
             int bytes_buffer = packetmax_byteCount * 2;
             int stepCounter = 0;
             int crcCounter = baseAddr;
-            int baseAddr_b = baseAddr;
             int crcCounter_good = 0;
             if (!Global.IsUnloaded)
             {
@@ -1654,7 +1650,7 @@ namespace Zalsaria.Controls
                     int packet_size = (bytes_buffer >= packetmax_register_count * 2) ? (packetmax_register_count * 2) : (bytes_buffer);
                     byte[] request = new byte[packet_size];
 
-                    crcCounter = baseAddr_b+stepCounter/2;
+                    crcCounter = baseAddr+stepCounter/2;
 
                     if (!Global.IsUnloaded)
                     {
@@ -1691,8 +1687,7 @@ namespace Zalsaria.Controls
                 {
                     byte[] bytesBuf = new byte[2];
                     Array.Copy(req_buffer, i, bytesBuf, 0, 2);
-                    short val = Modbus.Utility.Convert.GetInt16(bytesBuf, 0);
-                    result[i / 2] = val;
+                    result[i / 2] = Modbus.Utility.Convert.GetInt16(bytesBuf, 0);
                     if (Global.IsUnloaded) break;
                 }
             }
@@ -1795,7 +1790,6 @@ namespace Zalsaria.Controls
             int bytes_buffer = packetmax_byteCount * 2;
             int stepCounter = 0;
             int crcCounter = baseAddr;
-            int baseAddr_b = baseAddr;
             int crcCounter_good = 0;
             if (!Global.IsUnloaded)
             {
@@ -1804,7 +1798,7 @@ namespace Zalsaria.Controls
                     int packet_size = (bytes_buffer >= packetmax_register_count * 2) ? (packetmax_register_count * 2) : (bytes_buffer);
                     byte[] request = new byte[packet_size];
 
-                    crcCounter = baseAddr_b + stepCounter / 2;
+                    crcCounter = baseAddr + stepCounter / 2;
 
                     if (!Global.IsUnloaded)
                     {
@@ -1842,8 +1836,7 @@ namespace Zalsaria.Controls
                 {
                     byte[] bytesBuf = new byte[4];
                     Array.Copy(req_buffer, i, bytesBuf, 0, 4);
-                    float val = Modbus.Utility.Convert.GetFloat(bytesBuf, 0);
-                    result[i / 4] = val;
+                    result[i / 4] = Modbus.Utility.Convert.GetFloat(bytesBuf, 0);
                     if (Global.IsUnloaded) break;
                 }
             }
@@ -1884,10 +1877,9 @@ namespace Zalsaria.Controls
                 {
                     MessageBox.Show("Файл защищен от записи");
                 }
-                string param = newLine;
 
                 Process process = new Process();
-                process.StartInfo.FileName = param;
+                process.StartInfo.FileName = newLine;
                 process.StartInfo.UseShellExecute = true;
                 try
                 {
