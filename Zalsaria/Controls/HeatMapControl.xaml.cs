@@ -63,7 +63,7 @@ namespace Zalsaria.Controls
 
             _board = new List<Point>();
 
-            bool flag = false;
+            bool onDiagonal = false;
             Global._boardExt  = new List<MatrixElement>();
             // Builds the 768 board cells in row-major order, so list index = row × 32 + column,
             // matching TryBoardIndex.
@@ -71,9 +71,9 @@ namespace Zalsaria.Controls
             {
                 for (int j = 0; j < N; j++)
                 {
-                    if (j == i) flag = true;
-                    else flag = false;
-                    if (flag)
+                    if (j == i) onDiagonal = true;
+                    else onDiagonal = false;
+                    if (onDiagonal)
                     {
                         Global._boardExt.Add(new MatrixElement(i, j));
 
@@ -429,12 +429,12 @@ namespace Zalsaria.Controls
                     for (int a = 0; a < f_data.GetUpperBound(0); a++)
                         for (int b = 0; b < f_data.GetUpperBound(1); b++)
                             f_data[a, b] = Double.NaN;
-                    const int packetmax_byte = 12288;
+                    const int baseAddr = 12288;
                     const int packetmax_byteCount = 1536 / 2;
                     byte[] req_buffer = new byte[packetmax_byteCount * 2];
                     int bytes_buffer = packetmax_byteCount * 2;
                     int stepCounter = 0;
-                    int crcCounter = packetmax_byte;
+                    int regAddress = baseAddr;
                     int crcCounter_good = 0;
                     if (!Global.IsUnloaded)
                     {
@@ -447,7 +447,7 @@ namespace Zalsaria.Controls
                             byte[] request = new byte[packet_size];
                             // Register address = 12288 + bytes received / 2, so packets start at
                             // 12288, 12411, 12534 and so on.
-                            crcCounter = packetmax_byte + stepCounter / 2;
+                            regAddress = baseAddr + stepCounter / 2;
                             if (!Global.IsUnloaded)
                             {
                                 while (!Global.modbusClient.GetMemMap(Global.DeviceNum).modbusTransport.SerialIsOpen())
@@ -458,7 +458,7 @@ namespace Zalsaria.Controls
                             }
                             else break;
 
-                            request = Global.modbusClient.SendRequest(MB_Functions.MB_FUNC_READ_HOLDING, (ushort)crcCounter, packet_size / 2, null);
+                            request = Global.modbusClient.SendRequest(MB_Functions.MB_FUNC_READ_HOLDING, (ushort)regAddress, packet_size / 2, null);
                             if (request != null)
                             {
                                 // Error replies (ff ff 80) and null replies leave the counters
@@ -1200,7 +1200,7 @@ namespace Zalsaria.Controls
 
                                 bytesBuf = new byte[4];
                                 Array.Copy(snap_buf, offset, bytesBuf, 0, 4);
-                                UInt32 loghat = BitConverter.ToUInt32(bytesBuf, 0); offset += 4;
+                                UInt32 fileVersion = BitConverter.ToUInt32(bytesBuf, 0); offset += 4;
 
                                 bytesBuf = new byte[8];
                                 Array.Copy(snap_buf, offset, bytesBuf, 0, 8);
@@ -1218,9 +1218,9 @@ namespace Zalsaria.Controls
                                 Array.Copy(snap_buf, offset, bytesBuf, 0, 2);
                                 snapshotNum = BitConverter.ToInt16(bytesBuf, 0); offset += 2;
 
-                                // loghat holds the file version, so SnapMatrixOffset sees the same
+                                // fileVersion is the file version, so SnapMatrixOffset sees the same
                                 // value as ver.
-                                int matrixOffset = SnapMatrixOffset(snap_buf, (int)loghat);
+                                int matrixOffset = SnapMatrixOffset(snap_buf, (int)fileVersion);
                                 resultInt = GetResultInt0xX000FromData(ref snap_buf, matrixOffset, false, CurrSnap);
                                 if (resultInt == null)
                                 {
@@ -1471,7 +1471,7 @@ namespace Zalsaria.Controls
 
                         bytesBuf = new byte[4];
                         Array.Copy(snap_buf, offset, bytesBuf, 0, 4);
-                        UInt32 loghat = BitConverter.ToUInt32(bytesBuf, 0); offset += 4;
+                        UInt32 fileVersion = BitConverter.ToUInt32(bytesBuf, 0); offset += 4;
 
                         bytesBuf = new byte[8];
                         Array.Copy(snap_buf, offset, bytesBuf, 0, 8);
@@ -1488,7 +1488,7 @@ namespace Zalsaria.Controls
 
                         // The matrix is taken 1536 bytes past the offset SnapMatrixOffset gives,
                         // which is the block after the first 768 values.
-                        resultInt = GetResultInt0xX000FromData(ref snap_buf, SnapMatrixOffset(snap_buf, (int)loghat) + 1536, false, CurrSnap);
+                        resultInt = GetResultInt0xX000FromData(ref snap_buf, SnapMatrixOffset(snap_buf, (int)fileVersion) + 1536, false, CurrSnap);
                         result = new short[resultInt.Length];
                         System.Array.Copy(resultInt, result, resultInt.Length);
                     }
@@ -1579,10 +1579,10 @@ namespace Zalsaria.Controls
 
             if (saveToFile)
             {
-                string newLine = ModuleDirrectory + "termoshot" + nom.ToString() + ".csv";
+                string csvFile = ModuleDirrectory + "termoshot" + nom.ToString() + ".csv";
                 try
                 {
-                    using (StreamWriter sw = new StreamWriter(newLine, false))
+                    using (StreamWriter sw = new StreamWriter(csvFile, false))
                     {
 
                         string que = "";
@@ -1612,7 +1612,7 @@ namespace Zalsaria.Controls
                 }
 
                 Process process = new Process();
-                process.StartInfo.FileName = newLine;
+                process.StartInfo.FileName = csvFile;
                 process.StartInfo.UseShellExecute = true;
                 try
                 {
@@ -1640,7 +1640,7 @@ namespace Zalsaria.Controls
             req_buffer = new byte[packetmax_byteCount * 2];
             int bytes_buffer = packetmax_byteCount * 2;
             int stepCounter = 0;
-            int crcCounter = baseAddr;
+            int regAddress = baseAddr;
             int crcCounter_good = 0;
             if (!Global.IsUnloaded)
             {
@@ -1650,7 +1650,7 @@ namespace Zalsaria.Controls
                     int packet_size = (bytes_buffer >= packetmax_register_count * 2) ? (packetmax_register_count * 2) : (bytes_buffer);
                     byte[] request = new byte[packet_size];
 
-                    crcCounter = baseAddr+stepCounter/2;
+                    regAddress = baseAddr+stepCounter/2;
 
                     if (!Global.IsUnloaded)
                     {
@@ -1660,7 +1660,7 @@ namespace Zalsaria.Controls
                         }
                     }
                     else break;
-                    request = Global.modbusClient.SendRequest(MB_Functions.MB_FUNC_READ_HOLDING, (ushort)crcCounter, packet_size / 2, null);
+                    request = Global.modbusClient.SendRequest(MB_Functions.MB_FUNC_READ_HOLDING, (ushort)regAddress, packet_size / 2, null);
 
                     if (request != null)
                     {
@@ -1789,7 +1789,7 @@ namespace Zalsaria.Controls
             req_buffer = new byte[packetmax_byteCount * 2];
             int bytes_buffer = packetmax_byteCount * 2;
             int stepCounter = 0;
-            int crcCounter = baseAddr;
+            int regAddress = baseAddr;
             int crcCounter_good = 0;
             if (!Global.IsUnloaded)
             {
@@ -1798,7 +1798,7 @@ namespace Zalsaria.Controls
                     int packet_size = (bytes_buffer >= packetmax_register_count * 2) ? (packetmax_register_count * 2) : (bytes_buffer);
                     byte[] request = new byte[packet_size];
 
-                    crcCounter = baseAddr + stepCounter / 2;
+                    regAddress = baseAddr + stepCounter / 2;
 
                     if (!Global.IsUnloaded)
                     {
@@ -1810,7 +1810,7 @@ namespace Zalsaria.Controls
                     }
                     else break;
 
-                    request = Global.modbusClient.SendRequest(MB_Functions.MB_FUNC_READ_HOLDING, (ushort)crcCounter, packet_size / 2, null);
+                    request = Global.modbusClient.SendRequest(MB_Functions.MB_FUNC_READ_HOLDING, (ushort)regAddress, packet_size / 2, null);
 
                     if (request != null)
                     {
@@ -1845,10 +1845,10 @@ namespace Zalsaria.Controls
             if (saveToFile)
             {
                 // baseAddr in four hex digits names the file: 24576 gives termoshot0x6000.csv.
-                string newLine = ModuleDirrectory + "termoshot0x"+baseAddr.ToString("X4")+".csv";
+                string csvFile = ModuleDirrectory + "termoshot0x"+baseAddr.ToString("X4")+".csv";
                 try
                 {
-                    using (StreamWriter sw = new StreamWriter(newLine, false))
+                    using (StreamWriter sw = new StreamWriter(csvFile, false))
                     {
 
                         string que = "";
@@ -1879,7 +1879,7 @@ namespace Zalsaria.Controls
                 }
 
                 Process process = new Process();
-                process.StartInfo.FileName = newLine;
+                process.StartInfo.FileName = csvFile;
                 process.StartInfo.UseShellExecute = true;
                 try
                 {
@@ -1996,12 +1996,12 @@ namespace Zalsaria.Controls
         }
         private float[] ConvertBytesToFloats(byte[] bytes)
         {
-            float[] dataBytes = new float[bytes.Length / 4];
+            float[] floats = new float[bytes.Length / 4];
             for (int i = 0; i < bytes.Length / 4; i++)
             {
-                dataBytes[i] = global::System.BitConverter.ToSingle(bytes, i * 4);
+                floats[i] = global::System.BitConverter.ToSingle(bytes, i * 4);
             }
-            return dataBytes;
+            return floats;
         }
         //Увеличение картинки
         public System.Drawing.Image EnlargeImage(System.Drawing.Image original, int scale)
