@@ -123,7 +123,7 @@ namespace Zalsaria.Controls
                 {
 
                     int countBloks = (int)fileInfomations.sizeFile;
-                    byte[] dataListBox = new byte[countBloks];
+                    byte[] fileData = new byte[countBloks];
                     int cur = 0;
                     while (cur < countBloks)
                     {
@@ -153,7 +153,7 @@ namespace Zalsaria.Controls
                         byte methodId=buf[0];
                         UInt32 startBlockAdrr = (UInt32)Modbus.Utility.Convert.GetDWord(buf, 1);
                         worker?.ReportProgress((int)(((double)cur / (double)countBloks) * 100d), param);
-                        Array.Copy(buf, 5, dataListBox, cur, blockSize);
+                        Array.Copy(buf, 5, fileData, cur, blockSize);
                         cur += blockSize;
                     }
                     if (cur < countBloks)
@@ -171,11 +171,11 @@ namespace Zalsaria.Controls
                         // data to its end.
                         if (param.rewriteFile[xOsc])
                         {
-                            System.IO.File.WriteAllBytes(nameFile, dataListBox);
+                            System.IO.File.WriteAllBytes(nameFile, fileData);
                         }
                         else
                         {
-                            AppendAllBytes(nameFile, dataListBox);
+                            AppendAllBytes(nameFile, fileData);
                         }
                     }
                     catch (System.IO.IOException e)

@@ -73,7 +73,7 @@ namespace Zalsaria.Controls
                     // being read.
                     param.nameTermoSnapshot = file;
                     int countBloks = (int)fileInfomations.sizeFile;
-                    byte[] dataListBox = new byte[countBloks];
+                    byte[] fileData = new byte[countBloks];
                     int cur = 0;
                     while (cur < countBloks)
                     {
@@ -96,7 +96,7 @@ namespace Zalsaria.Controls
                         byte methodId=buf[0];
                         UInt32 startBlockAdrr = (UInt32)Modbus.Utility.Convert.GetDWord(buf, 1);
                         worker?.ReportProgress((int)(((double)cur / (double)countBloks) * 100d), param);
-                        Array.Copy(buf, 5, dataListBox, cur, blockSize);
+                        Array.Copy(buf, 5, fileData, cur, blockSize);
                         cur += blockSize;
                     }
                     // pathFolder is joined with no separator, so it must end in a backslash; index
@@ -105,7 +105,7 @@ namespace Zalsaria.Controls
                     string nameFile = param.pathFolder + @"Termo\termoSnapShot." + param.offset.ToString();
                     System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(nameFile));
                     if (cur >= countBloks)
-                        System.IO.File.WriteAllBytes(nameFile, dataListBox);
+                        System.IO.File.WriteAllBytes(nameFile, fileData);
                     Global.modbusClient.GetMemMap().CloseFile(fileInfomations.id);
                     // A short pause after closing each snapshot before the next is opened on the
                     // device.

@@ -114,7 +114,7 @@ namespace Zalsaria.Controls
                     // Payload per request is capped at 235 bytes so a block fits one Modbus frame.
                     byte[] buf = new byte[235];
                     long countBloks = fs.Length;
-                    byte[] dataListBox = new byte[countBloks];
+                    byte[] fileData = new byte[countBloks];
                     int cur = 0;
                     fault = 0;
                     while (cur < countBloks)
