@@ -205,7 +205,7 @@ namespace Zalsaria.Controls
             NameFile.Text = data.nameFile[curOsc];
             EndPathName.Text = data.pathFolder;
             PB_File.Value = e.ProgressPercentage;
-            PB_All.Value = (((double)curOsc / (double)(data.count)) * 100) + ((double)PB_File.Value / (double)(data.count));
+            PB_All.Value = (((double)curOsc / (double)(data.count)) * 100) + (PB_File.Value / (double)(data.count));
             CurCountDown.Text = (data.offset + 1).ToString();
             Count.Text = data.count.ToString();
         }

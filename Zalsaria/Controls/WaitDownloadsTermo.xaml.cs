@@ -121,7 +121,7 @@ namespace Zalsaria.Controls
             NameFile.Text = data.nameTermoSnapshot;
             EndPathName.Text = data.pathFolder;
             PB_File.Value = e.ProgressPercentage;
-            PB_All.Value = (((double)curOsc / (double)(data.count)) * 100) + ((double)PB_File.Value / (double)(data.count));
+            PB_All.Value = (((double)curOsc / (double)(data.count)) * 100) + (PB_File.Value / (double)(data.count));
             // Shows the zero-based index, unlike the file windows, which show index plus one.
             CurCountDown.Text = (data.offset).ToString();
             Count.Text = data.count.ToString();

@@ -173,7 +173,7 @@ namespace Zalsaria.Controls
             PB_File.Value = e.ProgressPercentage;
             // Overall percent is finished copies plus this copy's share; with count 4, copy 2 at
             // 50% gives 50 + 12.5 = 62.5.
-            PB_All.Value = (((double)curOsc / (double)(data.count ))* 100)+ ((double)PB_File.Value /(double)(data.count));
+            PB_All.Value = (((double)curOsc / (double)(data.count ))* 100)+ (PB_File.Value /(double)(data.count));
             CurCountDown.Text = (data.offset + 1).ToString();
             Count.Text = data.count.ToString();
         }

@@ -120,7 +120,7 @@ namespace Zalsaria.Dialogs
         /// </summary>
         public void UpdateProgress(uint current, uint total)
         {
-            Dispatcher.Invoke(() => ProgressDownload.Value = (double)(current * 100d) / total);
+            Dispatcher.Invoke(() => ProgressDownload.Value = (current * 100d) / total);
         }
 
         public void SetIndeterminateProgress(bool indeterminate)
