@@ -76,7 +76,7 @@ namespace Zalsaria.Dialogs
                         ErrorStr = $"Произошла ошибка: {ex.Message}";
                         // -2 is the exception code; the caller gets it back in ProgressWindowError
                         // together with ErrorStr.
-                        return -2;
+                        return (int)ProgressWindowErrorCode.Failure;
                     }
                 });
                 Result = (ProgressWindowErrorCode)result;
@@ -105,7 +105,7 @@ namespace Zalsaria.Dialogs
                     catch (Exception ex)
                     {
                         ErrorStr = $"Произошла ошибка: {ex.Message}";
-                        return -2;
+                        return (int)ProgressWindowErrorCode.Failure;
                     }
                 });
                 Result = (ProgressWindowErrorCode)result;
