@@ -51,15 +51,15 @@ namespace Zalsaria.Controls
             {
                 DisconnectWindow aw = new DisconnectWindow();
                 aw.Owner = System.Windows.Application.Current.MainWindow;
-                bool b = aw.ShowDialog() ?? false;
+                bool isAbort = aw.ShowDialog() ?? false;
                 // On abort, the device window flag is cleared and the exchange on the selected
                 // device is stopped.
-                if (b)
+                if (isAbort)
                 {
                     Global.IsDeviceWindow = false;
                     Global.modbusClient.GetMemMap(ModbusClient.DeviceId.Selected).modbusTransport.IsExchange = false;
                 }
-                return b;
+                return isAbort;
             }
             finally
             {
