@@ -1172,11 +1172,11 @@ namespace Zalsaria.Controls
                         // decoded. Live ticks still stay off while IsUnloaded remains set.
                         Global.IsPauseDeviceThreadUpdate = false;
                         {
-                            var j_1 = 0;
-                            var i_1 = 0;
-                            for (i_1 = 0; i_1 < f_data.GetUpperBound(0); i_1++)
-                                for (j_1 = 0; j_1 < f_data.GetUpperBound(1); j_1++)
-                                    f_data[i_1, j_1] = Double.NaN;
+                            var y = 0;
+                            var x = 0;
+                            for (x = 0; x < f_data.GetUpperBound(0); x++)
+                                for (y = 0; y < f_data.GetUpperBound(1); y++)
+                                    f_data[x, y] = Double.NaN;
                         }
 
 
@@ -1378,18 +1378,18 @@ namespace Zalsaria.Controls
             double[] y_data = new double[(M * 10) + 1];
             double[,] f_data = new double[N * 10, M * 10];
 
-            var j_1 = 0;
-            var i_1 = 0;
+            var j = 0;
+            var i = 0;
             bitmap = new Bitmap(N, M, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-            for (i_1 = 0; i_1 < M; i_1++)
+            for (i = 0; i < M; i++)
             {
-                for (j_1 = 0; j_1 < N; j_1++)
+                for (j = 0; j < N; j++)
                 {
-                    if (i_1 == 0) Console.WriteLine();
+                    if (i == 0) Console.WriteLine();
                     // Values are stored as an integer colour offset by 40 and read back from the
                     // low 24 bits. Values -40 to 215 fit in the blue byte alone. Larger ones carry
                     // into green, and the resize smooths each byte on its own.
-                    bitmap.SetPixel(j_1, M - i_1 - 1, ConvertIntToColor(result[i_1 * N + j_1]));
+                    bitmap.SetPixel(j, M - i - 1, ConvertIntToColor(result[i * N + j]));
                 }
             }
 
@@ -1397,12 +1397,12 @@ namespace Zalsaria.Controls
             bitmap = ResizeWithOpenCV(bitmap, 10);
 
 
-            for (i_1 = 0; i_1 < M * 10; i_1++)
+            for (i = 0; i < M * 10; i++)
             {
-                for (j_1 = 0; j_1 < N * 10; j_1++)
+                for (j = 0; j < N * 10; j++)
                 {
-                    if (i_1 >= 235) Console.WriteLine();
-                    f_data[j_1, i_1] = ConvertColorToFloat(bitmap.GetPixel(j_1, i_1));
+                    if (i >= 235) Console.WriteLine();
+                    f_data[j, i] = ConvertColorToFloat(bitmap.GetPixel(j, i));
                 }
             }
             return f_data;
@@ -1453,9 +1453,9 @@ namespace Zalsaria.Controls
                 string nameFile = "/s/f/" + filename + ".i";
                 byte[] snap_buf = Global.modbusClient.GetMemMap(Global.DeviceNum).GetFileSnap(nameFile);
 
-                for (int i_1 = 0; i_1 < f_data.GetUpperBound(0); i_1++)
-                    for (int j_1 = 0; j_1 < f_data.GetUpperBound(1); j_1++)
-                        f_data[i_1, j_1] = Double.NaN;
+                for (int x = 0; x < f_data.GetUpperBound(0); x++)
+                    for (int y = 0; y < f_data.GetUpperBound(1); y++)
+                        f_data[x, y] = Double.NaN;
                 short[] result = null;
 
                 float[] result_1 = null;
