@@ -140,13 +140,13 @@ namespace PLCEditor.Resources
                         Point relativePoint = e.MouseDevice.GetPosition(w);
                         // This is the width before restore, minus a 40-unit margin on each side.
                         // It is floored at 40 so the ratio below never divides by zero.
-                        double point = Math.Max(w.ActualWidth - 2 * gap, gap);
+                        double maximisedWidth = Math.Max(w.ActualWidth - 2 * gap, gap);
 
                         w.WindowState = WindowState.Normal;
                         // This is the restored-to-maximised ratio. For example, 1000 wide
                         // maximised and 600 restored gives 520/920, about 0.57. A cursor at x=500
                         // then puts Left at 460*0.43, about 200.
-                        double ratio = Math.Max(w.ActualWidth - 2 * gap, gap) / point;
+                        double ratio = Math.Max(w.ActualWidth - 2 * gap, gap) / maximisedWidth;
                         w.Left = (relativePoint.X - gap) * (1 - ratio);
                         w.Top = -7;
 
