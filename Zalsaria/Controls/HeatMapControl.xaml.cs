@@ -63,7 +63,7 @@ namespace Zalsaria.Controls
 
             _board = new List<Point>();
 
-            bool flag = false;
+            bool onDiagonal = false;
             Global._boardExt  = new List<MatrixElement>();
             // Builds the 768 board cells in row-major order, so list index = row × 32 + column,
             // matching TryBoardIndex.
@@ -71,9 +71,9 @@ namespace Zalsaria.Controls
             {
                 for (int j = 0; j < N; j++)
                 {
-                    if (j == i) flag = true;
-                    else flag = false;
-                    if (flag)
+                    if (j == i) onDiagonal = true;
+                    else onDiagonal = false;
+                    if (onDiagonal)
                     {
                         Global._boardExt.Add(new MatrixElement(i, j));
 
@@ -429,12 +429,12 @@ namespace Zalsaria.Controls
                     for (int a = 0; a < f_data.GetUpperBound(0); a++)
                         for (int b = 0; b < f_data.GetUpperBound(1); b++)
                             f_data[a, b] = Double.NaN;
-                    const int packetmax_byte = 12288;
+                    const int baseAddr = 12288;
                     const int packetmax_byteCount = 1536 / 2;
                     byte[] req_buffer = new byte[packetmax_byteCount * 2];
                     int bytes_buffer = packetmax_byteCount * 2;
                     int stepCounter = 0;
-                    int crcCounter = packetmax_byte;
+                    int regAddress = baseAddr;
                     int crcCounter_good = 0;
                     if (!Global.IsUnloaded)
                     {
@@ -447,7 +447,7 @@ namespace Zalsaria.Controls
                             byte[] request = new byte[packet_size];
                             // Register address = 12288 + bytes received / 2, so packets start at
                             // 12288, 12411, 12534 and so on.
-                            crcCounter = packetmax_byte + stepCounter / 2;
+                            regAddress = baseAddr + stepCounter / 2;
                             if (!Global.IsUnloaded)
                             {
                                 while (!Global.modbusClient.GetMemMap(Global.DeviceNum).modbusTransport.SerialIsOpen())
@@ -458,7 +458,7 @@ namespace Zalsaria.Controls
                             }
                             else break;
 
-                            request = Global.modbusClient.SendRequest(MB_Functions.MB_FUNC_READ_HOLDING, (ushort)crcCounter, packet_size / 2, null);
+                            request = Global.modbusClient.SendRequest(MB_Functions.MB_FUNC_READ_HOLDING, (ushort)regAddress, packet_size / 2, null);
                             if (request != null)
                             {
                                 // Error replies (ff ff 80) and null replies leave the counters
@@ -545,9 +545,6 @@ namespace Zalsaria.Controls
                 double[] y_data = new double[25];
                 double[,] f_data = new double[N, M];
 
-                x_data = new double[33];
-                y_data = new double[25];
-                f_data = new double[N, M];
                 for (int tl = 0; tl <= (x_data.Length - 1); tl++)
                 {
                     x_data[tl] = tl;
@@ -709,15 +706,11 @@ namespace Zalsaria.Controls
             {
                 
 
-                double[] x_data = new double[33];
-                double[] y_data = new double[25];
-                double[,] f_data = new double[N, M];
-
                 // 321 and 241 coordinates bound 320 × 240 cells, so each value fills the cell
                 // between two neighbouring coordinates.
-                x_data = new double[(32 * 10) + 1];
-                y_data = new double[(24 * 10) + 1];
-                f_data = new double[32 * 10, 24 * 10];
+                double[] x_data = new double[(N * 10) + 1];
+                double[] y_data = new double[(M * 10) + 1];
+                double[,] f_data = new double[N * 10, M * 10];
                 for (int tl = 0; tl <= (x_data.Length - 1); tl++)
                 {
                     x_data[tl] = tl;
@@ -993,8 +986,7 @@ namespace Zalsaria.Controls
                         offset = 4;
                         byte[] bytesBuf = new byte[4];
                         Array.Copy(snap_buf, offset, bytesBuf, 0, 4);
-                        uint ver_1 = BitConverter.ToUInt32(bytesBuf, 0); offset += 4;
-                        ver = (int)ver_1;
+                        ver = (int)BitConverter.ToUInt32(bytesBuf, 0); offset += 4;
                         // Layout from offset 22 for version 4 and later: Ta (signed), two
                         // thresholds, and for version 5 and later two dT values. Then t_max, a
                         // 32-bit time, a 32-bit value, stage and two delays. Version 5 and later
@@ -1180,11 +1172,11 @@ namespace Zalsaria.Controls
                         // decoded. Live ticks still stay off while IsUnloaded remains set.
                         Global.IsPauseDeviceThreadUpdate = false;
                         {
-                            var j_1 = 0;
-                            var i_1 = 0;
-                            for (i_1 = 0; i_1 < f_data.GetUpperBound(0); i_1++)
-                                for (j_1 = 0; j_1 < f_data.GetUpperBound(1); j_1++)
-                                    f_data[i_1, j_1] = Double.NaN;
+                            var y = 0;
+                            var x = 0;
+                            for (x = 0; x < f_data.GetUpperBound(0); x++)
+                                for (y = 0; y < f_data.GetUpperBound(1); y++)
+                                    f_data[x, y] = Double.NaN;
                         }
 
 
@@ -1208,7 +1200,7 @@ namespace Zalsaria.Controls
 
                                 bytesBuf = new byte[4];
                                 Array.Copy(snap_buf, offset, bytesBuf, 0, 4);
-                                UInt32 loghat = BitConverter.ToUInt32(bytesBuf, 0); offset += 4;
+                                UInt32 fileVersion = BitConverter.ToUInt32(bytesBuf, 0); offset += 4;
 
                                 bytesBuf = new byte[8];
                                 Array.Copy(snap_buf, offset, bytesBuf, 0, 8);
@@ -1226,9 +1218,9 @@ namespace Zalsaria.Controls
                                 Array.Copy(snap_buf, offset, bytesBuf, 0, 2);
                                 snapshotNum = BitConverter.ToInt16(bytesBuf, 0); offset += 2;
 
-                                // loghat holds the file version, so SnapMatrixOffset sees the same
+                                // fileVersion is the file version, so SnapMatrixOffset sees the same
                                 // value as ver.
-                                int matrixOffset = SnapMatrixOffset(snap_buf, (int)loghat);
+                                int matrixOffset = SnapMatrixOffset(snap_buf, (int)fileVersion);
                                 resultInt = GetResultInt0xX000FromData(ref snap_buf, matrixOffset, false, CurrSnap);
                                 if (resultInt == null)
                                 {
@@ -1382,26 +1374,22 @@ namespace Zalsaria.Controls
             if (result == null) return null;
 
 
-            double[] x_data = new double[33];
-            double[] y_data = new double[25];
-            double[,] f_data = new double[N, M];
+            double[] x_data = new double[(N * 10) + 1];
+            double[] y_data = new double[(M * 10) + 1];
+            double[,] f_data = new double[N * 10, M * 10];
 
-            x_data = new double[(N * 10) + 1];
-            y_data = new double[(M * 10) + 1];
-            f_data = new double[N * 10, M * 10];
-
-            var j_1 = 0;
-            var i_1 = 0;
+            var j = 0;
+            var i = 0;
             bitmap = new Bitmap(N, M, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-            for (i_1 = 0; i_1 < M; i_1++)
+            for (i = 0; i < M; i++)
             {
-                for (j_1 = 0; j_1 < N; j_1++)
+                for (j = 0; j < N; j++)
                 {
-                    if (i_1 == 0) Console.WriteLine();
+                    if (i == 0) Console.WriteLine();
                     // Values are stored as an integer colour offset by 40 and read back from the
                     // low 24 bits. Values -40 to 215 fit in the blue byte alone. Larger ones carry
                     // into green, and the resize smooths each byte on its own.
-                    bitmap.SetPixel(j_1, M - i_1 - 1, ConvertIntToColor(result[i_1 * N + j_1]));
+                    bitmap.SetPixel(j, M - i - 1, ConvertIntToColor(result[i * N + j]));
                 }
             }
 
@@ -1409,12 +1397,12 @@ namespace Zalsaria.Controls
             bitmap = ResizeWithOpenCV(bitmap, 10);
 
 
-            for (i_1 = 0; i_1 < 24 * 10; i_1++)
+            for (i = 0; i < M * 10; i++)
             {
-                for (j_1 = 0; j_1 < 32 * 10; j_1++)
+                for (j = 0; j < N * 10; j++)
                 {
-                    if (i_1 >= 235) Console.WriteLine();
-                    f_data[j_1, i_1] = ConvertColorToFloat(bitmap.GetPixel(j_1, i_1));
+                    if (i >= 235) Console.WriteLine();
+                    f_data[j, i] = ConvertColorToFloat(bitmap.GetPixel(j, i));
                 }
             }
             return f_data;
@@ -1443,13 +1431,9 @@ namespace Zalsaria.Controls
             Logger.Debug($"Поток {this}:{Thread.CurrentThread.ManagedThreadId} запусщен");
             try
             {
-                double[] x_data = new double[33];
-            double[] y_data = new double[25];
-            double[,] f_data = new double[N, M];
-
-            x_data = new double[(32 * 10) + 1];
-            y_data = new double[(24 * 10) + 1];
-            f_data = new double[32 * 10, 24 * 10];
+            double[] x_data = new double[(N * 10) + 1];
+            double[] y_data = new double[(M * 10) + 1];
+            double[,] f_data = new double[N * 10, M * 10];
             for (int tl = 0; tl <= (x_data.Length - 1); tl++)
             {
                 x_data[tl] = tl;
@@ -1469,9 +1453,9 @@ namespace Zalsaria.Controls
                 string nameFile = "/s/f/" + filename + ".i";
                 byte[] snap_buf = Global.modbusClient.GetMemMap(Global.DeviceNum).GetFileSnap(nameFile);
 
-                for (int i_1 = 0; i_1 < f_data.GetUpperBound(0); i_1++)
-                    for (int j_1 = 0; j_1 < f_data.GetUpperBound(1); j_1++)
-                        f_data[i_1, j_1] = Double.NaN;
+                for (int x = 0; x < f_data.GetUpperBound(0); x++)
+                    for (int y = 0; y < f_data.GetUpperBound(1); y++)
+                        f_data[x, y] = Double.NaN;
                 short[] result = null;
 
                 float[] result_1 = null;
@@ -1479,7 +1463,7 @@ namespace Zalsaria.Controls
                 {
                     lock (Locker)
                     {
-                        byte[] bytesBuf = new byte[4];
+                        byte[] bytesBuf;
                         int offset = 0;
                         bytesBuf = new byte[4];
                         Array.Copy(snap_buf, offset, bytesBuf, 0, 4);
@@ -1487,7 +1471,7 @@ namespace Zalsaria.Controls
 
                         bytesBuf = new byte[4];
                         Array.Copy(snap_buf, offset, bytesBuf, 0, 4);
-                        UInt32 loghat = BitConverter.ToUInt32(bytesBuf, 0); offset += 4;
+                        UInt32 fileVersion = BitConverter.ToUInt32(bytesBuf, 0); offset += 4;
 
                         bytesBuf = new byte[8];
                         Array.Copy(snap_buf, offset, bytesBuf, 0, 8);
@@ -1504,7 +1488,7 @@ namespace Zalsaria.Controls
 
                         // The matrix is taken 1536 bytes past the offset SnapMatrixOffset gives,
                         // which is the block after the first 768 values.
-                        resultInt = GetResultInt0xX000FromData(ref snap_buf, SnapMatrixOffset(snap_buf, (int)loghat) + 1536, false, CurrSnap);
+                        resultInt = GetResultInt0xX000FromData(ref snap_buf, SnapMatrixOffset(snap_buf, (int)fileVersion) + 1536, false, CurrSnap);
                         result = new short[resultInt.Length];
                         System.Array.Copy(resultInt, result, resultInt.Length);
                     }
@@ -1537,9 +1521,9 @@ namespace Zalsaria.Controls
                 bmp = ResizeWithOpenCV(bmp, 10);
 
 
-                for (i = 0; i < 24*10; i++)
+                for (i = 0; i < M*10; i++)
                 {
-                    for (j = 0; j < 32 * 10; j++)
+                    for (j = 0; j < N * 10; j++)
                     {
                         if (i >= 235) Console.WriteLine();
                         f_data[j, i] = ConvertColorToFloat(bmp.GetPixel(j, i));
@@ -1578,7 +1562,7 @@ namespace Zalsaria.Controls
             if (data == null) return null;
             short[] result = null;
             byte[] req_buffer = null;
-            int packetmax_byteCount = 32 * 24;
+            int packetmax_byteCount = N * M;
             int bytes_buffer = packetmax_byteCount * 2;
             if (offset < 0 || data.Length < offset + bytes_buffer) return null;
             req_buffer = new byte[bytes_buffer];
@@ -1589,17 +1573,16 @@ namespace Zalsaria.Controls
             {
                 byte[] bytesBuf = new byte[2];
                 Array.Copy(req_buffer, i, bytesBuf, 0, 2);
-                short val = BitConverter.ToInt16(bytesBuf, 0);
-                result[i / 2] = val;
+                result[i / 2] = BitConverter.ToInt16(bytesBuf, 0);
             }
 
 
             if (saveToFile)
             {
-                string newLine = ModuleDirrectory + "termoshot" + nom.ToString() + ".csv";
+                string csvFile = ModuleDirrectory + "termoshot" + nom.ToString() + ".csv";
                 try
                 {
-                    using (StreamWriter sw = new StreamWriter(newLine, false))
+                    using (StreamWriter sw = new StreamWriter(csvFile, false))
                     {
 
                         string que = "";
@@ -1627,10 +1610,9 @@ namespace Zalsaria.Controls
                 {
                     MessageBox.Show("Файл защищен от записи");
                 }
-                string param = newLine;
 
                 Process process = new Process();
-                process.StartInfo.FileName = param;
+                process.StartInfo.FileName = csvFile;
                 process.StartInfo.UseShellExecute = true;
                 try
                 {
@@ -1654,12 +1636,11 @@ namespace Zalsaria.Controls
 
             short[] result = null;
             byte[] req_buffer = null;
-            int packetmax_byteCount = 24 * 32;
+            int packetmax_byteCount = M * N;
             req_buffer = new byte[packetmax_byteCount * 2];
             int bytes_buffer = packetmax_byteCount * 2;
             int stepCounter = 0;
-            int crcCounter = baseAddr;
-            int baseAddr_b = baseAddr;
+            int regAddress = baseAddr;
             int crcCounter_good = 0;
             if (!Global.IsUnloaded)
             {
@@ -1669,7 +1650,7 @@ namespace Zalsaria.Controls
                     int packet_size = (bytes_buffer >= packetmax_register_count * 2) ? (packetmax_register_count * 2) : (bytes_buffer);
                     byte[] request = new byte[packet_size];
 
-                    crcCounter = baseAddr_b+stepCounter/2;
+                    regAddress = baseAddr+stepCounter/2;
 
                     if (!Global.IsUnloaded)
                     {
@@ -1679,7 +1660,7 @@ namespace Zalsaria.Controls
                         }
                     }
                     else break;
-                    request = Global.modbusClient.SendRequest(MB_Functions.MB_FUNC_READ_HOLDING, (ushort)crcCounter, packet_size / 2, null);
+                    request = Global.modbusClient.SendRequest(MB_Functions.MB_FUNC_READ_HOLDING, (ushort)regAddress, packet_size / 2, null);
 
                     if (request != null)
                     {
@@ -1706,8 +1687,7 @@ namespace Zalsaria.Controls
                 {
                     byte[] bytesBuf = new byte[2];
                     Array.Copy(req_buffer, i, bytesBuf, 0, 2);
-                    short val = Modbus.Utility.Convert.GetInt16(bytesBuf, 0);
-                    result[i / 2] = val;
+                    result[i / 2] = Modbus.Utility.Convert.GetInt16(bytesBuf, 0);
                     if (Global.IsUnloaded) break;
                 }
             }
@@ -1805,12 +1785,11 @@ namespace Zalsaria.Controls
             if (!Global.IsDeviceWindow) return null;
             float[] result = null;
             byte[] req_buffer = null;
-            int packetmax_byteCount = 32*24*2;
+            int packetmax_byteCount = N*M*2;
             req_buffer = new byte[packetmax_byteCount * 2];
             int bytes_buffer = packetmax_byteCount * 2;
             int stepCounter = 0;
-            int crcCounter = baseAddr;
-            int baseAddr_b = baseAddr;
+            int regAddress = baseAddr;
             int crcCounter_good = 0;
             if (!Global.IsUnloaded)
             {
@@ -1819,7 +1798,7 @@ namespace Zalsaria.Controls
                     int packet_size = (bytes_buffer >= packetmax_register_count * 2) ? (packetmax_register_count * 2) : (bytes_buffer);
                     byte[] request = new byte[packet_size];
 
-                    crcCounter = baseAddr_b + stepCounter / 2;
+                    regAddress = baseAddr + stepCounter / 2;
 
                     if (!Global.IsUnloaded)
                     {
@@ -1831,7 +1810,7 @@ namespace Zalsaria.Controls
                     }
                     else break;
 
-                    request = Global.modbusClient.SendRequest(MB_Functions.MB_FUNC_READ_HOLDING, (ushort)crcCounter, packet_size / 2, null);
+                    request = Global.modbusClient.SendRequest(MB_Functions.MB_FUNC_READ_HOLDING, (ushort)regAddress, packet_size / 2, null);
 
                     if (request != null)
                     {
@@ -1857,8 +1836,7 @@ namespace Zalsaria.Controls
                 {
                     byte[] bytesBuf = new byte[4];
                     Array.Copy(req_buffer, i, bytesBuf, 0, 4);
-                    float val = Modbus.Utility.Convert.GetFloat(bytesBuf, 0);
-                    result[i / 4] = val;
+                    result[i / 4] = Modbus.Utility.Convert.GetFloat(bytesBuf, 0);
                     if (Global.IsUnloaded) break;
                 }
             }
@@ -1867,10 +1845,10 @@ namespace Zalsaria.Controls
             if (saveToFile)
             {
                 // baseAddr in four hex digits names the file: 24576 gives termoshot0x6000.csv.
-                string newLine = ModuleDirrectory + "termoshot0x"+baseAddr.ToString("X4")+".csv";
+                string csvFile = ModuleDirrectory + "termoshot0x"+baseAddr.ToString("X4")+".csv";
                 try
                 {
-                    using (StreamWriter sw = new StreamWriter(newLine, false))
+                    using (StreamWriter sw = new StreamWriter(csvFile, false))
                     {
 
                         string que = "";
@@ -1899,10 +1877,9 @@ namespace Zalsaria.Controls
                 {
                     MessageBox.Show("Файл защищен от записи");
                 }
-                string param = newLine;
 
                 Process process = new Process();
-                process.StartInfo.FileName = param;
+                process.StartInfo.FileName = csvFile;
                 process.StartInfo.UseShellExecute = true;
                 try
                 {
@@ -2019,12 +1996,12 @@ namespace Zalsaria.Controls
         }
         private float[] ConvertBytesToFloats(byte[] bytes)
         {
-            float[] dataBytes = new float[bytes.Length / 4];
+            float[] floats = new float[bytes.Length / 4];
             for (int i = 0; i < bytes.Length / 4; i++)
             {
-                dataBytes[i] = global::System.BitConverter.ToSingle(bytes, i * 4);
+                floats[i] = global::System.BitConverter.ToSingle(bytes, i * 4);
             }
-            return dataBytes;
+            return floats;
         }
         //Увеличение картинки
         public System.Drawing.Image EnlargeImage(System.Drawing.Image original, int scale)

@@ -76,7 +76,7 @@ namespace Zalsaria.Dialogs
                         ErrorStr = $"Произошла ошибка: {ex.Message}";
                         // -2 is the exception code; the caller gets it back in ProgressWindowError
                         // together with ErrorStr.
-                        return -2;
+                        return (int)ProgressWindowErrorCode.Failure;
                     }
                 });
                 Result = (ProgressWindowErrorCode)result;
@@ -105,7 +105,7 @@ namespace Zalsaria.Dialogs
                     catch (Exception ex)
                     {
                         ErrorStr = $"Произошла ошибка: {ex.Message}";
-                        return -2;
+                        return (int)ProgressWindowErrorCode.Failure;
                     }
                 });
                 Result = (ProgressWindowErrorCode)result;
@@ -120,7 +120,7 @@ namespace Zalsaria.Dialogs
         /// </summary>
         public void UpdateProgress(uint current, uint total)
         {
-            Dispatcher.Invoke(() => ProgressDownload.Value = (double)(current * 100d) / total);
+            Dispatcher.Invoke(() => ProgressDownload.Value = (current * 100d) / total);
         }
 
         public void SetIndeterminateProgress(bool indeterminate)
