@@ -185,11 +185,11 @@ namespace Zalsaria.ModelView
                 // The count is capped by the packed bytes present and by base+1 indices. Example:
                 // 6 data bytes give at most 24 snapshots, and base 10 allows at most 11 (10 down
                 // to 0).
-                int newcount2 = count;
+                int readCount = count;
                 int maxCount = (data.Length - 4) * 4;
-                if (newcount2 > maxCount) newcount2 = maxCount;
-                if (newcount2 > curBaseReal + 1) newcount2 = curBaseReal + 1;
-                if (newcount2 <= 0) return null;
+                if (readCount > maxCount) readCount = maxCount;
+                if (readCount > curBaseReal + 1) readCount = curBaseReal + 1;
+                if (readCount <= 0) return null;
 
                 // The arrays are reallocated only when too short; a new array starts all false and
                 // does not carry over earlier flags.
@@ -197,27 +197,26 @@ namespace Zalsaria.ModelView
                 if (Global.GetActivePixBySnaps == null || Global.GetActivePixBySnaps.Length < curBaseReal + 1) Global.GetActivePixBySnaps = new bool[curBaseReal + 1];
                 // Snapshots are filled from curBaseReal downward. Example: with base 10, data[4]
                 // holds snapshots 10, 9, 8, 7 and data[5] starts at 6.
-                int i2 = curBaseReal;
-                int j2 = 0;
-                for (int i = 0; i < newcount2; i++)
+                int snapIndex = curBaseReal;
+                int bitShift = 0;
+                for (int i = 0; i < readCount; i++)
                 {
                     // Four snapshots per byte after the 4-byte header, so i = 5 reads data[5].
-                    var Ind1 = i / 4 + 4;
-                    if (i2 < 0 || i2 >= Global.GetActivePixBySnaps.Length || i2 >= Global.GetNonResetPixBySnaps.Length || Ind1 >= data.Length) break;
-                    var data1 = data[Ind1];
-                    Global.GetActivePixBySnaps[i2] = ((data1 >> j2) & 1) == 1;
-                    j2++;
-                    Global.GetNonResetPixBySnaps[i2] = ((data1 >> j2) & 1) == 1;
-                    j2++;
-                    // j2 runs 0,2,4,6 and wraps, which moves reading to the next byte at the same
-                    // time as Ind1 advances.
-                    j2 = j2 % 8;
-                    i2--;
+                    var byteIndex = i / 4 + 4;
+                    if (snapIndex < 0 || snapIndex >= Global.GetActivePixBySnaps.Length || snapIndex >= Global.GetNonResetPixBySnaps.Length || byteIndex >= data.Length) break;
+                    var packedByte = data[byteIndex];
+                    Global.GetActivePixBySnaps[snapIndex] = ((packedByte >> bitShift) & 1) == 1;
+                    bitShift++;
+                    Global.GetNonResetPixBySnaps[snapIndex] = ((packedByte >> bitShift) & 1) == 1;
+                    bitShift++;
+                    // bitShift runs 0,2,4,6 and wraps, which moves reading to the next byte at the same
+                    // time as byteIndex advances.
+                    bitShift = bitShift % 8;
+                    snapIndex--;
                 }
                 // The returned array carries only its length (two flags per snapshot read); the
                 // flags themselves go into the Global arrays.
-                var ret = new bool[newcount2 * 2];
-                return ret;
+                return new bool[readCount * 2];
             }
             catch (Exception e)
             {
