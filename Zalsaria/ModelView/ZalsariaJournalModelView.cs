@@ -69,7 +69,7 @@ namespace Zalsaria.ModelView
         /// Adds each new journal entry on the UI thread. EntryList keys by snapshot number, so a
         /// snapshot that arrives again is ignored.
         /// </summary>
-        private void fr(object s, NotifyCollectionChangedEventArgs e)
+        private void OnJournalListChanged(object s, NotifyCollectionChangedEventArgs e)
         {
             if (e.Action == NotifyCollectionChangedAction.Add)
                 if (userControl != null)
@@ -116,21 +116,21 @@ namespace Zalsaria.ModelView
                                 EntryList.Add((uint)newVal.snapshotNum);
                                 // Iterates over a sorted copy so that Add on the live collections
                                 // does not change the sequence being enumerated.
-                                foreach (JournalModel s1 in new ObservableCollection<JournalModel>(PictureJournals.OrderBy(p => p.Id)))
+                                foreach (JournalModel entry in new ObservableCollection<JournalModel>(PictureJournals.OrderBy(p => p.Id)))
                                 {
-                                    if (!PictureJournals.Contains(s1))
+                                    if (!PictureJournals.Contains(entry))
                                     {
-                                        PictureJournals.Add(s1);
+                                        PictureJournals.Add(entry);
                                     }
 
-                                    if (!PictureJournals2.Contains(s1))
+                                    if (!PictureJournals2.Contains(entry))
                                     {
-                                        PictureJournals2.Add(s1);
+                                        PictureJournals2.Add(entry);
                                     }
 
-                                    if (!Global.PictureJournalsGlobal.Contains(s1))
+                                    if (!Global.PictureJournalsGlobal.Contains(entry))
                                     {
-                                        Global.PictureJournalsGlobal.Add(s1);
+                                        Global.PictureJournalsGlobal.Add(entry);
                                     }
                                 }
 
@@ -141,7 +141,7 @@ namespace Zalsaria.ModelView
                                 // Setting Filter also makes the view refresh, and the Refresh
                                 // calls around it apply the current FilterMode to the new entry.
                                 LevelsPeopleView.Refresh();
-                                LevelsPeopleView.Filter = Filter_Filter;
+                                LevelsPeopleView.Filter = FilterByPeriod;
                                 LevelsPeopleView.Refresh();
                             }
 
@@ -281,24 +281,24 @@ namespace Zalsaria.ModelView
                                 Global.snapshotNum = (short)newVal.snapshotNum;
 
                                 EntryList.Add((uint)newVal.snapshotNum);
-                                foreach (JournalModel s1 in new ObservableCollection<JournalModel>(PictureJournals.OrderBy(p => p.Id)))
+                                foreach (JournalModel entry in new ObservableCollection<JournalModel>(PictureJournals.OrderBy(p => p.Id)))
                                 {
-                                    if (!PictureJournals.Contains(s1))
+                                    if (!PictureJournals.Contains(entry))
                                     {
-                                        PictureJournals.Add(s1);
+                                        PictureJournals.Add(entry);
                                     }
 
-                                    if (!PictureJournals2.Contains(s1))
+                                    if (!PictureJournals2.Contains(entry))
                                     {
-                                        PictureJournals2.Add(s1);
+                                        PictureJournals2.Add(entry);
                                     }
 
-                                    if (!Global.PictureJournalsGlobal.Contains(s1))
+                                    if (!Global.PictureJournalsGlobal.Contains(entry))
                                     {
                                         // Offline entries go to the front of the global list, so
                                         // it reads newest first, while online entries are
                                         // appended.
-                                        Global.PictureJournalsGlobal.Insert(0, s1);
+                                        Global.PictureJournalsGlobal.Insert(0, entry);
                                     }
                                 }
 
@@ -307,7 +307,7 @@ namespace Zalsaria.ModelView
                                 Global.PictureJournalsGlobal.OrderByDescending(p => p.nom).ToList();
 
                                 LevelsPeopleView.Refresh();
-                                LevelsPeopleView.Filter = Filter_Filter;
+                                LevelsPeopleView.Filter = FilterByPeriod;
                                 LevelsPeopleView.Refresh();
                             });
 
@@ -385,21 +385,21 @@ namespace Zalsaria.ModelView
 
                                         EntryList.Add((uint)newVal.snapshotNum);
 
-                                        foreach (JournalModel s1 in new ObservableCollection<JournalModel>(PictureJournals.OrderBy(p => p.Id)))
+                                        foreach (JournalModel entry in new ObservableCollection<JournalModel>(PictureJournals.OrderBy(p => p.Id)))
                                         {
-                                            if (!PictureJournals.Contains(s1))
+                                            if (!PictureJournals.Contains(entry))
                                             {
-                                                PictureJournals.Add(s1);
+                                                PictureJournals.Add(entry);
                                             }
 
-                                            if (!PictureJournals2.Contains(s1))
+                                            if (!PictureJournals2.Contains(entry))
                                             {
-                                                PictureJournals2.Add(s1);
+                                                PictureJournals2.Add(entry);
                                             }
 
-                                            if (!Global.PictureJournalsGlobal.Contains(s1))
+                                            if (!Global.PictureJournalsGlobal.Contains(entry))
                                             {
-                                                Global.PictureJournalsGlobal.Add(s1);
+                                                Global.PictureJournalsGlobal.Add(entry);
                                             }
                                         }
 
@@ -408,7 +408,7 @@ namespace Zalsaria.ModelView
                                         Global.PictureJournalsGlobal.OrderBy(p => p.nom).ToList();
 
                                         LevelsPeopleView.Refresh();
-                                        LevelsPeopleView.Filter = Filter_Filter;
+                                        LevelsPeopleView.Filter = FilterByPeriod;
                                         LevelsPeopleView.Refresh();
                                     }
 
@@ -483,7 +483,7 @@ namespace Zalsaria.ModelView
             LevelsPeopleView = new ListCollectionView(PictureJournals);
             Global.LevelsPeopleView = LevelsPeopleView;
             LevelsPeopleView.SortDescriptions.Add(new SortDescription("nom", ListSortDirection.Descending));
-            LevelsPeopleView.Filter = Filter_Filter;
+            LevelsPeopleView.Filter = FilterByPeriod;
 
             viewPictureJournals2 = CollectionViewSource.GetDefaultView(PictureJournals2);
             viewPictureJournals2.SortDescriptions.Add(new SortDescription("nom", ListSortDirection.Descending));
@@ -566,22 +566,22 @@ namespace Zalsaria.ModelView
         /// back through today, 4 thirty days back through today, 5 strictly between DPmin and
         /// DPmax.
         /// </summary>
-        private bool Filter_Filter(object item)
+        private bool FilterByPeriod(object item)
         {
             var m = item as JournalModel;
             if (m != null)
             {
-                ulong p1 = 0;
+                ulong entryTimeSec = 0;
                 // Offline dt is already in seconds; device dt is in milliseconds, so 1 700 000 000
                 // 000 becomes 1 700 000 000.
                 if (Global.isOfflineMode)
                 {
-                    p1 = m.dt;
+                    entryTimeSec = m.dt;
 
                 }
                 else
                 {
-                    p1 = m.dt / 1000;
+                    entryTimeSec = m.dt / 1000;
                 }
                 if (Global.FilterMode == 0)
                 {
@@ -602,7 +602,7 @@ namespace Zalsaria.ModelView
                         dt = Global.GetTimeDevice();
                         Utilites.Utilites.DateTimeToUnixTimestamp(dt);
                     }
-                    long Timeob = (long)p1;
+                    long Timeob = (long)entryTimeSec;
 
                     var daystart = Utilites.Utilites.DateTimeToUnixTimestamp(Utilites.Utilites.StartOfDay(dt));
                     var dayend = Utilites.Utilites.DateTimeToUnixTimestamp(Utilites.Utilites.EndOfDay(dt.ToLocalTime()));
@@ -627,7 +627,7 @@ namespace Zalsaria.ModelView
                         dt = Global.GetTimeDevice();
                         Utilites.Utilites.DateTimeToUnixTimestamp(dt);
                     }
-                    long Timeob = (long)p1;
+                    long Timeob = (long)entryTimeSec;
                     // Yesterday only: both bounds are taken from dt minus one day.
                     var daystart = Utilites.Utilites.DateTimeToUnixTimestamp(Utilites.Utilites.StartOfDay(dt.AddDays(-1)));
                     var dayend = Utilites.Utilites.DateTimeToUnixTimestamp(Utilites.Utilites.EndOfDay(dt.AddDays(-1).ToLocalTime()));
@@ -651,7 +651,7 @@ namespace Zalsaria.ModelView
                         dt = Global.GetTimeDevice();
                         Utilites.Utilites.DateTimeToUnixTimestamp(dt);
                     }
-                    long Timeob = (long)p1;
+                    long Timeob = (long)entryTimeSec;
                     var daystart = Utilites.Utilites.DateTimeToUnixTimestamp(Utilites.Utilites.StartOfDay(dt.AddDays(-7)));
                     var dayend = Utilites.Utilites.DateTimeToUnixTimestamp(Utilites.Utilites.EndOfDay(dt.ToLocalTime()));
                     if (Timeob >= daystart && Timeob <= dayend)
@@ -675,7 +675,7 @@ namespace Zalsaria.ModelView
                         dt = Global.GetTimeDevice();
                         Utilites.Utilites.DateTimeToUnixTimestamp(dt);
                     }
-                    long Timeob = (long)p1;
+                    long Timeob = (long)entryTimeSec;
                     var daystart = Utilites.Utilites.DateTimeToUnixTimestamp(Utilites.Utilites.StartOfDay(dt.AddDays(-30)));
                     var dayend = Utilites.Utilites.DateTimeToUnixTimestamp(Utilites.Utilites.EndOfDay(dt.ToLocalTime()));
                     if (Timeob >= daystart && Timeob <= dayend)
@@ -687,7 +687,7 @@ namespace Zalsaria.ModelView
                 else if (Global.FilterMode == 5)
                 {
                     // Both ends are excluded, so an entry exactly at DPmin or DPmax is hidden.
-                    if (p1 > Global.DPmin && p1 < Global.DPmax)
+                    if (entryTimeSec > Global.DPmin && entryTimeSec < Global.DPmax)
                     {
                         return true;
                     }
@@ -812,8 +812,8 @@ namespace Zalsaria.ModelView
                             // "/s/f/0007.i".
                             var snum = m.nom.ToString("0000");
                             var path_jsign = "/s/f/" + snum + ".i";
-                            var res2 = Global.modbusClient.GetMemMap(DeviceId.MasterDevice).GetHeaderFileSnap(path_jsign);
-                            JournalModel.FillUstFromSnapHeader(m, res2);
+                            var header = Global.modbusClient.GetMemMap(DeviceId.MasterDevice).GetHeaderFileSnap(path_jsign);
+                            JournalModel.FillUstFromSnapHeader(m, header);
 
                             curCount++;
                             updateProgress(curCount, allCount);
