@@ -310,7 +310,7 @@ namespace Zalsaria.Model
         public double DoubleActualValue
         {
             // Same scaling as the text view, as a number. A Divider of 0 reads as 0.
-            get => Divider == 0 ? 0 : (double)(Value / (double)Divider);
+            get => Divider == 0 ? 0 : Value / (double)Divider;
             set
             {
                 if (!Global.IsInitDevice && Global.IsDeviceWindow) return;
@@ -389,7 +389,7 @@ namespace Zalsaria.Model
         {
             // Gives the raw value without dividing by Divider. Divider only selects 0 when it is
             // zero.
-            get => Divider == 0 ? 0 : (uint)(Value);
+            get => Divider == 0 ? 0 : Value;
             set
             {
                 if (!Global.IsInitDevice && Global.IsDeviceWindow) return;

@@ -278,7 +278,7 @@ namespace Zalsaria.ModelView
 
                                 // EntryList gets the number inside the dispatched call; Invoke
                                 // keeps this in step with the check above.
-                                Global.snapshotNum = (short)newVal.snapshotNum;
+                                Global.snapshotNum = newVal.snapshotNum;
 
                                 EntryList.Add((uint)newVal.snapshotNum);
                                 foreach (JournalModel entry in new ObservableCollection<JournalModel>(PictureJournals.OrderBy(p => p.Id)))
@@ -381,7 +381,7 @@ namespace Zalsaria.ModelView
                                             lengthOverheat = newVal.overheatDurationMs
                                         });
 
-                                        Global.snapshotNum = (short)newVal.snapshotNum;
+                                        Global.snapshotNum = newVal.snapshotNum;
 
                                         EntryList.Add((uint)newVal.snapshotNum);
 

@@ -1338,10 +1338,10 @@ namespace Zalsaria.ModelView
                 // Bytes 4..7 of the maximeter block are reordered into a little-endian buffer
                 // before BitConverter reads them. Byte 6 becomes the most significant byte and
                 // byte 5 the least significant, so a word swap and a byte swap are both applied.
-                resMaximetrTimestamp[3] = (byte)maximetrTimestampByte[6];
-                resMaximetrTimestamp[2] = (byte)maximetrTimestampByte[7];
-                resMaximetrTimestamp[1] = (byte)maximetrTimestampByte[4];
-                resMaximetrTimestamp[0] = (byte)maximetrTimestampByte[5];
+                resMaximetrTimestamp[3] = maximetrTimestampByte[6];
+                resMaximetrTimestamp[2] = maximetrTimestampByte[7];
+                resMaximetrTimestamp[1] = maximetrTimestampByte[4];
+                resMaximetrTimestamp[0] = maximetrTimestampByte[5];
 
                 uint maximetrSeconds = BitConverter.ToUInt32(resMaximetrTimestamp, 0);
                 MaximetrTimestamp = Convert.FromUnixTimeSec(Utilites.Utilites.TimeZoneCorrectionLong(maximetrSeconds, ref Global.TimeZoneOffset)).ToShortDateString() + " " + Convert.FromUnixTimeSec(Utilites.Utilites.TimeZoneCorrectionLong(maximetrSeconds, ref Global.TimeZoneOffset)).ToLongTimeString();
