@@ -12,6 +12,7 @@ using System.Threading;
 using System.Windows;
 using Convert = Modbus.Utility.Convert;
 using DeviceId = Modbus.ModbusClient.DeviceId;
+using KakIdUst = Modbus.MemoryMap.MemoryMapDevice.KakIdUst;
 
 namespace Zalsaria.ModelView
 {
@@ -289,10 +290,10 @@ namespace Zalsaria.ModelView
             {
                 // In mask mode, bits 0..3 map to stage 1, stage 2, dt1 and dt2. Example: st = 5
                 // lights stage 1 and dt1.
-                s1 = (st & 1) != 0;
-                s2 = (st & 2) != 0;
-                dt1 = (st & 4) != 0;
-                dt2 = (st & 8) != 0;
+                s1 = (st & JournalModel.StageS1) != 0;
+                s2 = (st & JournalModel.StageS2) != 0;
+                dt1 = (st & JournalModel.StageDt1) != 0;
+                dt2 = (st & JournalModel.StageDt2) != 0;
             }
 
             Stage1ValueBrush = s1 ? StageValueWarn : StageValueIdle;
@@ -1077,38 +1078,38 @@ namespace Zalsaria.ModelView
 
             if (AlertLevel == null)
             {
-                AlertLevel = new ModelSetting(155, "AlertLevel") {IsForceSave = true };
+                AlertLevel = new ModelSetting((int)KakIdUst.AVE_ID_SET_alertLevel, "AlertLevel") {IsForceSave = true };
                 AlertLevel.PropertyChanged += ModelChangedEventHandler;
             }
 
             if (AdmissibleTemp == null)
             {
-                AdmissibleTemp = new ModelSetting(152, "AdmissibleTemp");
+                AdmissibleTemp = new ModelSetting((int)KakIdUst.AVE_ID_SET_admissibleTemp, "AdmissibleTemp");
                 AdmissibleTemp.PropertyChanged += ModelChangedEventHandler;
             }
 
             if (AdmissibleTempF == null)
             {
                 // Setting 152 is shown both in °C and in °F. The °F copy is limited to 32..572.
-                AdmissibleTempF = new ModelSetting(152, 32, 572, "AdmissibleTempF");
+                AdmissibleTempF = new ModelSetting((int)KakIdUst.AVE_ID_SET_admissibleTemp, 32, 572, "AdmissibleTempF");
                 AdmissibleTempF.PropertyChanged += ModelChangedEventHandler;
             }
 
             if (AdmissibleTempStage2 == null)
             {
-                AdmissibleTempStage2 = new ModelSetting(191, "AdmissibleTempStage2");
+                AdmissibleTempStage2 = new ModelSetting((int)KakIdUst.AVE_ID_SET_admissibleTempStage2, "AdmissibleTempStage2");
                 AdmissibleTempStage2.PropertyChanged += ModelChangedEventHandler;
             }
 
             if (AdmissibleTempFStage2 == null)
             {
-                AdmissibleTempFStage2 = new ModelSetting(191, 32, 572, "AdmissibleTempFStage2");
+                AdmissibleTempFStage2 = new ModelSetting((int)KakIdUst.AVE_ID_SET_admissibleTempStage2, 32, 572, "AdmissibleTempFStage2");
                 AdmissibleTempFStage2.PropertyChanged += ModelChangedEventHandler;
             }
 
             if (WarningDelay == null)
             {
-                WarningDelay = new ModelSetting(156, "WarningDelay");
+                WarningDelay = new ModelSetting((int)KakIdUst.AVE_ID_SET_warrningDelay, "WarningDelay");
                 WarningDelay.PropertyChanged += ModelChangedEventHandler;
             }
 
@@ -1116,31 +1117,31 @@ namespace Zalsaria.ModelView
             {
                 // The minutes variant of setting 156 shares its register with the seconds variant
                 // and is limited to 1..30.
-                WarningDelayMin = new ModelSetting(156, 1, 30, "WarningDelayMin");
+                WarningDelayMin = new ModelSetting((int)KakIdUst.AVE_ID_SET_warrningDelay, 1, 30, "WarningDelayMin");
                 WarningDelayMin.PropertyChanged += ModelChangedEventHandler;
             }
 
             if (WarningDelayStage2 == null)
             {
-                WarningDelayStage2 = new ModelSetting(190, "WarningDelayStage2");
+                WarningDelayStage2 = new ModelSetting((int)KakIdUst.AVE_ID_SET_warrningDelayStage2, "WarningDelayStage2");
                 WarningDelayStage2.PropertyChanged += ModelChangedEventHandler;
             }
 
             if (WarningDelayMinStage2 == null)
             {
-                WarningDelayMinStage2 = new ModelSetting(190, 1, 30, "WarningDelayMinStage2");
+                WarningDelayMinStage2 = new ModelSetting((int)KakIdUst.AVE_ID_SET_warrningDelayStage2, 1, 30, "WarningDelayMinStage2");
                 WarningDelayMinStage2.PropertyChanged += ModelChangedEventHandler;
             }
 
             if (K_back == null)
             {
-                K_back = new ModelSetting(242, 10, 100, 1, 1, "K_back", 95);
+                K_back = new ModelSetting((int)KakIdUst.AVE_ID_SET_k_back, 10, 100, 1, 1, "K_back", 95);
                 K_back.PropertyChanged += ModelChangedEventHandler;
             }
 
             if (K_backStage2 == null)
             {
-                K_backStage2 = new ModelSetting(192, 10, 100, 1, 1, "K_backStage2", 95);
+                K_backStage2 = new ModelSetting((int)KakIdUst.AVE_ID_SET_k_backStage2, 10, 100, 1, 1, "K_backStage2", 95);
                 K_backStage2.PropertyChanged += ModelChangedEventHandler;
             }
 
@@ -1281,7 +1282,7 @@ namespace Zalsaria.ModelView
             {
                 CorrectionMode.Value = allUstValue[CorrectionMode.Id];
                 // Register 162 is read directly by index because no ModelSetting is bound to it.
-                currentMeasureUnit = (int)allUstValue[162];
+                currentMeasureUnit = (int)allUstValue[(int)KakIdUst.AVE_ID_SET_measureUnit];
             }
 
             dis = null;
