@@ -281,9 +281,9 @@ namespace Zalsaria.ModelView
 
             if (!Global.StageIsMask)
             {
-                bool hf = (st & 1) != 0;
-                s2 = hf;
-                s1 = !hf;
+                bool secondStage = (st & 1) != 0;
+                s2 = secondStage;
+                s1 = !secondStage;
                 dt1 = dt2 = false;
             }
             else
@@ -1570,13 +1570,13 @@ namespace Zalsaria.ModelView
                 {
                     registryKey = currentUser.CreateSubKey("MT", true);
                 }
-                RegistryKey registryKey2 = registryKey.OpenSubKey("ZALSARIA", true);
-                if (registryKey2 == null)
+                RegistryKey zalsariaKey = registryKey.OpenSubKey("ZALSARIA", true);
+                if (zalsariaKey == null)
                 {
-                    registryKey2 = registryKey.CreateSubKey("ZALSARIA", true);
+                    zalsariaKey = registryKey.CreateSubKey("ZALSARIA", true);
                 }
-                registryKey2.SetValue("SignPos", SignPosTemp);
-                registryKey2.SetValue("PaleteRange", PaleteRangeString);
+                zalsariaKey.SetValue("SignPos", SignPosTemp);
+                zalsariaKey.SetValue("PaleteRange", PaleteRangeString);
             }
             catch
             {
@@ -1601,10 +1601,10 @@ namespace Zalsaria.ModelView
                 {
                     SignPosTemp = 0;
                 }
-                object value2 = registryKey?.GetValue("PaleteRange");
-                if (value2 != null)
+                object paleteRange = registryKey?.GetValue("PaleteRange");
+                if (paleteRange != null)
                 {
-                    PaleteRangeString = (string)value2;
+                    PaleteRangeString = (string)paleteRange;
                 }
             }
             catch
