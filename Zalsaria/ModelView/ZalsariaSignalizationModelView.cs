@@ -173,17 +173,17 @@ namespace Zalsaria.ModelView
 
 
             // время сброса предупреждения
-            DateTime warrningSet = Global.modbusClient.GetMemMap(Modbus.ModbusClient.DeviceId.None).GetDateTimeWarrningReset();
+            DateTime warningResetTime = Global.modbusClient.GetMemMap(Modbus.ModbusClient.DeviceId.None).GetDateTimeWarrningReset();
             // A zero DateTime means the device has no value, so the last known time is kept.
-            if (warrningSet != new DateTime(0))
+            if (warningResetTime != new DateTime(0))
             {
-                WarriningResetTime = warrningSet;
+                WarriningResetTime = warningResetTime;
             }
             // время сброса Аварии
-            DateTime alertSet = Global.modbusClient.GetMemMap(Modbus.ModbusClient.DeviceId.None).GetDateTimeAlertReset();
-            if (alertSet != new DateTime(0))
+            DateTime alertResetTime = Global.modbusClient.GetMemMap(Modbus.ModbusClient.DeviceId.None).GetDateTimeAlertReset();
+            if (alertResetTime != new DateTime(0))
             {
-                AlertResetTime = alertSet;
+                AlertResetTime = alertResetTime;
             }
             // время предупреждения
             DateTime warningSet = Global.modbusClient.GetMemMap(Modbus.ModbusClient.DeviceId.None).GetDateTimeWarrningSet();
@@ -198,10 +198,10 @@ namespace Zalsaria.ModelView
                                      + "\n" + WarringDate.ToString("HH:mm:ss");
             
             // время Аварии
-            DateTime alertSetN = Global.modbusClient.GetMemMap(Modbus.ModbusClient.DeviceId.None).GetDateTimeAlertSet();
-            if (alertSetN != new DateTime(0))
+            DateTime alertSetTime = Global.modbusClient.GetMemMap(Modbus.ModbusClient.DeviceId.None).GetDateTimeAlertSet();
+            if (alertSetTime != new DateTime(0))
             {
-                AlertDate = alertSetN;
+                AlertDate = alertSetTime;
             }
 
             LastJournalAlertInfo = "срабатывание \n" + AlertDate.ToString("dd MMMM yyyy") + "\n"
@@ -275,11 +275,11 @@ namespace Zalsaria.ModelView
                 // A missing "MT" key makes the second OpenSubKey throw; the empty catch then
                 // leaves SignPosTemp unchanged.
                 var registryKey = Registry.CurrentUser.OpenSubKey("MT").OpenSubKey("ZALSARIA");
-                var temp = registryKey?.GetValue("SignPos");
-                if (temp != null)
+                var signPos = registryKey?.GetValue("SignPos");
+                if (signPos != null)
                 {
                     // Assumes the value is a DWORD; any other type throws and is swallowed.
-                    SignPosTemp = (int) temp;
+                    SignPosTemp = (int) signPos;
                 }
                 else
                 {
