@@ -3,6 +3,7 @@ namespace Zalsaria.ModelView
     using global::Modbus.ModbusClient;
     using global::Modbus.Utility;
     using Convert = System.Convert;
+    using KakIdUst = global::Modbus.MemoryMap.MemoryMapDevice.KakIdUst;
     using Zalsaria.Views;
     using System;
     using System.ComponentModel;
@@ -83,22 +84,22 @@ namespace Zalsaria.ModelView
             {
                 // The first argument is the `Id`. `UpdateSetting` uses it as the index into the
                 // settings array, so it must match that slot.
-                this.AddresMb = new Zalsaria.Model.ModelSetting(125, "AddresMb", 0);
+                this.AddresMb = new Zalsaria.Model.ModelSetting((int)KakIdUst.IVA_ID_SET_address, "AddresMb", 0);
                 this.AddresMb.PropertyChanged += new PropertyChangedEventHandler(ModelChangedEventHandler);  
             }
             if (this.SpeedMb == null)
             {
-                this.SpeedMb = new Zalsaria.Model.ModelSetting(126, "SpeedMb", 0);
+                this.SpeedMb = new Zalsaria.Model.ModelSetting((int)KakIdUst.IVA_ID_SET_speed, "SpeedMb", 0);
                 this.SpeedMb.PropertyChanged += new PropertyChangedEventHandler(ModelChangedEventHandler);  
             } 
             if (this.Parity == null)
             {
-                this.Parity = new Zalsaria.Model.ModelSetting(127, "Parity", 0);
+                this.Parity = new Zalsaria.Model.ModelSetting((int)KakIdUst.IVA_ID_SET_parity, "Parity", 0);
                 this.Parity.PropertyChanged += new PropertyChangedEventHandler(ModelChangedEventHandler);  
             } 
             if (this.StopBits == null)
             {
-                this.StopBits = new Zalsaria.Model.ModelSetting(128, "StopBits", 0);
+                this.StopBits = new Zalsaria.Model.ModelSetting((int)KakIdUst.IVA_ID_SET_stopbits, "StopBits", 0);
                 this.StopBits.PropertyChanged += new PropertyChangedEventHandler(ModelChangedEventHandler);  
             }
             if (this.CorrectionMode == null)
@@ -108,45 +109,45 @@ namespace Zalsaria.ModelView
             } 
             if (this.AdmissibleTemp == null)
             {
-                this.AdmissibleTemp = new Zalsaria.Model.ModelSetting(152, "AdmissibleTemp", 0);
+                this.AdmissibleTemp = new Zalsaria.Model.ModelSetting((int)KakIdUst.AVE_ID_SET_admissibleTemp, "AdmissibleTemp", 0);
                 this.AdmissibleTemp.PropertyChanged += new PropertyChangedEventHandler(ModelChangedEventHandler);  
             }
             if (this.AdmissibleTempStage2 == null)
             {
-                this.AdmissibleTempStage2 = new Zalsaria.Model.ModelSetting(191, "AdmissibleTempStage2", 0);
+                this.AdmissibleTempStage2 = new Zalsaria.Model.ModelSetting((int)KakIdUst.AVE_ID_SET_admissibleTempStage2, "AdmissibleTempStage2", 0);
                 this.AdmissibleTempStage2.PropertyChanged += new PropertyChangedEventHandler(ModelChangedEventHandler);
             } 
             if (this.MeasureUnit == null)
             {
                 // `MeasureUnit` is the only setting with a second handler. That handler converts
                 // the alarm levels when the unit changes.
-                this.MeasureUnit = new Zalsaria.Model.ModelSetting(162, "MeasureUnit", 0);
+                this.MeasureUnit = new Zalsaria.Model.ModelSetting((int)KakIdUst.AVE_ID_SET_measureUnit, "MeasureUnit", 0);
                 this.MeasureUnit.PropertyChanged += new PropertyChangedEventHandler(ModelChangedEventHandler);  
                 this.MeasureUnit.PropertyChanged += new PropertyChangedEventHandler(MeasureUnit_PropertyChanged); 
             }
             if (this.WarrningLevel == null)
             {
-                this.WarrningLevel = new Zalsaria.Model.ModelSetting(154, "WarrningLevel", 0);
+                this.WarrningLevel = new Zalsaria.Model.ModelSetting((int)KakIdUst.AVE_ID_SET_warrningLevel, "WarrningLevel", 0);
                 this.WarrningLevel.PropertyChanged += new PropertyChangedEventHandler(ModelChangedEventHandler);  
             }
             if (this.WarrningDelay == null)
             {
-                this.WarrningDelay = new Zalsaria.Model.ModelSetting(156, "WarrningDelay", 0);
+                this.WarrningDelay = new Zalsaria.Model.ModelSetting((int)KakIdUst.AVE_ID_SET_warrningDelay, "WarrningDelay", 0);
                 this.WarrningDelay.PropertyChanged += new PropertyChangedEventHandler(ModelChangedEventHandler);  
             }
             if (this.WarrningDelayStage2 == null)
             {
-                this.WarrningDelayStage2 = new Zalsaria.Model.ModelSetting(190, "WarrningDelayStage2", 0);
+                this.WarrningDelayStage2 = new Zalsaria.Model.ModelSetting((int)KakIdUst.AVE_ID_SET_warrningDelayStage2, "WarrningDelayStage2", 0);
                 this.WarrningDelayStage2.PropertyChanged += new PropertyChangedEventHandler(ModelChangedEventHandler);
             } 
             if (this.WarrningReturn == null)
             {
-                this.WarrningReturn = new Zalsaria.Model.ModelSetting(158, "WarrningReturn", 0);
+                this.WarrningReturn = new Zalsaria.Model.ModelSetting((int)KakIdUst.AVE_ID_SET_SYS_warringReturnProcent, "WarrningReturn", 0);
                 this.WarrningReturn.PropertyChanged += new PropertyChangedEventHandler(ModelChangedEventHandler);  
             }
             if (this.AlertLevel == null)
             {
-                this.AlertLevel = new Zalsaria.Model.ModelSetting(155, "AlertLevel", 0);
+                this.AlertLevel = new Zalsaria.Model.ModelSetting((int)KakIdUst.AVE_ID_SET_alertLevel, "AlertLevel", 0);
                 this.AlertLevel.PropertyChanged += new PropertyChangedEventHandler(ModelChangedEventHandler);  
             }
             if (this.AlertDelay == null)
@@ -156,7 +157,7 @@ namespace Zalsaria.ModelView
             }
             if (this.AlertReturn == null)
             {
-                this.AlertReturn = new Zalsaria.Model.ModelSetting(159, "AlertReturn", 0);
+                this.AlertReturn = new Zalsaria.Model.ModelSetting((int)KakIdUst.AVE_ID_SET_SYS_alertReturnProcent, "AlertReturn", 0);
                 this.AlertReturn.PropertyChanged += new PropertyChangedEventHandler(ModelChangedEventHandler);  
             } 
             // The version and production data are read only from a live device. Offline, whatever
@@ -193,32 +194,32 @@ namespace Zalsaria.ModelView
             }
             if (this.DO1Mode == null)
             {
-                this.DO1Mode = new Zalsaria.Model.ModelSetting(37, "DO1Mode", 0);
+                this.DO1Mode = new Zalsaria.Model.ModelSetting((int)KakIdUst.KAK_ID_SET_DO1_RESULT_ACTION_0341, "DO1Mode", 0);
                 this.DO1Mode.PropertyChanged += ModelChangedEventHandler;
             }
             if (this.DO2Mode == null)
             {
-                this.DO2Mode = new Zalsaria.Model.ModelSetting(38, "DO2Mode", 0);
+                this.DO2Mode = new Zalsaria.Model.ModelSetting((int)KakIdUst.KAK_ID_SET_DO2_RESULT_ACTION_0342, "DO2Mode", 0);
                 this.DO2Mode.PropertyChanged += ModelChangedEventHandler;
             }
             if (this.DO1inverse == null)
             {
-                this.DO1inverse = new Zalsaria.Model.ModelSetting(238, "DO1inverse", 0);
+                this.DO1inverse = new Zalsaria.Model.ModelSetting((int)KakIdUst.KAK_ID_SET_DO1inverse, "DO1inverse", 0);
                 this.DO1inverse.PropertyChanged += ModelChangedEventHandler;
             }
             if (this.DO2inverse == null)
             {
-                this.DO2inverse = new Zalsaria.Model.ModelSetting(239, "DO2inverse", 0);
+                this.DO2inverse = new Zalsaria.Model.ModelSetting((int)KakIdUst.KAK_ID_SET_DO2inverse, "DO2inverse", 0);
                 this.DO2inverse.PropertyChanged += ModelChangedEventHandler;
             }
             if (this.DOmode1 == null)
             {
-                this.DOmode1 = new Zalsaria.Model.ModelSetting(240, "DOmode1", 0);
+                this.DOmode1 = new Zalsaria.Model.ModelSetting((int)KakIdUst.KAK_ID_SET_DOmode1, "DOmode1", 0);
                 this.DOmode1.PropertyChanged += ModelChangedEventHandler;
             }
             if (this.DOmode2 == null)
             {
-                this.DOmode2 = new Zalsaria.Model.ModelSetting(241, "DOmode2", 0);
+                this.DOmode2 = new Zalsaria.Model.ModelSetting((int)KakIdUst.KAK_ID_SET_DOmode2, "DOmode2", 0);
                 this.DOmode2.PropertyChanged += ModelChangedEventHandler;
             }
             // NTC settings are created and bound elsewhere but report through the same handler, so
@@ -232,93 +233,93 @@ namespace Zalsaria.ModelView
             // This uses slot 37, the same as `DO1Mode`, so both objects load the same array entry.
             if (this.DO1_RESULT_ACTION_0341 == null)
             {
-                this.DO1_RESULT_ACTION_0341 = new Zalsaria.Model.ModelSetting(37, "DO1_RESULT_ACTION_0341", 0);
+                this.DO1_RESULT_ACTION_0341 = new Zalsaria.Model.ModelSetting((int)KakIdUst.KAK_ID_SET_DO1_RESULT_ACTION_0341, "DO1_RESULT_ACTION_0341", 0);
                 this.DO1_RESULT_ACTION_0341.PropertyChanged += new PropertyChangedEventHandler(ModelChangedEventHandler);  
             }
             // This uses slot 38, the same as `DO2Mode`.
             if (this.DO2_RESULT_ACTION_0342 == null)
             {
-                this.DO2_RESULT_ACTION_0342 = new Zalsaria.Model.ModelSetting(38, "DO2_RESULT_ACTION_0342", 0);
+                this.DO2_RESULT_ACTION_0342 = new Zalsaria.Model.ModelSetting((int)KakIdUst.KAK_ID_SET_DO2_RESULT_ACTION_0342, "DO2_RESULT_ACTION_0342", 0);
                 this.DO2_RESULT_ACTION_0342.PropertyChanged += new PropertyChangedEventHandler(ModelChangedEventHandler);  
              }  
             if (this.prot101 == null)
             {
-                this.prot101 = new Zalsaria.Model.ModelSetting(174, "prot101", 0);
+                this.prot101 = new Zalsaria.Model.ModelSetting((int)KakIdUst.KAK_ID_SET_prot101, "prot101", 0);
                 this.prot101.PropertyChanged += new PropertyChangedEventHandler(ModelChangedEventHandler);  
             }
             if (this.chAd101 == null)
             {
-                this.chAd101 = new Zalsaria.Model.ModelSetting(175, "chAd101", 0);
+                this.chAd101 = new Zalsaria.Model.ModelSetting((int)KakIdUst.KAK_ID_SET_chAd101, "chAd101", 0);
                 this.chAd101.PropertyChanged += new PropertyChangedEventHandler(ModelChangedEventHandler);  
             }
             if (this.asduAd101 == null)
             {
-                this.asduAd101 = new Zalsaria.Model.ModelSetting(176, "asduAd101", 0);
+                this.asduAd101 = new Zalsaria.Model.ModelSetting((int)KakIdUst.KAK_ID_SET_asduAd101, "asduAd101", 0);
                 this.asduAd101.PropertyChanged += new PropertyChangedEventHandler(ModelChangedEventHandler);  
             }
             if (this.chL101 == null)
             {
-                this.chL101 = new Zalsaria.Model.ModelSetting(177, "chL101", 0);
+                this.chL101 = new Zalsaria.Model.ModelSetting((int)KakIdUst.KAK_ID_SET_chL101, "chL101", 0);
                 this.chL101.PropertyChanged += new PropertyChangedEventHandler(ModelChangedEventHandler);  
             }
             if (this.asduL101 == null)
             {
-                this.asduL101 = new Zalsaria.Model.ModelSetting(178, "asduL101", 0);
+                this.asduL101 = new Zalsaria.Model.ModelSetting((int)KakIdUst.KAK_ID_SET_asduL101, "asduL101", 0);
                 this.asduL101.PropertyChanged += new PropertyChangedEventHandler(ModelChangedEventHandler);  
             }
             if (this.cotL101 == null)
             {
-                this.cotL101 = new Zalsaria.Model.ModelSetting(179, "cotL101", 0);
+                this.cotL101 = new Zalsaria.Model.ModelSetting((int)KakIdUst.KAK_ID_SET_cotL101, "cotL101", 0);
                 this.cotL101.PropertyChanged += new PropertyChangedEventHandler(ModelChangedEventHandler);  
             }
             if (this.ioaL101 == null)
             {
-                this.ioaL101 = new Zalsaria.Model.ModelSetting(180, "ioaL101", 0);
+                this.ioaL101 = new Zalsaria.Model.ModelSetting((int)KakIdUst.KAK_ID_SET_ioaL101, "ioaL101", 0);
                 this.ioaL101.PropertyChanged += new PropertyChangedEventHandler(ModelChangedEventHandler);  
             }
             if (this.acceptTimeout101 == null)
             {
-                this.acceptTimeout101 = new Zalsaria.Model.ModelSetting(181, "acceptTimeout101", 0);
+                this.acceptTimeout101 = new Zalsaria.Model.ModelSetting((int)KakIdUst.KAK_ID_SET_acceptTimeout101, "acceptTimeout101", 0);
                 this.acceptTimeout101.PropertyChanged += new PropertyChangedEventHandler(ModelChangedEventHandler);  
             }
             if (this.repeatTimeout101 == null)
             {
-                this.repeatTimeout101 = new Zalsaria.Model.ModelSetting(182, "repeatTimeout101", 0);
+                this.repeatTimeout101 = new Zalsaria.Model.ModelSetting((int)KakIdUst.KAK_ID_SET_repeatTimeout101, "repeatTimeout101", 0);
                 this.repeatTimeout101.PropertyChanged += new PropertyChangedEventHandler(ModelChangedEventHandler);  
             }
             if (this.ACK101 == null)
             {
-                this.ACK101 = new Zalsaria.Model.ModelSetting(183, "ACK101", 0);
+                this.ACK101 = new Zalsaria.Model.ModelSetting((int)KakIdUst.KAK_ID_SET_ACK101, "ACK101", 0);
                 this.ACK101.PropertyChanged += new PropertyChangedEventHandler(ModelChangedEventHandler);  
             }
             if (this.linkTimeout101 == null)
             {
-                this.linkTimeout101 = new Zalsaria.Model.ModelSetting(184, "linkTimeout101", 0);
+                this.linkTimeout101 = new Zalsaria.Model.ModelSetting((int)KakIdUst.KAK_ID_SET_linkTimeout101, "linkTimeout101", 0);
                 this.linkTimeout101.PropertyChanged += new PropertyChangedEventHandler(ModelChangedEventHandler);  
             }
             if (this.spontaneous101 == null)
             {
-                this.spontaneous101 = new Zalsaria.Model.ModelSetting(185, "spontaneous101", 0);
+                this.spontaneous101 = new Zalsaria.Model.ModelSetting((int)KakIdUst.KAK_ID_SET_spontaneous101, "spontaneous101", 0);
                 this.spontaneous101.PropertyChanged += new PropertyChangedEventHandler(ModelChangedEventHandler);  
             }
             if (this.backgroungPeriodSec101 == null)
             {
-                this.backgroungPeriodSec101 = new Zalsaria.Model.ModelSetting(186, "backgroungPeriodSec101", 0);
+                this.backgroungPeriodSec101 = new Zalsaria.Model.ModelSetting((int)KakIdUst.KAK_ID_SET_backgroungPeriodSec101, "backgroungPeriodSec101", 0);
                 this.backgroungPeriodSec101.PropertyChanged += new PropertyChangedEventHandler(ModelChangedEventHandler);  
             }
             if (this.timeSyncPeriodSec101 == null)
             {
-                this.timeSyncPeriodSec101 = new Zalsaria.Model.ModelSetting(187, "timeSyncPeriodSec101", 0);
+                this.timeSyncPeriodSec101 = new Zalsaria.Model.ModelSetting((int)KakIdUst.KAK_ID_SET_timeSyncPeriodSec101, "timeSyncPeriodSec101", 0);
                 this.timeSyncPeriodSec101.PropertyChanged += new PropertyChangedEventHandler(ModelChangedEventHandler);  
             }
             if (this.clearbuff101 == null)
             {
-                this.clearbuff101 = new Zalsaria.Model.ModelSetting(188, "clearbuff101", 0);
+                this.clearbuff101 = new Zalsaria.Model.ModelSetting((int)KakIdUst.KAK_ID_SET_clearbuff101, "clearbuff101", 0);
                 this.clearbuff101.PropertyChanged += new PropertyChangedEventHandler(ModelChangedEventHandler);
             }
             if (this.timezone101 == null)
             {
-                this.timezone101 = new Zalsaria.Model.ModelSetting(189, "timezone101", 0);
+                this.timezone101 = new Zalsaria.Model.ModelSetting((int)KakIdUst.KAK_ID_SET_timezone101, "timezone101", 0);
                 this.timezone101.PropertyChanged += new PropertyChangedEventHandler(ModelChangedEventHandler);
             }
         }
@@ -673,10 +674,10 @@ namespace Zalsaria.ModelView
             
             // These four are read at fixed slots, the same numbers given to their constructors in
             // `Init`.
-            this.AddresMb_.Value = allUstValue[125];
-            this.SpeedMb_.Value = allUstValue[126];
-            this.Parity_.Value = allUstValue[127];
-            this.StopBits_.Value = allUstValue[128];
+            this.AddresMb_.Value = allUstValue[(int)KakIdUst.IVA_ID_SET_address];
+            this.SpeedMb_.Value = allUstValue[(int)KakIdUst.IVA_ID_SET_speed];
+            this.Parity_.Value = allUstValue[(int)KakIdUst.IVA_ID_SET_parity];
+            this.StopBits_.Value = allUstValue[(int)KakIdUst.IVA_ID_SET_stopbits];
 
             this.CorrectionMode.Value = allUstValue[this.CorrectionMode.Id];
             // The unit is assigned before the alarm levels. If the unit changed since the last
