@@ -745,8 +745,8 @@ namespace Zalsaria.ModelView
 
             // Bluetooth status is queried in both modes. A null result or a false first element
             // shows it as inactive.
-            var ss = Zalsaria.Global.modbusClient.GetMemMap().GetPO_BT();
-            if (ss != null && ss[0] == true)
+            var btState = Zalsaria.Global.modbusClient.GetMemMap().GetPO_BT();
+            if (btState != null && btState[0] == true)
                 BlStatus = "Подключено";
             else BlStatus ="Не активно";
 
@@ -764,30 +764,30 @@ namespace Zalsaria.ModelView
         /// </summary>
         public string GetOrganizationNameOffline()
         {
-            uint[] tt = {Global.allUstValue[193], Global.allUstValue[194], Global.allUstValue[195], Global.allUstValue[196],
+            uint[] dwords = {Global.allUstValue[193], Global.allUstValue[194], Global.allUstValue[195], Global.allUstValue[196],
                 Global.allUstValue[197], Global.allUstValue[198], Global.allUstValue[199],  Global.allUstValue[200]};
-            return DeviceStringCodec.UnpackFromDwords(tt);
+            return DeviceStringCodec.UnpackFromDwords(dwords);
         }
         public string GetObjectNameOffline()
         {
-            uint[] tt = {Global.allUstValue[201], Global.allUstValue[202], Global.allUstValue[203], Global.allUstValue[204],
+            uint[] dwords = {Global.allUstValue[201], Global.allUstValue[202], Global.allUstValue[203], Global.allUstValue[204],
                 Global.allUstValue[205], Global.allUstValue[206], Global.allUstValue[207],  Global.allUstValue[208]};
-            return DeviceStringCodec.UnpackFromDwords(tt);
+            return DeviceStringCodec.UnpackFromDwords(dwords);
         }
         public string GetCaseNameOffline()
         {
-            uint[] tt = {Global.allUstValue[209], Global.allUstValue[210], Global.allUstValue[211], Global.allUstValue[212],
+            uint[] dwords = {Global.allUstValue[209], Global.allUstValue[210], Global.allUstValue[211], Global.allUstValue[212],
                 Global.allUstValue[213], Global.allUstValue[214], Global.allUstValue[215],  Global.allUstValue[216]};
-            return DeviceStringCodec.UnpackFromDwords(tt);
+            return DeviceStringCodec.UnpackFromDwords(dwords);
         }
         public string GetCommentOffline()
         {
-            uint[] tt = {Global.allUstValue[217], Global.allUstValue[218], Global.allUstValue[219], Global.allUstValue[220],
+            uint[] dwords = {Global.allUstValue[217], Global.allUstValue[218], Global.allUstValue[219], Global.allUstValue[220],
                 Global.allUstValue[221], Global.allUstValue[222], Global.allUstValue[223],  Global.allUstValue[224],
                 Global.allUstValue[225], Global.allUstValue[226], Global.allUstValue[227], Global.allUstValue[228],
                 Global.allUstValue[229], Global.allUstValue[230], Global.allUstValue[231],  Global.allUstValue[232]};
 
-            return DeviceStringCodec.UnpackFromDwords(tt);
+            return DeviceStringCodec.UnpackFromDwords(dwords);
         }
 
 
@@ -799,8 +799,8 @@ namespace Zalsaria.ModelView
         /// </summary>
         public string GetBluetoothNameOffline()
         {
-            uint[] tt = { Global.allUstValue[146], Global.allUstValue[147], Global.allUstValue[148] };
-            return DeviceStringCodec.UnpackFromDwords(tt);
+            uint[] dwords = { Global.allUstValue[146], Global.allUstValue[147], Global.allUstValue[148] };
+            return DeviceStringCodec.UnpackFromDwords(dwords);
         }
         /// <summary>
         /// The write is attempted only after the password check. If the device rejects it,
