@@ -235,7 +235,7 @@ namespace Zalsaria.ModelView
             int trysCntRealPO = 0;
             int trysCntTimeSost = 0;
 
-            System.DateTime Data_Prodn;
+            System.DateTime deviceTime;
             if (Global.IsPauseDeviceThreadUpdate
                 )
                 return true;
@@ -299,8 +299,8 @@ namespace Zalsaria.ModelView
                 }
 
 
-                var dataTimePO = Global.modbusClient.GetMemMap(DeviceId.BROADCAST).GetDateTimeProductionDevice();
-                var dataTimeRealPo = Global.modbusClient.GetMemMap(DeviceId.BROADCAST).GetDateTimeProductionPO();
+                var productionDateDevice = Global.modbusClient.GetMemMap(DeviceId.BROADCAST).GetDateTimeProductionDevice();
+                var productionDatePo = Global.modbusClient.GetMemMap(DeviceId.BROADCAST).GetDateTimeProductionPO();
 
                 var versionPO = Global.modbusClient.GetMemMap(DeviceId.BROADCAST).GetVersionPO();
                 Global.RememberDeviceVersion(versionPO);
@@ -309,7 +309,7 @@ namespace Zalsaria.ModelView
                 var serialNum = Global.DeviceData?.SerialNum.ToString();
 
                 var DeviceWorkHours = Global.modbusClient.GetMemMap(DeviceId.BROADCAST).GetDeviceWorkHours();
-                var nextVersion = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), @"firmware");
+                var firmwareDir = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), @"firmware");
                 var maxVersionFW = "0";
 
                 Global.maxVersionPostfixFileName = "";
@@ -320,9 +320,9 @@ namespace Zalsaria.ModelView
                 int intVersionFW = 0;
                 int intVersionPO = 0;
                 string expectedPrefix = Global.GetExpectedFirmwarePrefix(versionPO);
-                if (System.IO.Directory.Exists(nextVersion))
+                if (System.IO.Directory.Exists(firmwareDir))
                 {
-                    foreach (var filesPath in System.IO.Directory.GetFiles(nextVersion))
+                    foreach (var filesPath in System.IO.Directory.GetFiles(firmwareDir))
                     {
                         var subFilePath = System.IO.Path.GetFileNameWithoutExtension(filesPath);
                         var subFileWithExtPath = System.IO.Path.GetFileName(filesPath);
@@ -381,15 +381,15 @@ namespace Zalsaria.ModelView
                     }
                 }
 
-                int.TryParse(versionPORevTemp, out int value1);
-                versionPORev = value1;
+                int.TryParse(versionPORevTemp, out int revision);
+                versionPORev = revision;
                 Global.NoteFirmwareRevision(versionPO);
                 NotifyPropertyChanged(nameof(IsJournalMessageEnabled));
 
 
                 // Incremental journal fetch runs only on revision 488 or higher and only after a
                 // full journal has been loaded, since ElRecords[0] is taken as the newest record.
-                if (value1 >= 488 && ElRecords != null && ElRecords.Count > 0)
+                if (revision >= 488 && ElRecords != null && ElRecords.Count > 0)
                 {
                     uint lastTimeFile = Global.modbusClient.GetMemMap(DeviceId.BROADCAST).GetLastTimeFileJournal();
                     // UInt32.MaxValue from the device is treated as "no journal time" and skips
@@ -398,8 +398,8 @@ namespace Zalsaria.ModelView
                     {
                         if (ElRecords[0].DateTimeSec != lastTimeFile)
                         {
-                            var el0 = ElRecords[0];
-                            var el1 = new ElRecord();
+                            var newestRecord = ElRecords[0];
+                            var fetchedRecord = new ElRecord();
                             var records = new ObservableCollection<ElRecord>();
                             int i = 1;
                             // Records are read from index 1 upward until the one right after the
@@ -412,13 +412,13 @@ namespace Zalsaria.ModelView
                                 {
                                     if (dataByte.Length == 32)
                                     {
-                                        // Each pass fills a new el1; records keeps them oldest
+                                        // Each pass fills a new fetchedRecord; records keeps them oldest
                                         // first, so the inserts below leave the newest on top.
-                                        el1 = new ElRecord();
-                                        el1.FromByteArray(dataByte, 0);
-                                        if (el0.RecordNum != el1.RecordNum)
+                                        fetchedRecord = new ElRecord();
+                                        fetchedRecord.FromByteArray(dataByte, 0);
+                                        if (newestRecord.RecordNum != fetchedRecord.RecordNum)
                                         {
-                                            records.Insert(0, el1);
+                                            records.Insert(0, fetchedRecord);
                                             i++;
                                         }
                                         else
@@ -429,7 +429,7 @@ namespace Zalsaria.ModelView
                                 }
                                 else
                                     break;
-                            } while (el0.RecordNum != (el1.RecordNum - 1));
+                            } while (newestRecord.RecordNum != (fetchedRecord.RecordNum - 1));
 
                             // Insertions into the bound collection are marshalled to the UI thread
                             // because this method runs on the update task.
@@ -444,11 +444,11 @@ namespace Zalsaria.ModelView
 
 
                 {
-                    Data_Prodn = Global.modbusClient.GetMemMap(DeviceId.BROADCAST).GetDateTime(ref Global.TimeZoneOffset);
+                    deviceTime = Global.modbusClient.GetMemMap(DeviceId.BROADCAST).GetDateTime(ref Global.TimeZoneOffset);
                     // Device clocks earlier than the year 2000 are treated as not set and are not
                     // applied. The one-second timer uses the same rule.
-                    if (Data_Prodn.Year >= 2000)
-                        Global.SetTimeDevice(Data_Prodn);
+                    if (deviceTime.Year >= 2000)
+                        Global.SetTimeDevice(deviceTime);
                 }
                 if (!isShow)
                 {
