@@ -378,7 +378,7 @@ namespace Zalsaria.ModelView
             Global.maxVersionFilePath = "";
             Global.maxVersionVerFileName = "";
 
-            int currentDeviceVersion = 0;
+            int maxFileVersion = 0;
             int currentVersionNumber = 0;
 
             if (Directory.Exists(dirPathFirmware))
@@ -405,8 +405,8 @@ namespace Zalsaria.ModelView
                             // because a candidate must be strictly greater than the current
                             // maximum.
                             int.TryParse(versionFileNumber, out currentVersionNumber);
-                            int.TryParse(maxVersionNumber, out currentDeviceVersion);
-                            if (currentVersionNumber > currentDeviceVersion)
+                            int.TryParse(maxVersionNumber, out maxFileVersion);
+                            if (currentVersionNumber > maxFileVersion)
                             {
                                 maxVersionNumber = versionFileNumber;
                                 Global.maxVersionFilePath = System.IO.Path.GetDirectoryName(filePath);
@@ -427,13 +427,13 @@ namespace Zalsaria.ModelView
                         
                 if (Global.maxVersionVerFileName != "")
                 {
-                    int.TryParse(maxVersionNumber, out currentDeviceVersion);
+                    int.TryParse(maxVersionNumber, out maxFileVersion);
                     int.TryParse(model.VersionPoRev, out currentVersionNumber);
 
                     // An update is offered only when the folder revision is newer and the device
                     // revision parsed to a positive number; an unreadable device revision never
                     // triggers an update.
-                    if (currentDeviceVersion > currentVersionNumber & currentVersionNumber > 0)
+                    if (maxFileVersion > currentVersionNumber & currentVersionNumber > 0)
                     {
                         model.mUpdateVersionPO = true;
                     }
