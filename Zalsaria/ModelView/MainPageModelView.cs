@@ -145,34 +145,34 @@ namespace Zalsaria.ModelView
             // CountDev counts calls to the add methods, not items; it matches DevicesData.Count
             // only while the list is changed through these methods and Clear.
             CountDev++;
-            DeviceModelView obj = new DeviceModelView(name, objectName, (uint)IdDevice, addrMb, portName, baudrate, serialNum, FSet, bitOverheating, bitFailure, bitWarning, stopBit, parity, _isCanConnect);
+            DeviceModelView device = new DeviceModelView(name, objectName, (uint)IdDevice, addrMb, portName, baudrate, serialNum, FSet, bitOverheating, bitFailure, bitWarning, stopBit, parity, _isCanConnect);
             // A nonzero mac marks a Bluetooth device: the port name becomes "BLE" whatever
             // portName was passed, and baudrate and stop bit get 115200 and 1 only where they came
             // out as zero.
             if (mac != 0)
             {
-                obj.DeviceData.Mac = mac;
-                obj.DeviceData.PortName = "BLE";
-                obj.DeviceData.IsNotBle = false;
-                obj.DeviceData.IsCanConnect = true;
-                if (obj.DeviceData.Baudrate == 0){ obj.DeviceData.Baudrate = 115200; }
-                if (obj.DeviceData.StopBit == 0) { obj.DeviceData.StopBit = 1; }
+                device.DeviceData.Mac = mac;
+                device.DeviceData.PortName = "BLE";
+                device.DeviceData.IsNotBle = false;
+                device.DeviceData.IsCanConnect = true;
+                if (device.DeviceData.Baudrate == 0){ device.DeviceData.Baudrate = 115200; }
+                if (device.DeviceData.StopBit == 0) { device.DeviceData.StopBit = 1; }
             }
-            DevicesData.Add(obj);
-            MainPageModelView.Logger.Info($"добавлен:{name},a:{addrMb},p:{obj.DeviceData.PortName}");
+            DevicesData.Add(device);
+            MainPageModelView.Logger.Info($"добавлен:{name},a:{addrMb},p:{device.DeviceData.PortName}");
         }
         public void addDevicesData(string name, int addrMb, string portName, int baudrate, int serialNum, IFastSettingsModelView FSet, int stopBit = 1, int parity = 0)
         {
             CountDev++;
-            DeviceModelView obj = new DeviceModelView(name, (uint)IdDevice, addrMb, portName, baudrate, serialNum, FSet, stopBit, parity);
-            DevicesData.Add(obj);
+            DeviceModelView device = new DeviceModelView(name, (uint)IdDevice, addrMb, portName, baudrate, serialNum, FSet, stopBit, parity);
+            DevicesData.Add(device);
             MainPageModelView.Logger.Info($"добавлен:{name},a:{addrMb},p:{portName}");
         }
         public void addDevicesData(string name, int addrMb, int serialNum, long mac, string bleName, IFastSettingsModelView FSet)
         {
             CountDev++;
-            DeviceModelView obj = new DeviceModelView(name, (uint)IdDevice, addrMb, serialNum, mac, bleName, FSet);
-            DevicesData.Add(obj);
+            DeviceModelView device = new DeviceModelView(name, (uint)IdDevice, addrMb, serialNum, mac, bleName, FSet);
+            DevicesData.Add(device);
             MainPageModelView.Logger.Info($"добавлен:{name},a:{addrMb},bt:{bleName}");
         }
 
