@@ -681,10 +681,10 @@ namespace Zalsaria.Model
                 {
                     // Only setting 125 passes its new value to the reconnect; other connection
                     // settings pass null.
-                    int? rs485Id = Id == 125
+                    int? addressOverride = Id == (int)Modbus.MemoryMap.MemoryMapDevice.KakIdUst.IVA_ID_SET_address
                         ? (int)newValue
                         : (int?)null;
-                    Global.TryReconnectSerialAfterRs485SettingsChange(rs485Id);
+                    Global.TryReconnectSerialAfterRs485SettingsChange(addressOverride);
                 }
 
                 NotifyPropertyChanged("UIntActualValue");
