@@ -310,7 +310,7 @@ namespace Zalsaria.Model
         public double DoubleActualValue
         {
             // Same scaling as the text view, as a number. A Divider of 0 reads as 0.
-            get => Divider == 0 ? 0 : (double)(Value / (double)Divider);
+            get => Divider == 0 ? 0 : Value / (double)Divider;
             set
             {
                 if (!Global.IsInitDevice && Global.IsDeviceWindow) return;
@@ -389,7 +389,7 @@ namespace Zalsaria.Model
         {
             // Gives the raw value without dividing by Divider. Divider only selects 0 when it is
             // zero.
-            get => Divider == 0 ? 0 : (uint)(Value);
+            get => Divider == 0 ? 0 : Value;
             set
             {
                 if (!Global.IsInitDevice && Global.IsDeviceWindow) return;
@@ -681,10 +681,10 @@ namespace Zalsaria.Model
                 {
                     // Only setting 125 passes its new value to the reconnect; other connection
                     // settings pass null.
-                    int? rs485Id = Id == 125
+                    int? addressOverride = Id == (int)Modbus.MemoryMap.MemoryMapDevice.KakIdUst.IVA_ID_SET_address
                         ? (int)newValue
                         : (int?)null;
-                    Global.TryReconnectSerialAfterRs485SettingsChange(rs485Id);
+                    Global.TryReconnectSerialAfterRs485SettingsChange(addressOverride);
                 }
 
                 NotifyPropertyChanged("UIntActualValue");

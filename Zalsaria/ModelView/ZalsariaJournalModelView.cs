@@ -69,7 +69,7 @@ namespace Zalsaria.ModelView
         /// Adds each new journal entry on the UI thread. EntryList keys by snapshot number, so a
         /// snapshot that arrives again is ignored.
         /// </summary>
-        private void fr(object s, NotifyCollectionChangedEventArgs e)
+        private void OnJournalListChanged(object s, NotifyCollectionChangedEventArgs e)
         {
             if (e.Action == NotifyCollectionChangedAction.Add)
                 if (userControl != null)
@@ -116,21 +116,21 @@ namespace Zalsaria.ModelView
                                 EntryList.Add((uint)newVal.snapshotNum);
                                 // Iterates over a sorted copy so that Add on the live collections
                                 // does not change the sequence being enumerated.
-                                foreach (JournalModel s1 in new ObservableCollection<JournalModel>(PictureJournals.OrderBy(p => p.Id)))
+                                foreach (JournalModel entry in new ObservableCollection<JournalModel>(PictureJournals.OrderBy(p => p.Id)))
                                 {
-                                    if (!PictureJournals.Contains(s1))
+                                    if (!PictureJournals.Contains(entry))
                                     {
-                                        PictureJournals.Add(s1);
+                                        PictureJournals.Add(entry);
                                     }
 
-                                    if (!PictureJournals2.Contains(s1))
+                                    if (!PictureJournals2.Contains(entry))
                                     {
-                                        PictureJournals2.Add(s1);
+                                        PictureJournals2.Add(entry);
                                     }
 
-                                    if (!Global.PictureJournalsGlobal.Contains(s1))
+                                    if (!Global.PictureJournalsGlobal.Contains(entry))
                                     {
-                                        Global.PictureJournalsGlobal.Add(s1);
+                                        Global.PictureJournalsGlobal.Add(entry);
                                     }
                                 }
 
@@ -141,7 +141,7 @@ namespace Zalsaria.ModelView
                                 // Setting Filter also makes the view refresh, and the Refresh
                                 // calls around it apply the current FilterMode to the new entry.
                                 LevelsPeopleView.Refresh();
-                                LevelsPeopleView.Filter = Filter_Filter;
+                                LevelsPeopleView.Filter = FilterByPeriod;
                                 LevelsPeopleView.Refresh();
                             }
 
@@ -185,11 +185,11 @@ namespace Zalsaria.ModelView
                 // The count is capped by the packed bytes present and by base+1 indices. Example:
                 // 6 data bytes give at most 24 snapshots, and base 10 allows at most 11 (10 down
                 // to 0).
-                int newcount2 = count;
+                int readCount = count;
                 int maxCount = (data.Length - 4) * 4;
-                if (newcount2 > maxCount) newcount2 = maxCount;
-                if (newcount2 > curBaseReal + 1) newcount2 = curBaseReal + 1;
-                if (newcount2 <= 0) return null;
+                if (readCount > maxCount) readCount = maxCount;
+                if (readCount > curBaseReal + 1) readCount = curBaseReal + 1;
+                if (readCount <= 0) return null;
 
                 // The arrays are reallocated only when too short; a new array starts all false and
                 // does not carry over earlier flags.
@@ -197,27 +197,26 @@ namespace Zalsaria.ModelView
                 if (Global.GetActivePixBySnaps == null || Global.GetActivePixBySnaps.Length < curBaseReal + 1) Global.GetActivePixBySnaps = new bool[curBaseReal + 1];
                 // Snapshots are filled from curBaseReal downward. Example: with base 10, data[4]
                 // holds snapshots 10, 9, 8, 7 and data[5] starts at 6.
-                int i2 = curBaseReal;
-                int j2 = 0;
-                for (int i = 0; i < newcount2; i++)
+                int snapIndex = curBaseReal;
+                int bitShift = 0;
+                for (int i = 0; i < readCount; i++)
                 {
                     // Four snapshots per byte after the 4-byte header, so i = 5 reads data[5].
-                    var Ind1 = i / 4 + 4;
-                    if (i2 < 0 || i2 >= Global.GetActivePixBySnaps.Length || i2 >= Global.GetNonResetPixBySnaps.Length || Ind1 >= data.Length) break;
-                    var data1 = data[Ind1];
-                    Global.GetActivePixBySnaps[i2] = ((data1 >> j2) & 1) == 1;
-                    j2++;
-                    Global.GetNonResetPixBySnaps[i2] = ((data1 >> j2) & 1) == 1;
-                    j2++;
-                    // j2 runs 0,2,4,6 and wraps, which moves reading to the next byte at the same
-                    // time as Ind1 advances.
-                    j2 = j2 % 8;
-                    i2--;
+                    var byteIndex = i / 4 + 4;
+                    if (snapIndex < 0 || snapIndex >= Global.GetActivePixBySnaps.Length || snapIndex >= Global.GetNonResetPixBySnaps.Length || byteIndex >= data.Length) break;
+                    var packedByte = data[byteIndex];
+                    Global.GetActivePixBySnaps[snapIndex] = ((packedByte >> bitShift) & 1) == 1;
+                    bitShift++;
+                    Global.GetNonResetPixBySnaps[snapIndex] = ((packedByte >> bitShift) & 1) == 1;
+                    bitShift++;
+                    // bitShift runs 0,2,4,6 and wraps, which moves reading to the next byte at the same
+                    // time as byteIndex advances.
+                    bitShift = bitShift % 8;
+                    snapIndex--;
                 }
                 // The returned array carries only its length (two flags per snapshot read); the
                 // flags themselves go into the Global arrays.
-                var ret = new bool[newcount2 * 2];
-                return ret;
+                return new bool[readCount * 2];
             }
             catch (Exception e)
             {
@@ -279,27 +278,27 @@ namespace Zalsaria.ModelView
 
                                 // EntryList gets the number inside the dispatched call; Invoke
                                 // keeps this in step with the check above.
-                                Global.snapshotNum = (short)newVal.snapshotNum;
+                                Global.snapshotNum = newVal.snapshotNum;
 
                                 EntryList.Add((uint)newVal.snapshotNum);
-                                foreach (JournalModel s1 in new ObservableCollection<JournalModel>(PictureJournals.OrderBy(p => p.Id)))
+                                foreach (JournalModel entry in new ObservableCollection<JournalModel>(PictureJournals.OrderBy(p => p.Id)))
                                 {
-                                    if (!PictureJournals.Contains(s1))
+                                    if (!PictureJournals.Contains(entry))
                                     {
-                                        PictureJournals.Add(s1);
+                                        PictureJournals.Add(entry);
                                     }
 
-                                    if (!PictureJournals2.Contains(s1))
+                                    if (!PictureJournals2.Contains(entry))
                                     {
-                                        PictureJournals2.Add(s1);
+                                        PictureJournals2.Add(entry);
                                     }
 
-                                    if (!Global.PictureJournalsGlobal.Contains(s1))
+                                    if (!Global.PictureJournalsGlobal.Contains(entry))
                                     {
                                         // Offline entries go to the front of the global list, so
                                         // it reads newest first, while online entries are
                                         // appended.
-                                        Global.PictureJournalsGlobal.Insert(0, s1);
+                                        Global.PictureJournalsGlobal.Insert(0, entry);
                                     }
                                 }
 
@@ -308,7 +307,7 @@ namespace Zalsaria.ModelView
                                 Global.PictureJournalsGlobal.OrderByDescending(p => p.nom).ToList();
 
                                 LevelsPeopleView.Refresh();
-                                LevelsPeopleView.Filter = Filter_Filter;
+                                LevelsPeopleView.Filter = FilterByPeriod;
                                 LevelsPeopleView.Refresh();
                             });
 
@@ -382,25 +381,25 @@ namespace Zalsaria.ModelView
                                             lengthOverheat = newVal.overheatDurationMs
                                         });
 
-                                        Global.snapshotNum = (short)newVal.snapshotNum;
+                                        Global.snapshotNum = newVal.snapshotNum;
 
                                         EntryList.Add((uint)newVal.snapshotNum);
 
-                                        foreach (JournalModel s1 in new ObservableCollection<JournalModel>(PictureJournals.OrderBy(p => p.Id)))
+                                        foreach (JournalModel entry in new ObservableCollection<JournalModel>(PictureJournals.OrderBy(p => p.Id)))
                                         {
-                                            if (!PictureJournals.Contains(s1))
+                                            if (!PictureJournals.Contains(entry))
                                             {
-                                                PictureJournals.Add(s1);
+                                                PictureJournals.Add(entry);
                                             }
 
-                                            if (!PictureJournals2.Contains(s1))
+                                            if (!PictureJournals2.Contains(entry))
                                             {
-                                                PictureJournals2.Add(s1);
+                                                PictureJournals2.Add(entry);
                                             }
 
-                                            if (!Global.PictureJournalsGlobal.Contains(s1))
+                                            if (!Global.PictureJournalsGlobal.Contains(entry))
                                             {
-                                                Global.PictureJournalsGlobal.Add(s1);
+                                                Global.PictureJournalsGlobal.Add(entry);
                                             }
                                         }
 
@@ -409,7 +408,7 @@ namespace Zalsaria.ModelView
                                         Global.PictureJournalsGlobal.OrderBy(p => p.nom).ToList();
 
                                         LevelsPeopleView.Refresh();
-                                        LevelsPeopleView.Filter = Filter_Filter;
+                                        LevelsPeopleView.Filter = FilterByPeriod;
                                         LevelsPeopleView.Refresh();
                                     }
 
@@ -484,7 +483,7 @@ namespace Zalsaria.ModelView
             LevelsPeopleView = new ListCollectionView(PictureJournals);
             Global.LevelsPeopleView = LevelsPeopleView;
             LevelsPeopleView.SortDescriptions.Add(new SortDescription("nom", ListSortDirection.Descending));
-            LevelsPeopleView.Filter = Filter_Filter;
+            LevelsPeopleView.Filter = FilterByPeriod;
 
             viewPictureJournals2 = CollectionViewSource.GetDefaultView(PictureJournals2);
             viewPictureJournals2.SortDescriptions.Add(new SortDescription("nom", ListSortDirection.Descending));
@@ -567,22 +566,22 @@ namespace Zalsaria.ModelView
         /// back through today, 4 thirty days back through today, 5 strictly between DPmin and
         /// DPmax.
         /// </summary>
-        private bool Filter_Filter(object item)
+        private bool FilterByPeriod(object item)
         {
             var m = item as JournalModel;
             if (m != null)
             {
-                ulong p1 = 0;
+                ulong entryTimeSec = 0;
                 // Offline dt is already in seconds; device dt is in milliseconds, so 1 700 000 000
                 // 000 becomes 1 700 000 000.
                 if (Global.isOfflineMode)
                 {
-                    p1 = m.dt;
+                    entryTimeSec = m.dt;
 
                 }
                 else
                 {
-                    p1 = m.dt / 1000;
+                    entryTimeSec = m.dt / 1000;
                 }
                 if (Global.FilterMode == 0)
                 {
@@ -603,7 +602,7 @@ namespace Zalsaria.ModelView
                         dt = Global.GetTimeDevice();
                         Utilites.Utilites.DateTimeToUnixTimestamp(dt);
                     }
-                    long Timeob = (long)p1;
+                    long Timeob = (long)entryTimeSec;
 
                     var daystart = Utilites.Utilites.DateTimeToUnixTimestamp(Utilites.Utilites.StartOfDay(dt));
                     var dayend = Utilites.Utilites.DateTimeToUnixTimestamp(Utilites.Utilites.EndOfDay(dt.ToLocalTime()));
@@ -628,7 +627,7 @@ namespace Zalsaria.ModelView
                         dt = Global.GetTimeDevice();
                         Utilites.Utilites.DateTimeToUnixTimestamp(dt);
                     }
-                    long Timeob = (long)p1;
+                    long Timeob = (long)entryTimeSec;
                     // Yesterday only: both bounds are taken from dt minus one day.
                     var daystart = Utilites.Utilites.DateTimeToUnixTimestamp(Utilites.Utilites.StartOfDay(dt.AddDays(-1)));
                     var dayend = Utilites.Utilites.DateTimeToUnixTimestamp(Utilites.Utilites.EndOfDay(dt.AddDays(-1).ToLocalTime()));
@@ -652,7 +651,7 @@ namespace Zalsaria.ModelView
                         dt = Global.GetTimeDevice();
                         Utilites.Utilites.DateTimeToUnixTimestamp(dt);
                     }
-                    long Timeob = (long)p1;
+                    long Timeob = (long)entryTimeSec;
                     var daystart = Utilites.Utilites.DateTimeToUnixTimestamp(Utilites.Utilites.StartOfDay(dt.AddDays(-7)));
                     var dayend = Utilites.Utilites.DateTimeToUnixTimestamp(Utilites.Utilites.EndOfDay(dt.ToLocalTime()));
                     if (Timeob >= daystart && Timeob <= dayend)
@@ -676,7 +675,7 @@ namespace Zalsaria.ModelView
                         dt = Global.GetTimeDevice();
                         Utilites.Utilites.DateTimeToUnixTimestamp(dt);
                     }
-                    long Timeob = (long)p1;
+                    long Timeob = (long)entryTimeSec;
                     var daystart = Utilites.Utilites.DateTimeToUnixTimestamp(Utilites.Utilites.StartOfDay(dt.AddDays(-30)));
                     var dayend = Utilites.Utilites.DateTimeToUnixTimestamp(Utilites.Utilites.EndOfDay(dt.ToLocalTime()));
                     if (Timeob >= daystart && Timeob <= dayend)
@@ -688,7 +687,7 @@ namespace Zalsaria.ModelView
                 else if (Global.FilterMode == 5)
                 {
                     // Both ends are excluded, so an entry exactly at DPmin or DPmax is hidden.
-                    if (p1 > Global.DPmin && p1 < Global.DPmax)
+                    if (entryTimeSec > Global.DPmin && entryTimeSec < Global.DPmax)
                     {
                         return true;
                     }
@@ -813,8 +812,8 @@ namespace Zalsaria.ModelView
                             // "/s/f/0007.i".
                             var snum = m.nom.ToString("0000");
                             var path_jsign = "/s/f/" + snum + ".i";
-                            var res2 = Global.modbusClient.GetMemMap(DeviceId.MasterDevice).GetHeaderFileSnap(path_jsign);
-                            JournalModel.FillUstFromSnapHeader(m, res2);
+                            var header = Global.modbusClient.GetMemMap(DeviceId.MasterDevice).GetHeaderFileSnap(path_jsign);
+                            JournalModel.FillUstFromSnapHeader(m, header);
 
                             curCount++;
                             updateProgress(curCount, allCount);

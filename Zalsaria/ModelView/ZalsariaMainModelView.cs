@@ -12,6 +12,7 @@ using System.Threading;
 using System.Windows;
 using Convert = Modbus.Utility.Convert;
 using DeviceId = Modbus.ModbusClient.DeviceId;
+using KakIdUst = Modbus.MemoryMap.MemoryMapDevice.KakIdUst;
 
 namespace Zalsaria.ModelView
 {
@@ -280,19 +281,19 @@ namespace Zalsaria.ModelView
 
             if (!Global.StageIsMask)
             {
-                bool hf = (st & 1) != 0;
-                s2 = hf;
-                s1 = !hf;
+                bool secondStage = (st & 1) != 0;
+                s2 = secondStage;
+                s1 = !secondStage;
                 dt1 = dt2 = false;
             }
             else
             {
                 // In mask mode, bits 0..3 map to stage 1, stage 2, dt1 and dt2. Example: st = 5
                 // lights stage 1 and dt1.
-                s1 = (st & 1) != 0;
-                s2 = (st & 2) != 0;
-                dt1 = (st & 4) != 0;
-                dt2 = (st & 8) != 0;
+                s1 = (st & JournalModel.StageS1) != 0;
+                s2 = (st & JournalModel.StageS2) != 0;
+                dt1 = (st & JournalModel.StageDt1) != 0;
+                dt2 = (st & JournalModel.StageDt2) != 0;
             }
 
             Stage1ValueBrush = s1 ? StageValueWarn : StageValueIdle;
@@ -1077,38 +1078,38 @@ namespace Zalsaria.ModelView
 
             if (AlertLevel == null)
             {
-                AlertLevel = new ModelSetting(155, "AlertLevel") {IsForceSave = true };
+                AlertLevel = new ModelSetting((int)KakIdUst.AVE_ID_SET_alertLevel, "AlertLevel") {IsForceSave = true };
                 AlertLevel.PropertyChanged += ModelChangedEventHandler;
             }
 
             if (AdmissibleTemp == null)
             {
-                AdmissibleTemp = new ModelSetting(152, "AdmissibleTemp");
+                AdmissibleTemp = new ModelSetting((int)KakIdUst.AVE_ID_SET_admissibleTemp, "AdmissibleTemp");
                 AdmissibleTemp.PropertyChanged += ModelChangedEventHandler;
             }
 
             if (AdmissibleTempF == null)
             {
                 // Setting 152 is shown both in °C and in °F. The °F copy is limited to 32..572.
-                AdmissibleTempF = new ModelSetting(152, 32, 572, "AdmissibleTempF");
+                AdmissibleTempF = new ModelSetting((int)KakIdUst.AVE_ID_SET_admissibleTemp, 32, 572, "AdmissibleTempF");
                 AdmissibleTempF.PropertyChanged += ModelChangedEventHandler;
             }
 
             if (AdmissibleTempStage2 == null)
             {
-                AdmissibleTempStage2 = new ModelSetting(191, "AdmissibleTempStage2");
+                AdmissibleTempStage2 = new ModelSetting((int)KakIdUst.AVE_ID_SET_admissibleTempStage2, "AdmissibleTempStage2");
                 AdmissibleTempStage2.PropertyChanged += ModelChangedEventHandler;
             }
 
             if (AdmissibleTempFStage2 == null)
             {
-                AdmissibleTempFStage2 = new ModelSetting(191, 32, 572, "AdmissibleTempFStage2");
+                AdmissibleTempFStage2 = new ModelSetting((int)KakIdUst.AVE_ID_SET_admissibleTempStage2, 32, 572, "AdmissibleTempFStage2");
                 AdmissibleTempFStage2.PropertyChanged += ModelChangedEventHandler;
             }
 
             if (WarningDelay == null)
             {
-                WarningDelay = new ModelSetting(156, "WarningDelay");
+                WarningDelay = new ModelSetting((int)KakIdUst.AVE_ID_SET_warrningDelay, "WarningDelay");
                 WarningDelay.PropertyChanged += ModelChangedEventHandler;
             }
 
@@ -1116,31 +1117,31 @@ namespace Zalsaria.ModelView
             {
                 // The minutes variant of setting 156 shares its register with the seconds variant
                 // and is limited to 1..30.
-                WarningDelayMin = new ModelSetting(156, 1, 30, "WarningDelayMin");
+                WarningDelayMin = new ModelSetting((int)KakIdUst.AVE_ID_SET_warrningDelay, 1, 30, "WarningDelayMin");
                 WarningDelayMin.PropertyChanged += ModelChangedEventHandler;
             }
 
             if (WarningDelayStage2 == null)
             {
-                WarningDelayStage2 = new ModelSetting(190, "WarningDelayStage2");
+                WarningDelayStage2 = new ModelSetting((int)KakIdUst.AVE_ID_SET_warrningDelayStage2, "WarningDelayStage2");
                 WarningDelayStage2.PropertyChanged += ModelChangedEventHandler;
             }
 
             if (WarningDelayMinStage2 == null)
             {
-                WarningDelayMinStage2 = new ModelSetting(190, 1, 30, "WarningDelayMinStage2");
+                WarningDelayMinStage2 = new ModelSetting((int)KakIdUst.AVE_ID_SET_warrningDelayStage2, 1, 30, "WarningDelayMinStage2");
                 WarningDelayMinStage2.PropertyChanged += ModelChangedEventHandler;
             }
 
             if (K_back == null)
             {
-                K_back = new ModelSetting(242, 10, 100, 1, 1, "K_back", 95);
+                K_back = new ModelSetting((int)KakIdUst.AVE_ID_SET_k_back, 10, 100, 1, 1, "K_back", 95);
                 K_back.PropertyChanged += ModelChangedEventHandler;
             }
 
             if (K_backStage2 == null)
             {
-                K_backStage2 = new ModelSetting(192, 10, 100, 1, 1, "K_backStage2", 95);
+                K_backStage2 = new ModelSetting((int)KakIdUst.AVE_ID_SET_k_backStage2, 10, 100, 1, 1, "K_backStage2", 95);
                 K_backStage2.PropertyChanged += ModelChangedEventHandler;
             }
 
@@ -1281,7 +1282,7 @@ namespace Zalsaria.ModelView
             {
                 CorrectionMode.Value = allUstValue[CorrectionMode.Id];
                 // Register 162 is read directly by index because no ModelSetting is bound to it.
-                currentMeasureUnit = (int)allUstValue[162];
+                currentMeasureUnit = (int)allUstValue[(int)KakIdUst.AVE_ID_SET_measureUnit];
             }
 
             dis = null;
@@ -1338,10 +1339,10 @@ namespace Zalsaria.ModelView
                 // Bytes 4..7 of the maximeter block are reordered into a little-endian buffer
                 // before BitConverter reads them. Byte 6 becomes the most significant byte and
                 // byte 5 the least significant, so a word swap and a byte swap are both applied.
-                resMaximetrTimestamp[3] = (byte)maximetrTimestampByte[6];
-                resMaximetrTimestamp[2] = (byte)maximetrTimestampByte[7];
-                resMaximetrTimestamp[1] = (byte)maximetrTimestampByte[4];
-                resMaximetrTimestamp[0] = (byte)maximetrTimestampByte[5];
+                resMaximetrTimestamp[3] = maximetrTimestampByte[6];
+                resMaximetrTimestamp[2] = maximetrTimestampByte[7];
+                resMaximetrTimestamp[1] = maximetrTimestampByte[4];
+                resMaximetrTimestamp[0] = maximetrTimestampByte[5];
 
                 uint maximetrSeconds = BitConverter.ToUInt32(resMaximetrTimestamp, 0);
                 MaximetrTimestamp = Convert.FromUnixTimeSec(Utilites.Utilites.TimeZoneCorrectionLong(maximetrSeconds, ref Global.TimeZoneOffset)).ToShortDateString() + " " + Convert.FromUnixTimeSec(Utilites.Utilites.TimeZoneCorrectionLong(maximetrSeconds, ref Global.TimeZoneOffset)).ToLongTimeString();
@@ -1569,13 +1570,13 @@ namespace Zalsaria.ModelView
                 {
                     registryKey = currentUser.CreateSubKey("MT", true);
                 }
-                RegistryKey registryKey2 = registryKey.OpenSubKey("ZALSARIA", true);
-                if (registryKey2 == null)
+                RegistryKey zalsariaKey = registryKey.OpenSubKey("ZALSARIA", true);
+                if (zalsariaKey == null)
                 {
-                    registryKey2 = registryKey.CreateSubKey("ZALSARIA", true);
+                    zalsariaKey = registryKey.CreateSubKey("ZALSARIA", true);
                 }
-                registryKey2.SetValue("SignPos", SignPosTemp);
-                registryKey2.SetValue("PaleteRange", PaleteRangeString);
+                zalsariaKey.SetValue("SignPos", SignPosTemp);
+                zalsariaKey.SetValue("PaleteRange", PaleteRangeString);
             }
             catch
             {
@@ -1600,10 +1601,10 @@ namespace Zalsaria.ModelView
                 {
                     SignPosTemp = 0;
                 }
-                object value2 = registryKey?.GetValue("PaleteRange");
-                if (value2 != null)
+                object paleteRange = registryKey?.GetValue("PaleteRange");
+                if (paleteRange != null)
                 {
-                    PaleteRangeString = (string)value2;
+                    PaleteRangeString = (string)paleteRange;
                 }
             }
             catch
