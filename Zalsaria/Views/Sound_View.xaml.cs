@@ -18,7 +18,7 @@ namespace Zalsaria.Views
     public partial class Sound_View : UserControl, System.ComponentModel.INotifyPropertyChanged
     {
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
-        private string fileName1 = AppDomain.CurrentDomain.BaseDirectory + "\\Resources\\Sounds\\Capture.mp3";
+        private string fileNameMp3 = AppDomain.CurrentDomain.BaseDirectory + "\\Resources\\Sounds\\Capture.mp3";
         private string fileName = AppDomain.CurrentDomain.BaseDirectory + "\\Resources\\Sounds\\Capture.wav";
         private string fileNameDownloaded = "";
 
@@ -30,9 +30,9 @@ namespace Zalsaria.Views
         static WaveStream ws = null;
         private static readonly DispatcherTimer timer = new DispatcherTimer();
         private ToggleButton toggleButton;
-        private bool tt_stop = false;
-        private bool tt_start = false;
-        System.Timers.Timer tt = null;
+        private bool recordStopRequested = false;
+        private bool recordTimerRunning = false;
+        System.Timers.Timer recordTimer = null;
 
         public Sound_View()
         {
@@ -58,21 +58,21 @@ namespace Zalsaria.Views
                     // At 8000 samples per second, a step of 700 samples gives one column every
                     // 87.5 ms, about 11.4 columns per second.
                     spec = new Spectrogram.Spectrogram(8000, 2048, 700);
-                    float[] tt;
+                    float[] samples;
 
                     // An empty file name means the bundled Capture.mp3. Any other name is read as
                     // WAV.
                     if (file == "")
                     {
-                        tt = Tools.ReadMp3(fileName1);
+                        samples = Tools.ReadMp3(fileNameMp3);
                     }
                     else
                     {
-                        tt = Tools.ReadWav(file);
+                        samples = Tools.ReadWav(file);
                     }
 
 
-                    spec.AddExtend(tt);
+                    spec.AddExtend(samples);
 
                     bmp = spec.GetBitmap(pxPerSec: 2, useLogScale: false, enhanceContrast: false,
                     colormap: Colormap.BrightLowPass, dynamicRange: 500, intensity: 60, freqMinHz: null, freqMaxHz: 1000);
@@ -100,7 +100,7 @@ namespace Zalsaria.Views
 
             if (file == "")
             {
-                ws = new AudioFileReader(fileName1);
+                ws = new AudioFileReader(fileNameMp3);
             }
             else
             {
@@ -271,21 +271,21 @@ namespace Zalsaria.Views
         }
         private void save_Click(object sender, RoutedEventArgs e)
         {
-            var openFile = new SaveFileDialog();
-            openFile.Filter = "wav file (*.wav)|*.wav";
-            if (openFile.ShowDialog() == true)
+            var saveFile = new SaveFileDialog();
+            saveFile.Filter = "wav file (*.wav)|*.wav";
+            if (saveFile.ShowDialog() == true)
             {
                 // Device polling is paused while the download dialog uses the link, then resumed
                 // whatever the dialog result.
                 Global.IsPauseDeviceThreadUpdate = true;
                 Zalsaria.Controls.WaitDownloadFile w = new Controls.WaitDownloadFile((uint)0,
-                    1, Path.GetDirectoryName(openFile.FileName),
-                    Path.GetFileName(openFile.FileName), "/r/sound.wav", true);
+                    1, Path.GetDirectoryName(saveFile.FileName),
+                    Path.GetFileName(saveFile.FileName), "/r/sound.wav", true);
 
                 if (w.ShowDialog() == true)
                 {
                     // Only a completed download replaces the file that Play uses.
-                    fileNameDownloaded = openFile.FileName;
+                    fileNameDownloaded = saveFile.FileName;
                 }
                 Global.IsPauseDeviceThreadUpdate = false;
             }
@@ -306,10 +306,10 @@ namespace Zalsaria.Views
                 {
                     // Pressed back by the branch below while the worker still polls: the
                     // recording is already running, so nothing is started again.
-                    if (tt_start) return;
+                    if (recordTimerRunning) return;
                     // Cleared before starting so that a stop request from an earlier recording
                     // does not end this one.
-                    tt_stop = false;
+                    recordStopRequested = false;
                     res = Global.modbusClient.GetMemMap().StartRecord();
                     if (res)
                     {
@@ -325,25 +325,25 @@ namespace Zalsaria.Views
 
                         // The handler disables the timer on its first tick, so its body runs once,
                         // one second after the start succeeds.
-                        tt = new System.Timers.Timer(1000);
-                        tt.Elapsed += delegate (object s, System.Timers.ElapsedEventArgs evt)
+                        recordTimer = new System.Timers.Timer(1000);
+                        recordTimer.Elapsed += delegate (object s, System.Timers.ElapsedEventArgs evt)
                         {
                             try
                             {
-                                tt.Enabled = false;
-                                tt_start = true;
+                                recordTimer.Enabled = false;
+                                recordTimerRunning = true;
                                 Global.IsPauseDeviceThreadUpdate = true;
 
-                                if (tt_stop) return;
+                                if (recordStopRequested) return;
 
                                 var status = Global.modbusClient.GetMemMap().GetStatusRecSound();
                                 // Polls every 300 ms while the device reports recording. A null
                                 // status ends the wait, just like false.
                                 while (status != null && status == true)
                                 {
-                                    if (tt_stop) return;
+                                    if (recordStopRequested) return;
                                     System.Threading.Thread.Sleep(300);
-                                    if (tt_stop) return;
+                                    if (recordStopRequested) return;
                                     status = Global.modbusClient.GetMemMap().GetStatusRecSound();
                                 }
 
@@ -352,14 +352,14 @@ namespace Zalsaria.Views
                                     if ((Application.Current.MainWindow as MainWindow) is MainWindow w)
                                     {
                                         w.waitPoisk.Visibility = Visibility.Hidden;
-                                        var ww = new Controls.WaitDownloadFile((uint)0,
+                                        var downloadWindow = new Controls.WaitDownloadFile((uint)0,
                             1, Path.GetDirectoryName(fileName),
                             Path.GetFileName(fileName), "/r/sound.wav", true);
 
                                         // A stop requested while the overlay was shown skips the
                                         // download.
-                                        if (tt_stop) return;
-                                        if (ww.ShowDialog() == true) fileNameDownloaded = fileName;
+                                        if (recordStopRequested) return;
+                                        if (downloadWindow.ShowDialog() == true) fileNameDownloaded = fileName;
                                     }
                                 }));
                             }
@@ -370,9 +370,9 @@ namespace Zalsaria.Views
                             finally
                             {
                                 // Must be cleared before the button is unchecked below. Unchecking
-                                // raises Record_Checked again, and a set tt_start there would
+                                // raises Record_Checked again, and a set recordTimerRunning there would
                                 // press the button back.
-                                tt_start = false;
+                                recordTimerRunning = false;
                                 Global.IsPauseDeviceThreadUpdate = false;
                                 Dispatcher.Invoke(new ThreadStart(() =>
                                 {
@@ -389,7 +389,7 @@ namespace Zalsaria.Views
                             }
 
                         };
-                        tt.Start();
+                        recordTimer.Start();
                     }
                 }
                 else
@@ -400,13 +400,13 @@ namespace Zalsaria.Views
                         var str = (string)Application.Current.TryFindResource("mStrCancelOperation");
                         w.waitPoisk.textWaitAnim = str;
                     }
-                    if (tt != null)
+                    if (recordTimer != null)
                     {
                         // While the worker is still polling, the button stays pressed until the
                         // worker's finally block releases it.
-                        if (tt_start)
+                        if (recordTimerRunning)
                             tb.IsChecked = true;
-                        tt_stop = true;
+                        recordStopRequested = true;
                     }
                     else
                     {
