@@ -105,7 +105,7 @@ namespace Zalsaria
 
         }
 
-        private string lp = "";
+        private string manualPath = "";
         private int[] listStartIcoBluetooth = new int[] { 0, 730, 845, 520, 970, 660, 660, 680 };
 
         string GetPathReg()
@@ -614,11 +614,11 @@ namespace Zalsaria
         {
             try
             {
-                lp = Zalsaria.Utilites.Utilites.GetZalsariaManualPath();
+                manualPath = Zalsaria.Utilites.Utilites.GetZalsariaManualPath();
                 BtnManualOpen.IsEnabled = false;
                 // The button stays disabled until the download callback returns to the UI thread,
                 // whatever the result.
-                Zalsaria.Utilites.Utilites.DownloadManualThen("https://downloads.example/wp-content/uploads/2022/12/Rukovodstvo-po-ekspluatatsii-Zalsaria.pdf", lp, 60000, (ok, ex) =>
+                Zalsaria.Utilites.Utilites.DownloadManualThen("https://downloads.example/wp-content/uploads/2022/12/Rukovodstvo-po-ekspluatatsii-Zalsaria.pdf", manualPath, 60000, (ok, ex) =>
                 {
                     Dispatcher.BeginInvoke(new Action(FinishManualOpen));
                 });
@@ -633,9 +633,9 @@ namespace Zalsaria
         {
             BtnManualOpen.IsEnabled = true;
             // A missing file after the download is reported as no connection to the server.
-            if (System.IO.File.Exists(lp))
+            if (System.IO.File.Exists(manualPath))
             {
-                try { Process.Start(new ProcessStartInfo(lp) { UseShellExecute = true }); }
+                try { Process.Start(new ProcessStartInfo(manualPath) { UseShellExecute = true }); }
                 catch { }
             }
             else System.Windows.MessageBox.Show("Отсутствует связь с сервером");

@@ -29,7 +29,7 @@ namespace Zalsaria.Views
         int progressUpdate_ = 0;
         public int ProgressUpdate { get { return progressUpdate_; } set { progressUpdate_ = value; } }
 
-        public static string lp;
+        public static string manualPath;
 
         Task UpdateDataTask_;
         CancellationTokenSource UpdateDataTask_CancelSource = new CancellationTokenSource();
@@ -114,11 +114,11 @@ namespace Zalsaria.Views
         {
             try
             {
-                lp = Zalsaria.Utilites.Utilites.GetZalsariaManualPath();
+                manualPath = Zalsaria.Utilites.Utilites.GetZalsariaManualPath();
                 // The button stays disabled until the download callback runs, so a second download
                 // cannot start meanwhile.
                 BtnManualOpen.IsEnabled = false;
-                Utilites.Utilites.DownloadManualThen("https://vendor.example/wp-content/uploads/2022/12/Rukovodstvo-po-ekspluatatsii-Zalsaria.pdf", lp
+                Utilites.Utilites.DownloadManualThen("https://vendor.example/wp-content/uploads/2022/12/Rukovodstvo-po-ekspluatatsii-Zalsaria.pdf", manualPath
                     ,60000, (re,err) =>
                 {
                     // The callback can arrive off the UI thread, so the button and file handling
@@ -141,10 +141,10 @@ namespace Zalsaria.Views
             BtnManualOpen.IsEnabled = true;
             // After a download attempt, a missing file is taken to mean there was no connection to
             // the server.
-            if (File.Exists(lp))
+            if (File.Exists(manualPath))
                 try
                 {
-                    Process.Start(new ProcessStartInfo(lp) { UseShellExecute = true });
+                    Process.Start(new ProcessStartInfo(manualPath) { UseShellExecute = true });
                 }
                 catch { }
             else
@@ -171,10 +171,10 @@ namespace Zalsaria.Views
 
             string normalized = "";
             string filename = Path.GetFileNameWithoutExtension(file);
-            string versionStr = Path.GetFileName(file);
+            string nameWithExtension = Path.GetFileName(file);
             // The name must contain ".enc" somewhere after its first character, or nothing is
             // uploaded.
-            if (versionStr.IndexOf(".enc") <= 0)
+            if (nameWithExtension.IndexOf(".enc") <= 0)
                 return;
             string version = "0";
             if (filename.IndexOf("_v") > 0)
@@ -189,18 +189,18 @@ namespace Zalsaria.Views
                 return;
             string directory = Path.GetDirectoryName(file);
             // Worked example: file "abc0_v512.enc" gives filename "abc0_v512", where "_v" is at
-            // index 4. latest is "512", str is "abc" (the single character before "_v" is
-            // dropped), and vorstr is ".enc".
+            // index 4. latest is "512", prefix is "abc" (the single character before "_v" is
+            // dropped), and postfix is ".enc".
             string latest = filename.Substring(
                 filename.IndexOf("_v") + 2,
                 filename.Length - filename.IndexOf("_v") - 2);
             // The length is IndexOf("_v") - 1, so the last character of the prefix is removed and
             // can then be replaced by the slot digit.
-            string str = filename.Substring(0,
+            string prefix = filename.Substring(0,
                 filename.IndexOf("_v") + 2 - 3);
-            string vorstr = versionStr.Substring(
+            string postfix = nameWithExtension.Substring(
                 (filename.IndexOf("_v") + 2) + latest.Length,
-                versionStr.Length - filename.IndexOf("_v") - 2 - latest.Length);
+                nameWithExtension.Length - filename.IndexOf("_v") - 2 - latest.Length);
 
             Utility.ModbusLogger.WriteLine("Updater_" + DateTime.Now.ToLongTimeString() + "." + DateTime.Now.Millisecond.ToString("000") + ": проверка слота для прошивания");
 
@@ -210,21 +210,21 @@ namespace Zalsaria.Views
             if ((fs[0] == 0) && (fs[1] == 0))
             {
                 Utility.ModbusLogger.WriteLine("Updater_" + DateTime.Now.ToLongTimeString() + "." + DateTime.Now.Millisecond.ToString("000") + ": выбран слот 1");
-                Byte fch2 = 1;
+                Byte slot = 1;
                 if (latest == "")
                     return;
                 // With the example above, this yields directory\abc1_v512.enc. The file that is
                 // uploaded is the sibling named for the chosen slot, not necessarily the file that
                 // was picked.
-                normalized = directory + "\\" + str + fch2 + "_v" + latest + vorstr;
+                normalized = directory + "\\" + prefix + slot + "_v" + latest + postfix;
             }
             else
             {
                 Utility.ModbusLogger.WriteLine("Updater_" + DateTime.Now.ToLongTimeString() + "." + DateTime.Now.Millisecond.ToString("000") + ": выбран слот 0");
-                Byte fch = 0;
+                Byte slot = 0;
                 if (latest == "")
                     return;
-                normalized = directory + "\\" + str + fch + "_v" + latest + vorstr;
+                normalized = directory + "\\" + prefix + slot + "_v" + latest + postfix;
             }
 
             UploadFirmwareToDevice(normalized, pathInDevice);
@@ -271,17 +271,17 @@ namespace Zalsaria.Views
             if ((fs[0] == 0) && (fs[1] == 0))
             {
                 Utility.ModbusLogger.WriteLine("Updater_" + DateTime.Now.ToLongTimeString() + "." + DateTime.Now.Millisecond.ToString("000") + ": выбран слот 1");
-                Byte fch2 = 1;
+                Byte slot = 1;
                 // Without a version there is no file name to build, so the update ends silently.
                 if (Global.maxVersionVerFileName == "") return;
-                normalized = Global.maxVersionFilePath + "\\" + Global.maxVersionPrefixFileName + fch2 + "_v" + Global.maxVersionVerFileName + Global.maxVersionPostfixFileName;
+                normalized = Global.maxVersionFilePath + "\\" + Global.maxVersionPrefixFileName + slot + "_v" + Global.maxVersionVerFileName + Global.maxVersionPostfixFileName;
             }
             else
             {
                 Utility.ModbusLogger.WriteLine("Updater_" + DateTime.Now.ToLongTimeString() + "." + DateTime.Now.Millisecond.ToString("000") + ": выбран слот 0");
-                Byte fch = 0;
+                Byte slot = 0;
                 if (Global.maxVersionVerFileName == "") return;
-                normalized = Global.maxVersionFilePath + "\\" + Global.maxVersionPrefixFileName + fch + "_v" + Global.maxVersionVerFileName + Global.maxVersionPostfixFileName;
+                normalized = Global.maxVersionFilePath + "\\" + Global.maxVersionPrefixFileName + slot + "_v" + Global.maxVersionVerFileName + Global.maxVersionPostfixFileName;
             }
 
             UploadFirmwareToDevice(normalized, pathInDevice);
@@ -296,9 +296,9 @@ namespace Zalsaria.Views
             int fault = 0;
 
             // The lambda returns 0 when the whole file is written, -1 after cancellation and -2 on
-            // any failure. The result is read from b only after ShowProgressDialog returns, so the
+            // any failure. The result is read from progressResult only after ShowProgressDialog returns, so the
             // code after it runs once the upload has ended.
-            ProgressWindowError b = DownloadingModalDialog.ShowProgressDialog("Обновление прошивки", "Загрузка микропрограммы на устройство...", (updateProgress, isCancellationRequested) =>
+            ProgressWindowError progressResult = DownloadingModalDialog.ShowProgressDialog("Обновление прошивки", "Загрузка микропрограммы на устройство...", (updateProgress, isCancellationRequested) =>
             {
                 try
                 {
@@ -313,8 +313,8 @@ namespace Zalsaria.Views
 
                         //  Открыть
                         Utility.ModbusLogger.WriteLine("Updater_" + DateTime.Now.ToLongTimeString() + "." + DateTime.Now.Millisecond.ToString("000") + ": открываю файл");
-                        MemoryMapDevice.FileInfomations f1 = Global.modbusClient.GetMemMap().OpenFileInf(0, pathInDeviceLui);
-                        if (f1 == null)
+                        MemoryMapDevice.FileInfomations fileInfo = Global.modbusClient.GetMemMap().OpenFileInf(0, pathInDeviceLui);
+                        if (fileInfo == null)
                         {
                             Utility.ModbusLogger.WriteLine("Updater_" + DateTime.Now.ToLongTimeString() + "." + DateTime.Now.Millisecond.ToString("000") + ": не удалось открыть файл");
                             return -2;
@@ -322,7 +322,7 @@ namespace Zalsaria.Views
                         // openFileId is kept so that the catch block can close a file left open by
                         // an exception. Every normal close sets it back to null, so the handle is
                         // never closed twice.
-                        openFileId = f1.id;
+                        openFileId = fileInfo.id;
                         Utility.ModbusLogger.WriteLine("Updater_" + DateTime.Now.ToLongTimeString() + "." + DateTime.Now.Millisecond.ToString("000") + ": файл успешно открыт");
 
                         //  IN / Чтение файла
@@ -335,7 +335,7 @@ namespace Zalsaria.Views
                             if (isCancellationRequested())
                             {
                                 Utility.ModbusLogger.WriteLine("Updater_" + DateTime.Now.ToLongTimeString() + "." + DateTime.Now.Millisecond.ToString("000") + ": отменено. закрываю файл");
-                                Global.modbusClient.GetMemMap().CloseFile(f1.id);
+                                Global.modbusClient.GetMemMap().CloseFile(fileInfo.id);
                                 openFileId = null;
                                 return -1;
                             }
@@ -343,19 +343,19 @@ namespace Zalsaria.Views
                             // For example, a 500-byte file is sent as 235, 235 and 30. When the
                             // size is an exact multiple of 235, the remainder branch is never
                             // reached with 0, because the loop stops first.
-                            Byte rd = ((bytes - bytesRead) / 235) > 0 ? (Byte)235 : (Byte)((bytes - bytesRead) % 235);
+                            Byte chunkLength = ((bytes - bytesRead) / 235) > 0 ? (Byte)235 : (Byte)((bytes - bytesRead) % 235);
 
                             int trys = 3;
                             // The chunk is read once, before the retry loop, so every attempt
                             // resends the same bytes at the same offset, bytesRead.
-                            fs.Read(buffer, 0, rd);
+                            fs.Read(buffer, 0, chunkLength);
 
                             // Each chunk gets up to three write attempts. A non-null result from
                             // SetBlockFile counts as success.
                             for (int i = 1; i <= trys; i++)
                             {
                                 //  OUT / Запись файла
-                                if (Global.modbusClient.GetMemMap().SetBlockFile(f1.id, bytesRead, buffer, rd) != null) break;
+                                if (Global.modbusClient.GetMemMap().SetBlockFile(fileInfo.id, bytesRead, buffer, chunkLength) != null) break;
                                 Utility.ModbusLogger.WriteLine("Updater_" + DateTime.Now.ToLongTimeString() + "." + DateTime.Now.Millisecond.ToString("000") + ": ошибка записи блока " + i.ToString());
                                 if (i == trys)
                                 {
@@ -364,19 +364,19 @@ namespace Zalsaria.Views
                                     // fails. Its value becomes the "Код" shown in the final
                                     // message.
                                     fault = Global.modbusClient.GetMemMap().GetHoldingReg(0x220);
-                                    Global.modbusClient.GetMemMap().CloseFile(f1.id);
+                                    Global.modbusClient.GetMemMap().CloseFile(fileInfo.id);
                                     openFileId = null;
                                     return -2;
                                 }
                             }
-                            bytesRead += rd;
+                            bytesRead += chunkLength;
                             updateProgress((uint)bytesRead, (uint)bytes);
                         }
                         updateProgress((uint)bytes, (uint)bytes);
 
                         Utility.ModbusLogger.WriteLine("Updater_" + DateTime.Now.ToLongTimeString() + "." + DateTime.Now.Millisecond.ToString("000") + ": закрываю файл");
                         //  FLUSH / Закрытие файла
-                        Global.modbusClient.GetMemMap().CloseFile(f1.id);
+                        Global.modbusClient.GetMemMap().CloseFile(fileInfo.id);
                         openFileId = null;
                         return 0;
                     }
@@ -395,7 +395,7 @@ namespace Zalsaria.Views
 
             Global.IsPauseDeviceThreadUpdate = false;
 
-            if (b.Error == ProgressWindowErrorCode.Success)
+            if (progressResult.Error == ProgressWindowErrorCode.Success)
             {
                 //  Если нужно переключить на блютуз через прошивку
                 short maxVersionFileShort;
@@ -411,11 +411,11 @@ namespace Zalsaria.Views
             }
             // A failure with its own error text shows that text. Otherwise the stored fault code
             // is shown, which stays 0 unless the retries ran out.
-            if (b.Error == ProgressWindowErrorCode.Failure)
+            if (progressResult.Error == ProgressWindowErrorCode.Failure)
             {
-                if (!string.IsNullOrEmpty(b.ErrorStr))
+                if (!string.IsNullOrEmpty(progressResult.ErrorStr))
                 {
-                    MessageBox.ShowDialogMessage(b.ErrorStr, "Ошибка");
+                    MessageBox.ShowDialogMessage(progressResult.ErrorStr, "Ошибка");
                     return;
                 }
                 MessageBox.ShowDialogMessage("Запись файлов прервана. Код  " + fault.ToString(), "Информация");
