@@ -99,8 +99,7 @@ namespace Zalsaria
             // An empty version leaves the cache unset instead of caching false, so a later call
             // with a valid version can still decide.
             if (string.IsNullOrEmpty(ver)) return;
-            bool has = VersionHasDtPixMaps(ver);
-            _fwHasDtPixMaps = has;
+            _fwHasDtPixMaps = VersionHasDtPixMaps(ver);
             NotifyPropertyChanged(nameof(FwHasDtPixMaps));
         }
 
@@ -109,12 +108,12 @@ namespace Zalsaria
             if (string.IsNullOrEmpty(versionPo)) return false;
             string[] parts = versionPo.Split('.');
             // Needs at least three numeric parts; "2.0" or "2.x.1" give false.
-            if (parts.Length < 3 || !int.TryParse(parts[0], out int m1) || !int.TryParse(parts[1], out int mi) || !int.TryParse(parts[2], out int mp)) return false;
+            if (parts.Length < 3 || !int.TryParse(parts[0], out int major) || !int.TryParse(parts[1], out int minor) || !int.TryParse(parts[2], out int patch)) return false;
             // Compares major, minor and patch in order against 2.0.1: "3.0.0" gives true, "2.0.0"
             // gives false, "2.0.1" gives true, "2.1.0" gives true, "1.9.9" gives false.
-            if (m1 != 2) return m1 > 2;
-            if (mi != 0) return mi > 0;
-            return mp >= 1;
+            if (major != 2) return major > 2;
+            if (minor != 0) return minor > 0;
+            return patch >= 1;
         }
 
         /// <summary>
@@ -382,16 +381,14 @@ namespace Zalsaria
         {
             get
             {
-                string ret = "";
                 // These resources are looked up on every read, so the text follows a language
                 // switch.
-                ret = (string)Application.Current.TryFindResource("mStrNotActive");
-                string ret_a = "";
-                ret_a = (string)Application.Current.TryFindResource("mStrAddresse");
+                string notActiveText = (string)Application.Current.TryFindResource("mStrNotActive");
+                string addressText = (string)Application.Current.TryFindResource("mStrAddresse");
                 
                 if (Global.modbusClient.current_ConnectionString == "")
-                    return ret;
-                return ret_a + Global.modbusClient.current_ConnectionString;
+                    return notActiveText;
+                return addressText + Global.modbusClient.current_ConnectionString;
             }
             // The value is ignored; assigning anything only raises the change notification.
             set
