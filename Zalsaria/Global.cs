@@ -171,7 +171,7 @@ namespace Zalsaria
         /// </summary>
         public static DeviceId DeviceNum = DeviceId.Current;
 
-        public static MemoryMapDevice.JournalListInformation.JournalEntryInfomations[] jeis = null;
+        public static MemoryMapDevice.JournalListInformation.JournalEntryInfomations[] offlineJournalEntries = null;
 
         public static string offlinePath = "";
 

@@ -877,7 +877,7 @@ namespace Zalsaria
                     return;
                 }
 
-                Global.jeis = new MemoryMapDevice.JournalListInformation.JournalEntryInfomations[400];
+                Global.offlineJournalEntries = new MemoryMapDevice.JournalListInformation.JournalEntryInfomations[400];
                 for (Int32 index = 0; index < 400; index++)
                 {
                     // Each journal record is 20 bytes after a 4-byte version header: entry 0
@@ -934,7 +934,7 @@ namespace Zalsaria
                     else if (unknowData2 <= 0x01)
                         ji.stage = (Byte)unknowData2;
 
-                    Global.jeis[index] = ji;
+                    Global.offlineJournalEntries[index] = ji;
                 }
             }
 

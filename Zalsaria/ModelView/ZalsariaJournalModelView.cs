@@ -241,14 +241,14 @@ namespace Zalsaria.ModelView
             {
                 // No loaded offline data yet: wait 2 s and report success, so the loop keeps
                 // polling until data appears.
-                if (Global.jeis == null)
+                if (Global.offlineJournalEntries == null)
                 {
                     Thread.Sleep(2000);
                     return true;
                 }
-                if (Global.jeis != null)
+                if (Global.offlineJournalEntries != null)
                 {
-                    var data = Global.jeis;
+                    var data = Global.offlineJournalEntries;
 
                     foreach (JournalListInformation.JournalEntryInfomations newVal in data)
                     {
@@ -472,7 +472,7 @@ namespace Zalsaria.ModelView
             // starts from an empty journal.
             PictureJournals2.Clear();
             PictureJournals.Clear();
-            Global.jeis = null;
+            Global.offlineJournalEntries = null;
 
             var viewSource = new CollectionViewSource { Source = PictureJournals };
             PeopleView = (CollectionView)viewSource.View;
