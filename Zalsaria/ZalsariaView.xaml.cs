@@ -260,7 +260,7 @@ namespace Zalsaria
             HeatMapControl heatMapControl = new HeatMapControl();
             // Tmin and Ta are saved to a text file next to the module before the matrix at 0x5000
             // is read.
-            string binFileN0xX015 = HeatMapControl.ModuleDirrectory + "termoshotTmin.txt";
+            string tminTaFilePath = HeatMapControl.ModuleDirrectory + "termoshotTmin.txt";
             string str = "";
 
             try
@@ -268,7 +268,7 @@ namespace Zalsaria
                 float[] Tmin_Ta = Global.modbusClient.GetMemMap().GetTminTa();
                 var tmin = Tmin_Ta[0];
                 var ta = Tmin_Ta[1];
-                using (StreamWriter sw = new StreamWriter(binFileN0xX015, false))
+                using (StreamWriter sw = new StreamWriter(tminTaFilePath, false))
                 {
                     str = "Tmin = " + Tmin_Ta[0].ToString();
                     sw.WriteLine(str);
@@ -839,12 +839,12 @@ namespace Zalsaria
 
         private void BtnSysZipOpen_Click(object sender, RoutedEventArgs e)
         {
-            Microsoft.Win32.OpenFileDialog saveFileDialog = new Microsoft.Win32.OpenFileDialog();
-            saveFileDialog.Filter = "Бинарный файл (*.bin)|*.bin";
-            if (saveFileDialog.ShowDialog() == true)
+            Microsoft.Win32.OpenFileDialog openFileDialog = new Microsoft.Win32.OpenFileDialog();
+            openFileDialog.Filter = "Бинарный файл (*.bin)|*.bin";
+            if (openFileDialog.ShowDialog() == true)
             {
-                String FileLoadM = saveFileDialog.FileName;
-                Global.offlinePath = System.IO.Path.GetDirectoryName(saveFileDialog.FileName);
+                String FileLoadM = openFileDialog.FileName;
+                Global.offlinePath = System.IO.Path.GetDirectoryName(openFileDialog.FileName);
 
                 // A FileStream constructor never returns null; a missing or locked file throws
                 // here.
@@ -859,9 +859,9 @@ namespace Zalsaria
 
                 UInt16 idJournal = 0;
                 UInt16 idUser = 0;
-                UInt16 unknowData1 = 0;
-                UInt16 unknowData2 = 0;
-                UInt16 unknowData3 = 0;
+                UInt16 fileNom = 0;
+                UInt16 stage = 0;
+                UInt16 fileSize = 0;
                 UInt32 unixTime = 0;
 
                 UInt32 fileVersion = buffTemp.Length >= 4 ? BitConverter.ToUInt32(buffTemp, 0) : 0;
@@ -901,11 +901,11 @@ namespace Zalsaria
                     Array.Copy(buffTemp, startMassive, buff32, 0, 4);
                     // Four bytes are copied but only the low two are decoded, so the upper half of
                     // this field is dropped.
-                    unknowData3 = BitConverter.ToUInt16(buff32, 0);
+                    fileSize = BitConverter.ToUInt16(buff32, 0);
                     startMassive += 4;
                     buff32 = new Byte[2];
                     Array.Copy(buffTemp, startMassive, buff32, 0, 2);
-                    unknowData1 = BitConverter.ToUInt16(buff32, 0);
+                    fileNom = BitConverter.ToUInt16(buff32, 0);
                     startMassive += 2;
                     // These two bytes are skipped: they are copied but never decoded.
                     buff32 = new Byte[2];
@@ -913,7 +913,7 @@ namespace Zalsaria
                     startMassive += 2;
                     buff32 = new Byte[2];
                     Array.Copy(buffTemp, startMassive, buff32, 0, 2);
-                    unknowData2 = BitConverter.ToUInt16(buff32, 0);
+                    stage = BitConverter.ToUInt16(buff32, 0);
                     startMassive += 2;
                     // The last two bytes of the 20-byte record are skipped as well.
                     buff32 = new Byte[2];
@@ -923,27 +923,27 @@ namespace Zalsaria
                     var ji = new MemoryMapDevice.JournalListInformation.JournalEntryInfomations(unixTime,
                         idJournal,
                         idUser,
-                        unknowData3,
-                        unknowData1);
+                        fileSize,
+                        fileNom);
 
                     if (stageIsMask)
                     {
-                        ji.stage = (Byte)(unknowData2 & 0x00FF);
+                        ji.stage = (Byte)(stage & 0x00FF);
                         ji.stageIsMask = true;
                     }
-                    else if (unknowData2 <= 0x01)
-                        ji.stage = (Byte)unknowData2;
+                    else if (stage <= 0x01)
+                        ji.stage = (Byte)stage;
 
                     Global.offlineJournalEntries[index] = ji;
                 }
             }
 
-            saveFileDialog = new Microsoft.Win32.OpenFileDialog();
-            saveFileDialog.Filter = "Текстовый файл (*.txt)|*.txt";
-            if (saveFileDialog.ShowDialog() == true)
+            openFileDialog = new Microsoft.Win32.OpenFileDialog();
+            openFileDialog.Filter = "Текстовый файл (*.txt)|*.txt";
+            if (openFileDialog.ShowDialog() == true)
             {
-                String FileLoadM = saveFileDialog.FileName;
-                Global.offlinePath = System.IO.Path.GetDirectoryName(saveFileDialog.FileName);
+                String FileLoadM = openFileDialog.FileName;
+                Global.offlinePath = System.IO.Path.GetDirectoryName(openFileDialog.FileName);
                 FileStream fileStream = new FileStream(FileLoadM, FileMode.Open, FileAccess.Read);
                 if (fileStream == null)
                     return;
