@@ -138,10 +138,10 @@ namespace Zalsaria.Views
                 // The snapshot number and heatmap are captured into locals so the background
                 // redraw uses this selection's values.
                 int snapNom = selectedItem.nom;
-                var tmopHeat = parent.mainView.Heatmap;
+                var heatmap = parent.mainView.Heatmap;
                 // The redraw runs off the UI thread and is not awaited, so the handler returns
                 // before drawing finishes.
-                _ = Task.Run(() => tmopHeat.RequestJournalSnapRedraw(snapNom));
+                _ = Task.Run(() => heatmap.RequestJournalSnapRedraw(snapNom));
             }
         }
 

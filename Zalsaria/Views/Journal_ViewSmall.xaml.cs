@@ -62,9 +62,9 @@ namespace Zalsaria.Views
             // This is a synchronous device read on the UI thread, keyed by the snapshot number
             // nom, like the file name below. Its result replaces lengthOverheat before that value
             // is shown.
-            var maxTemp = Global.modbusClient.GetMemMap(ModbusClient.DeviceId.BROADCAST).GetSnapInfo((ushort)selectedItem.nom, 0, flagFW450);
+            var lengthOverheat = Global.modbusClient.GetMemMap(ModbusClient.DeviceId.BROADCAST).GetSnapInfo((ushort)selectedItem.nom, 0, flagFW450);
 
-            selectedItem.lengthOverheat = maxTemp;
+            selectedItem.lengthOverheat = lengthOverheat;
             var filename = $"/s/f/{name}.i";
 
             // The parent lookup is nullable here. Stage globals are still updated without a host
@@ -123,8 +123,8 @@ namespace Zalsaria.Views
             if (parent != null)
             {
                 int snapNom = selectedItem.nom;
-                var tmopHeat = parent.mainView.Heatmap;
-                _ = Task.Run(() => tmopHeat.RequestJournalSnapRedraw(snapNom));
+                var heatmap = parent.mainView.Heatmap;
+                _ = Task.Run(() => heatmap.RequestJournalSnapRedraw(snapNom));
             }
         }
 

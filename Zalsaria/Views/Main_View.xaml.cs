@@ -271,16 +271,16 @@ namespace Zalsaria.Views
                 zalsariaView.PanelExpanderSignalization.Visibility = Visibility.Visible;
                 zalsariaView.PanelExpanderSettings.Visibility = Visibility.Visible;
 
-                bool flag;
+                bool showDebug;
                 if (Global.DebugMode != null && (int)Global.DebugMode > 0)
                 {
-                    flag = true;
+                    showDebug = true;
                 }
                 else
                 {
-                    flag = false;
+                    showDebug = false;
                 }
-                if (flag)
+                if (showDebug)
                 {
                     zalsariaView.PanelExpanderDebug.Visibility = Visibility.Visible;
                 }
