@@ -15,25 +15,35 @@ using System.Windows.Threading;
 namespace Zalsaria.Views
 {
     /// <summary>
-    /// Interaction logic for Journal_View.xaml
+    /// Interaction logic for Journal_ViewSmall.xaml
     /// </summary>
-    public partial class Journal_View : UserControl
+    public partial class Journal_ViewSmall : UserControl
     {
         Task UpdateDataTask_;
         CancellationTokenSource UpdateDataTask_CancelSource = new CancellationTokenSource();
         IAutorizationModelView autorizationModelView = MainPage.Instance.MainPageModelView;
 
-        public Journal_View()
+        public Journal_ViewSmall()
         {
             InitializeComponent();
 
-            // This panel keeps no model view of its own. Each time it becomes visible it binds to
-            // the instance published by Journal_ViewSmall.
+            // The constructor publishes this control's model view globally, and Journal_View later
+            // borrows the same instance as its DataContext. Both panels therefore share one
+            // journal list and selection.
+            Global.journalModelView = (ZalsariaJournalModelView)DataContext;
+            Global.journalModelView.userControl = this;
+            // Polling runs only while the panel is visible. Becoming visible again re-registers
+            // this control as the model view's owner before the update task restarts.
             IsVisibleChanged += (s, e) =>
             {
                 if((bool)e.NewValue)
                 {
-                    DataContext = Global.journalModelView;
+                    Global.journalModelView.userControl = this;
+                    Global.journalModelView.StartTaskUpdate();
+                }
+                else
+                {
+                    Global.journalModelView.StopTaskUpdate();
                 }
             };
         }
@@ -43,87 +53,94 @@ namespace Zalsaria.Views
             get => Global.IsUnloaded;
         }
 
+        /// <summary>
+        /// Every selection change, including one that clears the selection, first forces the host
+        /// view into journal mode. This hides the settings, debug, info and signalization panels
+        /// and clears the live readings.
+        /// </summary>
         private void JournalList_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            // A cleared selection leaves the main view exactly as it was.
-            if (e.AddedItems.Count == 0)
-                return;
-
-            var selectedItem = (JournalModel)e.AddedItems[0];
-            JournalModel.LoadSnapHeader(selectedItem);
-            // Formats the snapshot number as four digits, for example 7 becomes "0007".
-            var name = selectedItem.nom.ToString("0000");
-
-            // The firmware flag is passed to GetSnapInfo as 0 or 1.
-            var flagFW450 = 0;
-            if (Global.FlagFWUpper450)
-                flagFW450 = 1;
-
-            // This is a synchronous device read on the UI thread, keyed by the snapshot number
-            // nom, like the file name below. Its result replaces lengthOverheat before that value
-            // is shown.
-            var lengthOverheat = Global.modbusClient.GetMemMap(ModbusClient.DeviceId.BROADCAST).GetSnapInfo((ushort)selectedItem.nom, 0, flagFW450);
-
-            selectedItem.lengthOverheat = lengthOverheat;
-            var filename = $"/s/f/{name}.i";
-
-            // The parent lookup is nullable here. Stage globals are still updated without a host
-            // view, but the redraw is skipped.
             var parent = ExVisualTreeHelper.FindVisualParent<ZalsariaView>(this);
-            if (parent != null)
-            {
-                parent.mainView.Heatmap.CurrSnap = selectedItem.nom;
-                parent.mainView.Heatmap.HeatMapMode = 3; // журнал
-                parent.mainView.TBSnapTimestamp.Text = selectedItem.DateTime.ToString();
+            // Without a ZalsariaView ancestor there is nothing to drive, so nothing else runs,
+            // including the snapshot redraw.
+            if (parent == null) 
+                return;
+            parent.PanelExpanderSignalization.Visibility = Visibility.Hidden;
+            parent.PanelExpanderSettings.Visibility = Visibility.Hidden;
+            parent.PanelExpanderDebug.Visibility = Visibility.Hidden;
+            parent.PanelExpanderInfo.Visibility = Visibility.Hidden;
 
-                if (Global.FlagFWUpper450)
-                {
-                    parent.mainView.spSnapInfo.Visibility = System.Windows.Visibility.Visible;
-                    parent.mainView.spSnapInfo1.Visibility = System.Windows.Visibility.Hidden;
-                    parent.mainView.spSnapInfo2.Visibility = System.Windows.Visibility.Hidden;
-                    parent.mainView.spMaximetr.Visibility = System.Windows.Visibility.Hidden;
-                }
-                else
-                {
-                    parent.mainView.spSnapInfo.Visibility = System.Windows.Visibility.Visible;
-                    parent.mainView.spSnapInfo1.Visibility = System.Windows.Visibility.Hidden;
-                    parent.mainView.spSnapInfo2.Visibility = System.Windows.Visibility.Visible;
-                    parent.mainView.spMaximetr.Visibility = System.Windows.Visibility.Hidden;
-                }
-                parent.mainView.ApplyDtFirmwareChrome(false);
-                parent.mainView.spKBack.Visibility = System.Windows.Visibility.Visible;
-                parent.mainView.spKBackEdit.Visibility = System.Windows.Visibility.Hidden;
-                parent.mainView.spKBackView.Visibility = System.Windows.Visibility.Visible;
+            parent.SettingsFull.Visibility = Visibility.Hidden;
+            parent.JournalFull.Visibility = Visibility.Visible;
+            parent.FullJournalList.Visibility = Visibility.Visible;
+            parent.DebugFull.Visibility = Visibility.Hidden;
+            parent.InfoFull.Visibility = Visibility.Hidden;
+            parent.mainView.zalsariaMainModelView.SettingBorderThickness = 0;
+            parent.mainView.zalsariaMainModelView.TempMin = "--";
+            parent.mainView.zalsariaMainModelView.OverHeatStr = "--";
+            parent.mainView.PnlCurrentOnline.Visibility = Visibility.Hidden;
+            parent.mainView.PnlCurrentOffline.Visibility = Visibility.Visible;
+            // Both firmware branches hide spSnapInfo1 and spMaximetr. They differ only in
+            // spSnapInfo2, which shows only when FlagFWUpper450 is false.
+            if (Global.FlagFWUpper450)
+            {
+                parent.mainView.spSnapInfo.Visibility = Visibility.Visible;
+                parent.mainView.spSnapInfo1.Visibility = Visibility.Hidden;
+                parent.mainView.spSnapInfo2.Visibility = Visibility.Hidden;
+                parent.mainView.spMaximetr.Visibility = Visibility.Hidden;
+            }
+            else
+            {
+                parent.mainView.spSnapInfo.Visibility = Visibility.Visible;
+                parent.mainView.spSnapInfo1.Visibility = Visibility.Hidden;
+                parent.mainView.spSnapInfo2.Visibility = Visibility.Visible;
+                parent.mainView.spMaximetr.Visibility = Visibility.Hidden;
+            }
+            parent.mainView.ApplyDtFirmwareChrome(false);
+            parent.mainView.spKBack.Visibility = Visibility.Visible;
+            parent.mainView.spKBackEdit.Visibility = Visibility.Hidden;
+            parent.mainView.spKBackView.Visibility = Visibility.Visible;
+            // An empty AddedItems means the selection was cleared. CurrSnap -1 leaves the heatmap
+            // on no snapshot, ambient falls back to 0 and "-", and the colour resets to the alarm
+            // value with the stage highlight off.
+            if (e.AddedItems.Count == 0)
+            {
+                parent.mainView.Heatmap.CurrSnap = -1;
+                parent.mainView.zalsariaMainModelView.TempEnvariment = 0.0f;
+                Global.TempEnvariment = "-";
+                parent.mainView.zalsariaMainModelView.AOSColor = ZalsariaMainModelView.StageValueAlarm;
+                parent.mainView.zalsariaMainModelView.SetJournalStageHighlight(false);
+                return;
             }
 
+            var selectedItem = (JournalModel)e.AddedItems[0];
+            // The header must load before the fields below are read, because they are copied from
+            // the selected item.
+            JournalModel.LoadSnapHeader(selectedItem);
+            parent.mainView.Heatmap.CurrSnap = selectedItem.nom;
+            parent.mainView.Heatmap.HeatMapMode = 3; // журнал
+            parent.mainView.TBSnapTimestamp.Text = selectedItem.DateTime.ToString();
+            parent.mainView.zalsariaMainModelView.MaxTempOverheat = selectedItem.maxTempOverheat;
+            parent.mainView.zalsariaMainModelView.LengthOverheat = selectedItem.lengthOverheat;
+            parent.mainView.zalsariaMainModelView.TempEnvariment = selectedItem.Ta;
+            Global.TempEnvariment = selectedItem.Ta.ToString();
             Global.Stage = (ushort)selectedItem.Stage;
             Global.StageIsMask = selectedItem.StageIsMask;
-
-                // The UI updates run through the Dispatcher and look up the host view a second
-                // time.
-                this.Dispatcher.Invoke(() =>
-                {
-                    var zalsariaView = ExVisualTreeHelper.FindVisualParent<ZalsariaView>(this);
-                    if (zalsariaView != null)
-                    {
-                            zalsariaView.mainView.zalsariaMainModelView.MaxTempOverheat = selectedItem.maxTempOverheat;
-                            zalsariaView.mainView.zalsariaMainModelView.LengthOverheat = selectedItem.lengthOverheat;
-                            zalsariaView.mainView.zalsariaMainModelView.TempEnvariment = selectedItem.Ta;
-                            Global.TempEnvariment = selectedItem.Ta.ToString();
-                            if (!JournalModel.IsAlarmStage(selectedItem.Stage, selectedItem.StageIsMask))
-                                zalsariaView.mainView.zalsariaMainModelView.AOSColor = ZalsariaMainModelView.StageValueWarn;
-                            else
-                                zalsariaView.mainView.zalsariaMainModelView.AOSColor = ZalsariaMainModelView.StageValueAlarm;
-                        zalsariaView.mainView.zalsariaMainModelView.SetJournalStageHighlight(true);
-                    }
-                });
-
-            // The IsUnloaded property exposes this flag after any completed selection.
+            // The colour is the warn value unless IsAlarmStage accepts the stage under the current
+            // mask interpretation.
+            if (!JournalModel.IsAlarmStage(selectedItem.Stage, selectedItem.StageIsMask))
+                parent.mainView.zalsariaMainModelView.AOSColor = ZalsariaMainModelView.StageValueWarn;
+            else
+                parent.mainView.zalsariaMainModelView.AOSColor = ZalsariaMainModelView.StageValueAlarm;
+            parent.mainView.zalsariaMainModelView.SetJournalStageHighlight(true);
             Global.IsUnloaded = true;
-            if (parent != null)
             {
+                // The snapshot number and heatmap are captured into locals so the background
+                // redraw uses this selection's values.
                 int snapNom = selectedItem.nom;
                 var heatmap = parent.mainView.Heatmap;
+                // The redraw runs off the UI thread and is not awaited, so the handler returns
+                // before drawing finishes.
                 _ = Task.Run(() => heatmap.RequestJournalSnapRedraw(snapNom));
             }
         }
@@ -136,10 +153,12 @@ namespace Zalsaria.Views
         private void Reset_Click(object sender, RoutedEventArgs e)
         {
             var res = false;
-            Task.Run(() =>
+            // The reset is sent to the BROADCAST device id on a worker thread so the click does
+            // not block the UI.
+            Task.Run(()=> 
             {
                 return res = Global.modbusClient.GetMemMap(ModbusClient.DeviceId.BROADCAST).ResetSignalization();
-
+                
             });
         }
     }
