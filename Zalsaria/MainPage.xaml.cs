@@ -543,10 +543,10 @@ namespace Zalsaria
                 // контроль четности
                 parity = CB_Parity.SelectedIndex;
                 // кол-во стоп битов
-                ComboBoxItem item2 = (ComboBoxItem)CB_StopBit.SelectedValue;
-                if (item2 != null)
+                ComboBoxItem stopBitItem = (ComboBoxItem)CB_StopBit.SelectedValue;
+                if (stopBitItem != null)
                 {
-                    string txt = item2.Content.ToString();
+                    string txt = stopBitItem.Content.ToString();
                     stopBit = Convert.ToInt32(txt);
                 }
             });
@@ -1138,10 +1138,10 @@ namespace Zalsaria
             // контроль четности
             parity = CB_Parity.SelectedIndex;
             // кол-во стоп битов
-            ComboBoxItem item2 = (ComboBoxItem)CB_StopBit.SelectedValue;
-            if (item2 != null)
+            ComboBoxItem stopBitItem = (ComboBoxItem)CB_StopBit.SelectedValue;
+            if (stopBitItem != null)
             {
-                string txt = item2.Content.ToString();
+                string txt = stopBitItem.Content.ToString();
                 stopbit = Convert.ToInt32(txt);
             }
 
