@@ -6,7 +6,7 @@ namespace Zalsaria
     public class ListDeviceView : Notifier
     {
         private uint countDev_;
-        private ObservableCollection<DeviceDataModel> selectedDevicesData_;
+        private ObservableCollection<DeviceDataModel> devicesData_;
         ushort IdDevice;
 
         //количество найденных устройств
@@ -22,15 +22,15 @@ namespace Zalsaria
         //список найденных устройств
         public ObservableCollection<DeviceDataModel> DevicesData
         {
-            get { return selectedDevicesData_; }
+            get { return devicesData_; }
             set {
-                selectedDevicesData_ = value;
+                devicesData_ = value;
                 NotifyPropertyChanged("DevicesData");
             }
         }
         public ListDeviceView()
         {
-            selectedDevicesData_ = new ObservableCollection<DeviceDataModel>();
+            devicesData_ = new ObservableCollection<DeviceDataModel>();
         }
         //добавить устройство в список найденных устройств модбаса
         public void addDevicesData(string name, int addrMb, string portName, int baudrate, int serialNum, string imageName = "", int stopBit = 1, int parity = 0)
