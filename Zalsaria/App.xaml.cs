@@ -30,8 +30,7 @@ namespace Zalsaria
 
         private void App_Startup(object sender, StartupEventArgs e)
         {
-            var window1 = new MainWindow();
-            window1.Show();
+            new MainWindow().Show();
         }
 
         protected override void OnExit(ExitEventArgs e)

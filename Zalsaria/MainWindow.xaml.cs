@@ -39,7 +39,7 @@ namespace Zalsaria
         {
             InitializeComponent();
 
-            mainPage = (MainPage)MainPage.Instance;
+            mainPage = MainPage.Instance;
             pFrame.Navigate(mainPage);
 
             dir = System.IO.Path.GetTempPath();
@@ -59,9 +59,7 @@ namespace Zalsaria
             modelView.NewVersion = "";
             try
             {
-                var versionPath = URI_VERSION;
-
-                var newVersion = webClient.DownloadString(versionPath);
+                var newVersion = webClient.DownloadString(URI_VERSION);
                 Version newVer = new Version(newVersion);
                      
                 modelView.NewVersion = newVersion;

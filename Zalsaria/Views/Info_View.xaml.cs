@@ -102,10 +102,8 @@ namespace Zalsaria.Views
 
                 if (ofd.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
-                    string FileName = ofd.FileName;
-
                     //  запускаем прошивку
-                    UpdateFirmware(FileName);
+                    UpdateFirmware(ofd.FileName);
                 }
             }
         }

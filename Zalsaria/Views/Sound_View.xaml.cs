@@ -397,8 +397,7 @@ namespace Zalsaria.Views
                     var w = Application.Current.MainWindow as MainWindow;
                     if (w != null)
                     {
-                        var str = (string)Application.Current.TryFindResource("mStrCancelOperation");
-                        w.waitPoisk.textWaitAnim = str;
+                        w.waitPoisk.textWaitAnim = (string)Application.Current.TryFindResource("mStrCancelOperation");
                     }
                     if (recordTimer != null)
                     {
