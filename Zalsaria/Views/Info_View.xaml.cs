@@ -202,10 +202,10 @@ namespace Zalsaria.Views
 
             Utility.ModbusLogger.WriteLine("Updater_" + DateTime.Now.ToLongTimeString() + "." + DateTime.Now.Millisecond.ToString("000") + ": проверка слота для прошивания");
 
-            var fs = Global.modbusClient.GetMemMap().GetFirmWareSlot();
+            var slots = Global.modbusClient.GetMemMap().GetFirmWareSlot();
             // When both slot values are zero the slot-1 file is used. Otherwise the slot-0 file is
             // used.
-            if ((fs[0] == 0) && (fs[1] == 0))
+            if ((slots[0] == 0) && (slots[1] == 0))
             {
                 Utility.ModbusLogger.WriteLine("Updater_" + DateTime.Now.ToLongTimeString() + "." + DateTime.Now.Millisecond.ToString("000") + ": выбран слот 1");
                 Byte slot = 1;
@@ -265,8 +265,8 @@ namespace Zalsaria.Views
 
             Utility.ModbusLogger.WriteLine("Updater_" + DateTime.Now.ToLongTimeString() + "." + DateTime.Now.Millisecond.ToString("000") + ": проверка слота для прошивания");
 
-            var fs = Global.modbusClient.GetMemMap().GetFirmWareSlot();
-            if ((fs[0] == 0) && (fs[1] == 0))
+            var slots = Global.modbusClient.GetMemMap().GetFirmWareSlot();
+            if ((slots[0] == 0) && (slots[1] == 0))
             {
                 Utility.ModbusLogger.WriteLine("Updater_" + DateTime.Now.ToLongTimeString() + "." + DateTime.Now.Millisecond.ToString("000") + ": выбран слот 1");
                 Byte slot = 1;
