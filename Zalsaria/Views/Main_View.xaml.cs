@@ -302,7 +302,7 @@ namespace Zalsaria.Views
                 Global.IsPauseDeviceThreadUpdate = false;
                 Global.IsUnloaded = false;
 
-                Bitmap temp = null;
+                Bitmap bitmap = null;
                 // These are integer axis coordinates: 0 to 320 across and 0 to 240 down.
                 x_data = new double[321];
                 y_data = new double[241];
@@ -317,7 +317,7 @@ namespace Zalsaria.Views
                 }
                 // The last cached thermal result is redrawn, so the live screen shows a picture at
                 // once, before the next frame arrives.
-                f_data = zalsariaView.mainView.Heatmap.PrintTermoToScreen(ref temp, zalsariaView.mainView.Heatmap.cashResult);
+                f_data = zalsariaView.mainView.Heatmap.PrintTermoToScreen(ref bitmap, zalsariaView.mainView.Heatmap.cashResult);
                 // The max marker position saved before entering the journal is put back.
                 zalsariaView.mainView.Heatmap.markElement.MarkRow = zalsariaView.mainView.Heatmap.markElement.cashMarkRow;
                 zalsariaView.mainView.Heatmap.markElement.MarkColumn = zalsariaView.mainView.Heatmap.markElement.cashMarkColumn;
