@@ -134,11 +134,11 @@ namespace Modbus
             return false;
         }
         /// <summary>
-        /// Builds a function-65 frame with this layout: address, function, low byte of addrMM, 0,
+        /// Builds a function-65 frame with this layout: address, function, low byte of subfunctionCode, 0,
         /// count, count payload bytes, then CRC low and high. For count=3 the frame is 5+3+2=10
         /// bytes. A val array shorter than count throws.
         /// </summary>
-        public byte[] GenerateRequest_Fun65(uint addrMb, MB_Functions mB_Functions, ushort addrMM, int count, byte[] val)
+        public byte[] GenerateRequest_Fun65(uint addrMb, MB_Functions mB_Functions, ushort subfunctionCode, int count, byte[] val)
         {
             byte[] GenReq = new byte[7 + count];
             int i = 0;
@@ -150,7 +150,7 @@ namespace Modbus
             // SendRequestToPort_fun65.
             MbCount = 0xFF;
 
-            GenReq[i++] = (byte)(addrMM & 0xFF);
+            GenReq[i++] = (byte)(subfunctionCode & 0xFF);
             GenReq[i++] = 0;
             GenReq[i++] = (byte)(count);
 
@@ -280,7 +280,7 @@ namespace Modbus
         /// or null when nothing valid arrives. A stop request, no connection or a send failure on a
         /// non-Bluetooth link ends the call at once.
         /// </summary>
-        public byte[] SendRequestToPort_fun65(ref ITransport serial, uint addrMb, MB_Functions mB_Functions, ushort addrMM, int count, byte[] val = null, int timeWaitResponse_ms = 1000, int CountTry = 3)
+        public byte[] SendRequestToPort_fun65(ref ITransport serial, uint addrMb, MB_Functions mB_Functions, ushort subfunctionCode, int count, byte[] val = null, int timeWaitResponse_ms = 1000, int CountTry = 3)
         {
 
             if (serial == null)
@@ -290,7 +290,7 @@ namespace Modbus
 
 
             int delay_send = 0;
-            Logger.Debug($"Модбас адрес {addrMb} 65 функция {Enum.GetName(typeof(MB_Functions), mB_Functions)} регистр адрес{addrMM.ToString("X2")} кол-во {count} ");
+            Logger.Debug($"Модбас адрес {addrMb} 65 функция {Enum.GetName(typeof(MB_Functions), mB_Functions)} регистр адрес{subfunctionCode.ToString("X2")} кол-во {count} ");
 
             // Taken before the timeouts are changed. It is released in finally, including on every
             // early return inside the try block.
@@ -341,9 +341,9 @@ namespace Modbus
                 // so the lock is always released.
                 if (StopFlag != null && StopFlag())
                     return null;
-                byte[] req = GenerateRequest_Fun65(addrMb, mB_Functions, addrMM, count, val);
+                byte[] req = GenerateRequest_Fun65(addrMb, mB_Functions, subfunctionCode, count, val);
                 global::Utility.ModbusLogger.WriteLine("");
-                global::Utility.ModbusLogger.WriteLine($"Модбас адрес {addrMb} функция {Enum.GetName(typeof(MB_Functions), mB_Functions)} регистр адрес{string.Format("0x{0:X}", addrMM)} кол-во {count} ");
+                global::Utility.ModbusLogger.WriteLine($"Модбас адрес {addrMb} функция {Enum.GetName(typeof(MB_Functions), mB_Functions)} регистр адрес{string.Format("0x{0:X}", subfunctionCode)} кол-во {count} ");
                 global::Utility.ModbusLogger.WriteLine("-->To_" + DateTime.Now.ToLongTimeString() + "." + DateTime.Now.Millisecond.ToString("000") + $": {ByteArrayToString(req)}");
 
                 for (int CountTry_ = 0; (CountTry_ < CountTry) && !ret; CountTry_++)
@@ -961,13 +961,13 @@ namespace Modbus
         }
 
 
-        public byte[] SendRequest_fun65(MB_Functions mB_Functions, ushort addrMM, int count, byte[] val = null, int timeWaitResponse_ms = 1000, int countTry = 3)
+        public byte[] SendRequest_fun65(MB_Functions mB_Functions, ushort subfunctionCode, int count, byte[] val = null, int timeWaitResponse_ms = 1000, int countTry = 3)
         {
             byte[] buf = null;
 
             if (this.IsExchange)
             {
-                buf = SendRequestToPort_fun65(ref SerialPortActive_, AddrMb_, mB_Functions, addrMM, count, val, timeWaitResponse_ms, countTry);
+                buf = SendRequestToPort_fun65(ref SerialPortActive_, AddrMb_, mB_Functions, subfunctionCode, count, val, timeWaitResponse_ms, countTry);
             }
             return buf;
         }
