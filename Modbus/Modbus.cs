@@ -318,7 +318,6 @@ namespace Modbus
                     {
                         timeWaitResponse_ms = timeWaitResponse_ms * 2;
 
-                        delay_send = 1000;
                         delay_send = 300;
                     }
                 }
@@ -452,7 +451,7 @@ namespace Modbus
                             {
                                 if (serial.Read(buf_fun65, 0, 5) == 5)
                                 {
-                                    MbCount = 7 + ((int)Utility.Convert.GetWord(buf_fun65, 3));
+                                    MbCount = 7 + Utility.Convert.GetWord(buf_fun65, 3);
                                 }
 
                                 offset = 5;
@@ -621,7 +620,6 @@ namespace Modbus
                 {
                     if (((SerialTransport)serial).serialPort.BaudRate <= 28800)
                     {
-                        delay_send = 1000;
                         delay_send = 300;
 
                         timeWaitResponse_ms = timeWaitResponse_ms * 2;
