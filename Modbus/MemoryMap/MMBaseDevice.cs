@@ -74,16 +74,14 @@ namespace Modbus.MemoryMap
         }
         public virtual global::Modbus.ModbusClient.MemoryMapDevice.AdcChanelsData[] GetAdcChanelsData() 
         {
-            global::Modbus.ModbusClient.MemoryMapDevice.AdcChanelsData[] x = new global::Modbus.ModbusClient.MemoryMapDevice.AdcChanelsData[1];
-            return x;
+            return new global::Modbus.ModbusClient.MemoryMapDevice.AdcChanelsData[1];
         }
         public virtual global::Modbus.ModbusClient.MemoryMapDevice.AdcChanelsData GetAdcChanelData(int i) {
             return new global::Modbus.ModbusClient.MemoryMapDevice.AdcChanelsData();
         }
         public virtual global::Modbus.ModbusClient.MemoryMapDevice.AdcChanelsSettings[] GetAdcChanelsSettings()
         {
-            global::Modbus.ModbusClient.MemoryMapDevice.AdcChanelsSettings[] x = new global::Modbus.ModbusClient.MemoryMapDevice.AdcChanelsSettings[1];
-            return x;
+            return new global::Modbus.ModbusClient.MemoryMapDevice.AdcChanelsSettings[1];
         }
         public virtual global::Modbus.ModbusClient.MemoryMapDevice.AdcChanelsSettings GetAdcChanelSetting(int i)
         {
@@ -91,33 +89,27 @@ namespace Modbus.MemoryMap
         }
         public virtual UInt16[] GetBO()
         {
-            UInt16[] x = new UInt16[1];
-            return x;
+            return new UInt16[1];
         }
         public virtual bool[] GetBOS()
         {
-            bool[] res = new bool[1];
-            return res;
+            return new bool[1];
         }
         public virtual bool[] GetDiods()
         {
-            bool[] res = new bool[1];
-            return res;
+            return new bool[1];
         }
         public virtual bool[] GetBI()
         {
-            bool[] res = new bool[1];
-            return res;
+            return new bool[1];
         }
         public virtual bool[] GetBIS()
         {
-            bool[] res = new bool[1];
-            return res;
+            return new bool[1];
         }
         public virtual float[] GetAOSAdc()
         {
-            float[] res = new float[1];
-            return res;
+            return new float[1];
         }
         public virtual float GetUtilityAOS5V()
         {
@@ -165,8 +157,7 @@ namespace Modbus.MemoryMap
         }
         public virtual float[] GetAOSPrimary()
         {
-            float[] res = new float[1];
-            return res;
+            return new float[1];
         }
         public virtual float GetAOSSecondary(int numAos)
         {
@@ -174,8 +165,7 @@ namespace Modbus.MemoryMap
         }
         public virtual float[] GetAOSSecondary()
         {
-            float[] res = new float[1];
-            return res;
+            return new float[1];
         }
         public virtual string GetVersionPO()
         {
