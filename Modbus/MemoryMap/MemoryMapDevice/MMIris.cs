@@ -134,8 +134,8 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             buff[offset] = (byte)(dateTime.Hour);
 
             var buff1 = new ushort[2];
-            buff1[0] = (ushort)Convert.GetWord(buff, 0);
-            buff1[1] = (ushort)Convert.GetWord(buff, 2);
+            buff1[0] = Convert.GetWord(buff, 0);
+            buff1[1] = Convert.GetWord(buff, 2);
 
             this.modbusTransport.SendRequest(
                 MB_Functions.MB_WRITE_MULTIPLE_REGISTERS, 0x0103, 2, buff1);
@@ -493,7 +493,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                     null
                 )
                     return false;
-                offset += (int)Ust.s_pSETTINGS_0x0300_0x030E.Length;
+                offset += Ust.s_pSETTINGS_0x0300_0x030E.Length;
             }
 
             var count = Ust.s_pSETTINGS_0x0311_0x0328.Length;
@@ -731,12 +731,12 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             var buff = new ushort[6];
             // Bytes are packed pairwise with the second byte of each pair given first, so
             // characters land in the device's register byte order.
-            buff[0] = (ushort)(Convert.GetWord(buffByte[1], buffByte[0]));
-            buff[1] = (ushort)(Convert.GetWord(buffByte[3], buffByte[2]));
-            buff[2] = (ushort)(Convert.GetWord(buffByte[5], buffByte[4]));
-            buff[3] = (ushort)(Convert.GetWord(buffByte[7], buffByte[6]));
-            buff[4] = (ushort)(Convert.GetWord(buffByte[9], buffByte[8]));
-            buff[5] = (ushort)(Convert.GetWord(buffByte[11], buffByte[10]));
+            buff[0] = Convert.GetWord(buffByte[1], buffByte[0]);
+            buff[1] = Convert.GetWord(buffByte[3], buffByte[2]);
+            buff[2] = Convert.GetWord(buffByte[5], buffByte[4]);
+            buff[3] = Convert.GetWord(buffByte[7], buffByte[6]);
+            buff[4] = Convert.GetWord(buffByte[9], buffByte[8]);
+            buff[5] = Convert.GetWord(buffByte[11], buffByte[10]);
 
             ushort addrMb = 0x03D0;
             var response = this.modbusTransport.SendRequest(
@@ -917,7 +917,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             }
 
             this.modbusTransport.SendRequest(
-                MB_Functions.MB_WRITE_SINGLE_REGISTER, (ushort)startAddr, wdata.Length, wdata);
+                MB_Functions.MB_WRITE_SINGLE_REGISTER, startAddr, wdata.Length, wdata);
         }
 
         public override bool GetProcessPuskOscill()
@@ -939,7 +939,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             var retBuff = new bool[6];
             int startAddr = 320;
             var buff = this.modbusTransport.SendRequest(
-                MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)startAddr, (int)Math.Ceiling((double)0.375));
+                MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)startAddr, (int)Math.Ceiling(0.375));
 
             if (buff == null)
             {
@@ -960,7 +960,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             var retBuff = new bool[6];
             int startAddr = 321;
             var buff = this.modbusTransport.SendRequest(
-                MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)startAddr, (int)Math.Ceiling((double)0.375));
+                MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)startAddr, (int)Math.Ceiling(0.375));
 
             if (buff == null)
             {
@@ -980,7 +980,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             var retBuff = new bool[6];
             int startAddr = 0x380;
             var buff = this.modbusTransport.SendRequest(
-                MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)startAddr, (int)Math.Ceiling((double)0.375));
+                MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)startAddr, (int)Math.Ceiling(0.375));
             if ((buff == null))
             {
                 return null;
@@ -1000,7 +1000,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
         {
             int startAddr = 0x380;
             var buff = this.modbusTransport.SendRequest(
-                MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)startAddr, (int)Math.Ceiling((double)0.375));
+                MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)startAddr, (int)Math.Ceiling(0.375));
             if ((buff == null))
             {
                 return null;
@@ -1014,7 +1014,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             var retBuff = new bool[6];
             int startAddr = 0x384;
             var buff = this.modbusTransport.SendRequest(
-                MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)startAddr, (int)Math.Ceiling((double)0.375));
+                MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)startAddr, (int)Math.Ceiling(0.375));
             if ((buff == null))
             {
                 return null;
@@ -1034,7 +1034,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
         {
             int startAddr = 0x384;
             var buff = this.modbusTransport.SendRequest(
-                MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)startAddr, (int)Math.Ceiling((double)0.375));
+                MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)startAddr, (int)Math.Ceiling(0.375));
             if ((buff == null))
             {
                 return null;
@@ -1054,7 +1054,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             }
 
             this.modbusTransport.SendRequest(
-                MB_Functions.MB_WRITE_SINGLE_REGISTER, (ushort)startAddr, wdata.Length, wdata);
+                MB_Functions.MB_WRITE_SINGLE_REGISTER, startAddr, wdata.Length, wdata);
         }
 
         public override void SetPoFlags(bool[] maskEdit, bool[] maskVal)
@@ -1082,7 +1082,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
             var wdata = Convert.GetWords((uint)mask);
             this.modbusTransport.SendRequest(
-                MB_Functions.MB_WRITE_MULTIPLE_REGISTERS, (ushort)startAddr, wdata.Length, wdata);
+                MB_Functions.MB_WRITE_MULTIPLE_REGISTERS, startAddr, wdata.Length, wdata);
         }
 
         public override void SetOscPoFlag(int numDo, bool val)
@@ -1096,7 +1096,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             }
 
             this.modbusTransport.SendRequest(
-                MB_Functions.MB_WRITE_SINGLE_REGISTER, (ushort)startAddr, wdata.Length, wdata);
+                MB_Functions.MB_WRITE_SINGLE_REGISTER, startAddr, wdata.Length, wdata);
         }
 
         public override void SetOscPoFlags(bool[] maskEdit, bool[] maskVal)
@@ -1121,7 +1121,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
             var wdata = Convert.GetWords((uint)mask);
             this.modbusTransport.SendRequest(
-                MB_Functions.MB_WRITE_MULTIPLE_REGISTERS, (ushort)startAddr, wdata.Length, wdata);
+                MB_Functions.MB_WRITE_MULTIPLE_REGISTERS, startAddr, wdata.Length, wdata);
         }
 
         public override Maximetr GetMaximetr(int numMaxim)
@@ -1677,7 +1677,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             // Sost must fit in 2 bits or it spills into the next field.
             buff[0] = (ushort)(Sost | (Sost << 2) | (Sost << 4));
             return this.modbusTransport.SendRequest(
-                       MB_Functions.MB_WRITE_SINGLE_REGISTER, (ushort)addrModBus, 0x01, buff) != null;
+                       MB_Functions.MB_WRITE_SINGLE_REGISTER, addrModBus, 0x01, buff) != null;
         }
 
         public override bool SetSostDiod(int Sost, int numSign)
@@ -1687,7 +1687,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             // Only this indicator's 2-bit field is set. The others are written as 0.
             buff[0] = (ushort)(Sost << (numSign * 2));
             return this.modbusTransport.SendRequest(
-                       MB_Functions.MB_WRITE_SINGLE_REGISTER, (ushort)addrModBus, 0x01, buff) != null;
+                       MB_Functions.MB_WRITE_SINGLE_REGISTER, addrModBus, 0x01, buff) != null;
         }
 
         public override bool SetSostBlinkers(int Sost)
@@ -1806,7 +1806,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                 return null;
             }
 
-            return (ushort?)Convert.GetWord(buff, 0);
+            return Convert.GetWord(buff, 0);
         }
 
         public override List<OscillInfomations> GetOscillsList(ushort count, ushort idxBaseOscil)
