@@ -190,7 +190,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             {
                 // Output n is bit n of the register, the bit SetDo writes; GetByteModbus puts the
                 // low byte first.
-                int numberByte = (int) (i/8);
+                int numberByte = i/8;
                 data[i] = (d[numberByte] & (1 << (i%8))) > 0;
             }
             return data;
@@ -304,7 +304,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             d = Convert.GetByteModbus(d);
             for (int i = 0; i < COUNT_BOS; i++)
             {
-                int numberByte = (int) (i/8);
+                int numberByte = i/8;
                 data[i] = (d[numberByte] & (1 << (i%8))) > 0;
             }
             return data;
@@ -326,7 +326,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             }
             for (int i = 0; i < COUNT_DIODS; i++)
             {
-                int numberByte = (int) (i/8);
+                int numberByte = i/8;
                 data[i] = (d[numberByte] & (1 << (i%8))) > 0;
             }
             return data;
@@ -348,7 +348,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             }
             for (int i = 0; i < COUNT_BIS; i++)
             {
-                int numberByte = (int) (i/8);
+                int numberByte = i/8;
                 data[i] = (d[numberByte] & (1 << (i%8))) > 0;
             }
             return data;

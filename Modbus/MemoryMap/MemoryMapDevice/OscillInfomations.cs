@@ -92,7 +92,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
                 // Number is read at offset 17, so the record uses 19 of the 21 bytes counted by
                 // CountByteOscillograms.
-                oscNum = (ushort)Convert.GetWord(data, offset);
+                oscNum = Convert.GetWord(data, offset);
                 offset += 2; // sizeof(uint16_t);
             }
         }

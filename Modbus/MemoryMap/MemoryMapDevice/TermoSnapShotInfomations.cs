@@ -72,16 +72,16 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                     dateTimeFile = Convert.FromUnixTime(date);
                     offset += 8; // sizeof(uint64_t);
 
-                    sizeHeigh = (ushort)Convert.GetWord(data, offset);
+                    sizeHeigh = Convert.GetWord(data, offset);
                     offset += 2; // sizeof(uint16_t);
 
-                    sizeWeight = (ushort)Convert.GetWord(data, offset);
+                    sizeWeight = Convert.GetWord(data, offset);
                     offset += 2; // sizeof(uint16_t);
 
                     sizeFile = (uint)Convert.GetDWordInd(data, offset);
                     offset += 4;
 
-                    oscNum = (ushort)Convert.GetWord(data, offset);
+                    oscNum = Convert.GetWord(data, offset);
                     offset += 2; // sizeof(uint16_t);
                 }
                 else
@@ -95,21 +95,21 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                     dateTimeFile = Convert.FromUnixTime(date);
                     offset += 8; // sizeof(uint64_t);
 
-                    sizeHeigh = (ushort)Convert.GetWord(data, offset);
+                    sizeHeigh = Convert.GetWord(data, offset);
                     offset += 2; // sizeof(uint16_t);
 
-                    sizeWeight = (ushort)Convert.GetWord(data, offset);
+                    sizeWeight = Convert.GetWord(data, offset);
                     offset += 2; // sizeof(uint16_t);
 
                     sizeFile = (uint)Convert.GetDWordInd(data, offset);
                     offset += 4;
 
-                    oscNum = (ushort)Convert.GetWord(data, offset);
+                    oscNum = Convert.GetWord(data, offset);
                     offset += 2; // sizeof(uint16_t);
 
                     // Only the longer layout carries the maximum overheat temperature; with
                     // version 1 it stays 0.
-                    maxTempOverheat = (ushort)Convert.GetWord(data, offset);
+                    maxTempOverheat = Convert.GetWord(data, offset);
                     offset += 2; // sizeof(uint16_t);
                 }
             }
