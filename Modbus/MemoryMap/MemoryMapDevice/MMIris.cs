@@ -1572,17 +1572,17 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
         public override byte[] GetSettingsUsb()
         {
-            ushort settings = 0xFA;
+            ushort fun65_code = (ushort)mbuf65_SubfunctionCode.MBUF65_SC_READ_RS485_PARAMETERS;
             var param = new byte[1];
             param[0] = 0x01;
             // Function-65 code 0xFA with parameter 1 reads the USB settings, and 0xFB writes them.
             return this.modbusTransport.SendRequest_fun65(
-                MB_Functions.MB_USER_FUNCTION_65, settings, 1, param);
+                MB_Functions.MB_USER_FUNCTION_65, fun65_code, 1, param);
         }
 
         public override byte[] SetSettingsRs485Usb(byte[] settings)
         {
-            ushort fun65_code = 0xFB;
+            ushort fun65_code = (ushort)mbuf65_SubfunctionCode.MBUF65_SC_WRITE_RS485_PARAMETERS;
             return this.modbusTransport.SendRequest_fun65(
                 MB_Functions.MB_USER_FUNCTION_65, fun65_code, settings.Length, settings);
         }
@@ -1654,14 +1654,14 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
         public override byte[] GetDevInfo(byte[] listParam)
         {
-            ushort fun65_code = 0xFE;
+            ushort fun65_code = (ushort)mbuf65_SubfunctionCode.MBUF65_SC_GET_DEVICE_INFO;
             return this.modbusTransport.SendRequest_fun65(
                 MB_Functions.MB_USER_FUNCTION_65, fun65_code, listParam.Length, listParam);
         }
 
         public override bool RebootToBootloader()
         {
-            ushort fun65_code = 0x0003;
+            ushort fun65_code = (ushort)mbuf65_SubfunctionCode.MBUF65_SC_UPDATE_FIRMWARE;
             // No reply is expected once the device restarts into the bootloader, so true is always
             // returned.
             this.modbusTransport.SendRequest_fun65(
@@ -1796,10 +1796,10 @@ namespace Modbus.MemoryMap.MemoryMapDevice
         public override ushort? ReadCountOscill()
         {
             // This function-65 code returns the recording count as one word.
-            ushort StartAddr = 21; // Кол-во осциллограмм
+            ushort fun65_code = (ushort)mbuf65_SubfunctionCode.MBUF65_SC_GET_PICTURE_RECORDS_COUNT; // Кол-во осциллограмм
 
             var buff = this.modbusTransport.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65,
-                StartAddr, 0);
+                fun65_code, 0);
 
             if (buff == null)
             {
@@ -1812,7 +1812,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
         public override List<OscillInfomations> GetOscillsList(ushort count, ushort idxBaseOscil)
         {
             var ret = new List<OscillInfomations>();
-            ushort StartAddr = 22; // Список осциллограмм + Доступна ли для скачивания (0 - доступна)
+            ushort fun65_code = (ushort)mbuf65_SubfunctionCode.MBUF65_SC_GET_PICTURE_RECORDS; // Список осциллограмм + Доступна ли для скачивания (0 - доступна)
 
             ushort cur = 0;
 
@@ -1831,7 +1831,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                 param[2] = paramLimitCount[0];
                 param[3] = paramLimitCount[1];
 
-                var buff = this.modbusTransport.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65, StartAddr, param.Length, param);
+                var buff = this.modbusTransport.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65, fun65_code, param.Length, param);
 
                 // An empty reply is treated as failure and discards records already collected.
                 // Otherwise the loop could spin forever without cur advancing.
@@ -1854,7 +1854,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
         public override byte[] OpenFile(byte typeOpen, string pathFile)
         {
-            ushort Code_fun65 = 31;
+            ushort Code_fun65 = (ushort)mbuf65_SubfunctionCode.MBUF65_SC_OPEN_FILE;
             var param = System.Text.Encoding.ASCII.GetBytes(pathFile);
             // The request layout is the open type byte, the ASCII path and a terminating zero.
             // Example: typeOpen 0 and "/a" make 4 bytes.
@@ -1867,7 +1867,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
         public override byte[] CloseFile(byte id)
         {
-            ushort Code_fun65 = 34;
+            ushort Code_fun65 = (ushort)mbuf65_SubfunctionCode.MBUF65_SC_CLOSE_FILE;
             var param = new byte[1];
             param[0] = id;
             return this.modbusTransport.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65, Code_fun65, param.Length, param);
@@ -1875,7 +1875,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
         public override byte[] GetBlockFile(byte id, int offset, byte lenghtData)
         {
-            ushort Code_fun65 = 33;
+            ushort Code_fun65 = (ushort)mbuf65_SubfunctionCode.MBUF65_SC_READ_FILE;
             // The request layout is the file id, then the 4-byte offset, then the requested
             // length.
             var param = new byte[6];
@@ -1916,7 +1916,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
         public override byte[] SetBlockFile(byte id, int offset, byte[] data, int lenghtData)
         {
-            ushort Code_fun65 = 32;
+            ushort Code_fun65 = (ushort)mbuf65_SubfunctionCode.MBUF65_SC_WRITE_FILE;
 
             // The request layout is the file id, the 4-byte offset, then lenghtData bytes taken
             // from data.
@@ -1994,7 +1994,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
         public override byte[] ApplyFileConfig(byte typeApply = 0)
         {
-            ushort Code_fun65 = 36;
+            ushort Code_fun65 = (ushort)mbuf65_SubfunctionCode.MBUF65_SC_APPLY_PROJECT;
 
             var param = new byte[1];
             param[0] = typeApply;
