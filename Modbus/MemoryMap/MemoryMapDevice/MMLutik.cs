@@ -480,30 +480,30 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
         public override byte[] GetSettingsRs485()
         {
-            ushort startAddr = 0x00FA;
+            ushort fun65_code = (ushort)mbuf65_SubfunctionCode.MBUF65_SC_READ_RS485_PARAMETERS;
             var forSend = new byte[1];
             forSend[0] = 0; //0-получить настройки для 485
 
             // Both settings reads use function 65 at 0x00FA and differ only in the selector byte:
             // 0 selects RS-485 and 1 selects USB.
-            return modbusTransport.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65, startAddr, 1, forSend);
+            return modbusTransport.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65, fun65_code, 1, forSend);
         }
 
         public override byte[] GetSettingsUsb()
         {
-            ushort startAddr = 0x00FA;
+            ushort fun65_code = (ushort)mbuf65_SubfunctionCode.MBUF65_SC_READ_RS485_PARAMETERS;
             var forSend = new byte[1];
             forSend[0] = 1; //1-получить настройки для usb
 
-            return modbusTransport.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65, startAddr, 1, forSend);
+            return modbusTransport.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65, fun65_code, 1, forSend);
         }
 
         public override byte[] SetSettingsRs485Usb(byte[] settings)
         {
-            const ushort startAddr = 0x00FB;
+            const ushort fun65_code = (ushort)mbuf65_SubfunctionCode.MBUF65_SC_WRITE_RS485_PARAMETERS;
             // settings.Length is read before anything is sent, so a null array throws
             // NullReferenceException.
-            return modbusTransport.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65, startAddr, settings.Length,
+            return modbusTransport.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65, fun65_code, settings.Length,
                 settings);
         }
 
@@ -587,17 +587,17 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
         public override byte[] GetDevInfo(byte[] listParam)
         {
-            ushort startAddr = 0x00FE;
-            return modbusTransport.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65, startAddr, listParam.Length,
+            ushort fun65_code = (ushort)mbuf65_SubfunctionCode.MBUF65_SC_GET_DEVICE_INFO;
+            return modbusTransport.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65, fun65_code, listParam.Length,
                 listParam);
         }
 
         public override bool RebootToBootloader()
         {
-            ushort startAddr = 0x0003;
+            ushort fun65_code = (ushort)mbuf65_SubfunctionCode.MBUF65_SC_UPDATE_FIRMWARE;
             // The reply is ignored and the method always returns true, because the unit may drop
             // off the link while it reboots.
-            modbusTransport.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65, startAddr, 0, null);
+            modbusTransport.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65, fun65_code, 0, null);
             return true;
         }
 
@@ -672,7 +672,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
         public override byte[] OpenFile(byte typeOpen, string pathFile)
         {
-            ushort startAddr = 0x001F;
+            ushort fun65_code = (ushort)mbuf65_SubfunctionCode.MBUF65_SC_OPEN_FILE;
 
             byte[] conv = Encoding.ASCII.GetBytes(pathFile);
             // The frame is the mode byte, then the ASCII path, then a terminating 0. Characters
@@ -684,25 +684,25 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             Array.Copy(conv, 0, forSend, 1, conv.Length);
             forSend[forSend.Length - 1] = 0; //конец строки
 
-            return modbusTransport.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65, startAddr, forSend.Length,
+            return modbusTransport.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65, fun65_code, forSend.Length,
                 forSend);
         }
 
         public override byte[] CloseFile(byte id)
         {
-            ushort startAddr = 0x0022;
+            ushort fun65_code = (ushort)mbuf65_SubfunctionCode.MBUF65_SC_CLOSE_FILE;
 
             var forSend = new byte[1];
             forSend[0] = id; //ид файла
             
             // The close request waits up to 5000 ms, longer than the default, presumably to give
             // the unit time to finish the file.
-            return modbusTransport.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65, startAddr, forSend.Length, forSend,5000);
+            return modbusTransport.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65, fun65_code, forSend.Length, forSend,5000);
         }
 
         public override byte[] SetBlockFile(byte id, int offset, byte[] data, int lenghtData)
         {
-            ushort startAddr = 0x0020;
+            ushort fun65_code = (ushort)mbuf65_SubfunctionCode.MBUF65_SC_WRITE_FILE;
 
             // The frame is the id byte, then a 4-byte offset, then lenghtData bytes of payload, so
             // 235 bytes of data make a 240-byte frame.
@@ -711,7 +711,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             Array.Copy(Convert.GetByte(offset), 0, forSend, 1, 4); //смещение
             Array.Copy(data, 0, forSend, 5, lenghtData);
 
-            return modbusTransport.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65, startAddr, forSend.Length,
+            return modbusTransport.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65, fun65_code, forSend.Length,
                 forSend);
         }
 
@@ -806,11 +806,11 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
         public override byte[] ApplyFileConfig(byte typeApply = 0)
         {
-            ushort startAddr = 0x0024;
+            ushort fun65_code = (ushort)mbuf65_SubfunctionCode.MBUF65_SC_APPLY_PROJECT;
 
             var forSend = new byte[1];
             forSend[0] = typeApply; // 0-конфигурация из файла в память 
-            return modbusTransport.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65, startAddr, forSend.Length,
+            return modbusTransport.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65, fun65_code, forSend.Length,
                 forSend);
         }
 
