@@ -908,8 +908,8 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             ushort startAddr = 305;
             // Integer division means this is 0 for numDo below 16, which gives a one-register
             // write. The whole register is written, so every other output's bit is sent as 0.
-            var t = Math.Floor((double)(numDo / 16));
-            var wdata = new ushort[t == 0 ? 1 : (int)t];
+            var countReg = Math.Floor((double)(numDo / 16));
+            var wdata = new ushort[countReg == 0 ? 1 : (int)countReg];
             if (val)
             {
                 // When val is false the register is written as 0.
@@ -1046,8 +1046,8 @@ namespace Modbus.MemoryMap.MemoryMapDevice
         public override void SetPoFlag(int numDo, bool val)
         {
             ushort startAddr = 0x384;
-            var t = Math.Floor((double)(numDo / 16));
-            var wdata = new ushort[t == 0 ? 1 : (int)t];
+            var countReg = Math.Floor((double)(numDo / 16));
+            var wdata = new ushort[countReg == 0 ? 1 : (int)countReg];
             if (val)
             {
                 wdata[(numDo / 16)] = (ushort)(1 << numDo % 16);
@@ -1088,8 +1088,8 @@ namespace Modbus.MemoryMap.MemoryMapDevice
         public override void SetOscPoFlag(int numDo, bool val)
         {
             ushort startAddr = 0x380;
-            var t = Math.Floor((double)(numDo / 16));
-            var wdata = new ushort[t == 0 ? 1 : (int)t];
+            var countReg = Math.Floor((double)(numDo / 16));
+            var wdata = new ushort[countReg == 0 ? 1 : (int)countReg];
             if (val)
             {
                 wdata[numDo / 16] = (ushort)(1 << numDo % 16);
@@ -1935,17 +1935,17 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             if (fileInfBytes == null)
                 return false;
 
-            var sizeBloc = new byte[235];
+            var block = new byte[235];
             int curAddr = 0;
             while (curAddr < fileFk.Length)
             {
                 // The file is sent in 235-byte blocks. Each block is tried up to three times, and
                 // the whole upload fails if all three get no reply. The write offset advances by
                 // the bytes actually read, so the last block may be shorter.
-                var countRead = fileFk.Read(sizeBloc, 0, 0x00eb);
+                var countRead = fileFk.Read(block, 0, 0x00eb);
                 for (int i = 1; i <= 3; i++)
                 {
-                    var buff = this.SetBlockFile(fileInfBytes[0], curAddr, sizeBloc, countRead);
+                    var buff = this.SetBlockFile(fileInfBytes[0], curAddr, block, countRead);
                     if (buff != null)
                         break;
                     if (i == 3)
@@ -1971,14 +1971,14 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             if (fileInfBytes == null)
                 return false;
 
-            var sizeBloc = new byte[235];
+            var block = new byte[235];
             int curAddr = 0;
             while (curAddr < fileFk.Length)
             {
-                var countRead = stream.Read(sizeBloc, 0, 0x00eb);
+                var countRead = stream.Read(block, 0, 0x00eb);
                 for (int i = 1; i <= 3; i++)
                 {
-                    var buff = this.SetBlockFile(fileInfBytes[0], curAddr, sizeBloc, countRead);
+                    var buff = this.SetBlockFile(fileInfBytes[0], curAddr, block, countRead);
                     if (buff != null)
                         break;
                     if (i == 3)
