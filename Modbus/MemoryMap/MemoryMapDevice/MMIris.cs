@@ -2152,9 +2152,9 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                     var ust = this.GetFastSettings(ref transport, addrMb);
                     if (ust != null)
                     {
-                        dev.I1n = ust[19];
-                        dev.I2n = ust[20];
-                        dev.ModeView = ust[22];
+                        dev.I1n = ust[(int)IvaIdUst.IVA_ID_SET_I1n];
+                        dev.I2n = ust[(int)IvaIdUst.IVA_ID_SET_I2n];
+                        dev.ModeView = ust[(int)IvaIdUst.IVA_ID_SET_md];
                     }
                 }
             }
