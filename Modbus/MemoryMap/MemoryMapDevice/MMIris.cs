@@ -823,9 +823,8 @@ namespace Modbus.MemoryMap.MemoryMapDevice
         public override byte[] ReadTime()
         {
             ushort addrModbus = 0x108;
-            var rcvBuff = this.modbusTransport.SendRequest(
+            return this.modbusTransport.SendRequest(
                 MB_Functions.MB_READ_HOLDING_REGISTERS, addrModbus, 0x09, null);
-            return rcvBuff;
         }
         #region IvaDevice
 
@@ -1357,7 +1356,6 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             var data = new AdcChanelsData[this.COUNT_ADC];
             for (int i = 0; i < this.COUNT_ADC; i++)
             {
-                data[i] = new AdcChanelsData();
                 data[i] = this.GetAdcChanelData(i);
             }
             return data;
@@ -1495,7 +1493,6 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             var data = new AdcChanelsSettings[this.COUNT_ADC];
             for (int i = 0; i < this.COUNT_ADC; i++)
             {
-                data[i] = new AdcChanelsSettings();
                 data[i] = this.GetAdcChanelSetting(i);
             }
             return data;

@@ -360,9 +360,6 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             var arrChanelData = new AdcChanelsData[COUNT_ADC];
             for (int i = 0; i < COUNT_ADC; i++)
             {
-                // The object created here is replaced straight away by the result of
-                // GetAdcChanelData.
-                arrChanelData[i] = new AdcChanelsData();
                 arrChanelData[i] = GetAdcChanelData(i);
             }
             return arrChanelData;
@@ -429,7 +426,6 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             var arrChanelData = new AdcChanelsSettings[COUNT_ADC];
             for (int i = 0; i < COUNT_ADC; i++)
             {
-                arrChanelData[i] = new AdcChanelsSettings();
                 arrChanelData[i] = GetAdcChanelSetting(i);
             }
             return arrChanelData;
@@ -548,9 +544,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
         public override byte[] GetSostTestWd()
         {
             ushort startAddr = 0x0127;
-            byte[] data = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, startAddr, 1);
-
-            return data;
+            return modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, startAddr, 1);
         }
 
         /// <summary>
@@ -573,9 +567,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
         public override byte[] GetSostTestKb()
         {
             ushort startAddr = 0x0124;
-            byte[] data = modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, startAddr, 1);
-
-            return data;
+            return modbusTransport.SendRequest(MB_Functions.MB_READ_HOLDING_REGISTERS, startAddr, 1);
         }
 
 
