@@ -484,7 +484,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             newRecondContAdd = 0;
 
             List<JournalEntryInfomations> addList = new List<JournalEntryInfomations>();
-            ulong ovlLPacket_max_T = 0;
+            ulong overheatDurationMs = 0;
 
             try
             {
@@ -498,7 +498,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                 {
                     addList.Add(entry);
 
-                    ovlLPacket_max_T = entry.overheatDurationMs;
+                    overheatDurationMs = entry.overheatDurationMs;
                 }
             }
             catch (Exception e)
@@ -506,7 +506,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                 Logger.Error("Ошибка добавления элемента журнала:{0}", e);
             }
 
-            return ovlLPacket_max_T;
+            return overheatDurationMs;
         }
         /// <summary>
         /// Single-entry variant of AddPictureData that always sizes by the version 0 layout and
