@@ -519,8 +519,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             ushort StartDataRecordOffset,
             int TimeZoneOffset, int ver)
         {
-            int size = 0;
-            size = PictureCountByteJournalEntryVer0;
+            int size = PictureCountByteJournalEntryVer0;
 
             if (data == null)
             {
