@@ -1127,7 +1127,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
         {
             // Each maximeter occupies 8 registers (16 bytes). Example: numMaxim 2 starts at
             // 0x168+16 = 0x178.
-            int startAddr = 0x168 + ((numMaxim * 16 / 2));
+            int startAddr = 0x168 + ((numMaxim * (int)Maximetr.CountByteMaxim / 2));
             var buff = this.modbusTransport.SendRequest(
                 MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)startAddr, 8);
             if (buff == null)
@@ -1154,7 +1154,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
             for (int i = 0; i < 12; i++)
             {
-                var maxim = new Maximetr(buff, i * 16);
+                var maxim = new Maximetr(buff, i * (int)Maximetr.CountByteMaxim);
                 list.Add(maxim);
             }
 
@@ -1839,10 +1839,10 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
                 // Each record in a reply is 21 bytes. cur advances by the records actually
                 // returned, so the loop ends once count records have arrived.
-                for (int i = 0; i < buff.Length / 21; i++)
+                for (int i = 0; i < buff.Length / OscillInfomations.CountByteOscillograms; i++)
                 {
                     cur++;
-                    ret.Add(new OscillInfomations(buff, i * 21));
+                    ret.Add(new OscillInfomations(buff, i * (int)OscillInfomations.CountByteOscillograms));
                 }
             }
 
