@@ -134,8 +134,8 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             buff[offset] = (byte)(dateTime.Hour);
 
             var buff1 = new ushort[2];
-            buff1[0] = (ushort)Convert.GetWord(buff, 0);
-            buff1[1] = (ushort)Convert.GetWord(buff, 2);
+            buff1[0] = Convert.GetWord(buff, 0);
+            buff1[1] = Convert.GetWord(buff, 2);
 
             this.modbusTransport.SendRequest(
                 MB_Functions.MB_WRITE_MULTIPLE_REGISTERS, 0x0103, 2, buff1);
@@ -493,7 +493,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                     null
                 )
                     return false;
-                offset += (int)Ust.s_pSETTINGS_0x0300_0x030E.Length;
+                offset += Ust.s_pSETTINGS_0x0300_0x030E.Length;
             }
 
             var count = Ust.s_pSETTINGS_0x0311_0x0328.Length;
@@ -731,12 +731,12 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             var buff = new ushort[6];
             // Bytes are packed pairwise with the second byte of each pair given first, so
             // characters land in the device's register byte order.
-            buff[0] = (ushort)(Convert.GetWord(buffByte[1], buffByte[0]));
-            buff[1] = (ushort)(Convert.GetWord(buffByte[3], buffByte[2]));
-            buff[2] = (ushort)(Convert.GetWord(buffByte[5], buffByte[4]));
-            buff[3] = (ushort)(Convert.GetWord(buffByte[7], buffByte[6]));
-            buff[4] = (ushort)(Convert.GetWord(buffByte[9], buffByte[8]));
-            buff[5] = (ushort)(Convert.GetWord(buffByte[11], buffByte[10]));
+            buff[0] = Convert.GetWord(buffByte[1], buffByte[0]);
+            buff[1] = Convert.GetWord(buffByte[3], buffByte[2]);
+            buff[2] = Convert.GetWord(buffByte[5], buffByte[4]);
+            buff[3] = Convert.GetWord(buffByte[7], buffByte[6]);
+            buff[4] = Convert.GetWord(buffByte[9], buffByte[8]);
+            buff[5] = Convert.GetWord(buffByte[11], buffByte[10]);
 
             ushort addrMb = 0x03D0;
             var response = this.modbusTransport.SendRequest(
@@ -823,9 +823,8 @@ namespace Modbus.MemoryMap.MemoryMapDevice
         public override byte[] ReadTime()
         {
             ushort addrModbus = 0x108;
-            var rcvBuff = this.modbusTransport.SendRequest(
+            return this.modbusTransport.SendRequest(
                 MB_Functions.MB_READ_HOLDING_REGISTERS, addrModbus, 0x09, null);
-            return rcvBuff;
         }
         #region IvaDevice
 
@@ -908,8 +907,8 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             ushort startAddr = 305;
             // Integer division means this is 0 for numDo below 16, which gives a one-register
             // write. The whole register is written, so every other output's bit is sent as 0.
-            var t = Math.Floor((double)(numDo / 16));
-            var wdata = new ushort[t == 0 ? 1 : (int)t];
+            var countReg = Math.Floor((double)(numDo / 16));
+            var wdata = new ushort[countReg == 0 ? 1 : (int)countReg];
             if (val)
             {
                 // When val is false the register is written as 0.
@@ -917,7 +916,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             }
 
             this.modbusTransport.SendRequest(
-                MB_Functions.MB_WRITE_SINGLE_REGISTER, (ushort)startAddr, wdata.Length, wdata);
+                MB_Functions.MB_WRITE_SINGLE_REGISTER, startAddr, wdata.Length, wdata);
         }
 
         public override bool GetProcessPuskOscill()
@@ -939,7 +938,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             var retBuff = new bool[6];
             int startAddr = 320;
             var buff = this.modbusTransport.SendRequest(
-                MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)startAddr, (int)Math.Ceiling((double)0.375));
+                MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)startAddr, (int)Math.Ceiling(0.375));
 
             if (buff == null)
             {
@@ -960,7 +959,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             var retBuff = new bool[6];
             int startAddr = 321;
             var buff = this.modbusTransport.SendRequest(
-                MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)startAddr, (int)Math.Ceiling((double)0.375));
+                MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)startAddr, (int)Math.Ceiling(0.375));
 
             if (buff == null)
             {
@@ -980,7 +979,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             var retBuff = new bool[6];
             int startAddr = 0x380;
             var buff = this.modbusTransport.SendRequest(
-                MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)startAddr, (int)Math.Ceiling((double)0.375));
+                MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)startAddr, (int)Math.Ceiling(0.375));
             if ((buff == null))
             {
                 return null;
@@ -1000,7 +999,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
         {
             int startAddr = 0x380;
             var buff = this.modbusTransport.SendRequest(
-                MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)startAddr, (int)Math.Ceiling((double)0.375));
+                MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)startAddr, (int)Math.Ceiling(0.375));
             if ((buff == null))
             {
                 return null;
@@ -1014,7 +1013,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             var retBuff = new bool[6];
             int startAddr = 0x384;
             var buff = this.modbusTransport.SendRequest(
-                MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)startAddr, (int)Math.Ceiling((double)0.375));
+                MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)startAddr, (int)Math.Ceiling(0.375));
             if ((buff == null))
             {
                 return null;
@@ -1034,7 +1033,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
         {
             int startAddr = 0x384;
             var buff = this.modbusTransport.SendRequest(
-                MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)startAddr, (int)Math.Ceiling((double)0.375));
+                MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)startAddr, (int)Math.Ceiling(0.375));
             if ((buff == null))
             {
                 return null;
@@ -1046,15 +1045,15 @@ namespace Modbus.MemoryMap.MemoryMapDevice
         public override void SetPoFlag(int numDo, bool val)
         {
             ushort startAddr = 0x384;
-            var t = Math.Floor((double)(numDo / 16));
-            var wdata = new ushort[t == 0 ? 1 : (int)t];
+            var countReg = Math.Floor((double)(numDo / 16));
+            var wdata = new ushort[countReg == 0 ? 1 : (int)countReg];
             if (val)
             {
                 wdata[(numDo / 16)] = (ushort)(1 << numDo % 16);
             }
 
             this.modbusTransport.SendRequest(
-                MB_Functions.MB_WRITE_SINGLE_REGISTER, (ushort)startAddr, wdata.Length, wdata);
+                MB_Functions.MB_WRITE_SINGLE_REGISTER, startAddr, wdata.Length, wdata);
         }
 
         public override void SetPoFlags(bool[] maskEdit, bool[] maskVal)
@@ -1082,21 +1081,21 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
             var wdata = Convert.GetWords((uint)mask);
             this.modbusTransport.SendRequest(
-                MB_Functions.MB_WRITE_MULTIPLE_REGISTERS, (ushort)startAddr, wdata.Length, wdata);
+                MB_Functions.MB_WRITE_MULTIPLE_REGISTERS, startAddr, wdata.Length, wdata);
         }
 
         public override void SetOscPoFlag(int numDo, bool val)
         {
             ushort startAddr = 0x380;
-            var t = Math.Floor((double)(numDo / 16));
-            var wdata = new ushort[t == 0 ? 1 : (int)t];
+            var countReg = Math.Floor((double)(numDo / 16));
+            var wdata = new ushort[countReg == 0 ? 1 : (int)countReg];
             if (val)
             {
                 wdata[numDo / 16] = (ushort)(1 << numDo % 16);
             }
 
             this.modbusTransport.SendRequest(
-                MB_Functions.MB_WRITE_SINGLE_REGISTER, (ushort)startAddr, wdata.Length, wdata);
+                MB_Functions.MB_WRITE_SINGLE_REGISTER, startAddr, wdata.Length, wdata);
         }
 
         public override void SetOscPoFlags(bool[] maskEdit, bool[] maskVal)
@@ -1121,14 +1120,14 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
             var wdata = Convert.GetWords((uint)mask);
             this.modbusTransport.SendRequest(
-                MB_Functions.MB_WRITE_MULTIPLE_REGISTERS, (ushort)startAddr, wdata.Length, wdata);
+                MB_Functions.MB_WRITE_MULTIPLE_REGISTERS, startAddr, wdata.Length, wdata);
         }
 
         public override Maximetr GetMaximetr(int numMaxim)
         {
             // Each maximeter occupies 8 registers (16 bytes). Example: numMaxim 2 starts at
             // 0x168+16 = 0x178.
-            int startAddr = 0x168 + ((numMaxim * 16 / 2));
+            int startAddr = 0x168 + ((numMaxim * (int)Maximetr.CountByteMaxim / 2));
             var buff = this.modbusTransport.SendRequest(
                 MB_Functions.MB_READ_HOLDING_REGISTERS, (ushort)startAddr, 8);
             if (buff == null)
@@ -1155,7 +1154,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
             for (int i = 0; i < 12; i++)
             {
-                var maxim = new Maximetr(buff, i * 16);
+                var maxim = new Maximetr(buff, i * (int)Maximetr.CountByteMaxim);
                 list.Add(maxim);
             }
 
@@ -1357,7 +1356,6 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             var data = new AdcChanelsData[this.COUNT_ADC];
             for (int i = 0; i < this.COUNT_ADC; i++)
             {
-                data[i] = new AdcChanelsData();
                 data[i] = this.GetAdcChanelData(i);
             }
             return data;
@@ -1495,7 +1493,6 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             var data = new AdcChanelsSettings[this.COUNT_ADC];
             for (int i = 0; i < this.COUNT_ADC; i++)
             {
-                data[i] = new AdcChanelsSettings();
                 data[i] = this.GetAdcChanelSetting(i);
             }
             return data;
@@ -1572,17 +1569,17 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
         public override byte[] GetSettingsUsb()
         {
-            ushort settings = 0xFA;
+            ushort fun65_code = (ushort)mbuf65_SubfunctionCode.MBUF65_SC_READ_RS485_PARAMETERS;
             var param = new byte[1];
             param[0] = 0x01;
             // Function-65 code 0xFA with parameter 1 reads the USB settings, and 0xFB writes them.
             return this.modbusTransport.SendRequest_fun65(
-                MB_Functions.MB_USER_FUNCTION_65, settings, 1, param);
+                MB_Functions.MB_USER_FUNCTION_65, fun65_code, 1, param);
         }
 
         public override byte[] SetSettingsRs485Usb(byte[] settings)
         {
-            ushort fun65_code = 0xFB;
+            ushort fun65_code = (ushort)mbuf65_SubfunctionCode.MBUF65_SC_WRITE_RS485_PARAMETERS;
             return this.modbusTransport.SendRequest_fun65(
                 MB_Functions.MB_USER_FUNCTION_65, fun65_code, settings.Length, settings);
         }
@@ -1654,14 +1651,14 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
         public override byte[] GetDevInfo(byte[] listParam)
         {
-            ushort fun65_code = 0xFE;
+            ushort fun65_code = (ushort)mbuf65_SubfunctionCode.MBUF65_SC_GET_DEVICE_INFO;
             return this.modbusTransport.SendRequest_fun65(
                 MB_Functions.MB_USER_FUNCTION_65, fun65_code, listParam.Length, listParam);
         }
 
         public override bool RebootToBootloader()
         {
-            ushort fun65_code = 0x0003;
+            ushort fun65_code = (ushort)mbuf65_SubfunctionCode.MBUF65_SC_UPDATE_FIRMWARE;
             // No reply is expected once the device restarts into the bootloader, so true is always
             // returned.
             this.modbusTransport.SendRequest_fun65(
@@ -1677,7 +1674,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             // Sost must fit in 2 bits or it spills into the next field.
             buff[0] = (ushort)(Sost | (Sost << 2) | (Sost << 4));
             return this.modbusTransport.SendRequest(
-                       MB_Functions.MB_WRITE_SINGLE_REGISTER, (ushort)addrModBus, 0x01, buff) != null;
+                       MB_Functions.MB_WRITE_SINGLE_REGISTER, addrModBus, 0x01, buff) != null;
         }
 
         public override bool SetSostDiod(int Sost, int numSign)
@@ -1687,7 +1684,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             // Only this indicator's 2-bit field is set. The others are written as 0.
             buff[0] = (ushort)(Sost << (numSign * 2));
             return this.modbusTransport.SendRequest(
-                       MB_Functions.MB_WRITE_SINGLE_REGISTER, (ushort)addrModBus, 0x01, buff) != null;
+                       MB_Functions.MB_WRITE_SINGLE_REGISTER, addrModBus, 0x01, buff) != null;
         }
 
         public override bool SetSostBlinkers(int Sost)
@@ -1796,23 +1793,23 @@ namespace Modbus.MemoryMap.MemoryMapDevice
         public override ushort? ReadCountOscill()
         {
             // This function-65 code returns the recording count as one word.
-            ushort StartAddr = 21; // Кол-во осциллограмм
+            ushort fun65_code = (ushort)mbuf65_SubfunctionCode.MBUF65_SC_GET_PICTURE_RECORDS_COUNT; // Кол-во осциллограмм
 
             var buff = this.modbusTransport.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65,
-                StartAddr, 0);
+                fun65_code, 0);
 
             if (buff == null)
             {
                 return null;
             }
 
-            return (ushort?)Convert.GetWord(buff, 0);
+            return Convert.GetWord(buff, 0);
         }
 
         public override List<OscillInfomations> GetOscillsList(ushort count, ushort idxBaseOscil)
         {
             var ret = new List<OscillInfomations>();
-            ushort StartAddr = 22; // Список осциллограмм + Доступна ли для скачивания (0 - доступна)
+            ushort fun65_code = (ushort)mbuf65_SubfunctionCode.MBUF65_SC_GET_PICTURE_RECORDS; // Список осциллограмм + Доступна ли для скачивания (0 - доступна)
 
             ushort cur = 0;
 
@@ -1831,7 +1828,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                 param[2] = paramLimitCount[0];
                 param[3] = paramLimitCount[1];
 
-                var buff = this.modbusTransport.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65, StartAddr, param.Length, param);
+                var buff = this.modbusTransport.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65, fun65_code, param.Length, param);
 
                 // An empty reply is treated as failure and discards records already collected.
                 // Otherwise the loop could spin forever without cur advancing.
@@ -1842,10 +1839,10 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
                 // Each record in a reply is 21 bytes. cur advances by the records actually
                 // returned, so the loop ends once count records have arrived.
-                for (int i = 0; i < buff.Length / 21; i++)
+                for (int i = 0; i < buff.Length / OscillInfomations.CountByteOscillograms; i++)
                 {
                     cur++;
-                    ret.Add(new OscillInfomations(buff, i * 21));
+                    ret.Add(new OscillInfomations(buff, i * (int)OscillInfomations.CountByteOscillograms));
                 }
             }
 
@@ -1854,7 +1851,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
         public override byte[] OpenFile(byte typeOpen, string pathFile)
         {
-            ushort Code_fun65 = 31;
+            ushort Code_fun65 = (ushort)mbuf65_SubfunctionCode.MBUF65_SC_OPEN_FILE;
             var param = System.Text.Encoding.ASCII.GetBytes(pathFile);
             // The request layout is the open type byte, the ASCII path and a terminating zero.
             // Example: typeOpen 0 and "/a" make 4 bytes.
@@ -1867,7 +1864,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
         public override byte[] CloseFile(byte id)
         {
-            ushort Code_fun65 = 34;
+            ushort Code_fun65 = (ushort)mbuf65_SubfunctionCode.MBUF65_SC_CLOSE_FILE;
             var param = new byte[1];
             param[0] = id;
             return this.modbusTransport.SendRequest_fun65(MB_Functions.MB_USER_FUNCTION_65, Code_fun65, param.Length, param);
@@ -1875,7 +1872,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
         public override byte[] GetBlockFile(byte id, int offset, byte lenghtData)
         {
-            ushort Code_fun65 = 33;
+            ushort Code_fun65 = (ushort)mbuf65_SubfunctionCode.MBUF65_SC_READ_FILE;
             // The request layout is the file id, then the 4-byte offset, then the requested
             // length.
             var param = new byte[6];
@@ -1916,7 +1913,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
         public override byte[] SetBlockFile(byte id, int offset, byte[] data, int lenghtData)
         {
-            ushort Code_fun65 = 32;
+            ushort Code_fun65 = (ushort)mbuf65_SubfunctionCode.MBUF65_SC_WRITE_FILE;
 
             // The request layout is the file id, the 4-byte offset, then lenghtData bytes taken
             // from data.
@@ -1935,17 +1932,17 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             if (fileInfBytes == null)
                 return false;
 
-            var sizeBloc = new byte[235];
+            var block = new byte[235];
             int curAddr = 0;
             while (curAddr < fileFk.Length)
             {
                 // The file is sent in 235-byte blocks. Each block is tried up to three times, and
                 // the whole upload fails if all three get no reply. The write offset advances by
                 // the bytes actually read, so the last block may be shorter.
-                var countRead = fileFk.Read(sizeBloc, 0, 0x00eb);
+                var countRead = fileFk.Read(block, 0, 0x00eb);
                 for (int i = 1; i <= 3; i++)
                 {
-                    var buff = this.SetBlockFile(fileInfBytes[0], curAddr, sizeBloc, countRead);
+                    var buff = this.SetBlockFile(fileInfBytes[0], curAddr, block, countRead);
                     if (buff != null)
                         break;
                     if (i == 3)
@@ -1971,14 +1968,14 @@ namespace Modbus.MemoryMap.MemoryMapDevice
             if (fileInfBytes == null)
                 return false;
 
-            var sizeBloc = new byte[235];
+            var block = new byte[235];
             int curAddr = 0;
             while (curAddr < fileFk.Length)
             {
-                var countRead = stream.Read(sizeBloc, 0, 0x00eb);
+                var countRead = stream.Read(block, 0, 0x00eb);
                 for (int i = 1; i <= 3; i++)
                 {
-                    var buff = this.SetBlockFile(fileInfBytes[0], curAddr, sizeBloc, countRead);
+                    var buff = this.SetBlockFile(fileInfBytes[0], curAddr, block, countRead);
                     if (buff != null)
                         break;
                     if (i == 3)
@@ -1994,7 +1991,7 @@ namespace Modbus.MemoryMap.MemoryMapDevice
 
         public override byte[] ApplyFileConfig(byte typeApply = 0)
         {
-            ushort Code_fun65 = 36;
+            ushort Code_fun65 = (ushort)mbuf65_SubfunctionCode.MBUF65_SC_APPLY_PROJECT;
 
             var param = new byte[1];
             param[0] = typeApply;
@@ -2152,9 +2149,9 @@ namespace Modbus.MemoryMap.MemoryMapDevice
                     var ust = this.GetFastSettings(ref transport, addrMb);
                     if (ust != null)
                     {
-                        dev.I1n = ust[19];
-                        dev.I2n = ust[20];
-                        dev.ModeView = ust[22];
+                        dev.I1n = ust[(int)IvaIdUst.IVA_ID_SET_I1n];
+                        dev.I2n = ust[(int)IvaIdUst.IVA_ID_SET_I2n];
+                        dev.ModeView = ust[(int)IvaIdUst.IVA_ID_SET_md];
                     }
                 }
             }
